@@ -1,0 +1,41 @@
+namespace ChartDirector.Internal
+{
+    internal abstract class ChartElement
+    {
+
+        private long creationStamp;
+
+        internal ChartElement()
+        {
+
+            creationStamp = ArrayUtil.NewId();
+        }
+
+
+        internal long GetCreationStamp()
+        {
+            return creationStamp;
+        }
+
+        internal virtual string GetLinkTarget(CommandSink sink)
+        {
+            return null;
+        }
+
+        internal void DrawWithLink(CommandSink sink, MarkupWriter writer, long hint, string link, string wrapperTag, string linkAttribute)
+        {
+            long ft = GetCreationStamp();
+            if (link != null)
+            {
+                ft = ArrayUtil.NewId();
+                MarkupWriter id = new MarkupWriter();
+                id.OpenElementWithId(wrapperTag, ft).WriteReference(GetCreationStamp()).WriteAttribute(linkAttribute, link);
+                sink.AddDefinition(id);
+            }
+
+            sink.DrawReference(writer, hint, ft);
+        }
+
+        internal abstract void Draw(CommandSink sink, MarkupWriter writer, long hint, string link);
+    }
+}

@@ -1,0 +1,9 @@
+/*
+ * Startup variant that adds nothing to the base configuration.
+ */
+namespace Mirivio.WebApi;
+
+internal sealed class StandardStartup : Startup
+{
+    public StandardStartup() { }
+}

@@ -1,0 +1,7 @@
+using Mirivio.Web.Core.Business;
+
+namespace Mirivio.WebWcf.Services;
+
+sealed class TokenService : InternalTokenService
+{
+}
