@@ -1,0 +1,13 @@
+namespace Mirivio.Hosting
+{
+    /// <summary>
+    /// The product's programs that run as hosts.
+    /// </summary>
+    public enum Component
+    {
+        Server,
+        Content,
+        WebApi,
+        WebWCF
+    }
+}

@@ -1,0 +1,8 @@
+namespace Mirivio.Hosting.Web
+{
+    public enum MirivioHostingProduct
+    {
+        Standard,
+        Premium
+    }
+}
