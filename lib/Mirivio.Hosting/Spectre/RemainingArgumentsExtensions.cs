@@ -7,7 +7,8 @@ namespace Mirivio.Hosting.Spectre
     {
         /// <summary>
         /// The arguments that the command did not take, as arguments again, for the host that the
-        /// command starts (for example --Logging:LogLevel:Default=Debug).
+        /// command starts (for example --environment Development); Spectre keeps the option names
+        /// with their dashes.
         /// </summary>
         public static string[] BackToArgs(this IRemainingArguments remaining)
         {
@@ -17,7 +18,7 @@ namespace Mirivio.Hosting.Spectre
             {
                 foreach (var value in option)
                 {
-                    args.Add((option.Key.Length == 1 ? "-" : "--") + option.Key);
+                    args.Add(option.Key);
                     if (value != null)
                     {
                         args.Add(value);

@@ -12,7 +12,7 @@ using Mirivio.Hosting.Web;
 using Mirivio.Web.Core.Startup;
 using Spectre.Console.Cli;
 
-namespace Mirivio.Web.Commands;
+namespace Mirivio.WebApi.Commands;
 
 abstract class Start
 {
@@ -32,7 +32,7 @@ abstract class Start
 
         public override async Task<int> ExecuteAsync(CommandContext context, Settings settings)
         {
-            var options = new MirivioHosting.WebOptions(typeof(Start), Component.Content)
+            var options = new Hosting.Web.MirivioHosting.WebOptions(typeof(Start), Hosting.Component.WebApi)
             {
                 Args = context.Remaining.BackToArgs(),
                 Configs = settings.Configs,

@@ -1,0 +1,15 @@
+namespace CoreWCF
+{
+    public enum BasicHttpSecurityMode
+    {
+        /// <summary>
+        /// Plain HTTP.
+        /// </summary>
+        None,
+
+        /// <summary>
+        /// HTTPS.
+        /// </summary>
+        Transport
+    }
+}

@@ -1,0 +1,9 @@
+namespace CoreWCF.Channels
+{
+    /// <summary>
+    /// How a service endpoint talks to its callers.
+    /// </summary>
+    public abstract class Binding
+    {
+    }
+}

@@ -1,0 +1,20 @@
+using CoreWCF.IdentityModel.Selectors;
+
+namespace CoreWCF.Security
+{
+    public sealed class UserNamePasswordServiceCredential
+    {
+        public UserNamePasswordValidationMode UserNamePasswordValidationMode { get; set; }
+
+        /// <summary>
+        /// The validator of the mode Custom.
+        /// </summary>
+        public UserNamePasswordValidator CustomUserNamePasswordValidator { get; set; }
+    }
+
+    public enum UserNamePasswordValidationMode
+    {
+        Windows,
+        Custom
+    }
+}

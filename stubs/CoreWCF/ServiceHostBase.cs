@@ -1,0 +1,17 @@
+using CoreWCF.Description;
+
+namespace CoreWCF
+{
+    /// <summary>
+    /// The host of a service, as its configuration actions see it.
+    /// </summary>
+    public class ServiceHostBase
+    {
+        internal ServiceHostBase()
+        {
+            Description.Behaviors.Add(new ServiceBehaviorAttribute());
+        }
+
+        public ServiceDescription Description { get; } = new ServiceDescription();
+    }
+}
