@@ -193,9 +193,9 @@ namespace ChartDirector
         /// <param name="zData">The Z-data for the contours</param>
         public virtual void setZData(double[] zData)
         {
-            // Stores the result of c(zData); zValues is only read during layoutChart and by
+            // Stores the result of filterData(zData); zValues is only read during layoutChart and by
             // HasZMap, so new data shows up at the next layout.
-            zValues = c(zData);
+            zValues = filterData(zData);
         }
 
         /// <summary>
@@ -631,7 +631,7 @@ namespace ChartDirector
         public virtual double getZAtValue(double x, double y)
         {
             // Convert the data coordinates to pixel coordinates.
-            return InterpolateZ(getExactXCoor(x), getExactYCoor(y, c(getDataSet(0).i)));
+            return InterpolateZ(getExactXCoor(x), getExactYCoor(y, getDataSet(0).useYAxis));
         }
 
         //
@@ -794,7 +794,7 @@ namespace ChartDirector
             ColorAxis axis = colorAxis();
             axis.setAxisPos(x, y, alignment);
             axis.setLength(length);
-            axis.a(orientation);
+            axis.setOrientation(orientation);
             return axis;
         }
 
@@ -903,7 +903,7 @@ namespace ChartDirector
             // map existed before.
             if (dataSet == null)
                 return;
-            double[] yData = dataSet.e;
+            double[] yData = dataSet._y;
 
             // if y or z is empty, no need to proceed
             if ((ChartMath.a((Array)yData) == 0) || (ChartMath.a((Array)zValues) == 0))
@@ -951,7 +951,7 @@ namespace ChartDirector
                         // Coordinates are stored as 16 times the pixel offset from the plot
                         // origin, rounded, so 12.3 px becomes 197; Interpolate is told the same
                         // factor 16.
-                        py[cnt] = (int)Math.Round(16.0 * (getExactYCoor(yData[i], dataSet.i) - base.u));
+                        py[cnt] = (int)Math.Round(16.0 * (getExactYCoor(yData[i], dataSet.useYAxis) - base.u));
                         pv[cnt++] = zValues[i];
                     }
                 }
@@ -1013,7 +1013,7 @@ namespace ChartDirector
                     if (yData[py] != NoValue)
                     {
                         // upscale to enhance precision
-                        unscaled1[py] = (int)Math.Round(16.0 * (getExactYCoor(yData[py], dataSet.i) - base.u));
+                        unscaled1[py] = (int)Math.Round(16.0 * (getExactYCoor(yData[py], dataSet.useYAxis) - base.u));
                     }
                     else
                     {
@@ -1114,11 +1114,11 @@ namespace ChartDirector
             // C is one color per zMap entry, pre-filled with Transparent; the color axis then
             // writes into it from zMap using the same row stride and the z flag.
             ChartMath.a(C, Transparent);
-            curColorAxis.a(C, zMap, base.v + 1, z);
+            curColorAxis.translateColor(C, zMap, base.v + 1, z);
 
             // When z is true, the width argument and the two offsets are exchanged between base.w
             // and base.v, and between base.u and base.t.
-            base.r.a(C, (z ? base.w : base.v) + 1, z ? base.u : base.t, z ? base.t : base.u);
+            base.r.DrawPixelRow(C, (z ? base.w : base.v) + 1, z ? base.u : base.t, z ? base.t : base.u);
 
             // Draws edges
             if (mesh != null && drawEdges)
@@ -1159,8 +1159,8 @@ namespace ChartDirector
 
         internal override void postPaint()
         {
-            // Runs after painting and delegates entirely to the color axis n() call.
-            colorAxis().n();
+            // Runs after painting and delegates entirely to the color axis paint() call.
+            colorAxis().paint();
         }
 
         internal override int[] getImageMap(int dataSet, int dataItem)
@@ -1221,22 +1221,22 @@ namespace ChartDirector
                 Mark curContour = curColorAxis.b(t);
                 // A mark applies only if c() holds and the ChartMath.a test on minZValue, its
                 // level and maxZValue holds.
-                if (curContour.c() && ChartMath.a(minZValue, curContour.ug, maxZValue))
+                if (curContour.c() && ChartMath.a(minZValue, curContour.pt, maxZValue))
                 {
                     hasContours = true;
-                    contourValues[curContour.ug] = 1;
+                    contourValues[curContour.pt] = 1;
                 }
             }
 
             for (int k = 0; k < customContours.Count; ++k)
             {
                 Mark curContour = customContours[k];
-                if (curContour.c() && ChartMath.a(minZValue, curContour.ug, maxZValue))
+                if (curContour.c() && ChartMath.a(minZValue, curContour.pt, maxZValue))
                 {
                     hasContours = true;
                     // Custom contours run second, so at a shared level the value 2 replaces 1 and
                     // only the custom contour is drawn.
-                    contourValues[curContour.ug] = 2;
+                    contourValues[curContour.pt] = 2;
                 }
             }
 
@@ -1245,8 +1245,8 @@ namespace ChartDirector
                 Internal.ContourLayer tracer = new Internal.ContourLayer(zMap, base.v + 1);
 
                 // Clip contour to the plot area to ensure no drawing outside the plot area
-                int[] clip = base.r.k();
-                // The current clip from base.r.k() is intersected with the plot rectangle, with
+                int[] clip = base.r.GetClipRect();
+                // The current clip from base.r.GetClipRect() is intersected with the plot rectangle, with
                 // its axes exchanged when z is true; the original is restored after all contours
                 // are drawn.
                 if (z)
@@ -1268,9 +1268,9 @@ namespace ChartDirector
                 double maxZ = (contourZ.Length != 0) ? contourZ[contourZ.Length - 1] : NoValue;
 
                 TextBoxImpl2 textstyle = contourLabelStyle;
-                // Labels are dropped when no style was ever created or when the style's i() equals
+                // Labels are dropped when no style was ever created or when the style's q() equals
                 // Transparent.
-                if ((textstyle == null) || (Transparent == textstyle.i()))
+                if ((textstyle == null) || (Transparent == textstyle.q()))
                     textstyle = null;
 
                 // Draw the custom contours marked as minor contours
@@ -1292,7 +1292,7 @@ namespace ChartDirector
                         continue;
 
                     // Set the color and precalculates the data to draw the contour
-                    base.r.e(curColorAxis.getColor(level), -65529);
+                    base.r.SetPaletteColor(curColorAxis.getColor(level), -65529);
                     // Position 0 when exactContour is set, -1 for the top level, 1 otherwise.
                     int position = exactContour ? 0 : level == maxZ ? (-1) : 1;
                     // The tolerance scales with the level, for example 2.5e-13 at level 250, with
@@ -1303,12 +1303,12 @@ namespace ChartDirector
                     {
                         // 0.33 and the z flag are passed the same way in every tracer call in this
                         // class.
-                        tracer.a(base.r, (double)base.t, (double)base.u, contourColor, lineWidth, 0.33, z, false);
+                        tracer.DrawChains(base.r, (double)base.t, (double)base.u, contourColor, lineWidth, 0.33, z, false);
                     }
                     else
                     {
                         // Format the contour label
-                        TextBoxImpl2 curTextStyle = (TextBoxImpl2)textstyle.makeCopy();
+                        TextBoxImpl2 curTextStyle = (TextBoxImpl2)textstyle.Clone();
                         // Each level works on a copy, so filling the template never changes the
                         // shared style's stored format.
                         string curLabel = curTextStyle.getText();
@@ -1343,20 +1343,20 @@ namespace ChartDirector
                 // Takes color-axis marks whose contourValues entry is 1 and whose f equals
                 // drawMajor, so each pass draws one group of them.
                 Mark curContour = contourColorAxis.b(i);
-                double level = curContour.ug;
+                double level = curContour.pt;
                 // ChartMath.a receives 0 as the third argument for levels absent from
                 // contourValues, which matches neither 1 nor 2.
                 if ((ChartMath.a(contourValues, level, 0) == 1) && (curContour.f == drawMajor))
                 {
                     // Set the color and precalculates the data to draw the contour
-                    base.r.e(contourColorAxis.getColor(level), -65529);
+                    base.r.SetPaletteColor(contourColorAxis.getColor(level), -65529);
                     // Color-axis marks follow exactMarkContour, while the custom contours below
                     // follow exactContour.
                     int position = exactMarkContour ? 0 : level == maxZ ? -1 : 1;
                     tracer.TraceLevel(level, Math.Max(1e-300, Math.Abs(level) / 1e15), position);
 
                     // Draw the contour according to the contour width and color
-                    tracer.a(base.r, (double)base.t, (double)base.u, curContour.uh, curContour.e, 0.33, z, false);
+                    tracer.DrawChains(base.r, (double)base.t, (double)base.u, curContour.pu, curContour.e, 0.33, z, false);
                 }
             }
 
@@ -1364,13 +1364,13 @@ namespace ChartDirector
             for (int j = 0; j < customContours.Count; ++j)
             {
                 Mark curContour = customContours[j];
-                double level = curContour.ug;
+                double level = curContour.pt;
                 // Takes custom contours marked 2 whose f equals drawMajor; duplicates at one level
                 // each pass and are all drawn.
                 if ((ChartMath.a(contourValues, level, 0) == 2) && (curContour.f == drawMajor))
                 {
                     // Set the color and precalculates the data to draw the contour
-                    base.r.e(contourColorAxis.getColor(level), -65529);
+                    base.r.SetPaletteColor(contourColorAxis.getColor(level), -65529);
                     int position = exactContour ? 0 : level == maxZ ? -1 : 1;
                     tracer.TraceLevel(level, Math.Max(1e-300, Math.Abs(level) / 1e15), position);
 
@@ -1379,12 +1379,12 @@ namespace ChartDirector
                     if (!curContour.b())
                     {
                         // Draw the contour without label
-                        tracer.a(base.r, (double)base.t, (double)base.u, curContour.uh, curContour.e, 0.33, z, false);
+                        tracer.DrawChains(base.r, (double)base.t, (double)base.u, curContour.pu, curContour.e, 0.33, z, false);
                     }
                     else
                     {
                         // Draw the contour with labels
-                        tracer.DrawContourLabels(base.r, base.t, base.u, base.v, base.w, z, curContour.uh, curContour.e, 0.33, curContour.makeCopy(), contourLabelSpacing, minContourLength);
+                        tracer.DrawContourLabels(base.r, base.t, base.u, base.v, base.w, z, curContour.pu, curContour.e, 0.33, curContour.Clone(), contourLabelSpacing, minContourLength);
                     }
                 }
             }
@@ -1502,7 +1502,7 @@ namespace ChartDirector
             x = b(x);
             // Only after the z lookup are x and y converted back to data scale through b and a,
             // using the y axis of the first data set.
-            y = a(y, getDataSet(0).getUseYAxis());
+            y = a(y, getDataSet(0).useYAxis);
 
             //
             // Format the dictionary values
@@ -1604,7 +1604,7 @@ namespace ChartDirector
                 writer.WriteIntProperty("zMapId", dynamicMapId);
                 // The y axis index lets mouse-over code convert pixel positions back to data
                 // values on the correct axis.
-                writer.WriteIntProperty("yAxis", base.q.getPlotArea().c(getDataSet(0).getUseYAxis()));
+                writer.WriteIntProperty("yAxis", base.chart.getPlotArea().c(getDataSet(0).useYAxis));
                 writer.WriteKey("zMap").BeginObject();
                 // A reader recovers z as m * scaledValue + c, where m is 1 / scale and c is minZ,
                 // after undoing the two delta passes; w and h give the map shape.

@@ -29,7 +29,7 @@ namespace ChartDirector
         private Boolean directColoring;
         private ColorAxis colorAxisObj;
 
-        internal override void init(Int32 layerId, XYChart c, DrawArea d, ChartRenderer f)
+        internal override void init(Int32 layerId, XYChart c, DrawArea d, ValueFormatter f)
         {
             base.init(layerId, c, d, f);
             colorAxisObj = new ColorAxis(c, d, f);
@@ -49,7 +49,7 @@ namespace ChartDirector
                 return result;
             }
             Double[] yData = dataSet._y;
-            Double[] layerXData = _xData;
+            Double[] layerXData = al;
 
             if ((ArrayUtil.floatSize(layerXData) <= 0) || (ArrayUtil.floatSize(yData) <= 0) || ((ArrayUtil.floatSize(layerXData) - 1) * (ArrayUtil.floatSize(yData) - 1) >= ArrayUtil.floatSize(data))) {
                 return result;
@@ -74,7 +74,7 @@ namespace ChartDirector
                 return result;
             }
             Double[] yData = dataSet._y;
-            Double[] layerXData = _xData;
+            Double[] layerXData = al;
             if ((ArrayUtil.floatSize(layerXData) <= 0) || (ArrayUtil.floatSize(yData) <= 0) || ((ArrayUtil.floatSize(layerXData) - 1) * (ArrayUtil.floatSize(yData) - 1) >= ArrayUtil.floatSize(data))) {
                 return result;
             }
@@ -142,8 +142,8 @@ namespace ChartDirector
             if (!directColoring) {
                 Double maxV = ArrayMath.max(data);
                 Double minV = ArrayMath.min(data);
-                colorAxis().setLinearScale(minV, maxV);
-                colorAxis().commitChanges();
+                colorAxis().a(minV, maxV);
+                colorAxis().aj();
             }
         }
 
@@ -151,7 +151,7 @@ namespace ChartDirector
         {
             DataSet dataSet = getDataSet(0);
             Double[] yData = (dataSet == null) ? null : dataSet._y;
-            Double[] xData = _xData;
+            Double[] xData = al;
             if ((ArrayUtil.floatSize(data) <= 0) || (ArrayUtil.floatSize(xData) <= 0) || (ArrayUtil.floatSize(yData) <= 0)) {
                 return;
             }
@@ -220,8 +220,8 @@ namespace ChartDirector
                     if (data[dNo] != Chart.NoValue) {
                         getRect(dLeft, xi - 1, yi - 1);
                         Int32 color = colorData[dNo];
-                        drawArea.reserveColor(color, unchecked((Int32)0xffff0007));
-                        drawArea.rect(dLeft[0], dLeft[1], dLeft[2], dLeft[3], borderColor, color, effect);
+                        r.SetPaletteColor(color, unchecked((Int32)0xffff0007));
+                        r.rect(dLeft[0], dLeft[1], dLeft[2], dLeft[3], borderColor, color, effect);
                     }
 
             drawTextLayer();
@@ -237,11 +237,11 @@ namespace ChartDirector
             for (Int32 yi = 1; yi < yCoor.Length; ++yi) {
                 for (Int32 dNo = (xCoor.Length - 1) * (yi - 1), xi = 1; (xi < xCoor.Length) && (dNo < data.Length); ++xi, ++dNo) {
                     if (data[dNo] != Chart.NoValue) {
-                        TextBoxImpl txt = dataLabel(0, dNo);
+                        TextBoxImpl2 txt = dataLabel(0, dNo);
                         if (txt != null) {
                             getRect(rect, xi - 1, yi - 1);
                             Int32 labelX, labelY;
-                            switch (txt.alignment) {
+                            switch (txt.p()) {
                                 case Chart.Left:
                                 case Chart.TopLeft:
                                 case Chart.BottomLeft:
@@ -257,7 +257,7 @@ namespace ChartDirector
                                     break;
                             }
 
-                            switch (txt.alignment) {
+                            switch (txt.p()) {
                                 case Chart.BottomLeft:
                                 case Chart.Bottom:
                                 case Chart.BottomRight:
@@ -273,9 +273,9 @@ namespace ChartDirector
                                     break;
                             }
 
-                            drawArea.reserveColor(colorData[dNo], unchecked((Int32)0xffff0007));
+                            r.SetPaletteColor(colorData[dNo], unchecked((Int32)0xffff0007));
 
-                            drawTextLabel(xi - 1, yi - 1, data[dNo], txt, labelX, labelY, txt.alignment);
+                            drawTextLabel(xi - 1, yi - 1, data[dNo], txt, labelX, labelY, txt.p());
                         }
                     }
                 }
@@ -318,44 +318,44 @@ namespace ChartDirector
             v[1] = top;
             v[2] = right;
             v[3] = bottom;
-            return reverseXY ? GeometryUtil.transpose(v) : v;
+            return z ? ChartHelpers.SwapCoordPairs(v) : v;
         }
 
-        internal override void formatAttr(FormatTarget p, String attr, Int32 xi, Int32 yi, Double v)
+        internal override void formatAttr(TextTemplate p, String attr, Int32 xi, Int32 yi, Double v)
         {
-            Int32 dataItem = yi * (_xData.Length - 1) + xi;
+            Int32 dataItem = yi * (al.Length - 1) + xi;
 	        if (attr.Equals("z") || attr.Equals("value")) {
-                p.append(ValueFormatter.format(p.getDefaultFormat(), v));
+                p.ReplaceCurrent(s.Format(p.CurrentValue(), v));
             } else if (attr.Equals("x")) {
-                p.append(ValueFormatter.format(p.getDefaultFormat(), getXValue(xi)));
+                p.ReplaceCurrent(s.Format(p.CurrentValue(), getXValue(xi)));
             } else if (attr.Equals("y")) {
-                p.append(ValueFormatter.format(p.getDefaultFormat(), getYValue(0, yi)));
+                p.ReplaceCurrent(s.Format(p.CurrentValue(), getYValue(0, yi)));
             } else if (attr.Equals("x2")) {
-                p.append(ValueFormatter.format(p.getDefaultFormat(), getXValue(xi + 1)));
+                p.ReplaceCurrent(s.Format(p.CurrentValue(), getXValue(xi + 1)));
             } else if (attr.Equals("xMid")) {
-                p.append(ValueFormatter.format(p.getDefaultFormat(), (getXValue(xi) + getXValue(xi + 1)) / 2));
+                p.ReplaceCurrent(s.Format(p.CurrentValue(), (getXValue(xi) + getXValue(xi + 1)) / 2));
             } else if (attr.Equals("xIndex")) {
-                p.append(ValueFormatter.format(p.getDefaultFormat(), xi));
+                p.ReplaceCurrent(s.Format(p.CurrentValue(), xi));
             } else if (attr.Equals("y2")) {
-                p.append(ValueFormatter.format(p.getDefaultFormat(), getYValue(0, yi + 1)));
+                p.ReplaceCurrent(s.Format(p.CurrentValue(), getYValue(0, yi + 1)));
             } else if (attr.Equals("yMid")) {
-                p.append(ValueFormatter.format(p.getDefaultFormat(), (getYValue(0, yi) + getYValue(0, yi + 1)) / 2));
+                p.ReplaceCurrent(s.Format(p.CurrentValue(), (getYValue(0, yi) + getYValue(0, yi + 1)) / 2));
             } else if (attr.Equals("yIndex")) {
-                p.append(ValueFormatter.format(p.getDefaultFormat(), yi));
+                p.ReplaceCurrent(s.Format(p.CurrentValue(), yi));
             } else if (attr.Equals("zIndex") || attr.Equals("dataItem")) {
-                p.append(ValueFormatter.format(p.getDefaultFormat(), dataItem));
+                p.ReplaceCurrent(s.Format(p.CurrentValue(), dataItem));
             } else if (attr.Equals("xLabel") || attr.Equals("x2Label")) {
                 Axis xAxis = (attr[1] == 'L') ? chart.xAxis() : chart.xAxis2();
-                String s = xAxis.b(p.getDefaultFormat(), getXValue(xi));
+                String s = xAxis.b(p.CurrentValue(), getXValue(xi));
                 if (s == null)
-                    s = xAxis.b(p.getDefaultFormat(), (getXValue(xi) + getXValue(xi + 1)) / 2);
-                p.append(s);
+                    s = xAxis.b(p.CurrentValue(), (getXValue(xi) + getXValue(xi + 1)) / 2);
+                p.ReplaceCurrent(s);
             } else if (attr.Equals("yLabel") || attr.Equals("y2Label")) {
                 Axis yAxis = (attr[1] == 'L') ? chart.yAxis() : chart.yAxis2();
-                String s = yAxis.b(p.getDefaultFormat(), getYValue(0, yi));
+                String s = yAxis.b(p.CurrentValue(), getYValue(0, yi));
                 if (s == null)
-                    s = yAxis.b(p.getDefaultFormat(), (getYValue(0, yi) + getYValue(0, yi + 1)) / 2);
-                p.append(s);
+                    s = yAxis.b(p.CurrentValue(), (getYValue(0, yi) + getYValue(0, yi + 1)) / 2);
+                p.ReplaceCurrent(s);
             } else
                 formatDataSetAttr(p, attr, 0, dataItem);
         }
@@ -382,7 +382,7 @@ namespace ChartDirector
                 for (Int32 dNo = (xCoor.Length - 1) * (yi - 1), xi = 1; (xi < xCoor.Length) && (dNo < data.Length); ++xi, ++dNo) {
                     Double v = data[dNo];
                     if (v != Chart.NoValue) {
-                        GeometryUtil.addRectArea(buffer, getRect(xCoords, xi - 1, yi - 1), offsetX, offsetY, formatAttr(url, xi - 1, yi - 1, v, 2), formatAttr(extraAttr, xi - 1, yi - 1, v, 1));
+                        ChartHelpers.AppendAreaElement(buffer, getRect(xCoords, xi - 1, yi - 1), offsetX, offsetY, formatAttr(url, xi - 1, yi - 1, v, 2), formatAttr(extraAttr, xi - 1, yi - 1, v, 1));
                     }
                 }
             }

@@ -120,7 +120,7 @@ namespace ChartDirector
 
         private List<NamedArea> namedAreas;
 
-        private List<LegendIconBase> registeredShapes;
+        private List<DrawLayer> registeredShapes;
 
         private Dictionary<string, object> resources;
 
@@ -919,10 +919,10 @@ namespace ChartDirector
                 System.Text.StringBuilder messages = new System.Text.StringBuilder();
                 bool ok = CheckLicense(messages);
                 string log = licenseLog;
-                ChartRenderer renderer = new ChartRenderer();
+                ValueFormatter renderer = new ValueFormatter();
                 if (!ok && messages.Length > 0)
                 {
-                    log = log + "Updated license check at " + renderer.FormatDate("yyyy-mm-dd hh:nn:ss", Chart.CTime(DateTime.Now))
+                    log = log + "Updated license check at " + renderer.Format("yyyy-mm-dd hh:nn:ss", Chart.CTime(DateTime.Now))
                       + "> " + messages.ToString() + "\n";
                 }
                 return (log);
@@ -941,8 +941,8 @@ namespace ChartDirector
                 {
                     return;
                 }
-                ChartRenderer renderer = new ChartRenderer();
-                licenseLog = licenseLog + renderer.FormatDate("yyyy-mm-dd hh:nn:ss", Chart.CTime(DateTime.Now)) + "> " + message + "\n";
+                ValueFormatter renderer = new ValueFormatter();
+                licenseLog = licenseLog + renderer.Format("yyyy-mm-dd hh:nn:ss", Chart.CTime(DateTime.Now)) + "> " + message + "\n";
             }
         }
 
@@ -2222,7 +2222,7 @@ namespace ChartDirector
             double endSin = Math.Sin(endRad);
             double endCos = Math.Cos(endRad);
             double span = ArrayUtil.PositiveMod(endAngle - startAngle, 360.0);
-            double midAngle = GeometryUtil.MidAngle(startRad, endRad);
+            double midAngle = ChartHelpers.MidAngle(startRad, endRad);
             double midRadius = (startRad == endRad) ? rx : edgeWidth / Math.Sin(midAngle - startRad);
             if ((rx - innerRx <= edgeWidth * 2) || ((span <= 180.0) && (midRadius + edgeWidth >= rx)))
             {
@@ -2516,7 +2516,7 @@ namespace ChartDirector
         }
 
         internal TTFText CreateText(string str, string font, int fontIndex, double fontHeight, double
-          fontWidth, double angle, bool vertical, int minWidth, int maxWidth, Alignment alignment = Alignment.Left)
+          fontWidth, double angle, bool vertical, int minWidth, int maxWidth, TextBoxModes alignment = TextBoxModes.Left)
         {
             return (TTFText.Create(this, str, font, fontIndex, fontHeight, fontWidth, angle, vertical, GetEffectiveTextAntiAlias(), minWidth,
               maxWidth, alignment));
@@ -2555,7 +2555,7 @@ namespace ChartDirector
         public virtual TTFText text(string str, string font, int fontIndex, double fontHeight, double fontWidth, double angle, bool vertical)
         {
             return (CreateText(str, font, fontIndex, fontHeight, fontWidth, angle, vertical, 0,
-              Int32.MaxValue, Alignment.Left));
+              Int32.MaxValue, TextBoxModes.Left));
         }
 
         public virtual TTFText text4(string str, string font, int fontIndex, double fontHeight, double fontWidth, double angle, bool vertical)
@@ -2573,10 +2573,10 @@ namespace ChartDirector
             return (text(str, font, fontSize));
         }
 
-        internal void DrawTextSpans(List<TextLayout> spans, int x, int y, int color, int alignment, int
-          flags)
+        internal void DrawTextSpans(List<TextRun> runs, int start, int end, int x, int y, int
+          color)
         {
-            recorder.DrawText(spans, x, y, color, alignment, flags);
+            recorder.DrawText(runs, start, end, x, y, color);
         }
 
         public virtual void merge(DrawArea d, int x, int y, int align, int transparency)
@@ -4432,7 +4432,7 @@ namespace ChartDirector
             namedAreas.Add(new NamedArea(name, area));
         }
 
-        internal virtual LegendIconBase getRegisteredShape(int key)
+        internal virtual DrawLayer getRegisteredShape(int key)
         {
             if ((registeredShapes == null) || (key < 0) || (key >= registeredShapes.Count))
             {
@@ -4442,11 +4442,11 @@ namespace ChartDirector
             return registeredShapes[key];
         }
 
-        internal int RegisterLayerShape(LegendIconBase shape)
+        internal int RegisterLayerShape(DrawLayer shape)
         {
             if (registeredShapes == null)
             {
-                registeredShapes = new List<LegendIconBase>();
+                registeredShapes = new List<DrawLayer>();
             }
 
             registeredShapes.Add(shape);
@@ -4531,7 +4531,7 @@ namespace ChartDirector
             if (font.Equals("bold")) font = GetFontName(1);
             if (font.Equals("italic")) font = GetFontName(2);
             if (font.Equals("boldItalic")) font = GetFontName(3);
-            int index = GeometryUtil.ParseIndex(font, "font");
+            int index = ChartHelpers.ParseSuffixNumber(font, "font");
             if (index >= 0)
             {
                 return GetFontName(index);
@@ -4592,19 +4592,19 @@ namespace ChartDirector
         public virtual void outGIF(System.IO.Stream f)
         {
             DrawWatermark();
-            GetCanvas().SaveAsPng(f);
+            GetCanvas().SaveGif(f);
         }
 
         public virtual void outPNG(System.IO.Stream f)
         {
             DrawWatermark();
-            GetCanvas().SaveAsJpeg(f);
+            GetCanvas().SavePng(f);
         }
 
         public virtual void outJPG(System.IO.Stream f, int quality)
         {
             DrawWatermark();
-            GetCanvas().WriteJpeg(f, quality);
+            GetCanvas().SaveJpeg(f, quality);
         }
 
         public virtual void outJPG(System.IO.Stream f)
@@ -4615,13 +4615,13 @@ namespace ChartDirector
         public virtual void outWMP(System.IO.Stream f)
         {
             DrawWatermark();
-            GetCanvas().SaveAsPaletted(f);
+            GetCanvas().SaveWbmp(f);
         }
 
         public virtual void outBMP(System.IO.Stream f)
         {
             DrawWatermark();
-            GetCanvas().SaveAsGif(f);
+            GetCanvas().SaveBmp(f);
         }
 
         internal int[] GetPixelBuffer()
@@ -4645,7 +4645,7 @@ namespace ChartDirector
             bool compress = recorder.GetSetting("compress") != null;
             if (compress)
             {
-                f = new CompressStream(f);
+                f = new System.IO.Compression.GZipStream(f, System.IO.Compression.CompressionMode.Compress);
             }
 
             GetOutputRecorder().Render(f);
@@ -4863,15 +4863,15 @@ namespace ChartDirector
         private int[] DecodeGif(System.IO.Stream stream, out int imageWidth)
         {
             GifDecoder decoder = new GifDecoder(stream);
-            decoder.SelectFrame(1);
+            decoder.Decode(1);
             imageWidth = decoder.GetWidth();
             return decoder.GetPixels();
         }
 
         private int[] DecodeWbmp(System.IO.Stream stream, out int imageWidth)
         {
-            WbmpDecoder decoder = new WbmpDecoder();
-            int[] pixels = decoder.Decode(stream);
+            WbmpReader decoder = new WbmpReader();
+            int[] pixels = decoder.ReadPixels(stream);
             imageWidth = decoder.GetWidth();
             return pixels;
         }
@@ -4995,12 +4995,12 @@ namespace ChartDirector
 
             internal void AddArc(double cx, double cy, double rx, double ry, double startAngle, double endAngle, double startX, double startY, double endX, double endY, int color, bool connected)
             {
-                recorder.paths.AddArc(cx, cy, rx, ry, startAngle, endAngle, startX, startY, endX, endY, color, connected);
+                recorder.paths.AddCurve(cx, cy, rx, ry, startAngle, endAngle, startX, startY, endX, endY, color, connected);
             }
 
             internal void Fill(int color, bool evenOdd, bool keepPath)
             {
-                recorder.paths.Fill(recorder, color, evenOdd, keepPath);
+                recorder.paths.Flush(recorder, color, evenOdd, keepPath);
             }
         }
 
@@ -5052,7 +5052,7 @@ namespace ChartDirector
                 return parent.adjustBrightness(c, brightness);
             }
 
-            internal override LegendIconBase getRegisteredShape(int key)
+            internal override DrawLayer getRegisteredShape(int key)
             {
                 return parent.getRegisteredShape(key);
             }

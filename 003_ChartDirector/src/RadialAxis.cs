@@ -46,7 +46,7 @@ namespace ChartDirector
 				// r and r + lineWidth - 1 span lineWidth pixels centred on radius; for radius 100
 				// and width 4 they are 98 and 101.
 				int r = radius - lineWidth / 2;
-				dest.a(cx, cy, r, r, r + lineWidth - 1, r + lineWidth - 1, lineColor, lineColor);
+				dest.DrawRingPlain(cx, cy, r, r, r + lineWidth - 1, r + lineWidth - 1, lineColor, lineColor);
 			}
 		}
 		else
@@ -82,7 +82,7 @@ namespace ChartDirector
 			return;
 
 		if (isComplete(angles))
-			dest.a(cx, cy, r1, r1, r2, r2, fillColor, fillColor);
+			dest.DrawRingPlain(cx, cy, r1, r1, r2, r2, fillColor, fillColor);
 		else
 		{
 			double[] px = new double[4];

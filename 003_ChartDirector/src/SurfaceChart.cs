@@ -2597,7 +2597,7 @@ namespace ChartDirector
 		{
 			if (colorMapperId == 0)
 			{
-				colorMapperId = oh.a((IColorMapper)new ColorAxisMapper(colorAxis()));
+				colorMapperId = oh.a((ShapeColor)new ColorAxisMapper(colorAxis()));
 			}
 			return colorMapperId;
 		}
@@ -3027,7 +3027,7 @@ namespace ChartDirector
 			}
 		}
 
-		private class ColorAxisMapper : IColorMapper
+		private class ColorAxisMapper : ShapeColor
 		{
 			private ColorAxis axis;
 
@@ -3036,17 +3036,17 @@ namespace ChartDirector
 				this.axis = axis;
 			}
 
-			public double[] a7()
+			public double[] GetStops()
 			{
 				return axis.l();
 			}
 
-			public int a8(double value)
+			public int GetColor(double value)
 			{
 				return axis.getColor(value);
 			}
 
-			public bool a9()
+			public bool IsStepped()
 			{
 				return axis.m();
 			}

@@ -87,7 +87,7 @@ namespace ChartDirector.Internal
 
         private TextBoxImpl2 labelStyle;
 
-        private AxisTitle title;
+        private RotatedTextBox2 title;
 
         private List<Mark> marks = new List<Mark>();
 
@@ -155,7 +155,7 @@ namespace ChartDirector.Internal
             }
         }
 
-        private void Draw3DTick(Projection projection, DrawArea area, double pos, bool minor, int extra)
+        private void Draw3DTick(Scene3D projection, DrawArea area, double pos, bool minor, int extra)
         {
             int majorLength = this.tickLength + extra;
             int minorLength = this.minorTickLength + extra / 2;
@@ -165,45 +165,45 @@ namespace ChartDirector.Internal
             this.Draw3DTickLine(projection, area, pos, length, color, width);
         }
 
-        private void Draw3DTickLine(Projection projection, DrawArea area, double pos, int length, int color, int width)
+        private void Draw3DTickLine(Scene3D projection, DrawArea area, double pos, int length, int color, int width)
         {
             if (color != -16777216 && length != 0 && width != 0)
             {
-                Point3D start = this.GetAxisDirection().a(pos);
-                Point3D end = this.GetTickDirection().a((double)length).a(start, 1.0);
+                Vector3 start = this.GetAxisDirection().a(pos);
+                Vector3 end = this.GetTickDirection().a((double)length).a(start, 1.0);
                 this.Draw3DLine(projection, area, start, end, color, width);
             }
         }
 
-        private Point3D GetAxisDirection()
+        private Vector3 GetAxisDirection()
         {
             switch (Math.Abs(this.orientation))
             {
                 case 1:
-                    return new Point3D(1.0, 0.0, 0.0);
+                    return new Vector3(1.0, 0.0, 0.0);
                 case 4:
-                    return new Point3D(0.0, 0.0, -1.0);
+                    return new Vector3(0.0, 0.0, -1.0);
                 case 2:
                 case 3:
-                    return new Point3D(0.0, 1.0, 0.0);
+                    return new Vector3(0.0, 1.0, 0.0);
                 default:
-                    return new Point3D(0.0, 0.0, 0.0);
+                    return new Vector3(0.0, 0.0, 0.0);
             }
         }
 
-        private Point3D GetTickDirection()
+        private Vector3 GetTickDirection()
         {
             switch (Math.Abs(this.orientation))
             {
                 case 1:
                 case 4:
-                    return new Point3D(0.0, (double)((this.baseY == 0) ? (-1) : 1), 0.0);
+                    return new Vector3(0.0, (double)((this.baseY == 0) ? (-1) : 1), 0.0);
                 case 2:
-                    return new Point3D((double)((this.baseX == 0) ? (-1) : 1), 0.0, 0.0);
+                    return new Vector3((double)((this.baseX == 0) ? (-1) : 1), 0.0, 0.0);
                 case 3:
-                    return new Point3D(0.0, 0.0, (double)((this.baseZ == 0) ? (-1) : 1));
+                    return new Vector3(0.0, 0.0, (double)((this.baseZ == 0) ? (-1) : 1));
                 default:
-                    return new Point3D(0.0, 0.0, 0.0);
+                    return new Vector3(0.0, 0.0, 0.0);
             }
         }
 
@@ -243,7 +243,7 @@ namespace ChartDirector.Internal
             }
         }
 
-        private void Draw3DMarks(Projection projection, DrawArea area, Axis axis)
+        private void Draw3DMarks(Scene3D projection, DrawArea area, Axis axis)
         {
             for (int i = 0; i < this.marks.Count; i++)
             {
@@ -375,7 +375,7 @@ namespace ChartDirector.Internal
             }
         }
 
-        private void Place3DLabel(Projection projection, Axis axis, TextBoxImpl2 box, double pos, double offset, int extra)
+        private void Place3DLabel(Scene3D projection, Axis axis, TextBoxImpl2 box, double pos, double offset, int extra)
         {
             int tickExtent = this.tickLength + extra;
             switch (Math.Abs(this.orientation))
@@ -383,15 +383,15 @@ namespace ChartDirector.Internal
                 case 1:
                 case 4:
                     {
-                        Point3D anchor = this.Project(projection, this.GetTickDirection().a((double)tickExtent).a(this.GetAxisDirection(), pos));
-                        double axisAlign = Math.Abs(projection.c(this.GetAxisDirection()).qc);
+                        Vector3 anchor = this.Project(projection, this.GetTickDirection().a((double)tickExtent).a(this.GetAxisDirection(), pos));
+                        double axisAlign = Math.Abs(projection.TransformPoint(this.GetAxisDirection()).xd);
                         double axisCross = Math.Sqrt(1.0 - axisAlign * axisAlign);
                         double threshold = Math.Sin(ArrayUtil.k(80.0));
-                        bool tickUp = projection.c(this.GetTickDirection()).qd > 0.0;
+                        bool tickUp = projection.TransformPoint(this.GetTickDirection()).xe > 0.0;
                         if (axisAlign >= threshold)
                         {
-                            int x = (int)ArrayUtil.g(projection.a(anchor.qc));
-                            int y = (int)ArrayUtil.g(projection.c(anchor.qd) + (double)(this.labelGap * ((!tickUp) ? 1 : (-1))));
+                            int x = (int)ArrayUtil.g(projection.ScaleToScreenX(anchor.xd));
+                            int y = (int)ArrayUtil.g(projection.ScaleToScreenY(anchor.xe) + (double)(this.labelGap * ((!tickUp) ? 1 : (-1))));
                             int alignment = ((!tickUp) ? 8 : 2);
                             box.setOrigin(x, y, alignment);
                         }
@@ -400,10 +400,10 @@ namespace ChartDirector.Internal
                             int alignment = ((this.orientation >= 0) ? 1 : 3);
                             if (tickUp)
                             {
-                                alignment = GeometryUtil.b(alignment);
+                                alignment = ChartHelpers.FlipVertical(alignment);
                             }
-                            int x = (int)ArrayUtil.g(projection.a(anchor.qc) + (double)ArrayUtil.d((double)this.orientation) * (double)this.labelGap);
-                            box.setOrigin(x, (int)ArrayUtil.g(projection.c(anchor.qd)), alignment);
+                            int x = (int)ArrayUtil.g(projection.ScaleToScreenX(anchor.xd) + (double)ArrayUtil.d((double)this.orientation) * (double)this.labelGap);
+                            box.setOrigin(x, (int)ArrayUtil.g(projection.ScaleToScreenY(anchor.xe)), alignment);
                         }
                         else
                         {
@@ -412,10 +412,10 @@ namespace ChartDirector.Internal
                             int alignment = ((this.orientation >= 0) ? 7 : 9);
                             if (tickUp)
                             {
-                                alignment = GeometryUtil.b(alignment);
+                                alignment = ChartHelpers.FlipVertical(alignment);
                             }
-                            int x = (int)ArrayUtil.g(projection.a(anchor.qc) + (double)ArrayUtil.d((double)this.orientation) * (double)side);
-                            int y = (int)ArrayUtil.g(projection.c(anchor.qd) - lift);
+                            int x = (int)ArrayUtil.g(projection.ScaleToScreenX(anchor.xd) + (double)ArrayUtil.d((double)this.orientation) * (double)side);
+                            int y = (int)ArrayUtil.g(projection.ScaleToScreenY(anchor.xe) - lift);
                             box.setOrigin(x, y, alignment);
                         }
                         break;
@@ -423,19 +423,19 @@ namespace ChartDirector.Internal
                 case 2:
                 case 3:
                     {
-                        Point3D sideDir = ((Math.Abs(this.orientation) == 3) ? new Point3D(this.baseX != 0 ? 1 : (-1), 0.0, 0.0) : new Point3D(0.0, 0.0, this.baseZ != 0 ? 1 : (-1)));
-                        Point3D projectedSide = projection.c(sideDir.c());
-                        bool alignLeft = projectedSide.qc >= 0.0;
-                        if (Math.Abs(projectedSide.qc) < 1E-06)
+                        Vector3 sideDir = ((Math.Abs(this.orientation) == 3) ? new Vector3(this.baseX != 0 ? 1 : (-1), 0.0, 0.0) : new Vector3(0.0, 0.0, this.baseZ != 0 ? 1 : (-1)));
+                        Vector3 projectedSide = projection.TransformPoint(sideDir.c());
+                        bool alignLeft = projectedSide.xd >= 0.0;
+                        if (Math.Abs(projectedSide.xd) < 1E-06)
                         {
-                            alignLeft = (projectedSide.qe >= 0.0) ^ (projection.c(this.GetTickDirection()).qc < 0.0);
+                            alignLeft = (projectedSide.xf >= 0.0) ^ (projection.TransformPoint(this.GetTickDirection()).xd < 0.0);
                         }
-                        Point3D sideOffset = sideDir.c().a((double)this.labelGap);
-                        Point3D tickOffset = this.GetTickDirection().a((double)(tickExtent + this.labelGap));
-                        bool sideFurther = projection.a(this.Project(projection, sideOffset).qc) > projection.a(this.Project(projection, tickOffset).qc);
-                        Point3D anchor = this.Project(projection, this.GetAxisDirection().a(pos).c(alignLeft ^ sideFurther ? tickOffset : sideOffset));
-                        int x = (int)ArrayUtil.g(projection.a(anchor.qc));
-                        int y = (int)ArrayUtil.g(projection.c(anchor.qd));
+                        Vector3 sideOffset = sideDir.c().a((double)this.labelGap);
+                        Vector3 tickOffset = this.GetTickDirection().a((double)(tickExtent + this.labelGap));
+                        bool sideFurther = projection.ScaleToScreenX(this.Project(projection, sideOffset).xd) > projection.ScaleToScreenX(this.Project(projection, tickOffset).xd);
+                        Vector3 anchor = this.Project(projection, this.GetAxisDirection().a(pos).c(alignLeft ^ sideFurther ? tickOffset : sideOffset));
+                        int x = (int)ArrayUtil.g(projection.ScaleToScreenX(anchor.xd));
+                        int y = (int)ArrayUtil.g(projection.ScaleToScreenY(anchor.xe));
                         int alignment = (alignLeft ? 4 : 6);
                         box.setOrigin(x, y, alignment);
                         break;
@@ -521,14 +521,14 @@ namespace ChartDirector.Internal
             return Math.Abs(minValue) >= Math.Abs(maxValue);
         }
 
-        private void LayoutVerticalTitle(DrawArea area, Axis axis, Extent extent)
+        private void LayoutVerticalTitle(DrawArea area, Axis axis, Bounds extent)
         {
             int alignment = this.title.p();
             if (alignment == -1)
             {
                 if (this.limitStart == int.MaxValue && this.limitEnd == int.MaxValue)
                 {
-                    alignment = ((!this.ShowAllMarks) ? this.orientation : GeometryUtil.c(this.orientation));
+                    alignment = ((!this.ShowAllMarks) ? this.orientation : ChartHelpers.MirrorHorizontal(this.orientation));
                 }
                 else
                 {
@@ -543,10 +543,10 @@ namespace ChartDirector.Internal
                 case 11:
                 case 12:
                 case 13:
-                    this.title.a(0.0);
+                    this.title.SetAngle(0.0);
                     break;
                 default:
-                    this.title.a(90.0);
+                    this.title.SetAngle(90.0);
                     break;
             }
             int dy = 0;
@@ -582,7 +582,7 @@ namespace ChartDirector.Internal
                 case 7:
                 case 4:
                 case 1:
-                    dx = extent.mq - this.titleGap;
+                    dx = extent.MinX - this.titleGap;
                     break;
                 case 8:
                 case 5:
@@ -596,7 +596,7 @@ namespace ChartDirector.Internal
                 case 9:
                 case 6:
                 case 3:
-                    dx = extent.c + this.titleGap;
+                    dx = extent.MaxX + this.titleGap;
                     break;
             }
             alignment = alignment switch
@@ -619,33 +619,33 @@ namespace ChartDirector.Internal
             }
         }
 
-        private void LayoutHorizontalTitle(DrawArea area, Axis axis, Extent extent)
+        private void LayoutHorizontalTitle(DrawArea area, Axis axis, Bounds extent)
         {
             int alignment = this.title.p();
             if (alignment == -1)
             {
                 if (this.limitStart == int.MaxValue && this.limitEnd == int.MaxValue)
                 {
-                    alignment = ((!this.ShowAllMarks) ? this.orientation : GeometryUtil.b(this.orientation));
+                    alignment = ((!this.ShowAllMarks) ? this.orientation : ChartHelpers.FlipVertical(this.orientation));
                 }
                 else
                 {
                     alignment = (this.TitleAtLowSide(axis) ? 1 : 3);
                 }
             }
-            this.title.a(0.0);
+            this.title.SetAngle(0.0);
             int dy = 0;
             switch (alignment)
             {
                 case 7:
                 case 8:
                 case 9:
-                    dy = extent.b - this.titleGap;
+                    dy = extent.MinY - this.titleGap;
                     break;
                 case 1:
                 case 2:
                 case 3:
-                    dy = extent.d + this.titleGap;
+                    dy = extent.MaxY + this.titleGap;
                     break;
                 case 4:
                 case 5:
@@ -704,7 +704,7 @@ namespace ChartDirector.Internal
             }
         }
 
-        private void Layout3DTitle(Projection projection, DrawArea area, Axis axis, int distance, double dirY, double dirX)
+        private void Layout3DTitle(Scene3D projection, DrawArea area, Axis axis, int distance, double dirY, double dirX)
         {
             distance += this.titleGap;
             int alignment = this.title.p();
@@ -721,7 +721,7 @@ namespace ChartDirector.Internal
                         }
                         else
                         {
-                            distance *= ArrayUtil.d(dirX) * ((projection.c(this.GetTickDirection()).qd >= 0.0) ? (-1) : 1);
+                            distance *= ArrayUtil.d(dirX) * ((projection.TransformPoint(this.GetTickDirection()).xe >= 0.0) ? (-1) : 1);
                         }
                         double shiftX = (0.0 - (double)distance) * dirY;
                         double shiftY = (double)distance * dirX;
@@ -740,38 +740,38 @@ namespace ChartDirector.Internal
                         }
                         if (shiftY < 0.0)
                         {
-                            alignment = GeometryUtil.b(alignment);
+                            alignment = ChartHelpers.FlipVertical(alignment);
                         }
-                        Point3D start = this.Project(projection, new Point3D(0.0, 0.0, 0.0));
-                        Point3D end = this.Project(projection, this.GetAxisDirection().a((double)axis.ah()));
-                        x = (int)ArrayUtil.g(projection.a((start.qc + end.qc) / 2.0) + shiftX);
-                        y = (int)ArrayUtil.g(projection.c((start.qd + end.qd) / 2.0) + shiftY);
+                        Vector3 start = this.Project(projection, new Vector3(0.0, 0.0, 0.0));
+                        Vector3 end = this.Project(projection, this.GetAxisDirection().a((double)axis.ah()));
+                        x = (int)ArrayUtil.g(projection.ScaleToScreenX((start.xd + end.xd) / 2.0) + shiftX);
+                        y = (int)ArrayUtil.g(projection.ScaleToScreenY((start.xe + end.xe) / 2.0) + shiftY);
                         break;
                     }
                 case 2:
                 case 3:
                     if (alignment == 4 || alignment == 6)
                     {
-                        this.title.a(90.0);
-                        alignment = ((projection.c(this.GetTickDirection()).qc >= 0.0) ? 4 : 6);
-                        Point3D start = this.Project(projection, new Point3D(0.0, 0.0, 0.0));
-                        Point3D end = this.Project(projection, this.GetAxisDirection().a((double)axis.ah()));
-                        x = (int)ArrayUtil.g(projection.a(start.qc) + (double)(((alignment == 4) ? 1 : (-1)) * distance));
-                        y = (int)ArrayUtil.g(projection.c((start.qd + end.qd) / 2.0));
+                        this.title.SetAngle(90.0);
+                        alignment = ((projection.TransformPoint(this.GetTickDirection()).xd >= 0.0) ? 4 : 6);
+                        Vector3 start = this.Project(projection, new Vector3(0.0, 0.0, 0.0));
+                        Vector3 end = this.Project(projection, this.GetAxisDirection().a((double)axis.ah()));
+                        x = (int)ArrayUtil.g(projection.ScaleToScreenX(start.xd) + (double)(((alignment == 4) ? 1 : (-1)) * distance));
+                        y = (int)ArrayUtil.g(projection.ScaleToScreenY((start.xe + end.xe) / 2.0));
                     }
                     else
                     {
-                        this.title.a(0.0);
-                        Point3D axisDir = projection.c(this.GetAxisDirection());
-                        bool flip = (axisDir.qd <= 0.0) ^ (axisDir.qe < 0.0);
-                        alignment = ((projection.c(this.GetTickDirection()).qc >= 0.0) ? 1 : 3);
+                        this.title.SetAngle(0.0);
+                        Vector3 axisDir = projection.TransformPoint(this.GetAxisDirection());
+                        bool flip = (axisDir.xe <= 0.0) ^ (axisDir.xf < 0.0);
+                        alignment = ((projection.TransformPoint(this.GetTickDirection()).xd >= 0.0) ? 1 : 3);
                         if (flip)
                         {
-                            alignment = GeometryUtil.b(alignment);
+                            alignment = ChartHelpers.FlipVertical(alignment);
                         }
-                        Point3D anchor = this.Project(projection, this.GetAxisDirection().a((double)((axisDir.qe >= 0.0) ? axis.ah() : 0)));
-                        x = (int)projection.a(anchor.qc);
-                        y = (int)projection.c(anchor.qd);
+                        Vector3 anchor = this.Project(projection, this.GetAxisDirection().a((double)((axisDir.xf >= 0.0) ? axis.ah() : 0)));
+                        x = (int)projection.ScaleToScreenX(anchor.xd);
+                        y = (int)projection.ScaleToScreenY(anchor.xe);
                         int lift = (int)ArrayUtil.g(this.labelStyle.getFontHeight() * 2.0);
                         y += lift * (flip ? 1 : (-1));
                     }
@@ -800,7 +800,7 @@ namespace ChartDirector.Internal
             }
         }
 
-        private void LayoutTitle(DrawArea area, Axis axis, Extent extent, bool horizontal)
+        private void LayoutTitle(DrawArea area, Axis axis, Bounds extent, bool horizontal)
         {
             if (horizontal)
             {
@@ -824,13 +824,13 @@ namespace ChartDirector.Internal
             }
         }
 
-        private void ExtendBounds(Extent extent, TextBoxImpl2 box)
+        private void ExtendBounds(Bounds extent, TextBoxImpl2 box)
         {
-            extent.a(box.getLeftX() - this.GetOriginX(), box.getTopY() - this.GetOriginY());
-            extent.a(box.getLeftX() + box.getWidth() - this.GetOriginX(), box.getTopY() + box.getHeight() - this.GetOriginY());
+            extent.Include(box.getLeftX() - this.GetOriginX(), box.getTopY() - this.GetOriginY());
+            extent.Include(box.getLeftX() + box.getWidth() - this.GetOriginX(), box.getTopY() + box.getHeight() - this.GetOriginY());
         }
 
-        private void ExtendProjectedBounds(Extent extent, TextBoxImpl2 box, double originX, double originY, double dirY, double dirX)
+        private void ExtendProjectedBounds(Bounds extent, TextBoxImpl2 box, double originX, double originY, double dirY, double dirX)
         {
             if (Math.Abs(this.orientation) == 3 || Math.Abs(this.orientation) == 2)
             {
@@ -845,7 +845,7 @@ namespace ChartDirector.Internal
             distance = Math.Max(distance, Math.Abs(left * dirY - bottom * dirX));
             distance = Math.Max(distance, Math.Abs(right * dirY - top * dirX));
             distance = Math.Max(distance, Math.Abs(right * dirY - bottom * dirX));
-            extent.a((int)Math.Ceiling(distance), 0);
+            extent.Include((int)Math.Ceiling(distance), 0);
         }
 
         private TextSpan GetLabelSpan(TextBoxImpl2 box, bool outward, bool horizontal)
@@ -894,21 +894,21 @@ namespace ChartDirector.Internal
             return this.GetLabelAlignment(box, (gap > 0) ^ (this.angle > 225.0 || this.angle < 315.0), true);
         }
 
-        private Extent LayoutLinearAxis(Axis axis, DrawArea area, bool horizontal)
+        private Bounds LayoutLinearAxis(Axis axis, DrawArea area, bool horizontal)
         {
             if (axis.getLabelTable() != null)
             {
                 return this.LayoutLabelTable(axis, area, horizontal);
             }
-            Extent extent = new Extent();
-            extent.a(0, 0);
+            Bounds extent = new Bounds();
+            extent.Include(0, 0);
             if (horizontal)
             {
-                extent.a(axis.ah(), 0);
+                extent.Include(axis.ah(), 0);
             }
             else
             {
-                extent.a(0, -axis.ah());
+                extent.Include(0, -axis.ah());
             }
             double[] ticks = axis.getTicks();
             if (!this.HasVisibleContent() && (ticks == null || ticks.Length == 0))
@@ -917,7 +917,7 @@ namespace ChartDirector.Internal
             }
             for (int i = 0; i < ticks.Length; i++)
             {
-                axis.e(ticks[i]).a((TextBoxImpl2)null);
+                axis.e(ticks[i]).SetTextBox((TextBoxImpl2)null);
             }
             if (area != null && !this.ShowAllMarks)
             {
@@ -936,8 +936,8 @@ namespace ChartDirector.Internal
             int labelPos = (((tickShift != labelShift || this.labelOffset != 0) && !this.ShowAllMarks) ? (this.labelGap * direction) : labelDistance);
             int minTick = Math.Min(direction * this.tickLength, direction * this.minorTickLength);
             int maxTick = Math.Max(direction * this.tickLength, direction * this.minorTickLength);
-            extent.a(horizontal ? 0 : minTick, horizontal ? minTick : 0);
-            extent.a(horizontal ? 0 : maxTick, horizontal ? maxTick : 0);
+            extent.Include(horizontal ? 0 : minTick, horizontal ? minTick : 0);
+            extent.Include(horizontal ? 0 : maxTick, horizontal ? maxTick : 0);
             for (int i = 0; i < this.marks.Count; i++)
             {
                 Mark mark = this.marks[i];
@@ -970,7 +970,7 @@ namespace ChartDirector.Internal
                                 dx = lineExtent / 2;
                                 break;
                         }
-                        this.SetLabelOrigin(mark, dx, dy, GeometryUtil.a(alignment));
+                        this.SetLabelOrigin(mark, dx, dy, ChartHelpers.RotateAlignment(alignment));
                     }
                     else
                     {
@@ -989,7 +989,7 @@ namespace ChartDirector.Internal
                                 dy = Math.Min(Math.Min(0, lineExtent), labelDistance);
                                 break;
                         }
-                        this.SetLabelOrigin(mark, dx, dy, GeometryUtil.a(alignment));
+                        this.SetLabelOrigin(mark, dx, dy, ChartHelpers.RotateAlignment(alignment));
                     }
                 }
                 this.ExtendBounds(extent, mark);
@@ -1005,8 +1005,8 @@ namespace ChartDirector.Internal
                 for (int i = 0; i < ticks.Length; i++)
                 {
                     double tick = ticks[i];
-                    TickInfo info = axis.e(tick);
-                    if (area != null && !info.b(2))
+                    TextSpec info = axis.e(tick);
+                    if (area != null && !info.HasFlag(2))
                     {
                         if (tick == firstTick)
                         {
@@ -1014,15 +1014,15 @@ namespace ChartDirector.Internal
                         }
                         if (axis.j(tick + tickShift))
                         {
-                            this.DrawTick(area, axis.i(tick + tickShift), info.b(1));
+                            this.DrawTick(area, axis.i(tick + tickShift), info.HasFlag(1));
                         }
                     }
-                    if (info.b(4) || ArrayUtil.b(info.d()) || !axis.j(tick + labelShift))
+                    if (info.HasFlag(4) || ArrayUtil.b(info.GetText()) || !axis.j(tick + labelShift))
                     {
                         continue;
                     }
                     int pos = axis.i(tick + labelShift);
-                    if (this.IsNearLimit(horizontal ? (this.GetOriginX() + pos) : (this.GetOriginY() - pos)) && tick == 0.0 && info.b(8) && (!horizontal || (pos == 0 || pos == axis.ah())))
+                    if (this.IsNearLimit(horizontal ? (this.GetOriginX() + pos) : (this.GetOriginY() - pos)) && tick == 0.0 && info.HasFlag(8) && (!horizontal || (pos == 0 || pos == axis.ah())))
                     {
                         continue;
                     }
@@ -1033,7 +1033,7 @@ namespace ChartDirector.Internal
                     }
                     TextBoxImpl2 label = this.labelStyle.Clone();
                     label.setAlignment(labelAlignment);
-                    label.setText(info.d());
+                    label.setText(info.GetText());
                     int shift = ((axis.w() ^ axis.af()) ? (-this.labelOffset) : this.labelOffset);
                     this.PlaceAxisLabel(axis, label, pos, labelPos, outward, horizontal, shift);
                     TextSpan span = this.GetLabelSpan(label, outward, horizontal);
@@ -1053,7 +1053,7 @@ namespace ChartDirector.Internal
                     }
                     if (!overlaps)
                     {
-                        levels[i] = (info.b(8) ? info.a() : int.MaxValue);
+                        levels[i] = (info.HasFlag(8) ? info.GetLayer() : int.MaxValue);
                         spans[i] = span;
                         labels[i] = label;
                     }
@@ -1073,7 +1073,7 @@ namespace ChartDirector.Internal
                     if (area != null)
                     {
                         label.paint(area);
-                        axis.e(ticks[i]).a(label);
+                        axis.e(ticks[i]).SetTextBox(label);
                     }
                 }
             }
@@ -1087,13 +1087,13 @@ namespace ChartDirector.Internal
                 int after = this.lineWidth - 1 - before;
                 if (horizontal)
                 {
-                    extent.a(0, before);
-                    extent.a(axis.ah(), after);
+                    extent.Include(0, before);
+                    extent.Include(axis.ah(), after);
                 }
                 else
                 {
-                    extent.a(before, 0);
-                    extent.a(after, -axis.ah());
+                    extent.Include(before, 0);
+                    extent.Include(after, -axis.ah());
                 }
             }
             if (!this.title.j())
@@ -1190,21 +1190,21 @@ namespace ChartDirector.Internal
             }
         }
 
-        private Extent LayoutLabelTable(Axis axis, DrawArea area, bool horizontal)
+        private Bounds LayoutLabelTable(Axis axis, DrawArea area, bool horizontal)
         {
             if (area == null)
             {
                 axis.jx.layoutLegend();
             }
-            Extent extent = new Extent();
-            extent.a(0, 0);
+            Bounds extent = new Bounds();
+            extent.Include(0, 0);
             if (horizontal)
             {
-                extent.a(axis.ah(), 0);
+                extent.Include(axis.ah(), 0);
             }
             else
             {
-                extent.a(0, -axis.ah());
+                extent.Include(0, -axis.ah());
             }
             if (area != null && !this.ShowAllMarks)
             {
@@ -1322,16 +1322,16 @@ namespace ChartDirector.Internal
             switch (axis.aa())
             {
                 case 2:
-                    extent.a(0, labelTable.getHeight());
+                    extent.Include(0, labelTable.getHeight());
                     break;
                 case 8:
-                    extent.a(0, -labelTable.getHeight());
+                    extent.Include(0, -labelTable.getHeight());
                     break;
                 case 4:
-                    extent.a(-labelTable.getWidth(), 0);
+                    extent.Include(-labelTable.getWidth(), 0);
                     break;
                 case 6:
-                    extent.a(labelTable.getWidth(), 0);
+                    extent.Include(labelTable.getWidth(), 0);
                     break;
             }
             if (!this.title.j())
@@ -1351,7 +1351,7 @@ namespace ChartDirector.Internal
             return false;
         }
 
-        private Extent LayoutAngledAxis(Axis axis, DrawArea area)
+        private Bounds LayoutAngledAxis(Axis axis, DrawArea area)
         {
             if (area == null)
             {
@@ -1367,7 +1367,7 @@ namespace ChartDirector.Internal
             }
             for (int i = 0; i < ticks.Length; i++)
             {
-                axis.e(ticks[i]).a((TextBoxImpl2)null);
+                axis.e(ticks[i]).SetTextBox((TextBoxImpl2)null);
             }
             double radians = ArrayUtil.k(this.angle);
             double cos = Math.Cos(radians);
@@ -1395,18 +1395,18 @@ namespace ChartDirector.Internal
             {
                 for (int i = 0; i < ticks.Length; i++)
                 {
-                    TickInfo info = axis.e(ticks[i]);
+                    TextSpec info = axis.e(ticks[i]);
                     double pos = axis.g(ticks[i]);
-                    if (!info.b(2))
+                    if (!info.HasFlag(2))
                     {
-                        this.DrawAngledTick(area, pos, sin, cos, info.b(1));
+                        this.DrawAngledTick(area, pos, sin, cos, info.HasFlag(1));
                     }
-                    if (info.b(4) || ArrayUtil.b(info.d()))
+                    if (info.HasFlag(4) || ArrayUtil.b(info.GetText()))
                     {
                         continue;
                     }
                     TextBoxImpl2 label = this.labelStyle.Clone();
-                    label.setText(info.d());
+                    label.setText(info.GetText());
                     double x = pos * sin;
                     double y = (0.0 - pos) * cos;
                     this.PlaceAngledLabel(axis, label, (int)(x + perpX), (int)(y + perpY), this.labelGap);
@@ -1431,16 +1431,16 @@ namespace ChartDirector.Internal
                     }
                     label.setAlignment(this.GetAngledAlignment(label, this.labelGap));
                     label.paint(area);
-                    info.a(label);
+                    info.SetTextBox(label);
                 }
             }
             this.DrawAngledMarks(area, axis, sin, cos, this.labelGap);
             return null;
         }
 
-        internal Extent LayoutRadialLabels(Axis axis, DrawArea area, Projection projection, int extra)
+        internal Bounds LayoutRadialLabels(Axis axis, DrawArea area, Scene3D projection, int extra)
         {
-            Extent extent = new Extent();
+            Bounds extent = new Bounds();
             double[] ticks = axis.getTicks();
             if (!this.HasVisibleContent() && (ticks == null || ticks.Length == 0))
             {
@@ -1448,15 +1448,15 @@ namespace ChartDirector.Internal
             }
             for (int i = 0; i < ticks.Length; i++)
             {
-                axis.e(ticks[i]).a((TextBoxImpl2)null);
+                axis.e(ticks[i]).SetTextBox((TextBoxImpl2)null);
             }
-            Point3D start = this.Project(projection, new Point3D(0.0, 0.0, 0.0));
-            Point3D end = this.Project(projection, this.GetAxisDirection().a((double)axis.ah()));
-            double originX = projection.a(start.qc);
-            double originY = projection.c(start.qd);
-            extent.a(0, 0);
-            double spanX = projection.a(end.qc) - originX;
-            double spanY = projection.c(end.qd) - originY;
+            Vector3 start = this.Project(projection, new Vector3(0.0, 0.0, 0.0));
+            Vector3 end = this.Project(projection, this.GetAxisDirection().a((double)axis.ah()));
+            double originX = projection.ScaleToScreenX(start.xd);
+            double originY = projection.ScaleToScreenY(start.xe);
+            extent.Include(0, 0);
+            double spanX = projection.ScaleToScreenX(end.xd) - originX;
+            double spanY = projection.ScaleToScreenY(end.xe) - originY;
             double length = Math.Sqrt(spanX * spanX + spanY * spanY);
             double dirY = spanY / length;
             double dirX = spanX / length;
@@ -1489,8 +1489,8 @@ namespace ChartDirector.Internal
                 for (int i = 0; i < ticks.Length; i++)
                 {
                     double tick = ticks[i];
-                    TickInfo info = axis.e(tick);
-                    if (area != null && !info.b(2))
+                    TextSpec info = axis.e(tick);
+                    if (area != null && !info.HasFlag(2))
                     {
                         if (tick == firstTick)
                         {
@@ -1498,10 +1498,10 @@ namespace ChartDirector.Internal
                         }
                         if (axis.j(tick + tickShift))
                         {
-                            this.Draw3DTick(projection, area, axis.g(tick + tickShift), info.b(1), extra);
+                            this.Draw3DTick(projection, area, axis.g(tick + tickShift), info.HasFlag(1), extra);
                         }
                     }
-                    if (info.b(4) || ArrayUtil.b(info.d()) || !axis.j(tick + labelShift))
+                    if (info.HasFlag(4) || ArrayUtil.b(info.GetText()) || !axis.j(tick + labelShift))
                     {
                         continue;
                     }
@@ -1511,7 +1511,7 @@ namespace ChartDirector.Internal
                         label = this.labelStyle.Clone();
                     }
                     label.setAlignment(labelAlignment);
-                    label.setText(info.d());
+                    label.setText(info.GetText());
                     this.Place3DLabel(projection, axis, label, pos, (double)labelPos, extra);
                     int left = label.getLeftX();
                     int right = left + label.getWidth() - 1;
@@ -1545,7 +1545,7 @@ namespace ChartDirector.Internal
                     this.ExtendProjectedBounds(extent, label, originX, originY, dirY, dirX);
                     if (area != null)
                     {
-                        info.a(label);
+                        info.SetTextBox(label);
                         label = null;
                     }
                 }
@@ -1556,28 +1556,28 @@ namespace ChartDirector.Internal
             }
             if (!this.title.j())
             {
-                this.Layout3DTitle(projection, null, axis, extent.c, dirY, dirX);
+                this.Layout3DTitle(projection, null, axis, extent.MaxX, dirY, dirX);
             }
             return extent;
         }
 
-        internal void PaintAxis(Axis axis, DrawArea area, Projection projection)
+        internal void PaintAxis(Axis axis, DrawArea area, Scene3D projection)
         {
-            this.Draw3DLine(projection, area, new Point3D(0.0, 0.0, 0.0), this.GetAxisDirection().a((double)axis.ah()), this.lineColor, this.lineWidth);
+            this.Draw3DLine(projection, area, new Vector3(0.0, 0.0, 0.0), this.GetAxisDirection().a((double)axis.ah()), this.lineColor, this.lineWidth);
             if (!this.title.j())
             {
                 this.title.paint(area);
             }
         }
 
-        private Point3D Project(Projection projection, Point3D point)
+        private Vector3 Project(Scene3D projection, Vector3 point)
         {
-            return projection.b(this.GetOrigin3D().c(point));
+            return projection.ProjectPoint(this.GetOrigin3D().c(point));
         }
 
-        private void Draw3DLine(Projection projection, DrawArea area, Point3D start, Point3D end, int color, int width)
+        private void Draw3DLine(Scene3D projection, DrawArea area, Vector3 start, Vector3 end, int color, int width)
         {
-            projection.a(area, this.Project(projection, start), this.Project(projection, end), color, width);
+            projection.DrawLine(area, this.Project(projection, start), this.Project(projection, end), color, width);
         }
 
         internal AxisLayer(DrawArea area)
@@ -1597,7 +1597,7 @@ namespace ChartDirector.Internal
             this.limitStart = int.MaxValue;
             this.limitEnd = int.MaxValue;
             this.labelGap = 1;
-            this.labelStyle = new TextLabelImpl(area);
+            this.labelStyle = new MaxWidthTextBox(area);
             this.labelStyle.setAlignment(-1);
             this.tickLength = 4;
             this.minorTickLength = 3;
@@ -1605,7 +1605,7 @@ namespace ChartDirector.Internal
             this.minorTickColor = -1;
             this.tickWidth = 1;
             this.minorTickWidth = -1;
-            this.title = new AxisTitle(area);
+            this.title = new RotatedTextBox2(area);
             this.title.setFontStyle("bold");
             this.title.setFontSize(8.0);
             this.title.setAlignment(-1);
@@ -1659,9 +1659,9 @@ namespace ChartDirector.Internal
             return this.baseY + this.offsetY;
         }
 
-        private Point3D GetOrigin3D()
+        private Vector3 GetOrigin3D()
         {
-            return new Point3D((double)this.GetOriginX(), (double)this.GetOriginY(), (double)(this.baseZ + this.offsetZ));
+            return new Vector3((double)this.GetOriginX(), (double)this.GetOriginY(), (double)(this.baseZ + this.offsetZ));
         }
 
         internal void SetOrientation(int value)
@@ -1851,7 +1851,7 @@ namespace ChartDirector.Internal
             this.zones.Add(new ZoneRange(start, end, color));
         }
 
-        internal Extent LayoutAxis(Axis axis, DrawArea area)
+        internal Bounds LayoutAxis(Axis axis, DrawArea area)
         {
             if (this.IsAngled())
             {
@@ -1916,7 +1916,7 @@ namespace ChartDirector.Internal
                     labelX += depthX;
                     labelY += depthY;
                 }
-                alignment = GeometryUtil.b(alignment);
+                alignment = ChartHelpers.FlipVertical(alignment);
                 mark.setOrigin(labelX, labelY, alignment);
                 mark.a(area, alignment);
             }
@@ -1978,7 +1978,7 @@ namespace ChartDirector.Internal
                     labelX += depthX;
                     labelY -= depthY;
                 }
-                alignment = GeometryUtil.c(alignment);
+                alignment = ChartHelpers.MirrorHorizontal(alignment);
                 mark.setOrigin(labelX, labelY, alignment);
                 mark.a(area, alignment);
             }
@@ -1993,7 +1993,7 @@ namespace ChartDirector.Internal
                 {
                     continue;
                 }
-                RadialAxis.a(area, centerX, centerY, axis.i(mark.pt), angles, mark.pu, mark.e);
+                RadialAxis.DrawPolarLine(area, centerX, centerY, axis.i(mark.pt), angles, mark.pu, mark.e);
             }
         }
 
@@ -2034,7 +2034,7 @@ namespace ChartDirector.Internal
                 ZoneRange zone = this.zones[i];
                 int start = ArrayUtil.c(0, axis.i(zone.RangeStart), axis.ah());
                 int end = ArrayUtil.c(0, axis.i(zone.RangeEnd), axis.ah());
-                RadialAxis.a(area, centerX, centerY, start, end, angles, zone.Color);
+                RadialAxis.DrawPolarBand(area, centerX, centerY, start, end, angles, zone.Color);
             }
         }
 
@@ -2044,8 +2044,8 @@ namespace ChartDirector.Internal
             {
                 return null;
             }
-            queryFormat = GeometryUtil.b(queryFormat, DefaultQueryFormat);
-            url = GeometryUtil.c(url, queryFormat);
+            queryFormat = ChartHelpers.ReplaceDefaultPlaceholder(queryFormat, DefaultQueryFormat);
+            url = ChartHelpers.AppendQuery(url, queryFormat);
             if (axis.getLabelTable() != null)
             {
                 return this.FormatTableLabels(axis, url, extraAttr, offsetX, offsetY);
@@ -2054,10 +2054,10 @@ namespace ChartDirector.Internal
             double[] ticks = axis.getTicks();
             for (int i = 0; i < ticks.Length; i++)
             {
-                TextBoxImpl2 label = axis.e(ticks[i]).f();
+                TextBoxImpl2 label = axis.e(ticks[i]).GetTextBox();
                 if (label != null)
                 {
-                    GeometryUtil.a(stringBuilder, GeometryUtil.a(label.r(), offsetX, offsetY), axis.a(url, ticks[i], 2), axis.a(extraAttr, ticks[i], 1));
+                    ChartHelpers.AppendAreaTag(stringBuilder, ChartHelpers.BuildAreaShape(label.r(), offsetX, offsetY), axis.a(url, ticks[i], 2), axis.a(extraAttr, ticks[i], 1));
                 }
             }
             return stringBuilder.ToString();
@@ -2087,7 +2087,7 @@ namespace ChartDirector.Internal
                     {
                         double value = ArrayUtil.f(text.Substring(2));
                         TextBoxImpl2 cell = (TextBoxImpl2)(object)labelTable.getCell(i, row);
-                        GeometryUtil.a(stringBuilder, GeometryUtil.a(cell.r(), offsetX, offsetY), axis.a(url, value, 2), axis.a(extraAttr, value, 1));
+                        ChartHelpers.AppendAreaTag(stringBuilder, ChartHelpers.BuildAreaShape(cell.r(), offsetX, offsetY), axis.a(url, value, 2), axis.a(extraAttr, value, 1));
                     }
                 }
             }
@@ -2109,7 +2109,7 @@ namespace ChartDirector.Internal
                     {
                         double value = ArrayUtil.f(text.Substring(2));
                         TextBoxImpl2 cell = (TextBoxImpl2)(object)labelTable.getCell(col, i);
-                        GeometryUtil.a(stringBuilder, GeometryUtil.a(cell.r(), offsetX, offsetY), axis.a(url, value, 2), axis.a(extraAttr, value, 1));
+                        ChartHelpers.AppendAreaTag(stringBuilder, ChartHelpers.BuildAreaShape(cell.r(), offsetX, offsetY), axis.a(url, value, 2), axis.a(extraAttr, value, 1));
                     }
                 }
             }
@@ -2125,17 +2125,17 @@ namespace ChartDirector.Internal
             {
                 return null;
             }
-            queryFormat = GeometryUtil.b(queryFormat, DefaultQueryFormat);
-            url = GeometryUtil.c(url, queryFormat);
+            queryFormat = ChartHelpers.ReplaceDefaultPlaceholder(queryFormat, DefaultQueryFormat);
+            url = ChartHelpers.AppendQuery(url, queryFormat);
             double length = axis.ah();
-            double precision = ((axis.ae() != 2) ? 0.0 : (Math.Abs(axis.getMaxValue() - axis.getMinValue()) / (double)(divisions * 100)));
+            double precision = ((axis.getScaleType() != 2) ? 0.0 : (Math.Abs(axis.getMaxValue() - axis.getMinValue()) / (double)(divisions * 100)));
             StringBuilder stringBuilder = new StringBuilder();
             for (int i = 0; i < divisions; i++)
             {
                 double start = length * (double)i / (double)divisions;
                 double end = length * (double)(i + 1) / (double)divisions;
                 double value = ArrayUtil.d(axis.d((start + end) / 2.0), precision);
-                GeometryUtil.a(stringBuilder, GeometryUtil.a(this.GetDivisionRegion(start, end, thickness), offsetX, offsetY), axis.a(url, value, 2), axis.a(extraAttr, value, 1));
+                ChartHelpers.AppendAreaTag(stringBuilder, ChartHelpers.BuildAreaShape(this.GetDivisionRegion(start, end, thickness), offsetX, offsetY), axis.a(url, value, 2), axis.a(extraAttr, value, 1));
             }
             return stringBuilder.ToString();
         }
@@ -2149,17 +2149,17 @@ namespace ChartDirector.Internal
                 int to = (int)ArrayUtil.g(end);
                 if (this.IsHorizontal() || (this.IsAngled() && normalizedAngle == 0.0))
                 {
-                    return GeometryUtil.a(0, -from, 0, -to, thickness);
+                    return ChartHelpers.BuildLineCoords(0, -from, 0, -to, thickness);
                 }
                 if (this.RunsHorizontally() || (this.IsAngled() && normalizedAngle == 90.0))
                 {
-                    return GeometryUtil.a(from, 0, to, 0, thickness);
+                    return ChartHelpers.BuildLineCoords(from, 0, to, 0, thickness);
                 }
                 if (normalizedAngle == 180.0)
                 {
-                    return GeometryUtil.a(0, from, 0, to, thickness);
+                    return ChartHelpers.BuildLineCoords(0, from, 0, to, thickness);
                 }
-                return GeometryUtil.a(-from, 0, -to, 0, thickness);
+                return ChartHelpers.BuildLineCoords(-from, 0, -to, 0, thickness);
             }
             normalizedAngle = ArrayUtil.k(normalizedAngle);
             double cos = Math.Cos(normalizedAngle);
@@ -2168,7 +2168,7 @@ namespace ChartDirector.Internal
             int startY = (int)ArrayUtil.g((0.0 - start) * cos);
             int endX = (int)ArrayUtil.g(end * sin);
             int endY = (int)ArrayUtil.g((0.0 - end) * cos);
-            return GeometryUtil.a(startX, startY, endX, endY, thickness);
+            return ChartHelpers.BuildLineCoords(startX, startY, endX, endY, thickness);
         }
     }
 }

@@ -17,12 +17,12 @@ namespace ChartDirector.Internal
             return creationStamp;
         }
 
-        internal virtual string GetLinkTarget(CommandSink sink)
+        internal virtual string GetLinkTarget(SvgCanvas sink)
         {
             return null;
         }
 
-        internal void DrawWithLink(CommandSink sink, MarkupWriter writer, long hint, string link, string wrapperTag, string linkAttribute)
+        internal void DrawWithLink(SvgCanvas sink, MarkupWriter writer, long hint, string link, string wrapperTag, string linkAttribute)
         {
             long ft = GetCreationStamp();
             if (link != null)
@@ -30,12 +30,12 @@ namespace ChartDirector.Internal
                 ft = ArrayUtil.NewId();
                 MarkupWriter id = new MarkupWriter();
                 id.OpenElementWithId(wrapperTag, ft).WriteReference(GetCreationStamp()).WriteAttribute(linkAttribute, link);
-                sink.AddDefinition(id);
+                sink.AddDefs(id);
             }
 
-            sink.DrawReference(writer, hint, ft);
+            sink.WriteFillOrStroke(writer, hint, ft);
         }
 
-        internal abstract void Draw(CommandSink sink, MarkupWriter writer, long hint, string link);
+        internal abstract void Draw(SvgCanvas sink, MarkupWriter writer, long hint, string link);
     }
 }

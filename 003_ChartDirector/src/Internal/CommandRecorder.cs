@@ -621,8 +621,8 @@ namespace ChartDirector.Internal
         ys2[i] = ArrayUtil.Clamp(0.5, ys2[i], maxY) + yOffset;
       }
       double[] xs2 = (double[])xs.Clone();
-      int upperCount = GeometryUtil.SimplifyPath(xs, ys1, 0, n - 1, 0.3);
-      int lowerCount = GeometryUtil.SimplifyPath(xs2, ys2, 0, n - 1, 0.3);
+      int upperCount = ChartHelpers.SimplifyPath(xs, ys1, 0, n - 1, 0.3);
+      int lowerCount = ChartHelpers.SimplifyPath(xs2, ys2, 0, n - 1, 0.3);
       double[] px = new double[upperCount + lowerCount];
       double[] py = new double[px.Length];
       Array.Copy(xs, 0, px, 0, upperCount);
@@ -710,31 +710,31 @@ namespace ChartDirector.Internal
 
     internal void Render(Stream output)
     {
-      CommandSink sink = Replay((CommandSink)null);
+      SvgCanvas sink = Replay((SvgCanvas)null);
       if (sink != null)
       {
-        sink.Write(output);
+        sink.WriteSvg(output);
       }
     }
 
-    private CommandSink Replay(CommandSink parentSink)
+    private SvgCanvas Replay(SvgCanvas parentSink)
     {
       if (busy > 0)
       {
         return null;
       }
       busy++;
-      CommandSink ret = ReplayCore(parentSink);
+      SvgCanvas ret = ReplayCore(parentSink);
       busy--;
       return ret;
     }
 
-    private CommandSink ReplayCore(CommandSink parentSink)
+    private SvgCanvas ReplayCore(SvgCanvas parentSink)
     {
       polyline.Flush();
       buffer.Reset();
-      CommandSink sink = new CommandSink(this, parentSink);
-      Dictionary<int, CommandSink> symbols = new Dictionary<int, CommandSink>();
+      SvgCanvas sink = new SvgCanvas(this, parentSink);
+      Dictionary<int, SvgCanvas> symbols = new Dictionary<int, SvgCanvas>();
       buffer.Seek(0);
       while (buffer.HasMore())
       {
@@ -743,31 +743,31 @@ namespace ChartDirector.Internal
         switch (op)
         {
           case OpCode.SetSubDrawMode:
-            sink.EnterSubDrawMode();
+            sink.UseParentPaints();
             break;
           case OpCode.SetSize:
-            sink.SetSize(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.StartCanvas(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.Resize:
-            sink.Resize(buffer.ReadInt(), buffer.ReadInt());
+            sink.ScaleTo(buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.AffineTransform:
-            sink.AffineTransform(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble());
+            sink.ApplyMatrix(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble());
             break;
           case OpCode.SetClipRect:
             sink.SetClipRect(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.SetBgColor:
-            sink.SetBgColor(buffer.ReadInt());
+            sink.ResetCanvas(buffer.ReadInt());
             break;
           case OpCode.SetBgRoundedClip:
-            sink.SetBgRoundedClip(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.ApplyClipPath(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.SetBgDropShadow:
-            sink.SetBgDropShadow(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.ApplyDropShadow(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.Line:
-            sink.Line(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawLine(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.Polygon:
             {
@@ -775,7 +775,7 @@ namespace ChartDirector.Internal
               int fillColor = buffer.ReadInt();
               double[] xs = buffer.ReadDoubles();
               double[] ys = buffer.ReadDoubles();
-              sink.Polygon(xs, ys, borderColor, fillColor);
+              sink.FillPolygon(xs, ys, borderColor, fillColor);
               break;
             }
           case OpCode.ExactPolygon:
@@ -783,7 +783,7 @@ namespace ChartDirector.Internal
               int fillColor = buffer.ReadInt();
               double[] xs = buffer.ReadDoubles();
               double[] ys = buffer.ReadDoubles();
-              sink.Polygon(xs, ys, Transparent, fillColor);
+              sink.FillPolygon(xs, ys, Transparent, fillColor);
               break;
             }
           case OpCode.RoundedRect:
@@ -795,14 +795,14 @@ namespace ChartDirector.Internal
               int radius = buffer.ReadInt();
               int edgeColor = buffer.ReadInt();
               int fillColor = buffer.ReadInt();
-              sink.RoundedRect(x1, y1, x2, y2, radius, radius, radius, radius, edgeColor, edgeColor, edgeColor, edgeColor, fillColor);
+              sink.DrawRoundedRect(x1, y1, x2, y2, radius, radius, radius, radius, edgeColor, edgeColor, edgeColor, edgeColor, fillColor);
               break;
             }
           case OpCode.MultiRoundedRect:
-            sink.RoundedRect(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawRoundedRect(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.GouraudShadedTriangle:
-            sink.GouraudShadedTriangle(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt());
+            sink.DrawTriangleGradient(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt());
             break;
           case OpCode.BeginSuperPixelMode:
             {
@@ -810,7 +810,7 @@ namespace ChartDirector.Internal
               int[] pixels = ExtractSuperPixels(sink.GetWidth(), sink.GetHeight(), out x, out y, out width, out height);
               if (pixels != null)
               {
-                sink.MergeBitMap(pixels, width, x, y);
+                sink.DrawRaster(pixels, width, x, y);
               }
               checkExtra = false;
               break;
@@ -819,10 +819,10 @@ namespace ChartDirector.Internal
           case OpCode.InitDynamicLayer:
             break;
           case OpCode.AdjustBrightness:
-            sink.SetBrightnessColor(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble());
+            sink.AddOpacityFill(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble());
             break;
           case OpCode.DashLineColor:
-            sink.SetDashLineColor(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.AddColorFill(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.LinearGradientColor:
           case OpCode.RelativeLinearGradientColor:
@@ -837,7 +837,7 @@ namespace ChartDirector.Internal
               double y2 = buffer.ReadDouble() * scaleY;
               bool periodic = buffer.ReadBool();
               int[] colors = buffer.ReadInts();
-              sink.SetLinearGradient(index, x1, y1, x2, y2, colors, periodic);
+              sink.AddLinearGradient(index, x1, y1, x2, y2, colors, periodic);
               break;
             }
           case OpCode.RadialGradientColor:
@@ -849,15 +849,15 @@ namespace ChartDirector.Internal
               int radiusY = buffer.ReadInt();
               bool periodic = buffer.ReadBool();
               int[] colors = buffer.ReadInts();
-              sink.SetRadialGradient(index, cx, cy, radiusX, radiusY, colors, periodic);
+              sink.AddPatternFill(index, cx, cy, radiusX, radiusY, colors, periodic);
               break;
             }
           case OpCode.AngleGradientColor:
-            sink.SetAngleGradient(buffer.ReadInt(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInts());
+            sink.AddGradientCircle(buffer.ReadInt(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInts());
             break;
           case OpCode.TransformedColor:
           case OpCode.PreciseTransformColor:
-            sink.SetTransformColor(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble());
+            sink.AddAffineGradient(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble());
             break;
           case OpCode.PatternColor:
             {
@@ -867,7 +867,7 @@ namespace ChartDirector.Internal
               int width = buffer.ReadInt();
               int height = buffer.ReadInt();
               int[] pixels = buffer.ReadInts();
-              sink.SetPatternColor(index, pixels, width, height, offsetX, offsetY);
+              sink.AddImageFill(index, pixels, width, height, offsetX, offsetY);
               break;
             }
           case OpCode.PatternColor2:
@@ -876,7 +876,7 @@ namespace ChartDirector.Internal
               int offsetX = buffer.ReadInt();
               int offsetY = buffer.ReadInt();
               string imageFile = buffer.ReadString();
-              sink.SetPatternColor2(index, imageFile, offsetX, offsetY);
+              sink.AddImageReferenceFill(index, imageFile, offsetX, offsetY);
               break;
             }
           case OpCode.LightingColor:
@@ -889,7 +889,7 @@ namespace ChartDirector.Internal
               double d = buffer.ReadDouble();
               bool glossy = buffer.ReadBool();
               int[] colors = buffer.ReadInts();
-              sink.SetLightingColor(index, colors, baseColor, a, b, c, d, glossy);
+              sink.AddRotatedGradient(index, colors, baseColor, a, b, c, d, glossy);
               break;
             }
           case OpCode.LinearLightingColor:
@@ -906,7 +906,7 @@ namespace ChartDirector.Internal
               double y2 = buffer.ReadDouble() * scaleY;
               bool glossy = buffer.ReadBool();
               int[] colors = buffer.ReadInts();
-              sink.SetLinearLightingColor(index, colors, baseColor, x1, y1, x2, y2, glossy);
+              sink.AddSweepGradient(index, colors, baseColor, x1, y1, x2, y2, glossy);
               break;
             }
           case OpCode.RadialLightingColor:
@@ -918,18 +918,18 @@ namespace ChartDirector.Internal
               int radius = buffer.ReadInt();
               int depth = buffer.ReadInt();
               int[] colors = buffer.ReadInts();
-              sink.SetRadialLightingColor(index, colors, baseColor, cx, cy, radius, depth);
+              sink.AddTiledPattern(index, colors, baseColor, cx, cy, radius, depth);
               break;
             }
           case OpCode.BrushedTextureColor:
-            sink.SetBrushedTextureColor(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.AddStrokeFill(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.MultiLayerColor:
             buffer.ReadInt();
             buffer.ReadInts();
             break;
           case OpCode.ZoneColor:
-            sink.SetZoneColor(buffer.ReadInt(), buffer.ReadBool(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.AddDashFill(buffer.ReadInt(), buffer.ReadBool(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.RectColor:
             buffer.ReadInt();
@@ -946,21 +946,21 @@ namespace ChartDirector.Internal
               double[] coords = buffer.ReadDoubles();
               if (coords[0] == coords[2] && coords[1] == coords[3])
               {
-                sink.FlushPolyline();
+                sink.Reset();
               }
               else
               {
-                sink.AddPolylinePoint(coords[0], coords[1], coords[2], coords[3], width);
+                sink.DrawPlaceholder(coords[0], coords[1], coords[2], coords[3], width);
               }
               for (int i = 4; i < coords.Length; i += 2)
               {
-                sink.AddPolylineSegment(coords[i - 2], coords[i - 1], coords[i], coords[i + 1], color, width);
+                sink.AddPolylinePoint(coords[i - 2], coords[i - 1], coords[i], coords[i + 1], color, width);
               }
               break;
             }
           case OpCode.Text:
             {
-              List<TextLayout> items = (List<TextLayout>)resources[buffer.ReadInt()];
+              List<TextRun> items = (List<TextRun>)resources[buffer.ReadInt()];
               int start = buffer.ReadInt();
               int end = buffer.ReadInt();
               int x = buffer.ReadInt();
@@ -968,7 +968,7 @@ namespace ChartDirector.Internal
               int color = buffer.ReadInt();
               if (items != null)
               {
-                sink.DrawText(items, start, end, x, y, color);
+                sink.DrawTextRange(items, start, end, x, y, color);
               }
               break;
             }
@@ -995,16 +995,16 @@ namespace ChartDirector.Internal
                   {
                     if (x == lastX && y == lastY)
                     {
-                      sink.FlushPolyline();
+                      sink.Reset();
                     }
                     else
                     {
-                      sink.AddPolylinePoint(lastX, lastY, x, y, width);
+                      sink.DrawPlaceholder(lastX, lastY, x, y, width);
                     }
                   }
                   else if (pointCount > 2)
                   {
-                    sink.AddPolylineSegment(lastX, lastY, x, y, color, width);
+                    sink.AddPolylinePoint(lastX, lastY, x, y, color, width);
                   }
                   lastX = x;
                   lastY = y;
@@ -1014,7 +1014,7 @@ namespace ChartDirector.Internal
             }
           case OpCode.Shape:
             {
-              sink.path.Reset();
+              sink.pathBuilder.Clear();
               int color = buffer.ReadInt();
               bool flag1 = buffer.ReadBool();
               bool flag2 = buffer.ReadBool();
@@ -1024,20 +1024,20 @@ namespace ChartDirector.Internal
                 switch (segment)
                 {
                   case PathBuilder.PathSegmentType.LineSegment:
-                    sink.path.AddLine(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadBool());
+                    sink.pathBuilder.AddLine(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadBool());
                     break;
                   case PathBuilder.PathSegmentType.ArcSegment:
-                    sink.path.AddArc(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt());
+                    sink.pathBuilder.AddArc(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt());
                     break;
                   case PathBuilder.PathSegmentType.CurveSegment:
-                    sink.path.AddCurve(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadBool());
+                    sink.pathBuilder.AddEllipticalArc(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadBool());
                     break;
                   default:
-                    sink.AddComment(SkipRemaining("Unknown path type", (int)segment, buffer));
+                    sink.ReserveLabel(SkipRemaining("Unknown path type", (int)segment, buffer));
                     break;
                 }
               }
-              sink.path.Flush(sink, color, flag1, flag2);
+              sink.pathBuilder.Render(sink, color, flag1, flag2);
               break;
             }
           case OpCode.DefineSymbol:
@@ -1047,24 +1047,24 @@ namespace ChartDirector.Internal
               break;
             }
           case OpCode.MergeWithScaling:
-            sink.MergeWithScaling(symbols[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawLayer(symbols[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.MergeWithRotation:
-            sink.MergeWithRotation(symbols[buffer.ReadInt()], buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble());
+            sink.DrawLayerRotated(symbols[buffer.ReadInt()], buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble());
             break;
           case OpCode.MergeBitMap:
-            sink.MergeBitMap((int[])resources[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawRaster((int[])resources[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.LoadStream:
-            sink.LoadStream((byte[])resources[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawEmbeddedImage((byte[])resources[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           default:
-            sink.AddComment(SkipRemaining("Unknown OpCode", (int)op, buffer));
+            sink.ReserveLabel(SkipRemaining("Unknown OpCode", (int)op, buffer));
             break;
         }
         if (checkExtra && buffer.BytesRemaining() > 0)
         {
-          sink.AddComment(SkipRemaining("Extra bytes following OpCode", (int)op, buffer));
+          sink.ReserveLabel(SkipRemaining("Extra bytes following OpCode", (int)op, buffer));
         }
         buffer.SkipRecord();
       }
@@ -1446,7 +1446,7 @@ namespace ChartDirector.Internal
             }
           case OpCode.Text:
             {
-              List<TextLayout> items = (List<TextLayout>)resources[buffer.ReadInt()];
+              List<TextRun> items = (List<TextRun>)resources[buffer.ReadInt()];
               int start2 = buffer.ReadInt();
               int end = buffer.ReadInt();
               int x = buffer.ReadInt();
@@ -1785,7 +1785,7 @@ namespace ChartDirector.Internal
                 string imageFile = buffer.ReadString();
                 if (scale != 1.0)
                 {
-                  DrawArea area = drawArea.CreateSubArea(1, 1);
+                  DrawArea area = drawArea.CreateDynamicLayer(1, 1);
                   area.load(imageFile);
                   Surface image = area.GetCanvas();
                   surface.FillTiles(index, image.GetPixels(), image.GetWidth(), image.GetHeight(), Scale(offsetX), Scale(offsetY));
@@ -1886,7 +1886,7 @@ namespace ChartDirector.Internal
               }
             case OpCode.Text:
               {
-                List<TextLayout> items = (List<TextLayout>)resources[buffer.ReadInt()];
+                List<TextRun> items = (List<TextRun>)resources[buffer.ReadInt()];
                 int first = buffer.ReadInt();
                 int end = buffer.ReadInt();
                 int x = buffer.ReadInt();
@@ -1903,12 +1903,12 @@ namespace ChartDirector.Internal
                   items = items.GetRange(first, end - first);
                   end -= first;
                   first = 0;
-                  System.Drawing.Font lastFont = null;
-                  FontStyle style = null;
+                  FontEngine lastFont = null;
+                  FontEngine style = null;
                   for (int i = 0; i < items.Count; i++)
                   {
-                    TextLayout source = items[i];
-                    System.Drawing.Font font = source.Font != null ? source.Font.NativeFont : null;
+                    TextRun source = items[i];
+                    FontEngine font = source.glyph != null ? source.glyph.Options : null;
                     if (!ReferenceEquals(lastFont, font))
                     {
                       lastFont = font;
@@ -1918,17 +1918,16 @@ namespace ChartDirector.Internal
                       }
                       else
                       {
-                        System.Drawing.Font nativeFont = source.Font.NativeFont;
-                        string fontName = nativeFont.FontFamily.GetName(1033) + (nativeFont.Bold ? " Bold" : "") + (nativeFont.Italic ? " Italic" : "");
-                        double fontSize = Math.Max(1.0, Scale((double)nativeFont.Size) * 72.0 / 96.0);
-                        style = FontFactory.Create(fontName, 0, fontSize, fontSize);
+                        string fontName = font.Name + (font.Bold ? " Bold" : "") + (font.Italic ? " Italic" : "");
+                        double fontSize = Math.Max(1.0, Scale(font.Size) * 72.0 / 96.0);
+                        style = FontFactory.OpenFont(fontName, 0, fontSize, fontSize);
                       }
                     }
-                    TextLayout scaled = new TextLayout(source.Text, style, source.FontSize, source.OffsetX, source.OffsetY, Scale(source.Padding), Scale(source.Ascent), Scale(source.Descent));
-                    scaled.X = Scale(source.X);
-                    scaled.Y = Scale(source.Y);
-                    scaled.Right = Scale(source.Right);
-                    scaled.Bottom = Scale(source.Bottom);
+                    TextRun scaled = new TextRun(source.text, style, source.styleIndex, source.color, source.backColor, Scale(source.underlineWidth), Scale(source.marginLeft), Scale(source.marginRight));
+                    scaled.startX = Scale(source.startX);
+                    scaled.startY = Scale(source.startY);
+                    scaled.endX = Scale(source.endX);
+                    scaled.endY = Scale(source.endY);
                     items[i] = scaled;
                   }
                 }
@@ -2168,31 +2167,31 @@ namespace ChartDirector.Internal
 
     internal void Export(Stream output)
     {
-      CommandExporter exporter = ExportTo((CommandExporter)null);
+      PdfWriter exporter = ExportTo((PdfWriter)null);
       if (exporter != null)
       {
-        exporter.Write(output, (int[])null);
+        exporter.WriteDocument(output, (int[])null);
       }
     }
 
-    private CommandExporter ExportTo(CommandExporter parentExporter)
+    private PdfWriter ExportTo(PdfWriter parentExporter)
     {
       if (busy > 0)
       {
         return null;
       }
       busy++;
-      CommandExporter ret = ExportCore(parentExporter);
+      PdfWriter ret = ExportCore(parentExporter);
       busy--;
       return ret;
     }
 
-    private CommandExporter ExportCore(CommandExporter parentExporter)
+    private PdfWriter ExportCore(PdfWriter parentExporter)
     {
       polyline.Flush();
       buffer.Reset();
-      CommandExporter sink = new CommandExporter(this, parentExporter);
-      Dictionary<int, CommandExporter> symbols = new Dictionary<int, CommandExporter>();
+      PdfWriter sink = new PdfWriter(this, parentExporter);
+      Dictionary<int, PdfWriter> symbols = new Dictionary<int, PdfWriter>();
       buffer.Seek(0);
       while (buffer.HasMore())
       {
@@ -2201,31 +2200,31 @@ namespace ChartDirector.Internal
         switch (op)
         {
           case OpCode.SetSubDrawMode:
-            sink.EnterSubDrawMode();
+            sink.Seal();
             break;
           case OpCode.SetSize:
-            sink.SetSize(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.BeginPage(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.Resize:
-            sink.Resize(buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawScaledImage(buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.AffineTransform:
-            sink.AffineTransform(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble());
+            sink.DrawRotatedRect(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble());
             break;
           case OpCode.SetClipRect:
             sink.SetClipRect(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.SetBgColor:
-            sink.SetBgColor(buffer.ReadInt());
+            sink.BeginPageWithColor(buffer.ReadInt());
             break;
           case OpCode.SetBgRoundedClip:
-            sink.SetBgRoundedClip(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawClippedRect(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.SetBgDropShadow:
-            sink.SetBgDropShadow(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawFrameBorder(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.Line:
-            sink.Line(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawLine(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.Polygon:
             {
@@ -2233,7 +2232,7 @@ namespace ChartDirector.Internal
               int fillColor = buffer.ReadInt();
               double[] xs = buffer.ReadDoubles();
               double[] ys = buffer.ReadDoubles();
-              sink.Polygon(xs, ys, borderColor, fillColor);
+              sink.DrawPolygonMask(xs, ys, borderColor, fillColor);
               break;
             }
           case OpCode.ExactPolygon:
@@ -2241,7 +2240,7 @@ namespace ChartDirector.Internal
               int fillColor = buffer.ReadInt();
               double[] xs = buffer.ReadDoubles();
               double[] ys = buffer.ReadDoubles();
-              sink.Polygon(xs, ys, Transparent, fillColor);
+              sink.DrawPolygonMask(xs, ys, Transparent, fillColor);
               break;
             }
           case OpCode.RoundedRect:
@@ -2253,14 +2252,14 @@ namespace ChartDirector.Internal
               int radius = buffer.ReadInt();
               int edgeColor = buffer.ReadInt();
               int fillColor = buffer.ReadInt();
-              sink.RoundedRect(x1, y1, x2, y2, radius, radius, radius, radius, edgeColor, edgeColor, edgeColor, edgeColor, fillColor);
+              sink.DrawBorderedRect(x1, y1, x2, y2, radius, radius, radius, radius, edgeColor, edgeColor, edgeColor, edgeColor, fillColor);
               break;
             }
           case OpCode.MultiRoundedRect:
-            sink.RoundedRect(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawBorderedRect(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.GouraudShadedTriangle:
-            sink.GouraudShadedTriangle(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt());
+            sink.DrawTriangleShading(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt());
             break;
           case OpCode.BeginSuperPixelMode:
             {
@@ -2268,7 +2267,7 @@ namespace ChartDirector.Internal
               int[] pixels = ExtractSuperPixels(sink.GetWidth(), sink.GetHeight(), out x, out y, out width, out height);
               if (pixels != null)
               {
-                sink.MergeBitMap(pixels, width, x, y);
+                sink.DrawPixelImage(pixels, width, x, y);
               }
               checkExtra = false;
               break;
@@ -2277,10 +2276,10 @@ namespace ChartDirector.Internal
           case OpCode.InitDynamicLayer:
             break;
           case OpCode.AdjustBrightness:
-            sink.SetBrightnessColor(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble());
+            sink.AddAlphaBrush(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble());
             break;
           case OpCode.DashLineColor:
-            sink.SetDashLineColor(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.AddPenBrush(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.LinearGradientColor:
           case OpCode.RelativeLinearGradientColor:
@@ -2295,7 +2294,7 @@ namespace ChartDirector.Internal
               double y2 = buffer.ReadDouble() * scaleY;
               bool periodic = buffer.ReadBool();
               int[] colors = buffer.ReadInts();
-              sink.SetLinearGradient(index, x1, y1, x2, y2, colors, periodic);
+              sink.AddAxialBrush(index, x1, y1, x2, y2, colors, periodic);
               break;
             }
           case OpCode.RadialGradientColor:
@@ -2307,15 +2306,15 @@ namespace ChartDirector.Internal
               int radiusY = buffer.ReadInt();
               bool periodic = buffer.ReadBool();
               int[] colors = buffer.ReadInts();
-              sink.SetRadialGradient(index, cx, cy, radiusX, radiusY, colors, periodic);
+              sink.AddRadialBrush(index, cx, cy, radiusX, radiusY, colors, periodic);
               break;
             }
           case OpCode.AngleGradientColor:
-            sink.SetAngleGradient(buffer.ReadInt(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInts());
+            sink.AddAngleGradientBrush(buffer.ReadInt(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInts());
             break;
           case OpCode.TransformedColor:
           case OpCode.PreciseTransformColor:
-            sink.SetTransformColor(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble());
+            sink.AddTransformBrush(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble());
             break;
           case OpCode.PatternColor:
             {
@@ -2325,7 +2324,7 @@ namespace ChartDirector.Internal
               int width = buffer.ReadInt();
               int height = buffer.ReadInt();
               int[] pixels = buffer.ReadInts();
-              sink.SetPatternColor(index, pixels, width, height, offsetX, offsetY);
+              sink.AddTilingBrush(index, pixels, width, height, offsetX, offsetY);
               break;
             }
           case OpCode.PatternColor2:
@@ -2334,7 +2333,7 @@ namespace ChartDirector.Internal
               int offsetX = buffer.ReadInt();
               int offsetY = buffer.ReadInt();
               string imageFile = buffer.ReadString();
-              sink.SetPatternColor2(index, imageFile, offsetX, offsetY);
+              sink.AddTextBrush(index, imageFile, offsetX, offsetY);
               break;
             }
           case OpCode.LightingColor:
@@ -2347,7 +2346,7 @@ namespace ChartDirector.Internal
               double d = buffer.ReadDouble();
               bool glossy = buffer.ReadBool();
               int[] colors = buffer.ReadInts();
-              sink.SetLightingColor(index, colors, baseColor, a, b, c, d, glossy);
+              sink.AddRotatedMultiStopBrush(index, colors, baseColor, a, b, c, d, glossy);
               break;
             }
           case OpCode.LinearLightingColor:
@@ -2364,7 +2363,7 @@ namespace ChartDirector.Internal
               double y2 = buffer.ReadDouble() * scaleY;
               bool glossy = buffer.ReadBool();
               int[] colors = buffer.ReadInts();
-              sink.SetLinearLightingColor(index, colors, baseColor, x1, y1, x2, y2, glossy);
+              sink.AddMultiStopLinearBrush(index, colors, baseColor, x1, y1, x2, y2, glossy);
               break;
             }
           case OpCode.RadialLightingColor:
@@ -2376,18 +2375,18 @@ namespace ChartDirector.Internal
               int radius = buffer.ReadInt();
               int depth = buffer.ReadInt();
               int[] colors = buffer.ReadInts();
-              sink.SetRadialLightingColor(index, colors, baseColor, cx, cy, radius, depth);
+              sink.AddMultiStopRadialBrush(index, colors, baseColor, cx, cy, radius, depth);
               break;
             }
           case OpCode.BrushedTextureColor:
-            sink.SetBrushedTextureColor(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.AddColorFillBrush(buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.MultiLayerColor:
             buffer.ReadInt();
             buffer.ReadInts();
             break;
           case OpCode.ZoneColor:
-            sink.SetZoneColor(buffer.ReadInt(), buffer.ReadBool(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.AddClipBrush(buffer.ReadInt(), buffer.ReadBool(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.RectColor:
             buffer.ReadInt();
@@ -2404,21 +2403,21 @@ namespace ChartDirector.Internal
               double[] coords = buffer.ReadDoubles();
               if (coords[0] == coords[2] && coords[1] == coords[3])
               {
-                sink.FlushPolyline();
+                sink.ResetState();
               }
               else
               {
-                sink.AddPolylinePoint(coords[0], coords[1], coords[2], coords[3], width);
+                sink.NoOpPath(coords[0], coords[1], coords[2], coords[3], width);
               }
               for (int i = 4; i < coords.Length; i += 2)
               {
-                sink.AddPolylineSegment(coords[i - 2], coords[i - 1], coords[i], coords[i + 1], color, width);
+                sink.AddPolylinePoint(coords[i - 2], coords[i - 1], coords[i], coords[i + 1], color, width);
               }
               break;
             }
           case OpCode.Text:
             {
-              List<TextLayout> items = (List<TextLayout>)resources[buffer.ReadInt()];
+              List<TextRun> items = (List<TextRun>)resources[buffer.ReadInt()];
               int start = buffer.ReadInt();
               int end = buffer.ReadInt();
               int x = buffer.ReadInt();
@@ -2426,7 +2425,7 @@ namespace ChartDirector.Internal
               int color = buffer.ReadInt();
               if (items != null)
               {
-                sink.DrawText(items, start, end, x, y, color);
+                sink.DrawTextRuns(items, start, end, x, y, color);
               }
               break;
             }
@@ -2453,16 +2452,16 @@ namespace ChartDirector.Internal
                   {
                     if (x == lastX && y == lastY)
                     {
-                      sink.FlushPolyline();
+                      sink.ResetState();
                     }
                     else
                     {
-                      sink.AddPolylinePoint(lastX, lastY, x, y, width);
+                      sink.NoOpPath(lastX, lastY, x, y, width);
                     }
                   }
                   else if (pointCount > 2)
                   {
-                    sink.AddPolylineSegment(lastX, lastY, x, y, color, width);
+                    sink.AddPolylinePoint(lastX, lastY, x, y, color, width);
                   }
                   lastX = x;
                   lastY = y;
@@ -2472,7 +2471,7 @@ namespace ChartDirector.Internal
             }
           case OpCode.Shape:
             {
-              sink.path.Reset();
+              sink.pathBuilder.Reset();
               int color = buffer.ReadInt();
               bool flag1 = buffer.ReadBool();
               bool flag2 = buffer.ReadBool();
@@ -2482,20 +2481,20 @@ namespace ChartDirector.Internal
                 switch (segment)
                 {
                   case PathBuilder.PathSegmentType.LineSegment:
-                    sink.path.AddLine(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadBool());
+                    sink.pathBuilder.AddLine(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadBool());
                     break;
                   case PathBuilder.PathSegmentType.ArcSegment:
-                    sink.path.AddArc(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt());
+                    sink.pathBuilder.AddArc(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt());
                     break;
                   case PathBuilder.PathSegmentType.CurveSegment:
-                    sink.path.AddCurve(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadBool());
+                    sink.pathBuilder.AddArc(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt(), buffer.ReadBool());
                     break;
                   default:
-                    sink.AddComment(SkipRemaining("Unknown path type", (int)segment, buffer));
+                    sink.WriteComment(SkipRemaining("Unknown path type", (int)segment, buffer));
                     break;
                 }
               }
-              sink.path.Flush(sink, color, flag1, flag2);
+              sink.pathBuilder.PaintPath(sink, color, flag1, flag2);
               break;
             }
           case OpCode.DefineSymbol:
@@ -2505,24 +2504,24 @@ namespace ChartDirector.Internal
               break;
             }
           case OpCode.MergeWithScaling:
-            sink.MergeWithScaling(symbols[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawImageRef(symbols[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.MergeWithRotation:
-            sink.MergeWithRotation(symbols[buffer.ReadInt()], buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble());
+            sink.DrawRotatedImage(symbols[buffer.ReadInt()], buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble());
             break;
           case OpCode.MergeBitMap:
-            sink.MergeBitMap((int[])resources[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawPixelImage((int[])resources[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           case OpCode.LoadStream:
-            sink.LoadStream((byte[])resources[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
+            sink.DrawEncodedImage((byte[])resources[buffer.ReadInt()], buffer.ReadInt(), buffer.ReadInt(), buffer.ReadInt());
             break;
           default:
-            sink.AddComment(SkipRemaining("Unknown OpCode", (int)op, buffer));
+            sink.WriteComment(SkipRemaining("Unknown OpCode", (int)op, buffer));
             break;
         }
         if (checkExtra && buffer.BytesRemaining() > 0)
         {
-          sink.AddComment(SkipRemaining("Extra bytes following OpCode", (int)op, buffer));
+          sink.WriteComment(SkipRemaining("Extra bytes following OpCode", (int)op, buffer));
         }
         buffer.SkipRecord();
       }
@@ -2650,13 +2649,13 @@ namespace ChartDirector.Internal
             break;
           case OpCode.Text:
             {
-              List<TextLayout> items = resources[buffer.ReadInt()] as List<TextLayout>;
+              List<TextRun> items = resources[buffer.ReadInt()] as List<TextRun>;
               int start = buffer.ReadInt();
               int end = buffer.ReadInt();
               StringBuilder text = new StringBuilder();
               for (int i = start; i < end; i++)
               {
-                text.Append(items[i].Text);
+                text.Append(items[i].text);
               }
               WriteString(writer, text.ToString());
               writer.Write(", ");
@@ -2937,7 +2936,7 @@ namespace ChartDirector.Internal
     /// <summary>
     /// Draws text. Colors of the text items are resolved before recording.
     /// </summary>
-    internal void DrawText(List<TextLayout> items, int start, int end, int x, int y, int color)
+    internal void DrawText(List<TextRun> items, int start, int end, int x, int y, int color)
     {
       if (start >= end || items == null)
       {
@@ -2947,16 +2946,16 @@ namespace ChartDirector.Internal
       int resolved = color = ResolveColor(color);
       for (int i = start; i < end; i++)
       {
-        if (items[i].OffsetX != -1)
+        if (items[i].color != -1)
         {
-          if (items[i].OffsetX == lastColor)
+          if (items[i].color == lastColor)
           {
-            items[i].OffsetX = resolved;
+            items[i].color = resolved;
           }
           else
           {
-            lastColor = items[i].OffsetX;
-            resolved = items[i].OffsetX = ResolveColor(lastColor);
+            lastColor = items[i].color;
+            resolved = items[i].color = ResolveColor(lastColor);
           }
         }
       }
@@ -3791,21 +3790,21 @@ namespace ChartDirector.Internal
 
     internal class DefineSymbolCollector
     {
-      private CommandExporter exporter = new CommandExporter(null, null);
+      private PdfWriter exporter = new PdfWriter(null, null);
       private List<int> symbolIds = new List<int>();
 
       internal void Collect(CommandRecorder recorder)
       {
-        CommandExporter result = recorder.ExportTo(exporter);
+        PdfWriter result = recorder.ExportTo(exporter);
         if (result != null)
         {
-          symbolIds.Add(result.GetSymbolId());
+          symbolIds.Add(result.WriteCatalogPages());
         }
       }
 
       internal void Write(Stream output)
       {
-        exporter.Write(output, symbolIds.ToArray());
+        exporter.WriteDocument(output, symbolIds.ToArray());
       }
     }
 

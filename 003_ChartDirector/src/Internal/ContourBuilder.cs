@@ -185,17 +185,17 @@ namespace ChartDirector.Internal
                 // Draw the line
                 if ((count > 2) && xCoor[0] == xCoor[count - 1] && yCoor[0] == yCoor[count - 1]) {
                     // Closed line - join the two ends
-                    d.a(xCoor[count - 2], yCoor[count - 2], xCoor[0], yCoor[0], lineStyle);
+                    d.DrawRawLine(xCoor[count - 2], yCoor[count - 2], xCoor[0], yCoor[0], lineStyle);
                 } else {
                     // Open line
-                    d.n();
+                    d.FinishDrawing();
                 }
                 // A closed chain, one with more than two points whose first and last points are
-                // equal after simplification, gets an extra d.a call with the point before the
-                // last and the first point; an open one calls d.n() instead. Each consecutive pair
-                // is then passed to d.a with the line color and style.
+                // equal after simplification, gets an extra d.DrawRawLine call with the point before
+                // the last and the first point; an open one calls d.FinishDrawing() instead. Each
+                // consecutive pair is then passed to d.DrawLineColored with the line color and style.
                 for (int i = 1; i < count; ++i)
-                    d.a(xCoor[i - 1], yCoor[i - 1], xCoor[i], yCoor[i], lineColor, lineStyle);
+                    d.DrawLineColored(xCoor[i - 1], yCoor[i - 1], xCoor[i], yCoor[i], lineColor, lineStyle);
             }
         }
 

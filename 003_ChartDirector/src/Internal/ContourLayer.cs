@@ -752,9 +752,9 @@ namespace ChartDirector.Internal {
                     path.SetRange(0, last - 1);
 
                     if (alreadyClosed)
-                        d.a(inX[last - 2], inY[last - 2], inX[0], inY[0], lineStyle);
+                        d.DrawRawLine(inX[last - 2], inY[last - 2], inX[0], inY[0], lineStyle);
                     else
-                        d.n();
+                        d.FinishDrawing();
 
                     //
                     // Draw the line between the labels.
@@ -777,18 +777,18 @@ namespace ChartDirector.Internal {
                         // 1.4 to point 2, point 2 to point 3, and point 3 to 3.5.
                         if (ceil2 > floor2)
                         {
-                            d.a(path.XAt(proc), path.YAt(proc), path.XAt(gapStart), path.YAt(gapStart), lineColor, lineStyle);
+                            d.DrawLineColored(path.XAt(proc), path.YAt(proc), path.XAt(gapStart), path.YAt(gapStart), lineColor, lineStyle);
                         }
                         else
                         {
                             if (ceil2 != proc)
-                                d.a(path.XAt(proc), path.YAt(proc), inX[ceil2], inY[ceil2], lineColor, lineStyle);
+                                d.DrawLineColored(path.XAt(proc), path.YAt(proc), inX[ceil2], inY[ceil2], lineColor, lineStyle);
 
                             for (int l = ceil2; l < floor2; ++l)
-                                d.a(inX[l], inY[l], inX[l + 1], inY[l + 1], lineColor, lineStyle);
+                                d.DrawLineColored(inX[l], inY[l], inX[l + 1], inY[l + 1], lineColor, lineStyle);
 
                             if (floor2 != gapStart)
-                                d.a(inX[floor2], inY[floor2], path.XAt(gapStart), path.YAt(gapStart), lineColor, lineStyle);
+                                d.DrawLineColored(inX[floor2], inY[floor2], path.XAt(gapStart), path.YAt(gapStart), lineColor, lineStyle);
                         }
 
                         proc = box.EndParam;
@@ -804,7 +804,7 @@ namespace ChartDirector.Internal {
                     int border = 5;
                     // The label is drawn once into an image with a 5 pixel border on every side,
                     // and that image is pasted at each label position of this chain.
-                    DrawArea labelImage = d.g(label.getWidth() + border * 2,
+                    DrawArea labelImage = d.CreateDynamicLayer(label.getWidth() + border * 2,
                         label.getHeight() + border * 2);
 
                     label.setOrigin(border, border, Chart.TopLeft);
@@ -1291,7 +1291,7 @@ namespace ChartDirector.Internal {
                     CenterX -= sinAngle;
                 }
 
-                d.a(labelImage, CenterX, CenterY, angle);
+                d.MergeCanvas(labelImage, CenterX, CenterY, angle);
             }
         }
     }

@@ -125,14 +125,14 @@ namespace ChartDirector.Internal
 							this.height++;
 						}
 					}
-					this.symbolImage = area.g(this.width, this.height);
+					this.symbolImage = area.CreateDynamicLayer(this.width, this.height);
 					return;
 				}
 				// An image symbol starts as a 1 by 1 area that load fills; an empty or null path
 				// leaves symbolImage null, and Draw then draws nothing.
 				if (this.imagePath != null && this.imagePath.Length > 0)
 				{
-					this.symbolImage = area.g(1, 1);
+					this.symbolImage = area.CreateDynamicLayer(1, 1);
 					this.symbolImage.load(this.imagePath);
 				}
 			}
@@ -188,9 +188,9 @@ namespace ChartDirector.Internal
 				if (this.shape != 0)
 				{
 					// The cached image is copied unscaled only when the requested size equals the
-					// cached size and both target.g checks are false; otherwise the shape is
+					// cached size and both target.IsDynamicColor checks are false; otherwise the shape is
 					// redrawn with x and y as its centre.
-					if (width == this.width && height == this.height && !target.g(this.fillColor) && (this.edgeColor == -65529 || !target.g(this.edgeColor)))
+					if (width == this.width && height == this.height && !target.IsDynamicColor(this.fillColor) && (this.edgeColor == -65529 || !target.IsDynamicColor(this.edgeColor)))
 					{
 						this.symbolImage.clone(target, x, y, 5);
 					}
@@ -204,13 +204,13 @@ namespace ChartDirector.Internal
 
 		/// <summary>
 		/// Saves the color that getARGBColor(-65529) returns and restores it after drawing, because
-		/// the sphere branches of DrawShape overwrite that slot with area.e.
+		/// the sphere branches of DrawShape overwrite that slot with area.SetPaletteColor.
 		/// </summary>
 		private void RenderWithSavedColor(DrawArea area, int x, int y, int width, int height)
 		{
 			int savedColor = area.getARGBColor(-65529);
 			this.DrawShape(area, x, y, width, height);
-			area.e(savedColor, -65529);
+			area.SetPaletteColor(savedColor, -65529);
 		}
 
 		private void DrawShape(DrawArea area, int x, int y, int width, int height)
@@ -238,9 +238,9 @@ namespace ChartDirector.Internal
 			{
 				int halfW = width / 2;
 				int halfH = height / 2;
-				// Both area.a results are used as colors; the second is built from the first,
+				// Both area.DrawPatchFill results are used as colors; the second is built from the first,
 				// centred halfH / 2 lower, and serves as both outline and fill of the ellipse.
-				int sphereColor = area.a(new int[]
+				int sphereColor = area.DrawPatchFill(new int[]
 				{
 					0,
 					1024,
@@ -249,14 +249,14 @@ namespace ChartDirector.Internal
 					256,
 					640
 				}, fill, x + halfW, y + halfH, halfW, halfH);
-				int shadeColor = area.a(new int[]
+				int shadeColor = area.DrawPatchFill(new int[]
 				{
 					0,
 					1024,
 					256,
 					512
 				}, sphereColor, x + halfW, y + halfH + halfH / 2, halfW * 4 / 5, halfH * 3 / 4);
-				area.e(shadeColor, -65529);
+				area.SetPaletteColor(shadeColor, -65529);
 				area.circle(x + halfW, y + halfH, halfW, halfH, shadeColor, shadeColor);
 				int glareX = x + halfW;
 				int glareY = y + halfH * 6 / 10;
@@ -278,14 +278,14 @@ namespace ChartDirector.Internal
 				}
 				// The glare alpha is shifted into the top byte of the gradient's start color.
 				int glareColor = area.linearGradientColor(0, glareY - glareRadiusY, 0, glareY + glareRadiusY / 2, (glareAlpha << 24) | 16777215, -16777216);
-				area.a(glareX, glareY, glareRadiusX, glareRadiusY, 0, 0, glareColor, glareColor, 1, glareColor, true);
+				area.DrawThickEllipse(glareX, glareY, glareRadiusX, glareRadiusY, 0, 0, glareColor, glareColor, 1, glareColor, true);
 				return;
 			}
 			else if (this.shape == 17)
 			{
 				int halfW = width / 2;
 				int halfH = height / 2;
-				int sphereColor = area.a(new int[]
+				int sphereColor = area.DrawPatchFill(new int[]
 				{
 					0,
 					1024,
@@ -296,14 +296,14 @@ namespace ChartDirector.Internal
 				}, fill, x + halfW, y + halfH, halfW, halfH);
 				// Same as shape 15 without the glare; the second color is centred halfH / 2 below
 				// the top, on the full radii.
-				int shadeColor = area.a(new int[]
+				int shadeColor = area.DrawPatchFill(new int[]
 				{
 					0,
 					4096,
 					256,
 					512
 				}, sphereColor, x + halfW, y + halfH / 2, halfW, halfH);
-				area.e(shadeColor, -65529);
+				area.SetPaletteColor(shadeColor, -65529);
 				area.circle(x + halfW, y + halfH, halfW, halfH, shadeColor, shadeColor);
 				return;
 			}
@@ -311,7 +311,7 @@ namespace ChartDirector.Internal
 			{
 				int halfW = width / 2;
 				int halfH = height / 2;
-				int sphereColor = area.a(new int[]
+				int sphereColor = area.DrawPatchFill(new int[]
 				{
 					0,
 					1024,
@@ -337,7 +337,7 @@ namespace ChartDirector.Internal
 					256,
 					1280
 				}, sphereColor, 0, y, 0, y + 2 * halfH);
-				area.e(lightingColor, -65529);
+				area.SetPaletteColor(lightingColor, -65529);
 				area.circle(x + halfW, y + halfH, halfW, halfH, lightingColor, lightingColor);
 				int glareX = x + halfW;
 				int glareY = y + halfH * 6 / 10;
@@ -354,7 +354,7 @@ namespace ChartDirector.Internal
 					glareAlpha = 255 - ((255 - glareAlpha) * (255 - fillAlpha) / 255);
 				}
 				int glareColor = area.linearGradientColor(0, glareY - glareRadiusY, 0, glareY + glareRadiusY / 2, (glareAlpha << 24) | 16777215, -16777216);
-				area.a(glareX, glareY, glareRadiusX, glareRadiusY, 0, 0, glareColor, glareColor, 1, glareColor, true);
+				area.DrawThickEllipse(glareX, glareY, glareRadiusX, glareRadiusY, 0, 0, glareColor, glareColor, 1, glareColor, true);
 				return;
 			}
 			else if (this.shape == 1)
@@ -390,12 +390,12 @@ namespace ChartDirector.Internal
 				{
 					int halfW = width / 2;
 					int halfH = height / 2;
-					area.a(x + halfW, y + halfH, halfW, halfH, 0, 0, edge, edge, lineWidth, fill, false, true);
+					area.DrawThickEllipse(x + halfW, y + halfH, halfW, halfH, 0, 0, edge, edge, lineWidth, fill, false, true);
 					return;
 				}
 				// Polygon units are scaled so 1000 spans width - 1 pixels, anchored at the middle
 				// of the bottom row: width 11 gives the anchor x + 5 and an x scale of 0.01.
-				area.a(this.polygon, x + (width - 1) / 2.0, (double)(y + height - 1), 0.0, (double)(width - 1) / 1000.0, (double)(height - 1) / 1000.0, edge, fill);
+				area.DrawPolyShape(this.polygon, x + (width - 1) / 2.0, (double)(y + height - 1), 0.0, (double)(width - 1) / 1000.0, (double)(height - 1) / 1000.0, edge, fill);
 				return;
 			}
 		}

@@ -28,10 +28,10 @@ internal class ImageTextElement : TTFText {
         // the end applies.
         if (!ChartMath.yq(source)) {
             bool handled = false;
-            // The '@' prefix counts as a symbol reference only when DrawArea.d gives an empty
-            // result. A source that resolves through DrawArea.d is handled as a resource even if
+            // The '@' prefix counts as a symbol reference only when DrawArea.GetResourceKey gives an empty
+            // result. A source that resolves through DrawArea.GetResourceKey is handled as a resource even if
             // it starts with '@'.
-            if ((source.Length > 2) && (source[0] == '@') && string.IsNullOrEmpty(DrawArea.d(source))) {
+            if ((source.Length > 2) && (source[0] == '@') && string.IsNullOrEmpty(DrawArea.GetResourceKey(source))) {
                 if (source[1] == '@') {
                     // @@n references a registered shape. Use that shape.
                     shape = area.getRegisteredShape((int)ChartMath.f(source.Substring(2)));
@@ -183,7 +183,7 @@ internal class ImageTextElement : TTFText {
                 DrawArea resource;
                 // Only a DrawArea result is accepted; any other kind of resource gives null and
                 // moves on to the cache and file path.
-                image = (resource = area.getResource(DrawArea.d(source), false) as DrawArea);
+                image = (resource = area.getResource(DrawArea.GetResourceKey(source), false) as DrawArea);
                 if (resource == null) {
                     // It is not a registered drawarea object.
                     string cacheKey = null;
@@ -192,12 +192,12 @@ internal class ImageTextElement : TTFText {
                     // natural size is cached separately, as "pic.png:20,20" and "pic.png:-1,-1".
                     if (source[0] != '*') {
                         // This is a real file name, which may have been loaded before
-                        image = area.k(cacheKey = source + ":" + width + "," + height);
+                        image = area.FindNamedArea(cacheKey = source + ":" + width + "," + height);
                     }
 
                     if (image == null) {
                         // The image is not cached, need to load it.
-                        image = area.g(1, 1);
+                        image = area.CreateDynamicLayer(1, 1);
                         // The picture is loaded into a 1 by 1 area, which the load is expected to
                         // replace with the picture's own size.
                         image.load(source);
@@ -223,7 +223,7 @@ internal class ImageTextElement : TTFText {
                         if (cacheKey != null) {
                             // The cache stores the resized picture under the key built from the
                             // requested, not the final, size.
-                            area.a(cacheKey, image);
+                            area.RegisterNamedArea(cacheKey, image);
                         }
                     }
                 }
@@ -233,18 +233,18 @@ internal class ImageTextElement : TTFText {
         // If nothing was created, we just allocate a blank image of the requested size.
         if ((image == null) && (shape == null)) {
             // Math.Max keeps the blank area at least 1 by 1 when a dimension is -1 or 0.
-            image = area.g(Math.Max(1, width), Math.Max(1, height));
+            image = area.CreateDynamicLayer(Math.Max(1, width), Math.Max(1, height));
         }
     }
     public override int getWidth() {
         if (shape != null) {
-            return shape.g();
+            return shape.GetWidth();
         }
         return image.getWidth();
     }
     public override int getHeight() {
         if (shape != null) {
-            return shape.h();
+            return shape.GetHeight();
         }
         return image.getHeight();
     }
@@ -266,9 +266,9 @@ internal class ImageTextElement : TTFText {
     }
     internal override void drawOn(DrawArea d, int x, int y, int color, int alignment) {
         if (shape != null) {
-            // A shape layer is shifted by offsets that DrawArea.d and DrawArea.c derive from the
+            // A shape layer is shifted by offsets that DrawArea.AlignOffsetX and AlignOffsetY derive from the
             // size and alignment, whereas for an image the alignment is passed on to merge.
-            shape.n(d, x - DrawArea.d(getWidth(), alignment), y - DrawArea.c(getHeight(), alignment));
+            shape.Render(d, x - DrawArea.AlignOffsetX(getWidth(), alignment), y - DrawArea.AlignOffsetY(getHeight(), alignment));
         }
         else {
             d.merge(image, x, y, alignment, 0);

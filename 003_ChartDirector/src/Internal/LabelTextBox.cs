@@ -1,5 +1,5 @@
 /*
- * Picks a label's wrapping width. It uses ox when positive, then oe unless it is -2147483647, then
+ * Picks a label's wrapping width. It uses pf when positive, then om unless it is -2147483647, then
  * HorizontalMaxWidth or VerticalMaxWidth by text angle when that field is positive, and otherwise
  * the default box's width.
  */
@@ -15,13 +15,13 @@ namespace ChartDirector.Internal
 
         internal override int getMaxWidth()
         {
-            if ((ox != -2147483647) && (ox > 0))
+            if ((pf != -2147483647) && (pf > 0))
             {
-                return ox;
+                return pf;
             }
-            if (oe != -2147483647)
+            if (om != -2147483647)
             {
-                return oe;
+                return om;
             }
             double angle = ArrayUtil.c(getTextAngle(), 180d);
             // After ArrayUtil.c with 180, an angle of 15 or less or 165 or more counts as

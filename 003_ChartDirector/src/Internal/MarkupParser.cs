@@ -236,11 +236,11 @@ internal class MarkupParser {
             } else if ("img" == key) {
                 // <*img=xx*> - sets inline iamge
                 ImageSource = value;
-                // A value starting with a single '@' for which DrawArea.d gives an empty result is
+                // A value starting with a single '@' for which DrawArea.GetResourceKey gives an empty result is
                 // treated as a symbol with arguments. If its '(' has no ')' after it, the text the
                 // parser reads up to ')' is appended after a comma and the bracket is closed. For
                 // example, "@arrow(90" with "1" read back becomes "@arrow(90,1)".
-                if (ImageSource.Length > 2 && ImageSource[0] == '@' && ImageSource[1] != '@' && string.IsNullOrEmpty(DrawArea.d(ImageSource))) {
+                if (ImageSource.Length > 2 && ImageSource[0] == '@' && ImageSource[1] != '@' && string.IsNullOrEmpty(DrawArea.GetResourceKey(ImageSource))) {
                     //check if unclosed bracket
                     int bracket = ImageSource.IndexOf('(');
                     if (bracket > 0 && ImageSource.IndexOf(')', bracket) <= bracket) {

@@ -20,7 +20,7 @@ namespace ChartDirector.Internal
         private const int ShadingMaskBrushCode = -65537;
 
         private long sequenceNo;
-        private DrawOpRecorder recorder;
+        private CommandRecorder recorder;
         private PdfWriter parent;
         private bool isSealed;
         private bool preciseText;
@@ -54,13 +54,13 @@ namespace ChartDirector.Internal
         private List<PdfBrush> brushes = new List<PdfBrush>();
         private List<double> polylinePoints = new List<double>();
 
-        internal PdfWriter(DrawOpRecorder recorder, PdfWriter parent)
+        internal PdfWriter(CommandRecorder recorder, PdfWriter parent)
         {
             sequenceNo = ChartMath.a();
             this.recorder = recorder;
             this.parent = parent;
             isSealed = false;
-            preciseText = recorder == null || !(recorder.GetStyleNumber("precisetext", 1d) == 0d);
+            preciseText = recorder == null || !(recorder.GetNumericSetting("precisetext", 1d) == 0d);
             imageWidth = 1;
             imageHeight = 1;
             clipActive = false;
@@ -303,7 +303,7 @@ namespace ChartDirector.Internal
 
             int height = pixels.Length / width;
             PdfTextBuilder scaler = new PdfTextBuilder();
-            scaler.Clear().AppendToken("").AppendRounded(ToPdfX(x)).AppendRounded(ToPdfY(y + height)).AppendToken("cm")
+            scaler.Clear().AppendToken("q 1 0 0 1").AppendRounded(ToPdfX(x)).AppendRounded(ToPdfY(y + height)).AppendToken("cm")
                 .AppendNumber(ToPdfWidth(width)).AppendToken("0 0").AppendNumber(ToPdfHeight(height)).AppendToken("0 0 cm")
                 .AppendToken("/X" + objId.ToString()).AppendToken("Do Q");
             AddContent(scaler.ToString());
@@ -551,13 +551,13 @@ namespace ChartDirector.Internal
             if (recorder == null)
                 return -1;
 
-            double width = recorder.GetPositiveStyleNumber("width", imageWidth);
-            double height = recorder.GetPositiveStyleNumber("height", imageHeight);
-            double pageWidth = recorder.GetPositiveStyleNumber("pagewidth", width);
-            double pageHeight = recorder.GetPositiveStyleNumber("pageheight", height);
-            double leftX = recorder.GetStyleNumber("leftx", (pageWidth - width) / 2d);
-            double topY = recorder.GetStyleNumber("topy", (pageHeight - height) / 2d);
-            double scale = 72d / recorder.GetPositiveStyleNumber("dpi", 96d);
+            double width = recorder.GetPositiveSetting("width", imageWidth);
+            double height = recorder.GetPositiveSetting("height", imageHeight);
+            double pageWidth = recorder.GetPositiveSetting("pagewidth", width);
+            double pageHeight = recorder.GetPositiveSetting("pageheight", height);
+            double leftX = recorder.GetNumericSetting("leftx", (pageWidth - width) / 2d);
+            double topY = recorder.GetNumericSetting("topy", (pageHeight - height) / 2d);
+            double scale = 72d / recorder.GetPositiveSetting("dpi", 96d);
 
             int formId = CreateFormXObject();
             PdfTextBuilder placement = new PdfTextBuilder();
@@ -806,7 +806,7 @@ namespace ChartDirector.Internal
             {
                 TextRun run = runs[i];
                 int color = run.color == -1 ? defaultColor : run.color;
-                if (groupColor != color || run.glyph == null || (object)groupFont != (object)run.glyph.aix || groupLeft != run.marginLeft || groupTop != run.startY + run.marginRight)
+                if (groupColor != color || run.glyph == null || (object)groupFont != (object)run.glyph.Options || groupLeft != run.marginLeft || groupTop != run.startY + run.marginRight)
                 {
                     if (groupColor != -16777216)
                         DrawTextRunGroup(runs, groupStart, i, x, y, groupColor);
@@ -815,7 +815,7 @@ namespace ChartDirector.Internal
                     groupLeft = run.marginLeft;
                     groupTop = run.startY + run.marginRight;
                     groupColor = run.glyph == null ? -16777216 : color;
-                    groupFont = run.glyph == null ? null : run.glyph.aix;
+                    groupFont = run.glyph == null ? null : run.glyph.Options;
                 }
             }
 
@@ -836,7 +836,7 @@ namespace ChartDirector.Internal
                 TextRun run = runs[i];
                 if (run.glyph != null)
                 {
-                    font = run.glyph.aix;
+                    font = run.glyph.Options;
                     break;
                 }
             }
@@ -895,7 +895,7 @@ namespace ChartDirector.Internal
 
                 if (precisePositioning)
                 {
-                    int adjust = (int)ChartMath.g(totalWidth - run.glyph.b * scale);
+                    int adjust = (int)ChartMath.g(totalWidth - run.glyph.TextWidth * scale);
                     if (adjust < -10 || adjust > 10)
                         text.AppendChar('>').AppendInt(adjust).AppendRawChar('<');
                 }
@@ -1055,8 +1055,8 @@ namespace ChartDirector.Internal
             DrawArea area = new DrawArea();
             area.setSize(size, size, -16777216);
             int color = area.angleGradientColor(half, half, startAngle, angleSpan, minRadius, maxRadius, colors);
-            area.a(half, half, inner, inner, half, half, -16777216, color);
-            return AddTilingBrush(code, area.o(), area.getWidth(), area.getHeight(), x - half, y - half);
+            area.DrawRingPlain(half, half, inner, inner, half, half, -16777216, color);
+            return AddTilingBrush(code, area.GetPixelBuffer(), area.getWidth(), area.getHeight(), x - half, y - half);
         }
 
         internal int AddTransformBrush(int code, int brush, double xx, double xy, double tx, double yx, double yy, double ty)
@@ -1078,7 +1078,7 @@ namespace ChartDirector.Internal
         internal int AddTextBrush(int code, string imagePath, int anchorX, int anchorY)
         {
             int width;
-            int[] pixels = recorder.LoadImagePixels(imagePath, out width);
+            int[] pixels = recorder.LoadImage(imagePath, out width);
             if (ChartMath.a(pixels) < width || width <= 0)
             {
                 pixels = new int[] { -16777216 };
@@ -1513,7 +1513,7 @@ namespace ChartDirector.Internal
                         MemoryStream output = new MemoryStream((data.Length + 1) * 105 / 100);
                         DeflateWriter deflater = new DeflateWriter(output);
                         deflater.Write(data, 0, data.Length);
-                        deflater.bl();
+                        deflater.Finish();
                         byte[] result = output.ToArray();
                         this.compressed = result.Length < data.Length;
                         if (this.compressed)
@@ -1542,7 +1542,7 @@ namespace ChartDirector.Internal
                 {
                     output.WriteText("stream\n");
                     output.WriteBytes(data);
-                    output.WriteText("");
+                    output.WriteText("\nendstream\n");
                 }
             }
 
@@ -3355,7 +3355,7 @@ namespace ChartDirector.Internal
                 this.anchorY = anchorY;
 
                 dict.Clear().AppendChar('q').AppendRounded(owner.ToPdfWidth(width)).AppendToken("0 0").AppendRounded(owner.ToPdfHeight(height))
-                    .AppendNumber(-owner.ToPdfX(0d)).AppendNumber(-owner.ToPdfY(0d)).AppendToken("");
+                    .AppendNumber(-owner.ToPdfX(0d)).AppendNumber(-owner.ToPdfY(0d)).AppendToken("cm /X0 Do Q");
                 content = Encoding.UTF8.GetBytes(dict.ToString());
             }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Hashing;
 
 namespace ChartDirector.Internal {
     //
@@ -120,7 +121,7 @@ namespace ChartDirector.Internal {
 
         private int ReadChunkLength()// start a new crc value and read a 4 byte int in Motorola format
         {
-            crc.bh();
+            crc.Reset();
             int length = ReadRawInt();
             if (length < 0)
                 throw new System.IO.IOException("Invalid PNG format - invalid chunk length");
@@ -133,7 +134,7 @@ namespace ChartDirector.Internal {
 
             if (input.Read(buffer, 0, length) != length)
                 throw new System.IO.IOException("Unexpected EOF");
-            crc.bk(buffer, 0, length);
+            crc.Append(new ReadOnlySpan<byte>(buffer, 0, length));
         }
 
         private int ReadByte()// read a byte
@@ -162,7 +163,7 @@ namespace ChartDirector.Internal {
 
         private void FinishChunk(int length) { //skip the rest of the chunk and check the CRC
             Skip(length);
-            if ((int)crc.bg() != ReadRawInt())
+            if ((int)crc.GetCurrentHashAsUInt32() != ReadRawInt())
                 throw new System.IO.IOException("Invalid PNG format - CRC error");
         }
 
@@ -261,40 +262,72 @@ namespace ChartDirector.Internal {
         private class IdatReader {
             internal PngDecoder decoder;
             private int remaining;
-            private Inflater inflater;
+            private DeflateReader inflater;
             internal IdatReader(PngDecoder owner, int length) {
                 decoder = owner;
-                inflater = new Inflater();
                 remaining = length;
+                inflater = new DeflateReader(new ChunkStream(this));
             }
 
             internal void Write(byte[] data, int offset, int count) {
                 try {
                     while (count > 0) {
-                        int n = inflater.c(data, offset, count);
-                        if (n <= 0) {
-                            while (remaining == 0) { // read next IDAT chunk if necessary
-                                decoder.FinishChunk(0);
-                                remaining = decoder.ReadChunkLength();
-                                if (decoder.ReadInt() != unchecked((int)0x49444154))
-                                    throw new System.IO.IOException("Invalid PNG format - pixel stream too short");
-                            }
-                            int size = Math.Min(remaining, decoder.buffer.Length);
-                            decoder.ReadData(size);
-                            remaining -= size;
-                            inflater.b(decoder.buffer, 0, size);
-                        } else {
-                            offset += n;
-                            count -= n;
-                        }
+                        int n = inflater.Read(data, offset, count);
+                        if (n <= 0)
+                            throw new System.IO.IOException("Invalid PNG format - pixel stream too short");
+                        offset += n;
+                        count -= n;
                     }
-                } catch (DataFormatException) {
+                } catch (InvalidDataException) {
                     throw new System.IO.IOException("Invalid PNG format - image compression error");
                 }
             }
 
+            private int ReadChunkData(byte[] data, int offset, int count) {
+                while (remaining == 0) { // read next IDAT chunk if necessary
+                    decoder.FinishChunk(0);
+                    remaining = decoder.ReadChunkLength();
+                    if (decoder.ReadInt() != unchecked((int)0x49444154))
+                        throw new System.IO.IOException("Invalid PNG format - pixel stream too short");
+                }
+                int size = Math.Min(Math.Min(remaining, count), decoder.buffer.Length);
+                decoder.ReadData(size);
+                Array.Copy(decoder.buffer, 0, data, offset, size);
+                remaining -= size;
+                return size;
+            }
+
             internal int GetChunkRemaining() {
                 return remaining;
+            }
+
+            //
+            // The compressed data of the IDAT chunks as one stream
+            //
+            private class ChunkStream : Stream {
+                private IdatReader reader;
+                internal ChunkStream(IdatReader owner) {
+                    reader = owner;
+                }
+                public override int Read(byte[] buffer, int offset, int count) {
+                    return reader.ReadChunkData(buffer, offset, count);
+                }
+                public override bool CanRead { get { return true; } }
+                public override bool CanSeek { get { return false; } }
+                public override bool CanWrite { get { return false; } }
+                public override long Length { get { throw new NotSupportedException(); } }
+                public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+                public override void Flush() {
+                }
+                public override long Seek(long offset, SeekOrigin origin) {
+                    throw new NotSupportedException();
+                }
+                public override void SetLength(long value) {
+                    throw new NotSupportedException();
+                }
+                public override void Write(byte[] buffer, int offset, int count) {
+                    throw new NotSupportedException();
+                }
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Hashing;
 
 namespace ChartDirector.Internal {
     //
@@ -513,12 +514,12 @@ namespace ChartDirector.Internal {
 
         private void BeginChunk(int type, int length) { // Write chunk header - len, type
             RawWriteInt(length);
-            crc.bh();
+            crc.Reset();
             PutInt(type);
         }
 
         private void EndChunk() { // Write the computed checksum
-            RawWriteInt((int)(crc.bg()));
+            RawWriteInt((int)(crc.GetCurrentHashAsUInt32()));
         }
 
         private void PutInt(int v) {
@@ -534,13 +535,13 @@ namespace ChartDirector.Internal {
         }
 
         private void PutByte(int v) { // Write a 8 bit int, and accumlate to the checksum computation
-            crc.bi(v);
+            crc.Append(new byte[] { (byte)v });
             RawWriteByte(v);
         }
 
         private void PutBytes(byte[] data, int offset, int length) { // Write several bytes data, and accumlate to the checksum computation
             if (length == 0) return;
-            crc.bk(data, offset, length);
+            crc.Append(new ReadOnlySpan<byte>(data, offset, length));
             RawWrite(data, offset, length);
         }
 
@@ -577,7 +578,8 @@ namespace ChartDirector.Internal {
 
         private class ImageDataWriter {
             internal PngEncoder owner;
-            private Deflater deflater;
+            private DeflateWriter deflater;
+            private MemoryStream compressed = new MemoryStream();
             private byte[] buffer;
             private int count;
             private byte[] single = new byte[1];
@@ -587,20 +589,15 @@ namespace ChartDirector.Internal {
             //
             internal ImageDataWriter(PngEncoder encoder, int bufferSize, int level) {
                 owner = encoder;
-                deflater = new Deflater();
-                deflater.a(level);
+                deflater = new DeflateWriter(compressed, level);
                 buffer = new byte[bufferSize];
                 count = 0;
-
-                // Paletted and low bit depth images use a different compression strategy
-                if ((encoder.colorType == 3) || (encoder.bitDepth < 8)) // palette image
-                    deflater.a(DeflateStrategy.b);
             }
 
             internal void Write(byte[] data) {
                 if (data == null) return;
-                deflater.a(data);
-                while (!deflater.h()) Flush();
+                deflater.Write(data, 0, data.Length);
+                Flush();
             }
 
             internal void WriteByte(int i) {
@@ -609,18 +606,23 @@ namespace ChartDirector.Internal {
             }
 
             internal void Finish() {
-                deflater.f();
-                while (!deflater.g()) Flush();
+                deflater.Finish();
+                Flush();
                 if (count > 0)
                     owner.WriteChunk(unchecked((int)0x49444154), buffer, 0, count);
             }
 
             private void Flush() {
-                count = count + deflater.b(buffer, count, (buffer.Length - count));
-                if (count >= buffer.Length) {
-                    owner.WriteChunk(unchecked((int)0x49444154), buffer);
-                    count = 0;
+                compressed.Position = 0;
+                int n;
+                while ((n = compressed.Read(buffer, count, buffer.Length - count)) > 0) {
+                    count = count + n;
+                    if (count >= buffer.Length) {
+                        owner.WriteChunk(unchecked((int)0x49444154), buffer);
+                        count = 0;
+                    }
                 }
+                compressed.SetLength(0);
             }
         }
     }

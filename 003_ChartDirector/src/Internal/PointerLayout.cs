@@ -356,7 +356,7 @@ namespace ChartDirector.Internal
                 return this.width + 1;
             }
 
-            internal override void Draw(DrawArea d, int x, int y)
+            internal override void Render(DrawArea d, int x, int y)
             {
                 // The stored scales go in as the head's width and length scales, and valueOffset
                 // as the base width.

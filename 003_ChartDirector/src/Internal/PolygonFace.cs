@@ -188,7 +188,7 @@ namespace ChartDirector.Internal
                 // The polygon has a constant color (or a custom shading callback)
                 int fillColor;
                 if (this.Shader != null)
-                    fillColor = this.Shader.ba(scene, d, this);
+                    fillColor = this.Shader.ComputeColor(scene, d, this);
                 else
                 {
                     // The intensity of the polygon is determined by the normal vector
@@ -197,9 +197,9 @@ namespace ChartDirector.Internal
                 }
 
                 // Draw and fill the polygon
-                d.a(xCoords, yCoords, fillColor);
+                d.DrawPolygonColored(xCoords, yCoords, fillColor);
 
-                if (this.Shader != null) this.Shader.bb(d, fillColor);
+                if (this.Shader != null) this.Shader.ReleaseColor(d, fillColor);
                 return;
             }
 
@@ -214,7 +214,7 @@ namespace ChartDirector.Internal
             {
                 double intensity = scene.ComputeShade(this.VertexNormals[i], this.Ambient, this.Diffuse, this.Specular, this.Shininess);
                 if (i >= 2)
-                    d.a(xCoords[0], yCoords[0], firstIntensity, xCoords[i - 1], yCoords[i - 1], prevIntensity, xCoords[i], yCoords[i], intensity, this.BaseColor);
+                    d.DrawCurveRaw(xCoords[0], yCoords[0], firstIntensity, xCoords[i - 1], yCoords[i - 1], prevIntensity, xCoords[i], yCoords[i], intensity, this.BaseColor);
                 prevIntensity = intensity;
                 // Corner 0's intensity is kept because every triangle in the fan uses it.
                 if (i == 0) firstIntensity = intensity;

@@ -289,7 +289,7 @@ namespace ChartDirector.Internal
 
         public abstract void SetFlags(int flags, bool flag1, bool flag2);
 
-        public abstract RenderTarget ApplyStyle(DrawOpRecorder recorder);
+        public abstract RenderTarget ApplyStyle(CommandRecorder recorder);
 
         public abstract void Blit(RenderTarget src, int x, int y, int width, int height, int alpha);
 
@@ -401,9 +401,9 @@ namespace ChartDirector.Internal
 
         internal override void Draw(DrawArea d)
         {
-            // d.e is called with the surface colour and -65529 before any colour is derived from
+            // d.SetPaletteColor is called with the surface colour and -65529 before any colour is derived from
             // it.
-            d.e(colorA, -65529);
+            d.SetPaletteColor(colorA, -65529);
             int col1 = d.halfColor(colorA);
             // If colorB is -65529, both colours become the half colour of colorA; col2 is passed
             // before col1 to d.surface.
@@ -449,7 +449,7 @@ namespace ChartDirector.Internal
 
         internal override void Draw(DrawArea d)
         {
-            d.e(c, -65529);
+            d.SetPaletteColor(c, -65529);
 
             int cHalfLight;
             int cHalfDark;
@@ -486,12 +486,12 @@ namespace ChartDirector.Internal
             // 1 with 270 or cx - rx - 1 with 90, and scaled by (rx + 2) / 128, e.g. rx = 62 gives
             // 0.5.
             if (rightSide)
-                return d.a(lightingSpec, c, 270d, (rx + 2) / 128d, cx + rx + 1, cy);
-            return d.a(lightingSpec, c, 90d, (rx + 2) / 128d, cx - rx - 1, cy);
+                return d.ColorWithLighting(lightingSpec, c, 270d, (rx + 2) / 128d, cx + rx + 1, cy);
+            return d.ColorWithLighting(lightingSpec, c, 90d, (rx + 2) / 128d, cx - rx - 1, cy);
         }
 
         /// <summary>
-        /// Static and read-only, so every cylinder shares this one array; it goes to d.a unchanged
+        /// Static and read-only, so every cylinder shares this one array; it goes to d.ColorWithLighting unchanged
         /// for either side.
         /// </summary>
         private static readonly int[] lightingSpec = new int[] {
@@ -553,7 +553,7 @@ namespace ChartDirector.Internal
 
         internal override void Draw(DrawArea d)
         {
-            d.e(fillColor, -65529);
+            d.SetPaletteColor(fillColor, -65529);
             // Style 2 shades by the arc's own vertical span, 3 by the full height, 4 draws a
             // two-band ring, 5 and 6 use a centre-based specification (6 adds a highlight), 7 and
             // 8 use stops derived from the inner radius; any other value draws a plain fill.
@@ -597,17 +597,17 @@ namespace ChartDirector.Internal
             if (edge4 == -65529)
                 edge4 = fill;
 
-            // For a full circle only edge3, edge4 and the fill reach d.a; edge1 and edge2 are
+            // For a full circle only edge3, edge4 and the fill reach d.DrawThickEllipse; edge1 and edge2 are
             // dropped.
             if (isFullCircle())
             {
-                d.a(cx, cy, rx, ry, irx, iry, edge3, edge4, lineWidth, fill, false);
+                d.DrawThickEllipse(cx, cy, rx, ry, irx, iry, edge3, edge4, lineWidth, fill, false);
                 return;
             }
 
             edge1 = mode == ModeRing ? -16777216 : edge1;
             edge2 = mode == ModeSolid ? -16777216 : edge2;
-            d.a(cx, cy, rx, ry, irx, iry, ChartMath.j(startAngle), ChartMath.j(endAngle), edge1, edge2,
+            d.DrawArcStyled(cx, cy, rx, ry, irx, iry, ChartMath.j(startAngle), ChartMath.j(endAngle), edge1, edge2,
                 edge3, edge4, lineWidth, fill);
         }
 
@@ -633,7 +633,7 @@ namespace ChartDirector.Internal
             int[] specification = new int[] { 0, 512, 64, 768, 192, 1440, 256, 2560 };
             // The gradient starts one pixel above the ellipse and is scaled to its full height
             // plus two pixels; radiusY = 127 gives (254 + 2) / 256 = 1.0.
-            int shade = d.a(specification, fillColor, 0d, (radiusY + radiusY + 2) / 256d, 0, cy - radiusY - 1);
+            int shade = d.ColorWithLighting(specification, fillColor, 0d, (radiusY + radiusY + 2) / 256d, 0, cy - radiusY - 1);
             drawArc(d, radiusX, radiusY, innerRadiusX, innerRadiusY, edgeColor, edgeWidth, shade);
         }
 
@@ -662,7 +662,7 @@ namespace ChartDirector.Internal
 
             // The span bottom - top + 3 covers the arc's height plus a pixel on each side,
             // starting at top - 1.
-            int shade = d.a(specification, fillColor, 0d, (bottom - top + 3) / 256d, 0, top - 1);
+            int shade = d.ColorWithLighting(specification, fillColor, 0d, (bottom - top + 3) / 256d, 0, top - 1);
             drawArc(d, radiusX, radiusY, innerRadiusX, innerRadiusY, edgeColor, edgeWidth, shade);
         }
 
@@ -681,7 +681,7 @@ namespace ChartDirector.Internal
                 return;
             }
 
-            int shade = d.a(specification, fillColor, 0d, ry / 128d, 0, cy - ry);
+            int shade = d.ColorWithLighting(specification, fillColor, 0d, ry / 128d, 0, cy - ry);
             // Without an edge colour, or with width at most 1, two adjacent arcs suffice: the
             // shaded inner band and the outer band in the plain fill colour.
             if (edgeColor == -65529 || edgeWidth <= 1)
@@ -704,7 +704,7 @@ namespace ChartDirector.Internal
         private void drawRadialShade(DrawArea d)
         {
             int[] specification = new int[] { 0, 1024, 216, 1024, 236, 1536, 256, 512 };
-            int shade = d.a(specification, fillColor, cx, cy, radiusX, radiusY);
+            int shade = d.DrawPatchFill(specification, fillColor, cx, cy, radiusX, radiusY);
             drawArc(d, radiusX, radiusY, innerRadiusX, innerRadiusY, edgeColor, edgeWidth, shade);
 
             if (style == 6)
@@ -730,7 +730,7 @@ namespace ChartDirector.Internal
             // The third entry places the hole's relative size on a 0 to 256 scale, e.g. inner 50
             // of radius 100 gives 128.
             int[] specification = new int[] { 0, 1536, innerRadiusX * 256 / radiusX, 1536, 256, 720 };
-            int shade = d.a(specification, fillColor, cx, cy, radiusX, radiusY);
+            int shade = d.DrawPatchFill(specification, fillColor, cx, cy, radiusX, radiusY);
             drawArc(d, radiusX, radiusY, innerRadiusX, innerRadiusY, edgeColor, edgeWidth, shade);
         }
 
@@ -739,7 +739,7 @@ namespace ChartDirector.Internal
             int pos = innerRadiusX * 256 / radiusX;
             // The extra stop sits halfway between the hole and 256: pos 128 gives 192.
             int[] specification = new int[] { 0, 512, pos, 512, (pos + 256) / 2, 1280, 256, 512 };
-            int shade = d.a(specification, fillColor, cx, cy, radiusX, radiusY);
+            int shade = d.DrawPatchFill(specification, fillColor, cx, cy, radiusX, radiusY);
             drawArc(d, radiusX, radiusY, innerRadiusX, innerRadiusY, edgeColor, edgeWidth, shade);
         }
     }
@@ -784,7 +784,7 @@ namespace ChartDirector.Internal
                 dest.circle(x + (width - 1) / 2, y + (height - 1) / 2, (width - 1) / 2, (height - 1) / 2,
                     edgeColor, fillColor);
             else
-                dest.a(shape, x + (width - 1) * 0.5, (double)(y + height - 1), 0.0, (width - 1) / 1000.0,
+                dest.DrawPolyShape(shape, x + (width - 1) * 0.5, (double)(y + height - 1), 0.0, (width - 1) / 1000.0,
                     (height - 1) / 1000.0, edgeColor, fillColor);
         }
     }

@@ -6,11 +6,11 @@ namespace ChartDirector.Internal {
 /// <summary>Internal use only.</summary>
 internal class SvgCanvas {
 	private long canvasId;
-	private DrawOpRecorder recorder;
+	private CommandRecorder recorder;
 	private SvgCanvas parent;
 	private bool useParentPaints;
 	private System.Collections.Generic.Dictionary<int,int> paintIndex = new System.Collections.Generic.Dictionary<int,int>();
-	private System.Collections.Generic.List<PaintSource> paints = new System.Collections.Generic.List<PaintSource>();
+	private System.Collections.Generic.List<ChartElement> paints = new System.Collections.Generic.List<ChartElement>();
 	private System.Collections.Generic.List<string> elements = new System.Collections.Generic.List<string>();
 	private System.Collections.Generic.List<string> defs = new System.Collections.Generic.List<string>();
 	private int preciseText;
@@ -30,9 +30,9 @@ internal class SvgCanvas {
 	private System.Collections.Generic.List<long> embeddedLayers = new System.Collections.Generic.List<long>();
 	internal PathBuilder pathBuilder = new PathBuilder();
 	private class LineSegment : PathSegment {
-		internal override void WriteSegment(SvgWriter writer) {
+		internal override void WriteSegment(MarkupWriter writer) {
 			if (!this.IsDegenerate())
-				writer.b(" L").b(this.endX).a(',').b(this.endY);
+				writer.Write(" L").WriteRoundedDouble(this.endX).WriteChar(',').WriteRoundedDouble(this.endY);
 		}
 		internal LineSegment(double x1, double y1, double x2, double y2, int color) : base(x1, y1, x2, y2, color) {}
 	}
@@ -51,18 +51,18 @@ internal class SvgCanvas {
 			this.largeArc = largeArc;
 			this.reversed = reversed;
 		}
-		internal override void WriteSegment(SvgWriter writer) {
+		internal override void WriteSegment(MarkupWriter writer) {
 			if (!this.IsDegenerate()) {
-				writer.b(" A").a(this.radiusX).a(',').a(this.radiusY).b(" 0 ").a(this.largeArc ? 1 : 0);
-				writer.b(this.reversed ? " 0 " : " 1 ").b(this.endX).a(',').b(this.endY);
+				writer.Write(" A").WriteDouble(this.radiusX).WriteChar(',').WriteDouble(this.radiusY).Write(" 0 ").WriteInt(this.largeArc ? 1 : 0);
+				writer.Write(this.reversed ? " 0 " : " 1 ").WriteRoundedDouble(this.endX).WriteChar(',').WriteRoundedDouble(this.endY);
 			}
 			else if (this.largeArc && (Math.Abs(this.centerX - this.startX) > 0.005 || Math.Abs(this.centerY - this.startY) > 0.005)) {
 				double oppositeX = this.centerX * 2 - this.startX;
 				double oppositeY = this.centerY * 2 - this.startY;
-				writer.b(" A").a(this.radiusX).a(',').a(this.radiusY).b(" 0 0 ");
-				writer.b(this.reversed ? " 0 " : " 1 ").b(oppositeX).a(',').b(oppositeY);
-				writer.b(" A").a(this.radiusX).a(',').a(this.radiusY).b(" 0 0 ");
-				writer.b(this.reversed ? " 0 " : " 1 ").b(this.endX).a(',').b(this.endY);
+				writer.Write(" A").WriteDouble(this.radiusX).WriteChar(',').WriteDouble(this.radiusY).Write(" 0 0 ");
+				writer.Write(this.reversed ? " 0 " : " 1 ").WriteRoundedDouble(oppositeX).WriteChar(',').WriteRoundedDouble(oppositeY);
+				writer.Write(" A").WriteDouble(this.radiusX).WriteChar(',').WriteDouble(this.radiusY).Write(" 0 0 ");
+				writer.Write(this.reversed ? " 0 " : " 1 ").WriteRoundedDouble(this.endX).WriteChar(',').WriteRoundedDouble(this.endY);
 			}
 		}
 	}
@@ -118,9 +118,9 @@ internal class SvgCanvas {
 			if (this.segments.Count <= 0) return -1;
 			long pathId = ChartMath.a();
 			if ((fillColor != -16777216) || this.singleColor) {
-				SvgWriter writer = new SvgWriter();
-				writer.a("path", pathId).b("stroke-linecap", "butt");
-				writer.b(" d='");
+				MarkupWriter writer = new MarkupWriter();
+				writer.OpenElementWithId("path", pathId).WriteAttribute("stroke-linecap", "butt");
+				writer.Write(" d='");
 				double lastX;
 				double lastY;
 				lastX = 1.7e+308;
@@ -132,8 +132,8 @@ internal class SvgCanvas {
 					lastY = segment.endY;
 				}
 				if ((fillColor != -16777216) || ((ChartMath.g(lastX * 1000) == ChartMath.g(this.segments[0].startX * 1000)) && (ChartMath.g(lastY * 1000) == ChartMath.g(this.segments[0].startY * 1000))))
-				writer.b(" Z");
-				writer.a('\'');
+				writer.Write(" Z");
+				writer.WriteChar('\'');
 				canvas.AddElement(writer);
 				int strokeColor = (this.singleColor && !fillOnly && ((this.commonColor != fillColor) || !omitMatchingStroke)) ? this.commonColor : -16777216;
 				canvas.FlushAndAddElement(canvas.RenderFill(pathId, strokeColor, fillColor));
@@ -151,7 +151,7 @@ internal class SvgCanvas {
 		internal double startY;
 		internal double endX;
 		internal double endY;
-		internal abstract void WriteSegment(SvgWriter writer);
+		internal abstract void WriteSegment(MarkupWriter writer);
 		internal PathSegment(double x1, double y1, double x2, double y2, int color) {
 			this.startX = x1;
 			this.startY = y1;
@@ -162,31 +162,31 @@ internal class SvgCanvas {
 		internal bool IsDegenerate() {
 			return (ChartMath.g(this.startX * 1000) == ChartMath.g(this.endX * 1000)) && (ChartMath.g(this.startY * 1000) == ChartMath.g(this.endY * 1000));
 		}
-		internal void WriteMoveTo(SvgWriter writer, double lastX, double lastY) {
+		internal void WriteMoveTo(MarkupWriter writer, double lastX, double lastY) {
 			if ((lastX == 1.7e+308) || (lastY == 1.7e+308) || (Math.Abs(this.startX - lastX) > 1E-05) || (Math.Abs(this.startY - lastY) > 1E-05)) {
 				if ((lastX != 1.7e+308) && (lastY != 1.7e+308))
-					writer.a(' ');
-				writer.a('M').b(this.startX).a(',').b(this.startY);
+					writer.WriteChar(' ');
+				writer.WriteChar('M').WriteRoundedDouble(this.startX).WriteChar(',').WriteRoundedDouble(this.startY);
 			}
 			this.WriteSegment(writer);
 		}
 		internal void Render(SvgCanvas canvas) {
-			SvgWriter writer = new SvgWriter();
+			MarkupWriter writer = new MarkupWriter();
 			long pathId = ChartMath.a();
-			writer.a("path", pathId).b("stroke-linecap", "butt");
-			writer.b(" d='");
+			writer.OpenElementWithId("path", pathId).WriteAttribute("stroke-linecap", "butt");
+			writer.Write(" d='");
 			this.WriteMoveTo(writer, 1.7e+308, 1.7e+308);
-			writer.a('\'');
+			writer.WriteChar('\'');
 			canvas.AddElement(writer);
 			canvas.FlushAndAddElement(canvas.RenderFill(pathId, this.color, -16777216));
 		}
 	}
-	internal SvgCanvas(DrawOpRecorder recorder, SvgCanvas parent) {
+	internal SvgCanvas(CommandRecorder recorder, SvgCanvas parent) {
 		canvasId = ChartMath.a();
 		this.recorder = recorder;
 		this.parent = parent;
 		this.useParentPaints = false;
-		preciseText = (int)recorder.GetStyleNumber("precisetext", 1);
+		preciseText = (int)recorder.GetNumericSetting("precisetext", 1);
 		this.width = 1;
 		this.height = 1;
 		this.clipOpen = false;
@@ -196,7 +196,7 @@ internal class SvgCanvas {
 		this.useParentPaints = true;
 	}
 	/// <summary>Internal use only.</summary>
-	internal void AddDefs(SvgWriter writer) {
+	internal void AddDefs(MarkupWriter writer) {
 		this.defs.Add(writer.ToString());
 	}
 	/// <summary>Internal use only.</summary>
@@ -204,7 +204,7 @@ internal class SvgCanvas {
 		this.defs.Add(def);
 	}
 	/// <summary>Internal use only.</summary>
-	internal void AddElement(SvgWriter writer) {
+	internal void AddElement(MarkupWriter writer) {
 		this.FlushAndAddElement(writer.ToString());
 	}
 	/// <summary>Internal use only.</summary>
@@ -223,8 +223,8 @@ internal class SvgCanvas {
 		this.height = height;
 		if (bgColor != -16777216) {
 			long rectId = ChartMath.a();
-			SvgWriter writer = new SvgWriter();
-			writer.a("rect", rectId).a(0, 0, this.width, this.height);
+			MarkupWriter writer = new MarkupWriter();
+			writer.OpenElementWithId("rect", rectId).WriteRect(0, 0, this.width, this.height);
 			this.elements.Insert(0, writer.ToString() + this.RenderFill(rectId, -16777216, bgColor));
 		}
 	}
@@ -238,8 +238,8 @@ internal class SvgCanvas {
 		this.ClearElements();
 		this.width = width;
 		this.height = height;
-		SvgWriter writer = new SvgWriter();
-		SvgCanvas.WriteImageElement(writer, 0, 0, this.width, this.height, DrawArea.d(imageType),System.Convert.ToBase64String(data));
+		MarkupWriter writer = new MarkupWriter();
+		SvgCanvas.WriteImageElement(writer, 0, 0, this.width, this.height, DrawArea.ImageMimeType(imageType),System.Convert.ToBase64String(data));
 		this.AddElement(writer);
 	}
 	/// <summary>Internal use only.</summary>
@@ -250,13 +250,13 @@ internal class SvgCanvas {
 		this.clipOpen = ((left > 0) || (top > 0) || (right < this.width) || (bottom < this.height));
 		if (this.clipOpen) {
 			long clipId = ChartMath.a();
-			SvgWriter writer = new SvgWriter();
-			writer.a("clipPath", clipId);
-			writer.d("rect").a(left, top, right - left,bottom - top);
+			MarkupWriter writer = new MarkupWriter();
+			writer.OpenElementWithId("clipPath", clipId);
+			writer.OpenTag("rect").WriteRect(left, top, right - left,bottom - top);
 			this.AddDefs(writer);
-			writer = new SvgWriter();
-			writer.d("g").b("clip-path", clipId);
-			this.FlushAndAddElement(writer.c());
+			writer = new MarkupWriter();
+			writer.OpenTag("g").WriteReferenceAttribute("clip-path", clipId);
+			this.FlushAndAddElement(writer.GetMarkup());
 		}
 	}
 	void CloseClip() {
@@ -268,13 +268,13 @@ internal class SvgCanvas {
 	internal void ApplyClipPath(int r1, int r2, int r3, int r4, int reserved) {
 		this.CloseClip();
 		long clipId = ChartMath.a();
-		SvgWriter writer = new SvgWriter();
-		writer.a("clipPath", clipId);
+		MarkupWriter writer = new MarkupWriter();
+		writer.OpenElementWithId("clipPath", clipId);
 		this.WriteRoundedRectPath(writer, -1, 0, 0, this.width, this.height, r1, r2, r3, r4);
 		this.AddDefs(writer);
-		writer = new SvgWriter();
-		writer.d("g").b("clip-path", clipId);
-		this.elements.Insert(0, writer.c());
+		writer = new MarkupWriter();
+		writer.OpenTag("g").WriteReferenceAttribute("clip-path", clipId);
+		this.elements.Insert(0, writer.GetMarkup());
 		this.FlushAndAddElement("</g>");
 	}
 	/// <summary>Internal use only.</summary>
@@ -284,7 +284,7 @@ internal class SvgCanvas {
 		int dT = Math.Max(0, blur - offsetY);
 		int dR = Math.Max(0, blur + offsetX);
 		int dB = Math.Max(0, blur + offsetY);
-		SvgWriter unused = new SvgWriter();
+		MarkupWriter unused = new MarkupWriter();
 		double oldW = this.width;
 		double oldH = this.height;
 		this.width += dL + dR;
@@ -292,14 +292,14 @@ internal class SvgCanvas {
 		if ((oldW <= 0) || (oldH <= 0))
 			return;
 		long filterId = ChartMath.a();
-		SvgWriter writer = new SvgWriter();
-		writer.a("filter",filterId).a("x",0).a("y",0).a("width",this.width / oldW,6).a("height", this.height /oldH,6);
-		writer.d("feOffset").b("result", "ofG").b("dx", dL).b("dy", dT).a();
-		writer.d("feOffset").b("result", "ofA").b("in", "SourceAlpha").b("dx", dL + offsetX).b("dy", dT + offsetY).a();
+		MarkupWriter writer = new MarkupWriter();
+		writer.OpenElementWithId("filter",filterId).WriteIntAttributeValue("x",0).WriteIntAttributeValue("y",0).WriteFormattedAttribute("width",this.width / oldW,6).WriteFormattedAttribute("height", this.height /oldH,6);
+		writer.OpenTag("feOffset").WriteAttribute("result", "ofG").WriteIntAttribute("dx", dL).WriteIntAttribute("dy", dT).CloseElement();
+		writer.OpenTag("feOffset").WriteAttribute("result", "ofA").WriteAttribute("in", "SourceAlpha").WriteIntAttribute("dx", dL + offsetX).WriteIntAttribute("dy", dT + offsetY).CloseElement();
 		string prevResult;
 		prevResult = "ofA";
 		if (blur != 0) {
-			writer.d("feGaussianBlur").b("result", "brR").b("in", "ofA").a("stdDeviation", blur / 2.0).a();
+			writer.OpenTag("feGaussianBlur").WriteAttribute("result", "brR").WriteAttribute("in", "ofA").WriteDoubleAttribute("stdDeviation", blur / 2.0).CloseElement();
 			prevResult = "brR";
 		}
 		if (color != 0) {
@@ -310,14 +310,14 @@ internal class SvgCanvas {
 			r = r * r;
 			g = g * g;
 			b = b * b;
-			writer.d("feColorMatrix").b("type", "matrix").b("result", "cmR").b("in", prevResult);
-			writer.b(" values='0 0 0 0 ").a(r).b(" 0 0 0 0 ").a(g).b(" 0 0 0 0 ").a(b).b(" 0 0 0 ").a(opacity).b(" 0'");
-			writer.a();
+			writer.OpenTag("feColorMatrix").WriteAttribute("type", "matrix").WriteAttribute("result", "cmR").WriteAttribute("in", prevResult);
+			writer.Write(" values='0 0 0 0 ").WriteDouble(r).Write(" 0 0 0 0 ").WriteDouble(g).Write(" 0 0 0 0 ").WriteDouble(b).Write(" 0 0 0 ").WriteDouble(opacity).Write(" 0'");
+			writer.CloseElement();
 			prevResult = "cmR";
 		}
-		writer.d("feBlend").b("in", "ofG").b("in2", prevResult).a();
+		writer.OpenTag("feBlend").WriteAttribute("in", "ofG").WriteAttribute("in2", prevResult).CloseElement();
 		this.AddDefs(writer);
-		this.elements.Insert(0, new SvgWriter().d("g").b("filter", filterId).c());
+		this.elements.Insert(0, new MarkupWriter().OpenTag("g").WriteReferenceAttribute("filter", filterId).GetMarkup());
 		this.FlushAndAddElement("</g>");
 	}
 	/// <summary>Internal use only.</summary>
@@ -335,9 +335,9 @@ internal class SvgCanvas {
 		this.CloseClip();
 		double scaleX = (double)newWidth / this.width;
 		double scaleY = (double)newHeight / this.height;
-		SvgWriter writer = new SvgWriter();
-		writer.d("g").b(" transform='scale(").a(scaleX, 6).a(',').a(scaleY, 6).b(")'");
-		this.elements.Insert(0, writer.c());
+		MarkupWriter writer = new MarkupWriter();
+		writer.OpenTag("g").Write(" transform='scale(").WriteDoubleFormatted(scaleX, 6).WriteChar(',').WriteDoubleFormatted(scaleY, 6).Write(")'");
+		this.elements.Insert(0, writer.GetMarkup());
 		this.FlushAndAddElement("</g>");
 		this.width = newWidth;
 		this.height = newHeight;
@@ -347,10 +347,10 @@ internal class SvgCanvas {
 		this.CloseClip();
 		c -= 0.5 * (a + b - 1);
 		f -= 0.5 * (d + e - 1);
-		SvgWriter writer = new SvgWriter();
-		writer.d("g").b(" transform='matrix(").a(a, 6).a(',').a(d, 6).a(',')
-		.a(b, 6).a(',').a(e, 6).a(',').a(c, 6).a(',').a(f, 6).b(")'");
-		this.elements.Insert(0, writer.c());
+		MarkupWriter writer = new MarkupWriter();
+		writer.OpenTag("g").Write(" transform='matrix(").WriteDoubleFormatted(a, 6).WriteChar(',').WriteDoubleFormatted(d, 6).WriteChar(',')
+		.WriteDoubleFormatted(b, 6).WriteChar(',').WriteDoubleFormatted(e, 6).WriteChar(',').WriteDoubleFormatted(c, 6).WriteChar(',').WriteDoubleFormatted(f, 6).Write(")'");
+		this.elements.Insert(0, writer.GetMarkup());
 		this.FlushAndAddElement("</g>");
 		this.StartCanvas(this.width, this.height, bgColor);
 	}
@@ -358,39 +358,39 @@ internal class SvgCanvas {
 	internal void DrawLayer(SvgCanvas layer, int x, int y, int w, int h, int transparency) {
 		if (layer == null)
 			return;
-		SvgWriter writer = new SvgWriter();
+		MarkupWriter writer = new MarkupWriter();
 		if (!this.embeddedLayers.Contains(layer.GetId())) {
 			this.embeddedLayers.Add(layer.GetId());
-			writer.b(layer.BuildSymbol(this));
+			writer.Write(layer.BuildSymbol(this));
 		}
 		long filterId = -1;
 		if (transparency != 0) {
 			filterId = ChartMath.a();
-			SvgWriter filter = new SvgWriter();
-			filter.a("filter", filterId);
-			filter.d("feColorMatrix").b("type", "matrix");
-			filter.b("").a(1 - transparency / 255.0, 4).b(" 0'");
+			MarkupWriter filter = new MarkupWriter();
+			filter.OpenElementWithId("filter", filterId);
+			filter.OpenTag("feColorMatrix").WriteAttribute("type", "matrix");
+			filter.Write(" values='1 0 0 0 0 0 1 0 0 0 0 0 1 0 0 0 0 0 ").WriteDoubleFormatted(1 - transparency / 255.0, 4).Write(" 0'");
 			this.AddDefs(filter);
 		}
-		writer.d("use").a(x, y, w, h);
-		writer.e("#g" + layer.GetId());
+		writer.OpenTag("use").WriteRect(x, y, w, h);
+		writer.WriteHref("#g" + layer.GetId());
 		if (-1 != filterId)
-			writer.b("filter", filterId);
+			writer.WriteReferenceAttribute("filter", filterId);
 		this.AddElement(writer);
 	}
 	/// <summary>Internal use only.</summary>
 	internal void DrawLayerRotated(SvgCanvas layer, double x, double y, double angle) {
 		if (layer == null)
 			return;
-		SvgWriter writer = new SvgWriter();
+		MarkupWriter writer = new MarkupWriter();
 		if (!this.embeddedLayers.Contains(layer.GetId())) {
 			this.embeddedLayers.Add(layer.GetId());
-			writer.b(layer.BuildSymbol(this));
+			writer.Write(layer.BuildSymbol(this));
 		}
-		writer.d("use").a(x, y, layer.GetWidth(), layer.GetHeight());
-		writer.e("#g" + layer.GetId());
+		writer.OpenTag("use").WriteRect(x, y, layer.GetWidth(), layer.GetHeight());
+		writer.WriteHref("#g" + layer.GetId());
 		if (angle != 0)
-			writer.b(" transform='rotate(").a(-angle).a(',').a(x).a(',').a(y).b(")'");
+			writer.Write(" transform='rotate(").WriteDouble(-angle).WriteChar(',').WriteDouble(x).WriteChar(',').WriteDouble(y).Write(")'");
 		this.AddElement(writer);
 	}
 	/// <summary>Internal use only.</summary>
@@ -409,27 +409,27 @@ internal class SvgCanvas {
 	internal void DrawRaster(int[] pixels, int width, int x, int y) {
 		if ((ChartMath.a(pixels) < width) || (width <= 0))
 			return;
-		SvgWriter writer = new SvgWriter();
+		MarkupWriter writer = new MarkupWriter();
 		WriteImageElement(writer, x, y, width, pixels.Length / width, "image/png", SvgCanvas.EncodePngBase64(pixels, width));
 		this.AddElement(writer);
 	}
 	/// <summary>Internal use only.</summary>
-	internal static void WriteImageElement(SvgWriter writer, int x, int y, int width, int height, string mimeType, string base64Data) {
-		writer.d("image").a(x, y, width, height);
-		writer.b(" xlink:href='data:").b(mimeType).b(";base64,").b(base64Data).a('\'');
+	internal static void WriteImageElement(MarkupWriter writer, int x, int y, int width, int height, string mimeType, string base64Data) {
+		writer.OpenTag("image").WriteRect(x, y, width, height);
+		writer.Write(" xlink:href='data:").Write(mimeType).Write(";base64,").Write(base64Data).WriteChar('\'');
 	}
 	/// <summary>Internal use only.</summary>
 	internal void WriteSvg(System.IO.Stream output) {
 		System.IO.TextWriter writer = new System.IO.StreamWriter(output,new System.Text.UTF8Encoding(false),65536);
-		if (this.recorder.GetStyleOption("noxmldecl") == null)
+		if (this.recorder.GetSetting("noxmldecl") == null)
 			writer.Write("<?xml version='1.0' encoding='UTF-8' standalone='no'?>\n");
-		if (this.recorder.GetStyleOption("nodoctype") == null)
+		if (this.recorder.GetSetting("nodoctype") == null)
 			writer.Write("<!DOCTYPE svg PUBLIC '-//W3C//DTD SVG 20010904//EN' 'http://www.w3.org/TR/2001/REC-SVG-20010904/DTD/svg10.dtd'>\n");
 		writer.Write("<svg viewBox='0 0 ");
 		writer.Write(this.width);
 		writer.Write(' ');
 		writer.Write(this.height);
-		string widthOption = this.recorder.GetStyleOption("width");
+		string widthOption = this.recorder.GetSetting("width");
 		if ((widthOption == null) || (widthOption != "0")) {
 			writer.Write("' width='");
 			if (ChartMath.yq(widthOption))
@@ -437,7 +437,7 @@ internal class SvgCanvas {
 			else
 				writer.Write(widthOption);
 		}
-		string heightOption = this.recorder.GetStyleOption("height");
+		string heightOption = this.recorder.GetSetting("height");
 		if ((heightOption == null) || (heightOption != "0")) {
 			writer.Write("' height='");
 			if (ChartMath.yq(heightOption))
@@ -450,7 +450,7 @@ internal class SvgCanvas {
 		if ((0 < this.paints.Count) || (0 < this.defs.Count)) {
 			writer.Write("<defs>");
 			for (int i = 0; i < this.paints.Count; ++i)
-				writer.Write(this.paints[i].ak(this));
+				writer.Write(this.paints[i].GetLinkTarget(this));
 			for (int i = 0; i < this.defs.Count; ++i)
 				writer.Write(this.defs[i]);
 			writer.Write("</defs>");
@@ -466,12 +466,12 @@ internal class SvgCanvas {
 		target.paints.AddRange(this.paints);
 		target.defs.AddRange(this.defs);
 		System.IO.TextWriter output = new System.IO.StringWriter();
-		SvgWriter writer = new SvgWriter();
-		writer.d("defs");
-		writer.a("symbol", "g" + this.GetId());
-		writer.b(" viewBox='0 0 ").a(this.GetWidth()).a(' ').a(this.GetHeight()).a('\'');
-		writer.b("preserveAspectRatio", "none");
-		output.Write(writer.c());
+		MarkupWriter writer = new MarkupWriter();
+		writer.OpenTag("defs");
+		writer.OpenElement("symbol", "g" + this.GetId());
+		writer.Write(" viewBox='0 0 ").WriteInt(this.GetWidth()).WriteChar(' ').WriteInt(this.GetHeight()).WriteChar('\'');
+		writer.WriteAttribute("preserveAspectRatio", "none");
+		output.Write(writer.GetMarkup());
 		this.WriteBody(output);
 		output.Write("</symbol>");
 		output.Write("</defs>");
@@ -479,9 +479,9 @@ internal class SvgCanvas {
 	}
 	void WriteBody(System.IO.TextWriter output) {
 		this.FlushPolyline();
-		SvgWriter writer = new SvgWriter();
-		writer.d("g").b(" font-family='Arial' font-size='11px' fill='none' fill-rule='evenodd' stroke-linecap='square' stroke-miterlimit='1.42'");
-		output.Write(writer.c());
+		MarkupWriter writer = new MarkupWriter();
+		writer.OpenTag("g").Write(" font-family='Arial' font-size='11px' fill='none' fill-rule='evenodd' stroke-linecap='square' stroke-miterlimit='1.42'");
+		output.Write(writer.GetMarkup());
 		for (int i = 0; i < this.elements.Count; ++i)
 			output.Write(this.elements[i]);
 		if (this.clipOpen)
@@ -496,24 +496,24 @@ internal class SvgCanvas {
 		x2 += 0.5;
 		y2 += 0.5;
 		long lineId = ChartMath.a();
-		SvgWriter writer = new SvgWriter();
-		writer.a("line", lineId);
+		MarkupWriter writer = new MarkupWriter();
+		writer.OpenElementWithId("line", lineId);
 		if (lineWidth > 1) {
 			if (y1 == y2) {
 				double adjust = (x1 <= x2) ? 0.5 : -0.5;
 				x1 -= adjust;
 				x2 += adjust;
-				writer.b("stroke-linecap", "butt");
+				writer.WriteAttribute("stroke-linecap", "butt");
 			} else if (x1 == x2) {
 				double adjust = (y1 <= y2) ? 0.5 : -0.5;
 				y1 -= adjust;
 				y2 += adjust;
-				writer.b("stroke-linecap", "butt");
+				writer.WriteAttribute("stroke-linecap", "butt");
 			}
 		}
-		writer.b("x1", x1).b("y1", y1).b("x2", x2).b("y2", y2);
+		writer.WriteDoubleAttributeValue("x1", x1).WriteDoubleAttributeValue("y1", y1).WriteDoubleAttributeValue("x2", x2).WriteDoubleAttributeValue("y2", y2);
 		if (lineWidth != 1)
-			writer.a("stroke-width", lineWidth);
+			writer.WriteIntAttributeValue("stroke-width", lineWidth);
 		this.AddElement(writer);
 		this.FlushAndAddElement(this.RenderFill(lineId, color, -16777216));
 	}
@@ -544,19 +544,19 @@ internal class SvgCanvas {
 			return;
 		long shapeId = ChartMath.a();
 		bool isClosed = (this.lastX == (double)this.polylinePoints[0]) && (this.lastY == (double)this.polylinePoints[1]);
-		SvgWriter writer = new SvgWriter();
-		writer.a(isClosed ? "polygon": "polyline", shapeId);
+		MarkupWriter writer = new MarkupWriter();
+		writer.OpenElementWithId(isClosed ? "polygon": "polyline", shapeId);
 		if (this.polylineWidth != 1)
-			writer.a("stroke-width", this.polylineWidth);
-		writer.b(" points='");
+			writer.WriteIntAttributeValue("stroke-width", this.polylineWidth);
+		writer.Write(" points='");
 		for (int i = 0; i < this.polylinePoints.Count; ++i) {
 			if (i > 0)
-				writer.a(' ');
-			writer.b((double)this.polylinePoints[i]);
+				writer.WriteChar(' ');
+			writer.WriteRoundedDouble((double)this.polylinePoints[i]);
 		}
 		if (!isClosed)
-			writer.a(' ').b(this.lastX).a(' ').b(this.lastY);
-		writer.a('\'');
+			writer.WriteChar(' ').WriteRoundedDouble(this.lastX).WriteChar(' ').WriteRoundedDouble(this.lastY);
+		writer.WriteChar('\'');
 		this.polylinePoints.Clear();
 		this.AddElement(writer);
 		this.FlushAndAddElement(this.RenderFill(shapeId, this.polylineColor, -16777216));
@@ -591,12 +591,12 @@ internal class SvgCanvas {
 		if (sameEdgeColor) {
 			if ((leftColor != -16777216) || (fillColor != -16777216)) {
 				long shapeId = ChartMath.a();
-				SvgWriter writer = new SvgWriter();
+				MarkupWriter writer = new MarkupWriter();
 				if ((r1 == r2) && (r2 == r3) && (r3 == r4)) {
 					//symmetrical roundness - use a 'rect' instead of a 'path'
-					writer.a("rect", shapeId).a(x1,y1,Math.Max(0.001,(x2 - x1)),Math.Max(0.001,y2 - y1));
+					writer.OpenElementWithId("rect", shapeId).WriteRect(x1,y1,Math.Max(0.001,(x2 - x1)),Math.Max(0.001,y2 - y1));
 					if (r1 > 0)
-						writer.a("rx", r1);
+						writer.WriteIntAttributeValue("rx", r1);
 				} else
 					this.WriteRoundedRectPath(writer, shapeId, x1, y1, x2, y2, r1, r2, r3, r4);
 				this.AddElement(writer);
@@ -636,24 +636,24 @@ internal class SvgCanvas {
 			path.Render(this, fillColor,true, false);
 		}
 	}
-	void WriteRoundedRectPath(SvgWriter writer, long id, double x1, double y1, double x2, double y2, int r1, int r2, int r3, int r4) {
-		writer.a("path", id);
-		writer.b(" d='");
-		writer.a('M').b(x1).a(',').b(y2 - r4);
-		writer.b(" L").b(x1).a(',').b(y1 + r1);
+	void WriteRoundedRectPath(MarkupWriter writer, long id, double x1, double y1, double x2, double y2, int r1, int r2, int r3, int r4) {
+		writer.OpenElementWithId("path", id);
+		writer.Write(" d='");
+		writer.WriteChar('M').WriteRoundedDouble(x1).WriteChar(',').WriteRoundedDouble(y2 - r4);
+		writer.Write(" L").WriteRoundedDouble(x1).WriteChar(',').WriteRoundedDouble(y1 + r1);
 		if (r1 > 0)
-			writer.b(" A").a(r1).a(',').a(r1).b(" 0 0 1 ").b(x1 + r1).a(',').b(y1);
-		writer.b(" L").b(x2-r2).a(',').b(y1);
+			writer.Write(" A").WriteInt(r1).WriteChar(',').WriteInt(r1).Write(" 0 0 1 ").WriteRoundedDouble(x1 + r1).WriteChar(',').WriteRoundedDouble(y1);
+		writer.Write(" L").WriteRoundedDouble(x2-r2).WriteChar(',').WriteRoundedDouble(y1);
 		if (r2 > 0)
-			writer.b(" A").a(r2).a(',').a(r2).b(" 0 0 1 ").b(x2).a(',').b(y1 + r2);
-		writer.b(" L").b(x2).a(',').b(y2 - r3);
+			writer.Write(" A").WriteInt(r2).WriteChar(',').WriteInt(r2).Write(" 0 0 1 ").WriteRoundedDouble(x2).WriteChar(',').WriteRoundedDouble(y1 + r2);
+		writer.Write(" L").WriteRoundedDouble(x2).WriteChar(',').WriteRoundedDouble(y2 - r3);
 		if (r3 > 0)
-			writer.b(" A").a(r3).a(',').a(r3).b(" 0 0 1 ").b(x2 - r3).a(',').b(y2);
-		writer.b(" L").b(x1 + r4).a(',').b(y2);
+			writer.Write(" A").WriteInt(r3).WriteChar(',').WriteInt(r3).Write(" 0 0 1 ").WriteRoundedDouble(x2 - r3).WriteChar(',').WriteRoundedDouble(y2);
+		writer.Write(" L").WriteRoundedDouble(x1 + r4).WriteChar(',').WriteRoundedDouble(y2);
 		if (r4 > 0)
-			writer.b(" A").a(r4).a(',').a(r4).b(" 0 0 1 ").b(x1).a(',').b(y2 - r4);
-		writer.a('\'');
-		writer.a();
+			writer.Write(" A").WriteInt(r4).WriteChar(',').WriteInt(r4).Write(" 0 0 1 ").WriteRoundedDouble(x1).WriteChar(',').WriteRoundedDouble(y2 - r4);
+		writer.WriteChar('\'');
+		writer.CloseElement();
 	}
 	/// <summary>Internal use only.</summary>
 	internal void DrawTextRange(System.Collections.Generic.List<TextRun> runs, int start, int end, int x, int y, int defaultColor) {
@@ -665,14 +665,14 @@ internal class SvgCanvas {
 		for (int i = start; i < end; ++i) {
 			TextRun run = runs[i];
 			int color = (run.color == -1) ? defaultColor : run.color;
-			if ((currentColor != color) || (run.glyph == null) || (currentFont != run.glyph.aix) || (xCoor != run.marginLeft) || (xLimit != (run.startY + run.marginRight))) {
+			if ((currentColor != color) || (run.glyph == null) || (currentFont != run.glyph.Options) || (xCoor != run.marginLeft) || (xLimit != (run.startY + run.marginRight))) {
 				if (currentColor != -16777216)
 					this.DrawTextBatch(runs, batchStart, i, x, y, currentColor);
 				batchStart = i;
 				xCoor = run.marginLeft;
 				xLimit = (run.startY + run.marginRight);
 				currentColor = run.glyph == null ? -16777216 : color;
-				currentFont = (run.glyph == null) ? null : run.glyph.aix;
+				currentFont = (run.glyph == null) ? null : run.glyph.Options;
 			}
 		}
 		if ((batchStart < end) && (currentColor != -16777216))
@@ -687,52 +687,52 @@ internal class SvgCanvas {
 			TextRun run = runs[i];
 			buffer.Append(run.text);
 			if (run.glyph != null)
-				textWidth += run.glyph.b;
+				textWidth += run.glyph.TextWidth;
 			rtl |= ChartMath.yq(1424, (int)run.text[0], 2303);
 			if ((font == null) && (run.glyph != null))
-				font = run.glyph.aix;
+				font = run.glyph.Options;
 		}
 		if (font == null)
 			return;
 		string s = buffer.ToString();
 		long textId = ChartMath.a();
-		SvgWriter writer = new SvgWriter();
-		writer.a("text", textId);
+		MarkupWriter writer = new MarkupWriter();
+		writer.OpenElementWithId("text", textId);
 		string family = font.Name;
-		writer.b(" style=\"font-family:'");
+		writer.Write(" style=\"font-family:'");
 		for (int ii = 0; ii < family.Length; ++ii) {
 			char ch = family[ii];
 			if (ch == '"')
-				writer.b("&#34;");
+				writer.Write("&#34;");
 			else if (ch == '\'')
-				writer.b("\\'");
+				writer.Write("\\'");
 			else
-				writer.a(ch);
+				writer.WriteChar(ch);
 				
 		}
-		writer.b("';font-size:").a(font.Size).b("px");
+		writer.Write("';font-size:").WriteDouble(font.Size).Write("px");
 		if (font.Italic)
-			writer.b(";font-style:italic");
+			writer.Write(";font-style:italic");
 		if (font.Bold)
-			writer.b(";font-weight:bold");
-		writer.b(";\"");
+			writer.Write(";font-weight:bold");
+		writer.Write(";\"");
 		TextRun first = runs[start];
-		writer.b("x", x + (int)ChartMath.g(first.startX + first.marginLeft));
-		writer.b("y", y - (int)ChartMath.g(first.startY + first.marginRight));
+		writer.WriteIntAttribute("x", x + (int)ChartMath.g(first.startX + first.marginLeft));
+		writer.WriteIntAttribute("y", y - (int)ChartMath.g(first.startY + first.marginRight));
 		if ((preciseText > 1) || ((preciseText == 1) && !rtl))
-			writer.a("textLength", Math.Round(textWidth, 2));
+			writer.WriteDoubleAttribute("textLength", Math.Round(textWidth, 2));
 		int word = 0;
 		bool wordIsRTL = false;
 		for (int ii = 0; ii <= s.Length; ++ii) {
 			//do batching of characters - so we can have directional sections inline.
 			if ((ii >= s.Length) || (ChartMath.yq(1424, (int)s[ii], 2303) != wordIsRTL)) {
 				if (wordIsRTL)
-					writer.d("tspan").b(" style='unicode-bidi:embed'");
-				writer.c(s.Substring(word, ii - word));
+					writer.OpenTag("tspan").Write(" style='unicode-bidi:embed'");
+				writer.WriteText(s.Substring(word, ii - word));
 				if (wordIsRTL) {
-					writer.a();
+					writer.CloseElement();
 					if (ii < s.Length)
-						writer.b("&#8206;");
+						writer.Write("&#8206;");
 				}
 				word = ii;
 				wordIsRTL = !wordIsRTL;
@@ -831,8 +831,8 @@ internal class SvgCanvas {
 		DrawArea area = new DrawArea();
 		area.setSize(diameter, diameter, -16777216);
 		int gradientColor = area.angleGradientColor(maxRadius, maxRadius, startAngle, endAngle, radius1, radius2, colors);
-		area.a(maxRadius, maxRadius, minRadius, minRadius, maxRadius, maxRadius, -16777216, gradientColor);
-		return this.AddImageFill(id, area.o(), area.getWidth(), area.getHeight(), x - maxRadius, y - maxRadius);
+		area.DrawRingPlain(maxRadius, maxRadius, minRadius, minRadius, maxRadius, maxRadius, -16777216, gradientColor);
+		return this.AddImageFill(id, area.GetPixelBuffer(), area.getWidth(), area.getHeight(), x - maxRadius, y - maxRadius);
 	}
 	/// <summary>Internal use only.</summary>
 	internal int AddAffineGradient(int id, int gradientId, double a, double b, double c, double d, double e, double f) {
@@ -886,13 +886,13 @@ internal class SvgCanvas {
 		return this.recorder.LoadResource(name);
 	}
 
-	int AddPaint(int id, PaintSource paint) {
+	int AddPaint(int id, ChartElement paint) {
 		this.paintIndex[id] = this.paints.Count;
 		this.paints.Add(paint);
 		return id;
 	}
 	/// <summary>Internal use only.</summary>
-	internal PaintSource FindPaint(int id) {
+	internal ChartElement FindPaint(int id) {
 		if ((id & 0xffff0000) != (DefaultPaintId & 0xffff0000))
 			return null;
 		int index = ChartMath.a(this.paintIndex,id,-1);
@@ -911,7 +911,7 @@ internal class SvgCanvas {
 	}
 	/// <summary>Internal use only.</summary>
 	internal string RenderFill(long shapeId, int edgeColor, int fillColor) {
-		SvgWriter writer = new SvgWriter();
+		MarkupWriter writer = new MarkupWriter();
 		if ((this.FindPaint(fillColor) != null) || (this.FindPaint(edgeColor) != null)) {
 			this.dashPattern = 0;
 			this.applyFill = (fillColor != unchecked((int)0xff000000));
@@ -929,12 +929,12 @@ internal class SvgCanvas {
 		return writer.ToString();
 	}
 	/// <summary>Internal use only.</summary>
-	internal void WriteFill(SvgWriter writer, long shapeId, int color, string extra, int pattern) {
+	internal void WriteFill(MarkupWriter writer, long shapeId, int color, string extra, int pattern) {
 		if ((this.dashPattern == 0) && (pattern != 0))
 			this.dashPattern = pattern;
-		PaintSource paint = this.FindPaint(color);
+		ChartElement paint = this.FindPaint(color);
 		if (paint != null) {
-			paint.aj(this, writer, shapeId, extra);
+			paint.Draw(this, writer, shapeId, extra);
 			return;
 		}
 		unchecked {
@@ -944,19 +944,19 @@ internal class SvgCanvas {
 	}
 		}
 	/// <summary>Internal use only.</summary>
-	internal void WriteFillOrStroke(SvgWriter writer, long shapeId, long paintId) {
+	internal void WriteFillOrStroke(MarkupWriter writer, long shapeId, long paintId) {
 		this.WriteUseRef(writer, shapeId, this.applyFill ? paintId : -1, this.applyStroke ? paintId : -1, this.dashPattern);
 	}
 
-	void WriteUse(SvgWriter writer, long shapeId, int fillColor, int strokeColor, int pattern) {
-		writer.d("use").a(shapeId);
+	void WriteUse(MarkupWriter writer, long shapeId, int fillColor, int strokeColor, int pattern) {
+		writer.OpenTag("use").WriteReference(shapeId);
 		this.WriteColor(writer, "fill", fillColor);
 		if (this.WriteColor(writer, "stroke", strokeColor) && (pattern != 0))
 			SvgCanvas.WriteDashArray(writer, pattern);
-		writer.a();
+		writer.CloseElement();
 	}
-	void WriteUseRef(SvgWriter writer, long shapeId, long fillId, long strokeId, int pattern) {
-		writer.d("use").a(shapeId);
+	void WriteUseRef(MarkupWriter writer, long shapeId, long fillId, long strokeId, int pattern) {
+		writer.OpenTag("use").WriteReference(shapeId);
 		if (-1 != fillId)
 			SvgCanvas.WritePaintRef(writer, "fill", fillId);
 		if (-1 != strokeId) {
@@ -964,24 +964,24 @@ internal class SvgCanvas {
 			if (pattern != 0)
 				SvgCanvas.WriteDashArray(writer, pattern);
 		}
-		writer.a();
+		writer.CloseElement();
 	}
 
-	bool WriteColor(SvgWriter writer, string attribute, int color) {
+	bool WriteColor(MarkupWriter writer, string attribute, int color) {
 		int alpha = (int)((color >> 24) & 255);
 		if (255 == alpha)
 			return false;
 		unchecked {
-			writer.b(attribute, "#" + (color & 0x00FFFFFF).ToString("x6"));
+			writer.WriteAttribute(attribute, "#" + (color & 0x00FFFFFF).ToString("x6"));
 		if (alpha != 0)
-			writer.a(attribute + "-opacity", (255 - alpha) / 255.0, 4);
+			writer.WriteFormattedAttribute(attribute + "-opacity", (255 - alpha) / 255.0, 4);
 		}
 		return true;
 	}
-	static void WritePaintRef(SvgWriter writer, string attribute, long paintId) {
-		writer.b(attribute, paintId);
+	static void WritePaintRef(MarkupWriter writer, string attribute, long paintId) {
+		writer.WriteReferenceAttribute(attribute, paintId);
 	}
-	static void WriteDashArray(SvgWriter writer, int pattern) {
+	static void WriteDashArray(MarkupWriter writer, int pattern) {
 		int dash1 = (int)pattern >> 24 & 255;
 		int gap1 = (int)pattern >> 16 & 255;
 		int dash2 = (int)pattern >> 8 & 255;
@@ -995,11 +995,11 @@ internal class SvgCanvas {
 		if ((gap2 == 0) || (dash2 == 0))
 			return; //not drawn
 		
-		writer.b("stroke-linecap", "butt");
-		writer.b(" stroke-dasharray='");
+		writer.WriteAttribute("stroke-linecap", "butt");
+		writer.Write(" stroke-dasharray='");
 		if ((dash1 != 0) && (gap1 != 0)) {
-			writer.a(dash1).a(',').a(gap1).a(',');
+			writer.WriteInt(dash1).WriteChar(',').WriteInt(gap1).WriteChar(',');
 		}
-		writer.a(dash2).a(',').a(gap2).a('\'');
+		writer.WriteInt(dash2).WriteChar(',').WriteInt(gap2).WriteChar('\'');
 	}
 }}

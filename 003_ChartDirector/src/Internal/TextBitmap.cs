@@ -76,13 +76,13 @@ namespace ChartDirector.Internal
             bmpStream.Seek(0, System.IO.SeekOrigin.Begin);
             bitmap.Save(bmpStream, ImageFormat.Bmp);
             // If the decoder rejects the stream, returning null sends the caller to ReadPixels.
-            if (!bmpDecoder.a(bmpStream.GetBuffer(), true))
+            if (!bmpDecoder.Decode(bmpStream.GetBuffer(), true))
             {
                 return null;
             }
-            int width = bmpDecoder.b();
-            int height = bmpDecoder.c();
-            int[] colors = bmpDecoder.a();
+            int width = bmpDecoder.GetWidth();
+            int height = bmpDecoder.GetHeight();
+            int[] colors = bmpDecoder.GetPixels();
             int channels = ((hint == TextRenderingHint.ClearTypeGridFit) ? 3 : 1);
             byte[] result = new byte[width * height * channels];
             for (int row=0;row<height;row++) {

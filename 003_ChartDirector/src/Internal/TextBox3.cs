@@ -2,7 +2,7 @@ using ChartDirector.Internal;
 using System;
 namespace ChartDirector.Internal
 {
-	internal class ScatterGroupIcon : LegendIconBase {
+	internal class ScatterGroupIcon : DrawLayer {
 		private ThreeDScatterGroup group;
 		private int width;
 		private int height;
@@ -17,7 +17,7 @@ namespace ChartDirector.Internal
 		internal override int GetHeight() {
 			return this.height;
 		}
-		internal override void DrawIcon(DrawArea d, int x, int y) {
+		internal override void Render(DrawArea d, int x, int y) {
 			this.group.DrawLegendIcon(d, x, y, this.width, this.height);
 		}
 	}

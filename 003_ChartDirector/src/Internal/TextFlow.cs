@@ -195,8 +195,8 @@ namespace ChartDirector.Internal
 		{
 			// When angled, boxWidth and boxHeight are the rotated bounds here, so the alignment
 			// applies to the rotated block.
-			x -= DrawArea.d(boxWidth, alignment);
-			y -= DrawArea.c(boxHeight, alignment);
+			x -= DrawArea.AlignOffsetX(boxWidth, alignment);
+			y -= DrawArea.AlignOffsetY(boxHeight, alignment);
 
 			if (0 != angle)
 			{
@@ -212,7 +212,7 @@ namespace ChartDirector.Internal
 
 				// The buffer holds the unrotated block, innerWidth by innerHeight, with padding on
 				// every side, and the content is drawn at the padding offset.
-				DrawArea buffer = d.g(innerWidth + padLeft + padRight, innerHeight + padTop + padBottom);
+				DrawArea buffer = d.CreateDynamicLayer(innerWidth + padLeft + padRight, innerHeight + padTop + padBottom);
 				// The alignment is passed on so the per-line offsets inside the buffer match the
 				// unrotated case.
 				DrawContent(buffer, padLeft, padTop, color, alignment);
@@ -270,7 +270,7 @@ namespace ChartDirector.Internal
 			if ((bgColor != Chart.Transparent) || (edgeColor != Chart.Transparent && edgeColor !=
 				-1))
 			{
-				area.b(left, top, left + innerWidth - 1, top + innerHeight - 1, cornerTopLeft, cornerTopRight, cornerBottomRight, cornerBottomLeft,
+				area.DrawBoxStyled(left, top, left + innerWidth - 1, top + innerHeight - 1, cornerTopLeft, cornerTopRight, cornerBottomRight, cornerBottomLeft,
 					edgeColor == -1 ? bgColor : edgeColor, bgColor, raisedEffect);
 			}
 
@@ -309,7 +309,7 @@ namespace ChartDirector.Internal
 						}
 
 						if (aligned)
-							lineOffset = DrawArea.d(innerWidth - lineWidth + 1, alignment);
+							lineOffset = DrawArea.AlignOffsetX(innerWidth - lineWidth + 1, alignment);
 
 						// lineEnd is twice the first item's x3 plus the line width, so lineEnd -
 						// x3 - width mirrors each item inside the line's span. With items at x3 0

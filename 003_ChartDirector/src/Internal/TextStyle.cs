@@ -201,8 +201,8 @@ internal class TextStyle : ICloneable {
     internal FontEngine GetFont(DrawArea area) {
         if (CachedFont == null) {
             // A zero or negative height opens no font, so the cache stays null and the open is
-            // retried on every call. The font name goes through area.l before it is opened.
-            CachedFont = fontHeight <= 0d ? null : FontFactory.OpenFont(area.l(fontName), fontIndex, fontHeight, fontWidth);
+            // retried on every call. The font name goes through area.ResolveFontAlias before it is opened.
+            CachedFont = fontHeight <= 0d ? null : FontFactory.OpenFont(area.ResolveFontAlias(fontName), fontIndex, fontHeight, fontWidth);
         }
         return CachedFont;
     }

@@ -4,8 +4,8 @@
  * file names to a family and style, then searches the static folder list for a font file, or
  * creates the font by family name. Both static caches and that whole lookup are guarded by a lock
  * on typeof(FontEngine). The quantizer's calls must come in a fixed order: AddColor for every
- * pixel, then GetPalette to assign indices, and only then GetPaletteIndex. Also here are a pie
- * label formatter, an RGB holder and PNG constants.
+ * pixel, then GetPalette to assign indices, and only then GetPaletteIndex. Also here are an RGB
+ * holder and PNG constants (the pie label formatter is in PieLabelFormatter.cs).
  */
 using System;
 using System.Collections.Generic;
@@ -471,10 +471,10 @@ namespace ChartDirector.Internal
                 String fontPath = System.Environment.GetEnvironmentVariable("FONTPATH");
                 if (fontPath != null)
                 {
-                    ChartMath.PathTokenizer tokenizer = new ChartMath.PathTokenizer(fontPath);
+                    ArrayUtil.StringSplitter tokenizer = new ArrayUtil.StringSplitter(fontPath);
                     String entry;
                     // Splits FONTPATH on the platform path separator and trims each entry.
-                    while ((entry = tokenizer.a(System.IO.Path.PathSeparator)) != null)
+                    while ((entry = tokenizer.Next(System.IO.Path.PathSeparator)) != null)
                     {
                         SearchPaths.Add(entry.Trim());
                     }
@@ -688,7 +688,7 @@ namespace ChartDirector.Internal
     //
     // Color quantization by a 3-level tree (with up to 8 children at each non-leaf node).
     //
-    internal class OctreeQuantizer : RasterCanvas.IPalette
+    internal class OctreeQuantizer : Surface.IPalette
     {
         /// <summary>
         /// Number of current leaves; each leaf becomes one palette entry.
@@ -970,30 +970,6 @@ namespace ChartDirector.Internal
             }
 
             return index;
-        }
-    }
-
-    //
-    // Label formatter that delegates to a pie chart
-    //
-    internal class PieLabelFormatter : LabelFormatter
-    {
-        private PieChart chart;
-        private int index;
-
-        internal PieLabelFormatter(PieChart pieChart, int labelIndex)
-        {
-            chart = pieChart;
-            index = labelIndex;
-        }
-
-        /// <summary>
-        /// Passes the index captured at construction to the chart together with every text and
-        /// mode.
-        /// </summary>
-        internal override String FormatLabel(String text, int mode)
-        {
-            return chart.a(index, text, mode);
         }
     }
 

@@ -617,7 +617,7 @@ namespace ChartDirector.Internal
 		}
 
 		/// <summary>
-		/// Draws in three passes: backgrounds, then glyphs through d.a, then underlines.
+		/// Draws in three passes: backgrounds, then glyphs through d.DrawTextSpans, then underlines.
 		/// Backgrounds therefore sit under the text, and underlines sit over it.
 		/// </summary>
 		internal override void drawOn(DrawArea d, int x, int y, int color, int alignment)
@@ -627,8 +627,8 @@ namespace ChartDirector.Internal
 				return;
 			}
 			color = d.getARGBColor(color);
-			x -= DrawArea.d(this.width, alignment);
-			y -= DrawArea.c(this.height, alignment);
+			x -= DrawArea.AlignOffsetX(this.width, alignment);
+			y -= DrawArea.AlignOffsetY(this.height, alignment);
 			int bgLeft = 0;
 			int bgTop = 0;
 			int bgRight = 0;
@@ -671,7 +671,7 @@ namespace ChartDirector.Internal
 			{
 				d.rect(bgLeft, bgTop, bgRight, bgBottom, bgColor, bgColor);
 			}
-			d.a(this.runs, this.startIndex, this.endIndex, x, y, color);
+			d.DrawTextSpans(this.runs, this.startIndex, this.endIndex, x, y, color);
 			int lineColor = -16777216;
 			int lineLeft = 0;
 			int lineRight = 0;

@@ -51,7 +51,7 @@ namespace ChartDirector.Internal
         internal void CreateText(DrawArea area, int maxWidth, int maxHeight)
         {
             int iconWidth = this.HasNoIcon() ? 0 : legendBox.tm + legendBox.e;
-            text = area.a(formatter.Format(legendBox.j, 0), ((TextBoxImpl)legendBox).k, ((TextBoxImpl)legendBox).l, legendBox.n, legendBox.m, 0d, false, Math.Max(1, maxWidth - iconWidth), maxHeight, TextBoxModes.b);
+            text = area.CreateText(formatter.Format(legendBox.j, 0), ((TextBoxImpl2)legendBox).k, ((TextBoxImpl2)legendBox).l, legendBox.n, legendBox.m, 0d, false, Math.Max(1, maxWidth - iconWidth), maxHeight, TextBoxModes.b);
         }
 
         internal EntryLayout GetLayout(DrawArea area)
@@ -60,8 +60,8 @@ namespace ChartDirector.Internal
             layout = default(EntryLayout);
             if (this.layer != null)
             {
-                layout.c = this.layer.g();
-                layout.d = this.layer.h();
+                layout.c = this.layer.GetWidth();
+                layout.d = this.layer.GetHeight();
             }
             else
             {
@@ -81,7 +81,7 @@ namespace ChartDirector.Internal
         /// </summary>
         internal void Draw(DrawArea area, int x, int y, int entryWidth, bool option)
         {
-            area.e(this.color, -65529);
+            area.SetPaletteColor(this.color, -65529);
             legendBox.a(area, offsetX + x, offsetY + y, this.color, this.style, this.layer, text, entryWidth);
         }
 
