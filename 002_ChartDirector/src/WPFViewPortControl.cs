@@ -418,8 +418,8 @@ namespace ChartDirector
         [DefaultValue(typeof(Color), "0x7F000000")]
         public Color SelectionBorderColor
         {
-            get { return toMediaColor(vpc.ViewPortExternalColor); }
-            set { vpc.ViewPortExternalColor = fromMediaColor(value); }
+            get { return toMediaColor(vpc.SelectionBorderColor); }
+            set { vpc.SelectionBorderColor = fromMediaColor(value); }
         }
 
         /// <summary>

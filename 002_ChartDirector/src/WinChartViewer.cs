@@ -877,8 +877,8 @@ namespace ChartDirector
 
                 switch (ScrollDirection)
                 {
-                    case WinChartDirection.HorizontalOnly: return Cursors.NoMoveHoriz;
-                    case WinChartDirection.VerticalOnly: return Cursors.NoMoveVert;
+                    case WinChartDirection.Horizontal: return Cursors.NoMoveHoriz;
+                    case WinChartDirection.Vertical: return Cursors.NoMoveVert;
                     default: return Cursors.NoMove2D;
                 }
             }
@@ -1345,8 +1345,8 @@ namespace ChartDirector
         private Control activeControlSave = null;
         private bool activeControlSaveUsed = false;
 
-        private const WinChartDirection defaultScrollDirection = WinChartDirection.HorizontalOnly;
-        private const WinChartDirection defaultZoomDirection = WinChartDirection.HorizontalOnly;
+        private const WinChartDirection defaultScrollDirection = WinChartDirection.Horizontal;
+        private const WinChartDirection defaultZoomDirection = WinChartDirection.Horizontal;
         private const double defaultZoomInRatio = 2.0;
         private const double defaultZoomOutRatio = 0.5;
         private const double defaultZoomInLimit = 0.01;
@@ -1452,9 +1452,9 @@ namespace ChartDirector
             int diffY = Math.Abs(e.Y - plotAreaMouseDownYPos);
             switch (d)
             {
-                case WinChartDirection.HorizontalOnly:
+                case WinChartDirection.Horizontal:
                     return (diffX >= minDragAmount);
-                case WinChartDirection.VerticalOnly:
+                case WinChartDirection.Vertical:
                     return (diffY >= minDragAmount);
                 default:
                     return (diffX >= minDragAmount) || (diffY >= minDragAmount);
@@ -1519,10 +1519,10 @@ namespace ChartDirector
                             getDragZoomRect(e, out x, out y, out w, out h);
                             switch (ZoomDirection)
                             {
-                                case WinChartDirection.HorizontalOnly:
+                                case WinChartDirection.Horizontal:
                                     drawRect(e, x, toDisplayY(PlotAreaTop), w, toDisplayH(PlotAreaHeight));
                                     break;
-                                case WinChartDirection.VerticalOnly:
+                                case WinChartDirection.Vertical:
                                     drawRect(e, toDisplayX(PlotAreaLeft), y, toDisplayW(PlotAreaWidth), h);
                                     break;
                                 default:
@@ -1543,8 +1543,8 @@ namespace ChartDirector
                                 onScroll(e, false);
                             else
                             {
-                                double scrollXAdjusted = (ScrollDirection == WinChartDirection.VerticalOnly) ? 0 : cv.getDragX(toImageX(e.X - plotAreaMouseDownXPos));
-                                double scrollYAdjusted = (ScrollDirection == WinChartDirection.HorizontalOnly) ? 0 : cv.getDragY(toImageY(e.Y - plotAreaMouseDownYPos));
+                                double scrollXAdjusted = (ScrollDirection == WinChartDirection.Vertical) ? 0 : cv.getDragX(toImageX(e.X - plotAreaMouseDownXPos));
+                                double scrollYAdjusted = (ScrollDirection == WinChartDirection.Horizontal) ? 0 : cv.getDragY(toImageY(e.Y - plotAreaMouseDownYPos));
                                 drawRect(e, toDisplayX(PlotAreaLeft) + toDisplayW(scrollXAdjusted), toDisplayY(PlotAreaTop) + toDisplayH(scrollYAdjusted), toDisplayW(PlotAreaWidth), toDisplayH(PlotAreaHeight));
                                 setRectVisible(e, true);
                         }

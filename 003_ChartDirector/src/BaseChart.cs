@@ -138,6 +138,15 @@ namespace ChartDirector
         {
         }
 
+        /// <summary>
+        /// Paints the contents of the chart. A chart that draws around its contents (the 3-D
+        /// charts: axes, color axis) does so here and calls onPaintContents itself.
+        /// </summary>
+        internal virtual void paintContents()
+        {
+            onPaintContents(0);
+        }
+
         private void Paint()
         {
             layout();
@@ -146,7 +155,7 @@ namespace ChartDirector
             painted = true;
             if ((edgeColor != Transparent) || (raisedEffect != 0))
                 oh.rect(0, 0, of - 1, og - 1, edgeColor, bgColor, raisedEffect);
-            onPaintContents(0);
+            paintContents();
             if (legend != null)
             {
                 legend.layout();
@@ -237,6 +246,54 @@ namespace ChartDirector
         internal virtual string onGetHTMLImageMap(string url, string queryFormat, string extraAttr, int offsetX, int offsetY)
         {
             return "";
+        }
+
+        /// <summary>
+        /// Draws the chart and returns it for a web page: the image in a format of makeChart(int),
+        /// its size and the plot area as the view bounds (the metrics of getChartMetrics).
+        /// </summary>
+        public virtual WebImage makeWebImage(int format)
+        {
+            WebImage image = new WebImage();
+            image.image = makeChart(format);
+            image.ParseSizeQuery(getChartMetrics());
+            return image;
+        }
+
+        /// <summary>
+        /// The metrics of the laid-out chart for the web viewer: the plot area as view left, top,
+        /// width and height, and the image size, as "vl=60&amp;vt=30&amp;vw=500&amp;vh=300&amp;w=600&amp;h=400".
+        /// </summary>
+        public virtual string getChartMetrics()
+        {
+            layout();
+            int left = Convert.ToInt32(getProperty(516));
+            int top = Convert.ToInt32(getProperty(520));
+            return "vl=" + left + "&vt=" + top + "&vw=" + (Convert.ToInt32(getProperty(518)) - left) + "&vh=" +
+                (Convert.ToInt32(getProperty(514)) - top) + "&w=" + of + "&h=" + og;
+        }
+
+        /// <summary>
+        /// The chart model for the browser's chart viewer as JSON: an object that holds what each
+        /// part of the chart writes of itself. options go to the parts ("nozmap": no z map).
+        /// </summary>
+        public virtual string getJsonChartModel(string options)
+        {
+            layout();
+            JsonWriter writer = new JsonWriter();
+            writer.BeginObject();
+            onJSONize(writer, options);
+            writer.EndObject();
+            return writer.ToString();
+        }
+
+        public virtual string getJsonChartModel()
+        {
+            return getJsonChartModel(null);
+        }
+
+        internal virtual void onJSONize(JsonWriter writer, string options)
+        {
         }
 
         /// <summary>

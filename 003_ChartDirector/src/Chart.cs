@@ -38,6 +38,15 @@ namespace ChartDirector
         public const int SquareSymbol = 1;
         public const int CircleSymbol = 7;
 
+        // Tree map layout methods (TreeMapNode.setLayoutMethod); 0 leaves the choice to the node's level.
+        public const int TreeMapSquarify = 1;
+        public const int TreeMapStrip = 2;
+        public const int TreeMapStripByAverage = 3;
+        public const int TreeMapBinaryByCount = 4;
+        public const int TreeMapBinaryByValue = 5;
+        public const int TreeMapSliceAndDice = 6;
+        public const int TreeMapSliceAndDiceAlternate = 7;
+
         /// <summary>
         /// Converts a date to chart time. Whole seconds go through CalendarTime; the milliseconds
         /// are kept as a fraction.

@@ -27,6 +27,9 @@ namespace ChartDirector
         private int alignment = Chart.TopLeft;
         private int barWidth = 20;
 
+        // The axis whose scale the colors follow (the z axis of a 3-D chart), or null.
+        private Axis syncedAxis;
+
         internal ColorAxis(BaseChart c, DrawArea d, ValueFormatter f) : base(c, d, f)
         {
             // The scale starts and ends at the data (or the nearest ticks), with no margins.
@@ -68,10 +71,27 @@ namespace ChartDirector
         }
 
         /// <summary>
+        /// Makes the color axis take the scale of another axis, or its own scale again (null).
+        /// </summary>
+        public virtual void syncAxis(Axis axis)
+        {
+            syncedAxis = axis;
+        }
+
+        /// <summary>
         /// Commits the scale and the colors along it.
         /// </summary>
         internal override void aj()
         {
+            if (syncedAxis != null)
+            {
+                // The range of the axis it follows, not moved out to its own ticks.
+                if (syncedAxis.getScaleType() == LogScale)
+                    setLogScale(syncedAxis.getMinValue(), syncedAxis.getMaxValue());
+                else
+                    setLinearScale(syncedAxis.getMinValue(), syncedAxis.getMaxValue());
+                setRounding(false, false);
+            }
             base.aj();
             colorScale = new InterpolatedScale(new double[] { getMinValue(), getMaxValue() }, gradient, true, -1, -1,
                 getScaleType() == LogScale);
@@ -90,6 +110,33 @@ namespace ChartDirector
         public virtual int getColor(double z)
         {
             return GetScale().Lookup(z);
+        }
+
+        /// <summary>
+        /// The levels of the gradient's colors along the scale, one per color from the low end to
+        /// the high end.
+        /// </summary>
+        internal double[] l()
+        {
+            double min = getMinValue();
+            double max = getMaxValue();
+            bool log = (getScaleType() == LogScale) && (min > 0) && (max > 0);
+            double[] levels = new double[gradient.Length];
+            for (int k = 0; k < levels.Length; ++k)
+            {
+                double ratio = (double)k / (levels.Length - 1);
+                levels[k] = log ? min * Math.Pow(max / min, ratio) : min + (max - min) * ratio;
+            }
+            return levels;
+        }
+
+        /// <summary>
+        /// Whether the colors blend from level to level (rather than change in steps at the
+        /// levels); they do.
+        /// </summary>
+        internal bool m()
+        {
+            return true;
         }
 
         /// <summary>

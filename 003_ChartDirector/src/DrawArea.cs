@@ -4682,6 +4682,13 @@ namespace ChartDirector
             return pixels;
         }
 
+        public virtual System.Array outWPFBMP()
+        {
+            int w;
+            int h;
+            return outWPFBMP(96, out w, out h);
+        }
+
         private CommandRecorder CreateBitmapRecorder()
         {
             Surface surface = GetCanvas();

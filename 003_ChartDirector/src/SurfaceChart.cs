@@ -545,8 +545,10 @@ namespace ChartDirector
 			double maxX = ArrayMath.c(xData);
 			double minY = ArrayMath.b(yData);
 			double maxY = ArrayMath.c(yData);
-			xAxis().e(minX, maxX);
-			yAxis().e(minY, maxY);
+			xAxis().a(minX, maxX);
+			yAxis().a(minY, maxY);
+			xAxis().aj();
+			yAxis().aj();
 			double axisMinX = xAxis().getMinValue();
 			double axisMaxX = xAxis().getMaxValue();
 			double axisMinY = yAxis().getMinValue();
@@ -636,11 +638,11 @@ namespace ChartDirector
 				yPoints = new double[yCount];
 				for (int i = 0; i < xCount; i++)
 				{
-					xPoints[i] = xAxis().f(xData[i]);
+					xPoints[i] = xAxis().g(xData[i]);
 				}
 				for (int i = 0; i < yCount; i++)
 				{
-					yPoints[i] = yAxis().f(yData[i]);
+					yPoints[i] = yAxis().g(yData[i]);
 				}
 			}
 
@@ -652,7 +654,7 @@ namespace ChartDirector
 
 			double minZ = ArrayMath.b(zData);
 			double maxZ = ArrayMath.c(zData);
-			zAxis().e(minZ, maxZ);
+			zAxis().a(minZ, maxZ);
 			bool hasW = ChartMath.a((Array)wData) > 0;
 			if (hasW)
 			{
@@ -724,7 +726,7 @@ namespace ChartDirector
 					double z = zData[rowStart + i];
 					if (z != NoValue)
 					{
-						points[i][j] = base.ad.c(xPoints[i], zAxis().f(z), yPoints[j]);
+						points[i][j] = base.ad.AddPoint(xPoints[i], zAxis().g(z), yPoints[j]);
 					}
 				}
 			}
@@ -746,9 +748,9 @@ namespace ChartDirector
 			//
 			// Compute the eye position on the xy plane
 			//
-			Matrix3 transform = base.ad.a();
+			Matrix3 transform = base.ad.GetTransform();
 			Vector3 viewDir = transform.Transform(new Vector3(0d, 1d, 0d));
-			double eyeDistance = base.ad.b();
+			double eyeDistance = base.ad.GetDepthLimit();
 			if (0d == eyeDistance)
 			{
 				eyeDistance = base.t * 100;
@@ -791,7 +793,7 @@ namespace ChartDirector
 			Array.Sort<long>(gridScore);
 			Array.Reverse((Array)gridScore);
 
-			oh.l();
+			oh.CommitPixels();
 			isBatchDrawing = true;
 
 			if (Math.Abs(xyProjectionOffset) <= 268435455)
@@ -911,14 +913,14 @@ namespace ChartDirector
 					Vector3 p01 = points[x][y + 1];
 					Vector3 p10 = points[x + 1][y];
 					Vector3 p11 = points[x + 1][y + 1];
-					double sx00 = base.ad.b(p00.xd);
-					double sy00 = base.ad.c(p00.xe);
-					double sx01 = base.ad.b(p01.xd);
-					double sy01 = base.ad.c(p01.xe);
-					double sx10 = base.ad.b(p10.xd);
-					double sy10 = base.ad.c(p10.xe);
-					double sx11 = base.ad.b(p11.xd);
-					double sy11 = base.ad.c(p11.xe);
+					double sx00 = base.ad.ScaleToScreenX(p00.xd);
+					double sy00 = base.ad.ScaleToScreenY(p00.xe);
+					double sx01 = base.ad.ScaleToScreenX(p01.xd);
+					double sy01 = base.ad.ScaleToScreenY(p01.xe);
+					double sx10 = base.ad.ScaleToScreenX(p10.xd);
+					double sy10 = base.ad.ScaleToScreenY(p10.xe);
+					double sx11 = base.ad.ScaleToScreenX(p11.xd);
+					double sy11 = base.ad.ScaleToScreenY(p11.xe);
 					double v00 = colorValues[y * (cellsX + 1) + x];
 					double v10 = colorValues[y * (cellsX + 1) + x + 1];
 					double v01 = colorValues[(y + 1) * (cellsX + 1) + x];
@@ -1108,7 +1110,7 @@ namespace ChartDirector
 
 			if (isBatchDrawing)
 			{
-				oh.m();
+				oh.ResetCanvasState();
 				isBatchDrawing = false;
 			}
 		}
@@ -1123,8 +1125,8 @@ namespace ChartDirector
 				return null;
 			}
 
-			double px = xAxis().f(dataX);
-			double py = base.t - yAxis().f(dataY);
+			double px = xAxis().g(dataX);
+			double py = base.t - yAxis().g(dataY);
 			double xPos = Chart.bSearch((Array)xPoints, (object)px);
 			double yPos = Chart.bSearch((Array)yPoints, (object)py);
 			int xIndex0 = (int)Math.Floor(xPos);
@@ -1222,8 +1224,8 @@ namespace ChartDirector
 					Vector3 p01 = points[x][y + 1];
 					Vector3 p10 = points[x + 1][y];
 					Vector3 p11 = points[x + 1][y + 1];
-					double[] screenX = new double[] { base.ad.b(p00.xd), base.ad.b(p01.xd), base.ad.b(p10.xd), base.ad.b(p11.xd) };
-					double[] screenY = new double[] { base.ad.c(p00.xe), base.ad.c(p01.xe), base.ad.c(p10.xe), base.ad.c(p11.xe) };
+					double[] screenX = new double[] { base.ad.ScaleToScreenX(p00.xd), base.ad.ScaleToScreenX(p01.xd), base.ad.ScaleToScreenX(p10.xd), base.ad.ScaleToScreenX(p11.xd) };
+					double[] screenY = new double[] { base.ad.ScaleToScreenY(p00.xe), base.ad.ScaleToScreenY(p01.xe), base.ad.ScaleToScreenY(p10.xe), base.ad.ScaleToScreenY(p11.xe) };
 					bool isRight = true;
 					bool isLeft = true;
 					bool isBelow = true;
@@ -1273,8 +1275,8 @@ namespace ChartDirector
 									int indexA = cornerIndexes[triangle[0]];
 									int indexB = cornerIndexes[triangle[1]];
 									int indexC = cornerIndexes[triangle[2]];
-									double dataX = xAxis().g(weightA * cornerX[triangle[0]] + weightB * cornerX[triangle[1]] + weightC * cornerX[triangle[2]]);
-									double dataY = yAxis().g(base.t - (weightA * cornerY[triangle[0]] + weightB * cornerY[triangle[1]] + weightC * cornerY[triangle[2]]));
+									double dataX = xAxis().d(weightA * cornerX[triangle[0]] + weightB * cornerX[triangle[1]] + weightC * cornerX[triangle[2]]);
+									double dataY = yAxis().d(base.t - (weightA * cornerY[triangle[0]] + weightB * cornerY[triangle[1]] + weightC * cornerY[triangle[2]]));
 									double z = weightA * zData[indexA] + weightB * zData[indexB] + weightC * zData[indexC];
 									double w = ChartMath.a((Array)wData) <= 0 ? z : weightA * wData[indexA] + weightB * wData[indexB] + weightC * wData[indexC];
 									return new double[] { dataX, dataY, z, w };
@@ -1308,7 +1310,7 @@ namespace ChartDirector
 				{
 					if (zValues[rowStart + i] != NoValue)
 					{
-						projected[i][j] = base.ad.a(new Vector3(xPoints[i], planeZ, yPoints[j]));
+						projected[i][j] = base.ad.ProjectPoint(new Vector3(xPoints[i], planeZ, yPoints[j]));
 					}
 				}
 			}
@@ -1324,14 +1326,14 @@ namespace ChartDirector
 					Vector3 p01 = projected[x][y + 1];
 					Vector3 p10 = projected[x + 1][y];
 					Vector3 p11 = projected[x + 1][y + 1];
-					double sx00 = base.ad.b(p00.xd);
-					double sy00 = base.ad.c(p00.xe);
-					double sx01 = base.ad.b(p01.xd);
-					double sy01 = base.ad.c(p01.xe);
-					double sx10 = base.ad.b(p10.xd);
-					double sy10 = base.ad.c(p10.xe);
-					double sx11 = base.ad.b(p11.xd);
-					double sy11 = base.ad.c(p11.xe);
+					double sx00 = base.ad.ScaleToScreenX(p00.xd);
+					double sy00 = base.ad.ScaleToScreenY(p00.xe);
+					double sx01 = base.ad.ScaleToScreenX(p01.xd);
+					double sy01 = base.ad.ScaleToScreenY(p01.xe);
+					double sx10 = base.ad.ScaleToScreenX(p10.xd);
+					double sy10 = base.ad.ScaleToScreenY(p10.xe);
+					double sx11 = base.ad.ScaleToScreenX(p11.xd);
+					double sy11 = base.ad.ScaleToScreenY(p11.xe);
 					int index = y * xCount + x;
 					double v00 = colorValues[index];
 					double v10 = colorValues[index + 1];
@@ -1427,7 +1429,7 @@ namespace ChartDirector
 						{
 							if (start >= 0 && i > start + 1)
 							{
-								base.ad.a(oh, projected[start][j], projected[i - 1][j], yDataGridColor, 1);
+								base.ad.DrawLine(oh, projected[start][j], projected[i - 1][j], yDataGridColor, 1);
 							}
 							start = -1;
 						}
@@ -1449,7 +1451,7 @@ namespace ChartDirector
 						{
 							if (start >= 0 && j > start + 1)
 							{
-								base.ad.a(oh, projected[i][start], projected[i][j - 1], xDataGridColor, 1);
+								base.ad.DrawLine(oh, projected[i][start], projected[i][j - 1], xDataGridColor, 1);
 							}
 							start = -1;
 						}
@@ -1687,15 +1689,15 @@ namespace ChartDirector
 		//
 		private void drawVisibleLine(double x0, double y0, double x1, double y1, int[] buffer, int bufferWidth, int id, int color, int lineWidth, ContourBuilder builder)
 		{
-			x0 = base.ad.b(x0);
-			y0 = base.ad.c(y0);
-			x1 = base.ad.b(x1);
-			y1 = base.ad.c(y1);
+			x0 = base.ad.ScaleToScreenX(x0);
+			y0 = base.ad.ScaleToScreenY(y0);
+			x1 = base.ad.ScaleToScreenX(x1);
+			y1 = base.ad.ScaleToScreenY(y1);
 			if (buffer == null)
 			{
 				if (builder == null)
 				{
-					oh.a(x0, y0, x1, y1, color, lineWidth);
+					oh.DrawLineColored(x0, y0, x1, y1, color, lineWidth);
 					return;
 				}
 				builder.AddEdge(x0, y0, x1, y1);
@@ -1779,7 +1781,7 @@ namespace ChartDirector
 					}
 					if (builder == null)
 					{
-						oh.a(segmentStart, segmentStartY, segmentEnd, segmentEndY, color, lineWidth);
+						oh.DrawLineColored(segmentStart, segmentStartY, segmentEnd, segmentEndY, color, lineWidth);
 					}
 					else
 					{
@@ -1810,10 +1812,10 @@ namespace ChartDirector
 				int lineWidth = isMinor[i] ? minorWidth : majorWidth;
 				if (color != Chart.Transparent || lineWidth > 0)
 				{
-					double pos = axis.f(values[i]);
+					double pos = axis.g(values[i]);
 					if ((object)axis == (object)yAxis())
 					{
-						pos = yAxis().aa() - pos;
+						pos = yAxis().ah() - pos;
 					}
 					int backColor = isMinor[i] ? minorBackColor : majorBackColor;
 					drawGridLine(isY, pos, coords, otherCoords, cellIds, color, backColor, lineWidth, frontBuffer, backBuffer, bufferWidth);
@@ -1899,10 +1901,10 @@ namespace ChartDirector
 				int lineWidth = isMinor[i] ? minorWidth : majorWidth;
 				if (color != Chart.Transparent || lineWidth > 0)
 				{
-					double pos = axis.f(values[i]);
+					double pos = axis.g(values[i]);
 					if ((object)axis == (object)yAxis())
 					{
-						pos = yAxis().aa() - pos;
+						pos = yAxis().ah() - pos;
 					}
 					drawGridLine(isY, pos, coords, grid, color, lineWidth);
 				}
@@ -1917,12 +1919,12 @@ namespace ChartDirector
 			{
 				if (mark.f && mark.d() && mark.c())
 				{
-					double pos = axis.f(mark.ug);
+					double pos = axis.g(mark.pt);
 					if ((object)axis == (object)yAxis())
 					{
-						pos = yAxis().aa() - pos;
+						pos = yAxis().ah() - pos;
 					}
-					drawGridLine(isY, pos, coords, grid, mark.uh, mark.e);
+					drawGridLine(isY, pos, coords, grid, mark.pu, mark.e);
 				}
 				index++;
 			}
@@ -1958,10 +1960,10 @@ namespace ChartDirector
 					{
 						if (start >= 0 && i > start + 1)
 						{
-							double sx0 = base.ad.b(rest * grid[start][index].xd + ratio * grid[start][index + 1].xd);
-							double sy0 = base.ad.c(rest * grid[start][index].xe + ratio * grid[start][index + 1].xe);
-							double sx1 = base.ad.b(rest * grid[i - 1][index].xd + ratio * grid[i - 1][index + 1].xd);
-							double sy1 = base.ad.c(rest * grid[i - 1][index].xe + ratio * grid[i - 1][index + 1].xe);
+							double sx0 = base.ad.ScaleToScreenX(rest * grid[start][index].xd + ratio * grid[start][index + 1].xd);
+							double sy0 = base.ad.ScaleToScreenY(rest * grid[start][index].xe + ratio * grid[start][index + 1].xe);
+							double sx1 = base.ad.ScaleToScreenX(rest * grid[i - 1][index].xd + ratio * grid[i - 1][index + 1].xd);
+							double sy1 = base.ad.ScaleToScreenY(rest * grid[i - 1][index].xe + ratio * grid[i - 1][index + 1].xe);
 							oh.line(sx0, sy0, sx1, sy1, color, lineWidth);
 						}
 						start = -1;
@@ -1981,10 +1983,10 @@ namespace ChartDirector
 				{
 					if (first >= 0 && j > first + 1)
 					{
-						double sx0 = base.ad.b(rest * grid[index][first].xd + ratio * grid[index + 1][first].xd);
-						double sy0 = base.ad.c(rest * grid[index][first].xe + ratio * grid[index + 1][first].xe);
-						double sx1 = base.ad.b(rest * grid[index][j - 1].xd + ratio * grid[index + 1][j - 1].xd);
-						double sy1 = base.ad.c(rest * grid[index][j - 1].xe + ratio * grid[index + 1][j - 1].xe);
+						double sx0 = base.ad.ScaleToScreenX(rest * grid[index][first].xd + ratio * grid[index + 1][first].xd);
+						double sy0 = base.ad.ScaleToScreenY(rest * grid[index][first].xe + ratio * grid[index + 1][first].xe);
+						double sx1 = base.ad.ScaleToScreenX(rest * grid[index][j - 1].xd + ratio * grid[index + 1][j - 1].xd);
+						double sy1 = base.ad.ScaleToScreenY(rest * grid[index][j - 1].xe + ratio * grid[index + 1][j - 1].xe);
 						oh.line(sx0, sy0, sx1, sy1, color, lineWidth);
 					}
 					first = -1;
@@ -2004,12 +2006,12 @@ namespace ChartDirector
 			{
 				if (mark.f && mark.d() && mark.c())
 				{
-					double pos = axis.f(mark.ug);
+					double pos = axis.g(mark.pt);
 					if ((object)axis == (object)yAxis())
 					{
-						pos = yAxis().aa() - pos;
+						pos = yAxis().ah() - pos;
 					}
-					drawGridLine(isY, pos, coords, otherCoords, cellIds, mark.uh, getBackColor(mark.uh), mark.e, frontBuffer, backBuffer, bufferWidth);
+					drawGridLine(isY, pos, coords, otherCoords, cellIds, mark.pu, getBackColor(mark.pu), mark.e, frontBuffer, backBuffer, bufferWidth);
 				}
 				index++;
 			}
@@ -2088,9 +2090,9 @@ namespace ChartDirector
 				{
 					if (mark.f && mark.d() && mark.c())
 					{
-						buildContour(front, back, mark.ug, NoValue, values, grid, cellIds, frontBuffer, backBuffer, bufferWidth);
-						front.DrawChains(oh, 0d, 0d, mark.uh, mark.e, 0d, false, false);
-						back.DrawChains(oh, 0d, 0d, getBackColor(mark.uh), mark.e, 0d, false, false);
+						buildContour(front, back, mark.pt, NoValue, values, grid, cellIds, frontBuffer, backBuffer, bufferWidth);
+						front.DrawChains(oh, 0d, 0d, mark.pu, mark.e, 0d, false, false);
+						back.DrawChains(oh, 0d, 0d, getBackColor(mark.pu), mark.e, 0d, false, false);
 					}
 					index++;
 				}
@@ -2201,10 +2203,10 @@ namespace ChartDirector
 
 		private void addSurfaceSegment(ContourBuilder front, ContourBuilder back, double x0, double y0, double x1, double y1, double[] xCoords, double[] yCoords, Vector3[][] grid, int[] cellIds, int[] frontBuffer, int[] backBuffer, int bufferWidth)
 		{
-			x0 = xAxis().f(x0);
-			y0 = base.t - yAxis().f(y0);
-			x1 = xAxis().f(x1);
-			y1 = base.t - yAxis().f(y1);
+			x0 = xAxis().g(x0);
+			y0 = base.t - yAxis().g(y0);
+			x1 = xAxis().g(x1);
+			y1 = base.t - yAxis().g(y1);
 			double left = Math.Min(x0, x1);
 			double right = Math.Max(x0, x1);
 			double leftY = left == x0 ? y0 : y1;
@@ -2461,8 +2463,8 @@ namespace ChartDirector
 			{
 				return false;
 			}
-			minX = xAxis().f(minX);
-			maxX = xAxis().f(maxX);
+			minX = xAxis().g(minX);
+			maxX = xAxis().g(maxX);
 			double xScale = minX == maxX ? 1d : (xCount - 1) * scale / Math.Abs(maxX - minX);
 			double xStart = Math.Min(minX, maxX);
 			double minY = ArrayMath.b(yData);
@@ -2471,8 +2473,8 @@ namespace ChartDirector
 			{
 				return false;
 			}
-			minY = yAxis().f(minY);
-			maxY = yAxis().f(maxY);
+			minY = yAxis().g(minY);
+			maxY = yAxis().g(maxY);
 			double yScale = minY == maxY ? 1d : (yCount - 1) * scale / Math.Abs(maxY - minY);
 			double yStart = Math.Min(minY, maxY);
 			ChartMath.a<double>(output, NoValue);
@@ -2494,8 +2496,8 @@ namespace ChartDirector
 				{
 					if (xData[i] != NoValue && yData[i] != NoValue && zData[i] != NoValue)
 					{
-						xs[n] = (int)ChartMath.g(xScale * (xAxis().f(xData[i]) - xStart));
-						ys[n] = (int)ChartMath.g(yScale * (yAxis().f(yData[i]) - yStart));
+						xs[n] = (int)ChartMath.g(xScale * (xAxis().g(xData[i]) - xStart));
+						ys[n] = (int)ChartMath.g(yScale * (yAxis().g(yData[i]) - yStart));
 						zs[n] = zData[i];
 						if (hasW)
 						{
@@ -2527,11 +2529,11 @@ namespace ChartDirector
 				int missing;
 				for (int i = 0; i < gridX; i++)
 				{
-					xs[i] = (int)ChartMath.g(xScale * (xAxis().f(xData[i]) - xStart));
+					xs[i] = (int)ChartMath.g(xScale * (xAxis().g(xData[i]) - xStart));
 				}
 				for (int j = 0; j < gridY; j++)
 				{
-					ys[j] = (int)ChartMath.g(yScale * (yAxis().f(yData[j]) - yStart));
+					ys[j] = (int)ChartMath.g(yScale * (yAxis().g(yData[j]) - yStart));
 				}
 				missing = countNoValue(zData);
 				if (missing > 0)
@@ -2597,7 +2599,7 @@ namespace ChartDirector
 		{
 			if (colorMapperId == 0)
 			{
-				colorMapperId = oh.a((ShapeColor)new ColorAxisMapper(colorAxis()));
+				colorMapperId = oh.AddShapeColor((ShapeColor)new ColorAxisMapper(colorAxis()));
 			}
 			return colorMapperId;
 		}
@@ -2625,10 +2627,10 @@ namespace ChartDirector
 						{
 							if (zone.fillBrush == Chart.Transparent)
 							{
-								zone.left = xAxis().f(zone.x1);
-								zone.top = base.t - yAxis().f(zone.y1);
-								zone.right = xAxis().f(zone.x2);
-								zone.bottom = base.t - yAxis().f(zone.y2);
+								zone.left = xAxis().g(zone.x1);
+								zone.top = base.t - yAxis().g(zone.y1);
+								zone.right = xAxis().g(zone.x2);
+								zone.bottom = base.t - yAxis().g(zone.y2);
 								if (zone.left > zone.right)
 								{
 									ChartMath.a<double>(ref zone.left, ref zone.right);
@@ -2661,13 +2663,13 @@ namespace ChartDirector
 				if (textures != null)
 				{
 					oh.reuseBrush(zoneBrush);
-					texture = zoneBrush = oh.a(textures.ToArray());
+					texture = zoneBrush = oh.AddPaletteColors(textures.ToArray());
 				}
 				if (texture != Chart.Transparent)
 				{
 					int textureColor = getTextureColor(x0, y0, dataX0, dataY0, x1, y1, dataX1, dataY1, x2, y2, dataX2, dataY2, texture);
 					oh.reuseBrush(mixedBrush);
-					color = mixedBrush = oh.a(new int[] { color, textureColor });
+					color = mixedBrush = oh.AddPaletteColors(new int[] { color, textureColor });
 				}
 			}
 			return color;
@@ -2688,7 +2690,7 @@ namespace ChartDirector
 			{
 				return colorAxis().getColor(offset);
 			}
-			oh.a(getColorMapper(), slopeX, slopeY, offset, 1d);
+			oh.SetShapeParams(getColorMapper(), slopeX, slopeY, offset, 1d);
 			return colorMapperId;
 		}
 
@@ -2718,17 +2720,17 @@ namespace ChartDirector
 				{
 					return minColor;
 				}
-				return DrawArea.a(minColor, (int)ChartMath.g(opacity * 1024d));
+				return DrawArea.BlendColor(minColor, (int)ChartMath.g(opacity * 1024d));
 			}
 			double slope;
 			if (absDx >= absDy)
 			{
 				slope = dv / dx;
-				oh.a(getColorMapper(), slope, 0d, value0 - slope * x0, opacity);
+				oh.SetShapeParams(getColorMapper(), slope, 0d, value0 - slope * x0, opacity);
 				return colorMapperId;
 			}
 			double slopeY = dv / dy;
-			oh.a(getColorMapper(), 0d, slopeY, value0 - slopeY * y0, opacity);
+			oh.SetShapeParams(getColorMapper(), 0d, slopeY, value0 - slopeY * y0, opacity);
 			return colorMapperId;
 		}
 
@@ -2738,7 +2740,7 @@ namespace ChartDirector
 		private int getTextureColor(double x0, double y0, double u0, double v0, double x1, double y1, double u1, double v1, double x2, double y2, double u2, double v2, int texture)
 		{
 			texture = oh.getARGBColor(texture);
-			if (!oh.h(texture))
+			if (!oh.IsSpecialBrush(texture))
 			{
 				return texture;
 			}
@@ -2754,7 +2756,7 @@ namespace ChartDirector
 				solvePlane(x0, y0, v0, x1, y1, v1, x2, y2, v2, out vSlopeX, out vSlopeY, out vOffset);
 			}
 			oh.reuseBrush(textureBrush);
-			textureBrush = oh.b(texture, uSlopeX * 4096d, uSlopeY * 4096d, uOffset * 4096d, vSlopeX * 4096d, vSlopeY * 4096d, vOffset * 4096d);
+			textureBrush = oh.BrightenColor(texture, uSlopeX * 4096d, uSlopeY * 4096d, uOffset * 4096d, vSlopeX * 4096d, vSlopeY * 4096d, vOffset * 4096d);
 			return textureBrush;
 		}
 
@@ -2849,7 +2851,7 @@ namespace ChartDirector
 			{
 				color = getTriangleColor(x0, y0, dataX0, dataY0, value0, x1, y1, dataX1, dataY1, value1, x2, y2, dataX2, dataY2, value2);
 			}
-			oh.a(x0, y0, light0, x1, y1, light1, x2, y2, light2, color);
+			oh.DrawCurveRaw(x0, y0, light0, x1, y1, light1, x2, y2, light2, color);
 		}
 
 		//
@@ -2913,11 +2915,11 @@ namespace ChartDirector
 				if (backDiffuseLight == NoValue)
 				{
 					double factor = 2d * backAmbientLight;
-					return base.ad.a(normal, ambientIntensity * factor, -diffuseIntensity * factor, specularIntensity * factor, specularShine);
+					return base.ad.ComputeShade(normal, ambientIntensity * factor, -diffuseIntensity * factor, specularIntensity * factor, specularShine);
 				}
-				return base.ad.a(normal, backAmbientLight * 2d, -backDiffuseLight * 2d, backSpecularLight * 2d, backShininess);
+				return base.ad.ComputeShade(normal, backAmbientLight * 2d, -backDiffuseLight * 2d, backSpecularLight * 2d, backShininess);
 			}
-			return base.ad.a(normal, ambientIntensity * 2d, diffuseIntensity * 2d, specularIntensity * 2d, specularShine);
+			return base.ad.ComputeShade(normal, ambientIntensity * 2d, diffuseIntensity * 2d, specularIntensity * 2d, specularShine);
 		}
 
 		internal override string onGetHTMLImageMap(string url, string queryFormat, string extraAttr, int offsetX, int offsetY)
@@ -2978,7 +2980,7 @@ namespace ChartDirector
 					int index = "xyzw".IndexOf(directive[0]);
 					if (index >= 0)
 					{
-						template.ReplaceCurrent(base.d.b(template.CurrentValue(), values[index]));
+						template.ReplaceCurrent(base.d.Format(template.CurrentValue(), values[index]));
 					}
 				}
 			}

@@ -289,6 +289,14 @@ namespace ChartDirector
             return buffer.ToString();
         }
 
+        internal override void onJSONize(JsonWriter writer, string options)
+        {
+            writer.WriteKey("layers").BeginArray();
+            foreach (Layer layer in layers)
+                layer.JSONize(writer, options);
+            writer.EndArray();
+        }
+
         internal override int getDynaMap(int id, Hashtable attributes, double x, double y)
         {
             foreach (Layer layer in layers)

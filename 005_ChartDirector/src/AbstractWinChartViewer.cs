@@ -83,7 +83,7 @@ namespace ChartDirector
         //
         public bool inPlotArea(double x, double y)
         {
-            return c3.b((double)plotAreaLeft, x, (double)(plotAreaLeft + plotAreaWidth)) && c3.b((double)plotAreaTop, y, (double)(plotAreaTop + plotAreaHeight));
+            return ArrayUtil.b((double)plotAreaLeft, x, (double)(plotAreaLeft + plotAreaWidth)) && ArrayUtil.b((double)plotAreaTop, y, (double)(plotAreaTop + plotAreaHeight));
         }
 
 
@@ -225,7 +225,7 @@ namespace ChartDirector
 
             set
             {
-                zoomOutWidthLimit = c3.c(1e-30, value, 1.0);
+                zoomOutWidthLimit = ArrayUtil.c(1e-30, value, 1.0);
             }
         }
         internal double MaxViewPortWidth()
@@ -248,7 +248,7 @@ namespace ChartDirector
 
             set
             {
-                zoomInWidthLimit = c3.c(1e-30, value, 1.0);
+                zoomInWidthLimit = ArrayUtil.c(1e-30, value, 1.0);
             }
         }
         internal double MinViewPortWidth()
@@ -271,7 +271,7 @@ namespace ChartDirector
 
             set
             {
-                zoomOutHeightLimit = c3.c(1e-30, value, 1.0);
+                zoomOutHeightLimit = ArrayUtil.c(1e-30, value, 1.0);
             }
         }
         internal double MaxViewPortHeight()
@@ -294,7 +294,7 @@ namespace ChartDirector
 
             set
             {
-                zoomInHeightLimit = c3.c(1e-30, value, 1.0);
+                zoomInHeightLimit = ArrayUtil.c(1e-30, value, 1.0);
             }
         }
         internal double MinViewPortHeight()
@@ -328,10 +328,10 @@ namespace ChartDirector
         //
         public void validateViewPort()
         {
-            viewPortWidth = c3.c(0.0, viewPortWidth, 1.0);
-            viewPortHeight = c3.c(0.0, viewPortHeight, 1.0);
-            viewPortLeft = c3.c(0, viewPortLeft, 1 - viewPortWidth);
-            viewPortTop = c3.c(0, viewPortTop, 1 - viewPortHeight);
+            viewPortWidth = ArrayUtil.c(0.0, viewPortWidth, 1.0);
+            viewPortHeight = ArrayUtil.c(0.0, viewPortHeight, 1.0);
+            viewPortLeft = ArrayUtil.c(0, viewPortLeft, 1 - viewPortWidth);
+            viewPortTop = ArrayUtil.c(0, viewPortTop, 1 - viewPortHeight);
         }
 
 
@@ -365,14 +365,14 @@ namespace ChartDirector
                 if (width != viewPortWidth)
                 {
                     height = width / ZoomXYRatio;
-                    vpWidth_ = c3.c(MinViewPortWidth(), width, MaxViewPortWidth());
+                    vpWidth_ = ArrayUtil.c(MinViewPortWidth(), width, MaxViewPortWidth());
                     left -= (vpWidth_ - width) / 2;
                     vpHeight_ = vpWidth_ / ZoomXYRatio;
                     top -= (vpHeight_ - height) / 2;
                 }
 
-                vpLeft_ = c3.c(0.0, left, 1 - vpWidth_);
-                vpTop_ = c3.c(0.0, top, 1 - vpHeight_);
+                vpLeft_ = ArrayUtil.c(0.0, left, 1 - vpWidth_);
+                vpTop_ = ArrayUtil.c(0.0, top, 1 - vpHeight_);
             }
             else
             {
@@ -380,22 +380,22 @@ namespace ChartDirector
                 {
                     if (width != viewPortWidth)
                     {
-                        vpWidth_ = c3.c(MinViewPortWidth(), width, MaxViewPortWidth());
+                        vpWidth_ = ArrayUtil.c(MinViewPortWidth(), width, MaxViewPortWidth());
                         left -= (vpWidth_ - width) / 2;
                     }
 
-                    vpLeft_ = c3.c(0.0, left, 1 - vpWidth_);
+                    vpLeft_ = ArrayUtil.c(0.0, left, 1 - vpWidth_);
                 }
 
                 if (direction != WinChartDirection.Horizontal)
                 {
                     if (height != viewPortHeight)
                     {
-                        vpHeight_ = c3.c(MinViewPortHeight(), height, MaxViewPortHeight());
+                        vpHeight_ = ArrayUtil.c(MinViewPortHeight(), height, MaxViewPortHeight());
                         top -= (vpHeight_ - height) / 2;
                     }
 
-                    vpTop_ = c3.c(0.0, top, 1 - vpHeight_);
+                    vpTop_ = ArrayUtil.c(0.0, top, 1 - vpHeight_);
                 }
             }
 
@@ -658,7 +658,7 @@ namespace ChartDirector
 
         private double getRangeValue(string id)
         {
-            return c3.a<string, double>(fullRanges, id, 0.0);
+            return ArrayUtil.a<string, double>(fullRanges, id, 0.0);
         }
 
 
@@ -777,7 +777,7 @@ namespace ChartDirector
                 double vpMin_ = getViewPortAtValue(id, vpValueMin_, false);
                 double vpMax_ = getViewPortAtValue(id, vpValueMax_, false);
                 if (vpMin_ > vpMax_)
-                    c3.a<double>(ref vpMin_, ref vpMax_);
+                    ArrayUtil.a<double>(ref vpMin_, ref vpMax_);
 
                 if (vpMin_ <= 0.0 && vpMax_ >= 1.0)
                 {
@@ -1013,7 +1013,7 @@ namespace ChartDirector
                 if (imageMap == null)
                     imageMapHandler = null;
                 else
-                    imageMapHandler = new bj(imageMap);
+                    imageMapHandler = new ImageMapHitTester(imageMap);
             }
         }
 
@@ -1023,8 +1023,8 @@ namespace ChartDirector
         //
         public Hashtable getHotSpot(double x, double y)
         {
-            return imageMapHandler?.a((int)System.Math.Round(x), (int)System.Math.Round(y));
+            return imageMapHandler?.HitTest((int)System.Math.Round(x), (int)System.Math.Round(y), true);
         }
-        private bj imageMapHandler;
+        private ImageMapHitTester imageMapHandler;
     }
 }

@@ -202,7 +202,7 @@ namespace ChartDirector
                 image = new WebImage();
                 image.id = Guid.NewGuid().ToString().Replace("-", "");
                 image.timeStamp = DateTime.Now.Ticks / 10000000 + 60;
-                image.a(metrics);
+                image.ParseSizeQuery(metrics);
             }
         }
 
@@ -233,7 +233,7 @@ namespace ChartDirector
         // Get the session key for the chart image. If it is not explicitly set, it is derived from the id.
         private string getDefaultImageSessionId()
         {
-            if (!c3.b(imageSessionId)) return imageSessionId;
+            if (!ArrayUtil.IsNullOrEmpty(imageSessionId)) return imageSessionId;
             return "chart_" + GetViewerId();
         }
 
@@ -246,7 +246,7 @@ namespace ChartDirector
         // Make the url to the current page with the given extra query.
         private string makeUrl(string extraQuery)
         {
-            return dy.a(dy.b(jspContext, "Request"), extraQuery, ExtraQueryParam);
+            return WebImageHelper.BuildRedirectUrl(WebImageHelper.GetProperty2(jspContext, "Request"), extraQuery, ExtraQueryParam);
         }
 
         //
@@ -259,7 +259,7 @@ namespace ChartDirector
 
             string otherAttrs = preOutputImage(output);
             output.Append("<img id='").Append(id).Append("' src='").Append(ImageUrl).Append("' border='0px'");
-            if (!c3.b(otherAttrs))
+            if (!ArrayUtil.IsNullOrEmpty(otherAttrs))
             {
                 output.Append(' ').Append(otherAttrs);
             }
@@ -283,7 +283,7 @@ namespace ChartDirector
 
             updateImageUrl();
 
-            if (c3.b(ImageUrl))
+            if (ArrayUtil.IsNullOrEmpty(ImageUrl))
             {
                 //
                 // If an image url has not been provided, provide a 1 x 1 transparent gif as a placeholder.
@@ -292,8 +292,8 @@ namespace ChartDirector
                 ImageUrl = "data:image/gif;base64,R0lGODlhAQABAID/AMDAwAAAACH5BAEAAAAALAAAAAABAAEAAAICRAEAOw==";
             }
 
-            if (!c3.b(imageMap))
-                return dy.a(output, GetViewerId(), imageMap);
+            if (!ArrayUtil.IsNullOrEmpty(imageMap))
+                return WebImageHelper.AppendImageMap(output, GetViewerId(), imageMap);
             else
                 return null;
         }
@@ -312,7 +312,7 @@ namespace ChartDirector
         // This method is called after outputting the img element. It can be overridden in subclasses to do additional setup.
         internal virtual void postOutputImage(StringBuilder output)
         {
-            if (enableJsViewer && !c3.b(imageMap))
+            if (enableJsViewer && !ArrayUtil.IsNullOrEmpty(imageMap))
             {
                 output.AppendFormat("<script>if (window.JsChartViewer) JsChartViewer.get('{0}').setAutoResizeImageMap();</script>", GetViewerId());
             }
@@ -321,7 +321,7 @@ namespace ChartDirector
         // Set the ImageUrl from the WebImage object.
         private void updateImageUrl()
         {
-            ImageUrl = dy.a(image);
+            ImageUrl = WebImageHelper.ToDataUri(image);
         }
 
         //
@@ -346,7 +346,7 @@ namespace ChartDirector
             //
             // If a ChartModel is specified, output it for use by the JavaScript.
             //
-            if (! c3.b(chartModel))
+            if (! ArrayUtil.IsNullOrEmpty(chartModel))
             {
                 string modelVar = viewerId + "_chartModel";
                 output.Append("<script type='text/javascript'>window." + modelVar + "=" + chartModel + ";</script>");
@@ -362,7 +362,7 @@ namespace ChartDirector
             if (jspContext != null)
             {
                 // Output the image to the response
-                dy.a(dy.b(jspContext, "Request"), dy.b(jspContext, "Response"), image.image, false, (string)null);
+                WebImageHelper.SendImage(WebImageHelper.GetProperty2(jspContext, "Request"), WebImageHelper.GetProperty2(jspContext, "Response"), image.image, false, (string)null);
             }
             return image.image;
         }
@@ -379,8 +379,8 @@ namespace ChartDirector
             //
 
             string viewerId = GetViewerId();
-            string cachedCacheId = dy.a(dy.b(jspContext, "Request"), CacheIdAttr);
-            if ((image != null) && !c3.b(cachedCacheId))
+            string cachedCacheId = WebImageHelper.GetQueryValue(WebImageHelper.GetProperty2(jspContext, "Request"), CacheIdAttr);
+            if ((image != null) && !ArrayUtil.IsNullOrEmpty(cachedCacheId))
                 image.id = cachedCacheId;
 
             updateImageUrl();
@@ -402,7 +402,7 @@ namespace ChartDirector
             // The message is escaped for use in a double quoted JavaScript string.
             //
 
-            if (! c3.b(msg))
+            if (! ArrayUtil.IsNullOrEmpty(msg))
             {
                 output.Append("imgObj.onUpdateCompleted=function() {this._jcv.msgBox(\"");
                 for (int i = 0; i < msg.Length; ++i)
@@ -430,7 +430,7 @@ namespace ChartDirector
                 output.Append("\",").Append(timeout).Append(");};");
             }
 
-            if (!c3.b(ImageUrl))
+            if (!ArrayUtil.IsNullOrEmpty(ImageUrl))
             {
                 //
                 // The URL to the chart image - escape string for Javascript
@@ -450,14 +450,14 @@ namespace ChartDirector
             //
             string pendingModel = viewerId + "_pending_chartModel";
             output.Append("window.").Append(pendingModel).Append("=").Append(
-                    c3.b(chartModel) ? "{}" : chartModel).Append(";");
+                    ArrayUtil.IsNullOrEmpty(chartModel) ? "{}" : chartModel).Append(";");
 
             output.Append(" CD_SCRIPT-->");
 
             //
             // The image map
             //
-            if (!c3.b(imageMap))
+            if (!ArrayUtil.IsNullOrEmpty(imageMap))
                 output.Append("<!--CD_MAP ").Append(imageMap).Append(" CD_MAP-->");
 
             output.Append("</body>");
@@ -501,7 +501,7 @@ namespace ChartDirector
         // <returns> true if the request is a stream request.</returns>
         public static bool IsStreamRequest(object request)
         {
-            return dy.e(request);
+            return WebImageHelper.IsDirectStream(request);
         }
 
         // <summary>
@@ -511,7 +511,7 @@ namespace ChartDirector
         // <returns> true if the request is a partial update request.</returns>
         public static bool IsPartialUpdateRequest(object request)
         {
-            return dy.d(request);
+            return WebImageHelper.IsPartialUpdate(request);
         }
 
         // <summary>
@@ -522,7 +522,7 @@ namespace ChartDirector
         // <returns> the id of the ChartViewer component</returns>
         public static string GetSenderClientId(object request)
         {
-            return dy.a(request);
+            return WebImageHelper.GetUpdateKey(request);
         }
 
 
@@ -532,7 +532,7 @@ namespace ChartDirector
         /// <returns></returns>
         public bool IsAttachmentRequest()
         {
-            return dy.c(dy.b(jspContext, "Request"));
+            return WebImageHelper.HasAttachment(WebImageHelper.GetProperty2(jspContext, "Request"));
         }
 
         // Decode JS attributes from the request.
@@ -550,7 +550,7 @@ namespace ChartDirector
             }
             else
             {
-                string encodedState = dy.a(dy.b(jspContext, "Request"), GetViewerId() + "_JsChartViewerState");
+                string encodedState = WebImageHelper.GetQueryValue(WebImageHelper.GetProperty2(jspContext, "Request"), GetViewerId() + "_JsChartViewerState");
                 if (encodedState == null) return false;
 
                 decodeJsAttributes(encodedState);
@@ -605,9 +605,9 @@ namespace ChartDirector
         public void SetCustomAttr(string a, double v)
         {
             if ((v == Math.Floor(v)) && (v <= (double)Int64.MaxValue) && (v >= (double)Int64.MinValue))
-                CustomJsAttrs[a] = ((Int64)v).ToString();
+                CustomJsAttrs[a] = ChartMath.FormatInteger((Int64)v);
             else
-                CustomJsAttrs[a] = v.ToString();
+                CustomJsAttrs[a] = ArrayUtil.FormatNumber(v);
         }
 
         /// <summary>
@@ -633,7 +633,7 @@ namespace ChartDirector
 
             if (value is float) value = (double)((float)value);
 
-            return key.ToString() + ((value is double) ? ("*" + c3.b((double)value)) :
+            return key.ToString() + ((value is double) ? ("*" + ArrayUtil.FormatNumber((double)value)) :
                 ((value is int) || (value is short) || (value is byte)) ? ("*" + value.ToString()) : ("**" + value.ToString()));
         }
 
@@ -665,7 +665,7 @@ namespace ChartDirector
             }
             else
             {
-                valObject = c3.e(attrStr.Substring(splitter + 1));
+                valObject = ArrayUtil.ParseDouble(attrStr.Substring(splitter + 1));
             }
 
             return attrStr.Substring(0, splitter);
@@ -687,7 +687,7 @@ namespace ChartDirector
             // Attributes are separated by ItemDelimiter.
             //
 
-            if (c3.b(s)) return;
+            if (ArrayUtil.IsNullOrEmpty(s)) return;
             string[] attrs =  s.Split(ItemDelimiter);
 
             for(int i = 0; i < attrs.Length; ++i)
@@ -742,10 +742,10 @@ namespace ChartDirector
                 //
                 // If an image is defined, its bounds and size are taken from the image.
                 //
-                SetJsDouble(BoundsLeftKey, (double)image.qr);
-                SetJsDouble(BoundsTopKey, (double)image.b);
-                SetJsDouble(BoundsRightKey, (double)image.c);
-                SetJsDouble(BoundsBottomKey, (double)image.d);
+                SetJsDouble(BoundsLeftKey, (double)image.ViewLeft);
+                SetJsDouble(BoundsTopKey, (double)image.ViewTop);
+                SetJsDouble(BoundsRightKey, (double)(image.ViewLeft + image.ViewWidth));
+                SetJsDouble(BoundsBottomKey, (double)(image.ViewTop + image.ViewHeight));
                 SetJsDouble(ImageWidthKey, (double)image.width);
                 SetJsDouble(ImageHeightKey, (double)image.height);
             }
@@ -756,8 +756,8 @@ namespace ChartDirector
 
             string attrs = encodeAttrList(dict, ItemDelimiter.ToString());
             string cattrs = encodeAttrList(customAttributes, SubItemDelimiter.ToString());
-            if (!c3.b(cattrs))
-                attrs = attrs + (c3.b(attrs) ? "" : ItemDelimiter.ToString()) + CustomAttrsKey.ToString() + "**" + cattrs;
+            if (!ArrayUtil.IsNullOrEmpty(cattrs))
+                attrs = attrs + (ArrayUtil.IsNullOrEmpty(attrs) ? "" : ItemDelimiter.ToString()) + CustomAttrsKey.ToString() + "**" + cattrs;
 
             return attrs;
         }
@@ -785,7 +785,7 @@ namespace ChartDirector
             if (o == null) return defaultValue;
             try
             {
-                if (o is string) return c3.e((string)o);
+                if (o is string) return ArrayUtil.ParseDouble((string)o);
                 return (double)o;
             }
             catch
@@ -959,8 +959,8 @@ namespace ChartDirector
         /// <param name="maxValue">The maximum value of the full scale.</param>
         public void setFullRange(string id, double minValue, double maxValue)
         {
-            SetCustomAttr(id + "_min", c3.b(minValue));
-            SetCustomAttr(id + "_max", c3.b(maxValue));
+            SetCustomAttr(id + "_min", ArrayUtil.FormatNumber(minValue));
+            SetCustomAttr(id + "_max", ArrayUtil.FormatNumber(maxValue));
         }
 
         /// <summary>
@@ -984,8 +984,8 @@ namespace ChartDirector
         public double getValueAtViewPort(string id, double ratio, bool isLogScale)
         {
             syncAxisWithViewPortInit();
-            double min = c3.e(GetCustomAttr(id + "_min"));
-            double max = c3.e(GetCustomAttr(id + "_max"));
+            double min = ArrayUtil.ParseDouble(GetCustomAttr(id + "_min"));
+            double max = ArrayUtil.ParseDouble(GetCustomAttr(id + "_max"));
 
             if (min == max)
                 return min;
@@ -1015,8 +1015,8 @@ namespace ChartDirector
         public double getViewPortAtValue(string id, double value, bool isLogScale)
         {
             syncAxisWithViewPortInit();
-            double min = c3.e(GetCustomAttr(id + "_min"));
-            double max = c3.e(GetCustomAttr(id + "_max"));
+            double min = ArrayUtil.ParseDouble(GetCustomAttr(id + "_min"));
+            double max = ArrayUtil.ParseDouble(GetCustomAttr(id + "_max"));
 
             if (!isLogScale)
                 return (value - min) / (max - min);
@@ -1066,8 +1066,8 @@ namespace ChartDirector
 
         private void syncAxisWithViewPort(Axis axis, string id, int scaleType)
         {
-            double min = c3.e(GetCustomAttr(id + "_min"));
-            double max = c3.e(GetCustomAttr(id + "_max"));
+            double min = ArrayUtil.ParseDouble(GetCustomAttr(id + "_min"));
+            double max = ArrayUtil.ParseDouble(GetCustomAttr(id + "_max"));
 
             if (min != max)
             {
@@ -1106,8 +1106,8 @@ namespace ChartDirector
                 AxisSyncEntry item = uninitAxisList[i];
 
                 // sets x axis scale
-                double min = c3.e(GetCustomAttr(item.Id + "_min"));
-                double max = c3.e(GetCustomAttr(item.Id + "_max"));
+                double min = ArrayUtil.ParseDouble(GetCustomAttr(item.Id + "_min"));
+                double max = ArrayUtil.ParseDouble(GetCustomAttr(item.Id + "_max"));
                 if (min == max)
                 {
                     // initialize x axis scale for full range
@@ -1158,7 +1158,7 @@ namespace ChartDirector
         {
             string otherAttrs = base.preOutputImage(output);
             output.Append("<div id='" + GetViewerId() + "_root' style='position:relative;display:inline-block;'>");
-            return (c3.b(otherAttrs) ? "" : otherAttrs + " ") + "align='top'";
+            return (ArrayUtil.IsNullOrEmpty(otherAttrs) ? "" : otherAttrs + " ") + "align='top'";
         }
 
         internal override void postOutputImage(StringBuilder output)

@@ -30,6 +30,8 @@ namespace ChartExamples
                 Console.WriteLine(path + " (" + new FileInfo(path).Length + " bytes)");
             }
             XYChartExamples.Write(folder);
+            PolarTreeMapExamples.Write(folder);
+            ThreeDExamples.Write(folder);
             return 0;
         }
 

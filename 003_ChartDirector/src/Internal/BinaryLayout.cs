@@ -35,7 +35,7 @@ namespace ChartDirector.Internal
 
             if (start == end - 1)
             {
-                nodes[start].a(left, top, right, bottom);
+                nodes[start].SetBounds(left, top, right, bottom);
                 return;
             }
 

@@ -1289,6 +1289,7 @@ namespace ChartDirector.Internal
             surface.GouraudShadedTriangle(buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadDouble(), buffer.ReadInt());
             break;
           case OpCode.BeginSuperPixelMode:
+            surface.BeginSuperPixels();
             break;
           case OpCode.CommitSuperPixels:
             surface.CommitSuperPixels();

@@ -241,15 +241,15 @@ namespace ChartDirector.Internal
                         //
                         d.line(x, y, ox, oy, lineColor);
                     else
-                        d.a(DefaultBaseShape, x, y, angle, 0.1 * baseWidth, 0.01 * ext, outlineColor, lineColor);
+                        d.DrawPolyShape(DefaultBaseShape, x, y, angle, 0.1 * baseWidth, 0.01 * ext, outlineColor, lineColor);
                 }
                 else
-                    d.a(this.baseShape, x, y, angle, 0.1 * baseWidth, 0.01 * ext, outlineColor, lineColor);
+                    d.DrawPolyShape(this.baseShape, x, y, angle, 0.1 * baseWidth, 0.01 * ext, outlineColor, lineColor);
             }
 
             // draw the pointer shape
             if ((widthScale > 0) && (lengthScale > 0))
-                d.a(this.GetShape(), ox, oy, angle, 0.1 * widthScale, 0.1 * lengthScale, borderColor, fillColor);
+                d.DrawPolyShape(this.GetShape(), ox, oy, angle, 0.1 * widthScale, 0.1 * lengthScale, borderColor, fillColor);
         }
 
         internal virtual void DrawPointer(DrawArea d, int x, int y, double angle, double drawLength, int baseWidth, int fillColor, int borderColor

@@ -72,13 +72,13 @@ namespace ChartDirector.Internal
                 if (vertical)
                 {
                     double height = (bottom - top) * value / remaining;
-                    nodes[i].a(left, top, right, top + height);
+                    nodes[i].SetBounds(left, top, right, top + height);
                     top += height;
                 }
                 else
                 {
                     double width = (right - left) * value / remaining;
-                    nodes[i].a(left, top, left + width, bottom);
+                    nodes[i].SetBounds(left, top, left + width, bottom);
                     left += width;
                 }
                 remaining -= value;

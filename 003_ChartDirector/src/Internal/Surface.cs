@@ -301,8 +301,18 @@ namespace ChartDirector.Internal
         {
         }
 
+        // Between these two, shapes are drawn without anti-aliasing, so shapes that meet edge to
+        // edge (the triangles of a surface) leave no seam between them.
+        internal void BeginSuperPixels()
+        {
+            FlushPolyline();
+            graphics.SmoothingMode = SmoothingMode.None;
+        }
+
         internal void CommitSuperPixels()
         {
+            FlushPolyline();
+            graphics.SmoothingMode = shapeAntiAlias ? SmoothingMode.AntiAlias : SmoothingMode.None;
             Pixels();
         }
 
@@ -376,6 +386,9 @@ namespace ChartDirector.Internal
             internal RectangleF[] Areas;
             internal int[] AreaColors;
             internal Bitmap Image;
+            // A transformed color: the color it is made from and the transform from the canvas to it
+            internal int Source;
+            internal Matrix SourceTransform;
         }
 
         private Paint FindPaint(int color)
@@ -472,6 +485,13 @@ namespace ChartDirector.Internal
             if (!IsDynamic(color))
             {
                 return color;
+            }
+            Paint transformed = FindPaint(color);
+            if (transformed != null && transformed.SourceTransform != null)
+            {
+                PointF[] point = new PointF[] { new PointF(x, y) };
+                transformed.SourceTransform.TransformPoints(point);
+                return ResolveColor(transformed.Source, (int)Math.Floor(point[0].X), (int)Math.Floor(point[0].Y));
             }
             int[] pixel = new int[1];
             GCHandle pin = GCHandle.Alloc(pixel, GCHandleType.Pinned);
@@ -763,21 +783,38 @@ namespace ChartDirector.Internal
                 SetBrush(index, new SolidBrush(ToColor(ResolveColor(color, (int)(dx / 4096), (int)(dy / 4096)))));
                 return;
             }
-            transform.Invert();
-            Brush brush = CloneBrush(color);
-            if (brush is LinearGradientBrush)
+            Matrix inverse = transform.Clone();
+            inverse.Invert();
+            // GDI+ draws no brush squeezed below about 1/10000 of a pixel per unit (a gradient
+            // through a thin sliver of a surface): such a color is drawn in one color, and its
+            // color at a pixel is still read through the transform.
+            float[] e = inverse.Elements;
+            Brush brush;
+            if (Math.Sqrt(e[0] * e[0] + e[1] * e[1]) < 1e-4 || Math.Sqrt(e[2] * e[2] + e[3] * e[3]) < 1e-4)
             {
-                ((LinearGradientBrush)brush).MultiplyTransform(transform, MatrixOrder.Append);
+                brush = new SolidBrush(ToColor(ResolveColor(color, (int)(dx / 4096), (int)(dy / 4096))));
             }
-            else if (brush is PathGradientBrush)
+            else
             {
-                ((PathGradientBrush)brush).MultiplyTransform(transform, MatrixOrder.Append);
+                brush = CloneBrush(color);
+                if (brush is LinearGradientBrush)
+                {
+                    ((LinearGradientBrush)brush).MultiplyTransform(inverse, MatrixOrder.Append);
+                }
+                else if (brush is PathGradientBrush)
+                {
+                    ((PathGradientBrush)brush).MultiplyTransform(inverse, MatrixOrder.Append);
+                }
+                else if (brush is TextureBrush)
+                {
+                    ((TextureBrush)brush).MultiplyTransform(inverse, MatrixOrder.Append);
+                }
             }
-            else if (brush is TextureBrush)
-            {
-                ((TextureBrush)brush).MultiplyTransform(transform, MatrixOrder.Append);
-            }
-            SetBrush(index, brush);
+            Paint paint = new Paint();
+            paint.Brush = brush;
+            paint.Source = color;
+            paint.SourceTransform = transform;
+            SetPaint(index, paint);
         }
 
         internal void SetPreciseTransformColor(int index, int color, double m11, double m12, double dx, double m21, double m22, double dy)

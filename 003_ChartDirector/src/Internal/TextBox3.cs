@@ -26,13 +26,13 @@ namespace ChartDirector
 {
 	public class ThreeDScatterGroup
 	{
-			private class LegendTextFormatter : LegendTextBase {
+			private class LegendTextFormatter : LabelFormatter {
 				private ThreeDScatterGroup group;
 				internal LegendTextFormatter(ThreeDScatterGroup group) {
 					this.group = group;
 				}
-				internal override string GetLegendText(string text, int index) {
-					return this.group.chart.a(new FormatTarget(text, index), this.group.dataSetIndex);
+				internal override string Format(string text, int index) {
+					return this.group.chart.a(new TextTemplate(text, index), this.group.dataSetIndex);
 				}
 			}
 			private int dataSetIndex;
@@ -43,7 +43,7 @@ namespace ChartDirector
 			private ThreeDScatterChart chart;
 			private int xOffset;
 			private int yOffset;
-			private SymbolShape symbol;
+			private CustomSymbol symbol;
 			private int fillColor;
 			private int edgeColor;
 			private int dropLineColor;
@@ -52,7 +52,7 @@ namespace ChartDirector
 			private int legendIconHeight;
 			private int legendIconColor;
 			internal ThreeDScatterGroup(ThreeDScatterChart chart, int dataSetIndex, string name) {
-				this.symbol = new SymbolShape();
+				this.symbol = new CustomSymbol();
 				this.fillColor = -16777216;
 				this.edgeColor = -65535;
 				this.dropLineColor = -16777216;
@@ -71,7 +71,7 @@ namespace ChartDirector
 				this.zValues = ((zData == null) ? null : ArrayUtil.c((double[])zData.Clone(), 1.7E+308));
 			}
 			internal void DrawLegend() {
-				this.symbol.BuildImage(this.chart.ky);
+				this.symbol.Prepare(this.chart.oh);
 				if (this.chart.getLegend() != null && !ArrayUtil.b(this.name)) {
 					int iconWidth = this.legendIconWidth;
 					int iconHeight = this.legendIconHeight;
@@ -79,9 +79,9 @@ namespace ChartDirector
 						return;
 					}
 					if (iconWidth < 0) {
-						this.chart.getLegend().a(this.GetLegendOrder(), (LegendTextBase)new LegendTextFormatter(this), -16777216, 0, this.symbol.GetImage());
+						this.chart.getLegend().a(this.GetLegendOrder(), (LabelFormatter)new LegendTextFormatter(this), -16777216, 0, new AreaItem(this.symbol.GetTarget()));
 					} else {
-						this.chart.getLegend().a(this.GetLegendOrder(), (LegendTextBase)new LegendTextFormatter(this), -16777216, 0, new ScatterGroupIcon(this, iconWidth, (iconHeight < 0) ? iconWidth : iconHeight));
+						this.chart.getLegend().a(this.GetLegendOrder(), (LabelFormatter)new LegendTextFormatter(this), -16777216, 0, new ScatterGroupIcon(this, iconWidth, (iconHeight < 0) ? iconWidth : iconHeight));
 					}
 				}
 			}
@@ -90,7 +90,7 @@ namespace ChartDirector
 				if (color == -1) {
 					ColorAxis colorAxis = this.chart.colorAxis();
 					double value = 0.0;
-					if (colorAxis.z()) {
+					if (colorAxis.getScaleType() == Axis.LogScale) {
 						value = colorAxis.getMaxValue() * colorAxis.getMinValue();
 						if (value < 0.0) {
 							value = 1.0;
@@ -103,20 +103,20 @@ namespace ChartDirector
 					this.SetSymbolColor(value);
 					return;
 				}
-				this.chart.ky.e(color, -65529);
+				this.chart.oh.SetPaletteColor(color, -65529);
 			}
 			internal void DrawSymbols() {
 				this.SetLegendColor();
-				this.symbol.ResolveColors(this.chart.ky, this.fillColor, (this.edgeColor == -1) ? -65535 : this.edgeColor);
+				this.symbol.ResolveColors(this.chart.oh, this.fillColor, (this.edgeColor == -1) ? -65535 : this.edgeColor);
 			}
 			internal void DrawLegendIcon(DrawArea d, int x, int y, int width, int height) {
 				this.SetLegendColor();
-				this.symbol.DrawTo(d, x + width / 2, y + height / 2, width, height);
+				this.symbol.Draw(d, x + width / 2, y + height / 2, width, height);
 			}
 			internal int[] GetSymbolBounds(double x, double y) {
 				int centerX = (int)Math.Round(x) + this.xOffset;
 				int centerY = (int)Math.Round(y) + this.yOffset;
-				DrawArea image = this.symbol.GetImage();
+				DrawArea image = this.symbol.GetTarget();
 				int width = image.getWidth();
 				int height = image.getHeight();
 				int[] bounds = new int[4];
@@ -127,19 +127,19 @@ namespace ChartDirector
 				return bounds;
 			}
 			private void SetSymbolColor(double z) {
-				this.chart.ky.e((this.fillColor == -65529) ? this.chart.colorAxis().getColor(z) : this.fillColor, -65529);
+				this.chart.oh.SetPaletteColor((this.fillColor == -65529) ? this.chart.colorAxis().getColor(z) : this.fillColor, -65529);
 			}
 			internal void DrawSymbolAt(double x, double y, double z) {
 				this.SetSymbolColor(z);
-				DrawArea image = this.symbol.GetImage();
-				this.symbol.DrawTo(this.chart.ky, (int)ArrayUtil.g(x) + this.xOffset, (int)ArrayUtil.g(y) + this.yOffset, image.getWidth(), image.getHeight());
+				DrawArea image = this.symbol.GetTarget();
+				this.symbol.Draw(this.chart.oh, (int)ArrayUtil.g(x) + this.xOffset, (int)ArrayUtil.g(y) + this.yOffset, image.getWidth(), image.getHeight());
 			}
 			internal bool HasDropLine() {
 				return this.dropLineColor != -16777216 && this.dropLineWidth > 0;
 			}
 			internal void DrawDropLine(double x1, double y1, double x2, double y2, double z) {
 				this.SetSymbolColor(z);
-				this.chart.ky.line(x1 + (double)this.xOffset, y1 + (double)this.yOffset, x2 + (double)this.xOffset, y2 + (double)this.yOffset, this.dropLineColor, this.dropLineWidth);
+				this.chart.oh.line(x1 + (double)this.xOffset, y1 + (double)this.yOffset, x2 + (double)this.xOffset, y2 + (double)this.yOffset, this.dropLineColor, this.dropLineWidth);
 			}
 			private int GetLegendOrder() {
 				return (this.dataSetIndex + 1) * 10000;
@@ -153,7 +153,7 @@ namespace ChartDirector
 			public virtual void setDataSymbol(int symbol, int size, int fillColor, int edgeColor, int lineWidth) {
 				this.fillColor = ((fillColor == -1) ? (-65528 + this.dataSetIndex) : fillColor);
 				this.edgeColor = edgeColor;
-				this.symbol.Configure(symbol, size, this.KeepDynamicColor(fillColor), this.KeepDynamicColor(edgeColor), lineWidth);
+				this.symbol.SetShape(symbol, size, this.KeepDynamicColor(fillColor), this.KeepDynamicColor(edgeColor), lineWidth);
 			}
 			public virtual void setDataSymbol(int symbol, int size, int fillColor, int edgeColor) {
 				this.setDataSymbol(symbol, size, fillColor, edgeColor, 1);
@@ -170,7 +170,7 @@ namespace ChartDirector
 			public virtual void setDataSymbol(string image) {
 				this.fillColor = -16777216;
 				this.edgeColor = -65535;
-				this.symbol.SetImageFile(image);
+				this.symbol.SetImagePath(image);
 			}
 			public virtual void setDataSymbol2(string image) {
 				this.setDataSymbol(image);
@@ -178,7 +178,7 @@ namespace ChartDirector
 			public virtual void setDataSymbol(DrawArea image) {
 				this.fillColor = -16777216;
 				this.edgeColor = -65535;
-				this.symbol.SetCustomImage(image);
+				this.symbol.SetArea(image);
 			}
 			public virtual void setDataSymbol3(DrawArea image) {
 				this.setDataSymbol(image);
@@ -186,7 +186,7 @@ namespace ChartDirector
 			public virtual void setDataSymbol(int[] polygon, int size, int fillColor, int edgeColor) {
 				this.fillColor = fillColor;
 				this.edgeColor = edgeColor;
-				this.symbol.ConfigurePoints(polygon, size, this.KeepDynamicColor(fillColor), this.KeepDynamicColor(edgeColor));
+				this.symbol.SetColorTable(polygon, size, this.KeepDynamicColor(fillColor), this.KeepDynamicColor(edgeColor));
 			}
 			public virtual void setDataSymbol(int[] polygon, int size, int fillColor) {
 				this.setDataSymbol(polygon, size, fillColor, -1);

@@ -75,7 +75,7 @@ namespace ChartDirector.Internal
                     // The last node is snapped to the far edge so rounding leaves no gap; for
                     // values 1 and 3 across 0 to 100, scale is 25 and the cuts fall at 25 and 100.
                     double x = (i == end - 1) ? right : left + nodes[i].getValue() * scale;
-                    nodes[i].a(left, top, x, bottom);
+                    nodes[i].SetBounds(left, top, x, bottom);
                     left = x;
                 }
             }
@@ -85,7 +85,7 @@ namespace ChartDirector.Internal
                 for (int i = start; i < end; i++)
                 {
                     double y = (i == end - 1) ? bottom : top + nodes[i].getValue() * scale;
-                    nodes[i].a(left, top, right, y);
+                    nodes[i].SetBounds(left, top, right, y);
                     top = y;
                 }
             }

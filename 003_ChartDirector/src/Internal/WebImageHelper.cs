@@ -7,6 +7,7 @@
  * SendImage also sets the Content-Type and Content-Disposition headers.
  */
 using System;
+using System.Reflection;
 using System.Text;
 
 namespace ChartDirector.Internal
@@ -132,7 +133,32 @@ namespace ChartDirector.Internal
 
         internal static void SetIndexedProperty(object obj, string name, object key, object value) {
             object collection = GetProperty2(obj, name);
-            collection?.GetType().GetProperty("Item")?.SetValue(collection, value, new object[] { key });
+            PropertyInfo item = FindIndexer(collection?.GetType());
+            item?.SetValue(collection, ConvertValue(value, item.PropertyType), new object[] { key });
+        }
+
+        private static PropertyInfo FindIndexer(Type type) {
+            // An indexer that the type implements only through an interface is found there: the
+            // response headers of ASP.NET Core's server implement IHeaderDictionary's indexer
+            // explicitly.
+            PropertyInfo item = type?.GetProperty("Item");
+            if ((type == null) || (item != null))
+                return item;
+            foreach (Type face in type.GetInterfaces()) {
+                item = face.GetProperty("Item");
+                if ((item != null) && item.CanWrite)
+                    return item;
+            }
+            return null;
+        }
+
+        private static object ConvertValue(object value, Type type) {
+            // A header value on ASP.NET Core is a StringValues, which a string converts to
+            // implicitly.
+            if ((value == null) || type.IsInstanceOfType(value))
+                return value;
+            MethodInfo convert = type.GetMethod("op_Implicit", new Type[] { value.GetType() });
+            return (convert != null) ? convert.Invoke(null, new object[] { value }) : value;
         }
 
         internal static object InvokeMethod(object obj, string name, object[] args) {

@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using ChartDirector;
+
+namespace ChartExamples
+{
+    /// <summary>
+    /// A polar chart's radial axis with a mark, and a tree map of two levels. Each is written as
+    /// one PNG.
+    /// </summary>
+    internal static class PolarTreeMapExamples
+    {
+        internal static void Write(string folder)
+        {
+            Save(Polar(), Path.Combine(folder, "polar.png"));
+            Save(TreeMap(), Path.Combine(folder, "treemap.png"));
+        }
+
+        private static void Save(BaseChart c, string path)
+        {
+            if (!c.makeChart(path))
+                throw new IOException("cannot write " + path);
+            Console.WriteLine(path + " (" + new FileInfo(path).Length + " bytes)");
+        }
+
+        // The radial axis for data from 0 to 100, with a grid circle at each labelled tick and a
+        // red mark at 70.
+        private static PolarChart Polar()
+        {
+            PolarChart c = new PolarChart(460, 460);
+            c.setPlotArea(230, 230, 190, 0xf0f4ff, 0x000000, 1);
+            c.setGridColor(0xaaaacc, 1);
+            c.radialAxis().setLinearScale(0, 100);
+            c.radialAxis().addMark(70, 0xff0000, "Target 70").setLineWidth(2);
+            return c;
+        }
+
+        // Four regions, squarified, each split into its products, which take the region's color
+        // (the products of one region in strips, of another by binary split), labelled through
+        // the level prototypes: regions with their names, products with names and sales.
+        private static TreeMapChart TreeMap()
+        {
+            TreeMapChart c = new TreeMapChart(600, 400);
+            TreeMapNode root = c.getRootNode();
+            root.setPos(10, 10, 580, 370);
+            int[] colors = { 0x3366cc, 0xdc3912, 0xff9900, 0x109618 };
+            root.setData(null, new string[] { "North", "South", "East", "West" }, colors);
+            double[][] sales =
+            {
+                new double[] { 42, 30, 18, 12, 7 },
+                new double[] { 25, 20, 9 },
+                new double[] { 33, 21, 16, 8, 5, 3 },
+                new double[] { 28, 14 }
+            };
+            string[] products = { "Tea", "Coffee", "Juice", "Water", "Milk", "Soda" };
+            for (int i = 0; i < 4; ++i)
+                root.getNode(i).setData(sales[i], products);
+            root.getNode(1).setLayoutMethod(Chart.TreeMapStrip);
+            root.getNode(2).setLayoutMethod(Chart.TreeMapBinaryByValue);
+
+            TreeMapNode regions = c.getLevelPrototype(1);
+            regions.setColors(-1, 0x000000);
+            regions.setLabelFormat("{label}", "Arial Bold", 12, 0xffffff, Chart.TopLeft).setMargin(4);
+            TreeMapNode items = c.getLevelPrototype(2);
+            items.setColors(-1, 0xffffff);
+            items.setLabelFormat("{label}\n{value}", "Arial", 9, 0xffffff, Chart.Center);
+            return c;
+        }
+    }
+}
