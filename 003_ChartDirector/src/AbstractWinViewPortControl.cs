@@ -216,27 +216,20 @@ namespace ChartDirector
         }
 
         //
-        // Plot area of the chart in this control
+        // Plot area of the chart in this control, kept by a viewer of its own (as the viewers keep theirs)
         //
-        private int plotAreaLeft = -1;
-        private int plotAreaTop = -1;
-        private int plotAreaWidth = -1;
-        private int plotAreaHeight = -1;
-
-        private void setChartMetrics(BaseChart c)
-        {
-            plotAreaLeft = (int)c.getProperty(516);
-            plotAreaTop = (int)c.getProperty(520);
-            plotAreaWidth = (int)c.getProperty(518) - plotAreaLeft;
-            plotAreaHeight = (int)c.getProperty(514) - plotAreaTop;
-        }
+        private readonly AbstractWinChartViewer metrics = new AbstractWinChartViewer();
+        private int PlotAreaLeft { get { return metrics.PlotAreaLeft; } }
+        private int PlotAreaTop { get { return metrics.PlotAreaTop; } }
+        private int PlotAreaWidth { get { return metrics.PlotAreaWidth; } }
+        private int PlotAreaHeight { get { return metrics.PlotAreaHeight; } }
 
         //
         // Check whether a point is in the plot area or not
         //
         public bool inPlotArea(double x, double y)
         {
-            return x >= plotAreaLeft && x <= plotAreaLeft + plotAreaWidth && y >= plotAreaTop && y <= plotAreaTop + plotAreaHeight;
+            return metrics.inPlotArea(x, y);
         }
 
         //
@@ -268,12 +261,12 @@ namespace ChartDirector
         //
         private double toPixelX(double vp)
         {
-            return plotAreaLeft + vp * plotAreaWidth;
+            return PlotAreaLeft + vp * PlotAreaWidth;
         }
 
         private double toPixelY(double vp)
         {
-            return plotAreaTop + vp * plotAreaHeight;
+            return PlotAreaTop + vp * PlotAreaHeight;
         }
 
         //
@@ -281,7 +274,7 @@ namespace ChartDirector
         //
         private int getPosition(double x, double y)
         {
-            if ((viewer == null) || (plotAreaWidth <= 0) || (plotAreaHeight <= 0))
+            if ((viewer == null) || (PlotAreaWidth <= 0) || (PlotAreaHeight <= 0))
                 return 0;
 
             double left = toPixelX(viewer.ViewPortLeft);
@@ -363,13 +356,13 @@ namespace ChartDirector
             }
             else if (dragPosition == 5)
             {
-                double dx = (viewer.ScrollDirection == WinChartDirection.Vertical) ? 0 : (x - mouseDownX) / plotAreaWidth;
-                double dy = (viewer.ScrollDirection == WinChartDirection.Horizontal) ? 0 : (y - mouseDownY) / plotAreaHeight;
+                double dx = (viewer.ScrollDirection == WinChartDirection.Vertical) ? 0 : (x - mouseDownX) / PlotAreaWidth;
+                double dy = (viewer.ScrollDirection == WinChartDirection.Horizontal) ? 0 : (y - mouseDownY) / PlotAreaHeight;
                 setViewPort(vpLeftAtStart + dx, vpTopAtStart + dy, vpWidthAtStart, vpHeightAtStart, false);
             }
             else
             {
-                resizeViewPort((x - mouseDownX) / plotAreaWidth, (y - mouseDownY) / plotAreaHeight);
+                resizeViewPort((x - mouseDownX) / PlotAreaWidth, (y - mouseDownY) / PlotAreaHeight);
             }
         }
 
@@ -396,8 +389,8 @@ namespace ChartDirector
             }
             else if (clickToCenter)
             {
-                double left = (viewer.ScrollDirection == WinChartDirection.Vertical) ? vpLeftAtStart : (x - plotAreaLeft) / plotAreaWidth - vpWidthAtStart / 2;
-                double top = (viewer.ScrollDirection == WinChartDirection.Horizontal) ? vpTopAtStart : (y - plotAreaTop) / plotAreaHeight - vpHeightAtStart / 2;
+                double left = (viewer.ScrollDirection == WinChartDirection.Vertical) ? vpLeftAtStart : (x - PlotAreaLeft) / PlotAreaWidth - vpWidthAtStart / 2;
+                double top = (viewer.ScrollDirection == WinChartDirection.Horizontal) ? vpTopAtStart : (y - PlotAreaTop) / PlotAreaHeight - vpHeightAtStart / 2;
                 setViewPort(left, top, vpWidthAtStart, vpHeightAtStart, true);
             }
 
@@ -439,16 +432,16 @@ namespace ChartDirector
             double width = vpWidthAtStart;
             if (viewer.ZoomDirection != WinChartDirection.Vertical)
             {
-                width = Math.Max(viewer.MinViewPortWidth(), Math.Min(w / plotAreaWidth, viewer.MaxViewPortWidth()));
-                left = (x - plotAreaLeft + w / 2) / plotAreaWidth - width / 2;
+                width = Math.Max(viewer.MinViewPortWidth(), Math.Min(w / PlotAreaWidth, viewer.MaxViewPortWidth()));
+                left = (x - PlotAreaLeft + w / 2) / PlotAreaWidth - width / 2;
             }
 
             double top = vpTopAtStart;
             double height = vpHeightAtStart;
             if (viewer.ZoomDirection != WinChartDirection.Horizontal)
             {
-                height = Math.Max(viewer.MinViewPortHeight(), Math.Min(h / plotAreaHeight, viewer.MaxViewPortHeight()));
-                top = (y - plotAreaTop + h / 2) / plotAreaHeight - height / 2;
+                height = Math.Max(viewer.MinViewPortHeight(), Math.Min(h / PlotAreaHeight, viewer.MaxViewPortHeight()));
+                top = (y - PlotAreaTop + h / 2) / PlotAreaHeight - height / 2;
             }
 
             setViewPort(left, top, width, height, true);
@@ -478,13 +471,13 @@ namespace ChartDirector
                 return;
 
             DrawArea d = chart.makeChart3();
-            setChartMetrics(chart);
+            metrics.setChartMetrics(chart);
             d.initDynamicLayer();
-            if ((viewer == null) || (plotAreaWidth <= 0) || (plotAreaHeight <= 0))
+            if ((viewer == null) || (PlotAreaWidth <= 0) || (PlotAreaHeight <= 0))
                 return;
 
-            int plotRight = plotAreaLeft + plotAreaWidth;
-            int plotBottom = plotAreaTop + plotAreaHeight;
+            int plotRight = PlotAreaLeft + PlotAreaWidth;
+            int plotBottom = PlotAreaTop + PlotAreaHeight;
             int left = (int)Math.Round(toPixelX(viewer.ViewPortLeft));
             int right = (int)Math.Round(toPixelX(viewer.ViewPortLeft + viewer.ViewPortWidth));
             int top = (int)Math.Round(toPixelY(viewer.ViewPortTop));
@@ -494,12 +487,12 @@ namespace ChartDirector
             // The plot area outside the view port, and the inside of the view port
             //
             int externalColor = toChartColor(viewPortExternalColor);
-            if (top > plotAreaTop)
-                d.rect(plotAreaLeft, plotAreaTop, plotRight, top - 1, externalColor, externalColor);
+            if (top > PlotAreaTop)
+                d.rect(PlotAreaLeft, PlotAreaTop, plotRight, top - 1, externalColor, externalColor);
             if (bottom < plotBottom)
-                d.rect(plotAreaLeft, bottom + 1, plotRight, plotBottom, externalColor, externalColor);
-            if (left > plotAreaLeft)
-                d.rect(plotAreaLeft, top, left - 1, bottom, externalColor, externalColor);
+                d.rect(PlotAreaLeft, bottom + 1, plotRight, plotBottom, externalColor, externalColor);
+            if (left > PlotAreaLeft)
+                d.rect(PlotAreaLeft, top, left - 1, bottom, externalColor, externalColor);
             if (right < plotRight)
                 d.rect(right + 1, top, plotRight, bottom, externalColor, externalColor);
             int fillColor = toChartColor(viewPortFillColor);

@@ -52,8 +52,6 @@ namespace ChartDirector
         private int roundLower = -1;
         private int roundUpper = -1;
 
-        private string labelFormat;
-
         // The committed scale.
         private double minValue;
         private double maxValue;
@@ -64,10 +62,6 @@ namespace ChartDirector
 
         // Geometry: the length in pixels from the start of the axis to its end.
         private int length;
-        private bool reversed;
-        private double labelShift;
-        private double tickShift;
-        private CDMLTable labelTable;
 
         internal Axis(BaseChart c, DrawArea d, ValueFormatter f)
         {
@@ -134,15 +128,6 @@ namespace ChartDirector
             this.zeroAffinity = zeroAffinity;
         }
 
-        /// <summary>
-        /// Sets the format of the labels, a template with {value}, for example "{value|2}" or
-        /// "{value|mmm dd}".
-        /// </summary>
-        public virtual void setLabelFormat(string formatString)
-        {
-            labelFormat = formatString;
-        }
-
         public virtual double getMinValue()
         {
             return minValue;
@@ -170,26 +155,9 @@ namespace ChartDirector
             layer.SetLabelGap(d);
         }
 
-        public virtual TextBox setLabelStyle(string font, double fontSize, int fontColor, double fontAngle)
-        {
-            return layer.ConfigureLabelStyle(font, fontSize, fontColor, fontAngle);
-        }
-
-        public virtual TextBox setLabelStyle(string font, double fontSize, int fontColor)
-        {
-            return setLabelStyle(font, fontSize, fontColor, 0);
-        }
-
-        public virtual TextBox setLabelStyle(string font, double fontSize)
-        {
-            return setLabelStyle(font, fontSize, Chart.TextColor, 0);
-        }
-
-        public virtual TextBox setLabelStyle(string font)
-        {
-            return setLabelStyle(font, 8, Chart.TextColor, 0);
-        }
-
+        /// <summary>
+        /// The style of the labels.
+        /// </summary>
         public virtual TextBox setLabelStyle()
         {
             return layer.GetLabelBox();
@@ -198,24 +166,9 @@ namespace ChartDirector
         /// <summary>
         /// Sets the title of the axis.
         /// </summary>
-        public virtual TextBox setTitle(string text, string font, double fontSize, int fontColor)
-        {
-            return layer.ConfigureAxisLabel(text, font, fontSize, fontColor);
-        }
-
-        public virtual TextBox setTitle(string text, string font, double fontSize)
-        {
-            return setTitle(text, font, fontSize, Chart.TextColor);
-        }
-
-        public virtual TextBox setTitle(string text, string font)
-        {
-            return setTitle(text, font, 8, Chart.TextColor);
-        }
-
         public virtual TextBox setTitle(string text)
         {
-            return setTitle(text, "bold", 8, Chart.TextColor);
+            return layer.ConfigureAxisLabel(text, "bold", 8, Chart.TextColor);
         }
 
         /// <summary>
@@ -229,11 +182,6 @@ namespace ChartDirector
         public virtual Mark addMark(double value, int lineColor, string text)
         {
             return addMark(value, lineColor, text, "normal", 8);
-        }
-
-        public virtual Mark addMark(double value, int lineColor)
-        {
-            return addMark(value, lineColor, null, "normal", 8);
         }
 
         /// <summary>
@@ -305,7 +253,7 @@ namespace ChartDirector
             double[] minorTicks = scaler.GetMinorTicks() ?? new double[0];
             tickInfo = new Dictionary<double, TextSpec>();
             List<double> all = new List<double>();
-            string autoFormat = (labelFormat == null) ? AutoLabelFormat() : null;
+            string autoFormat = AutoLabelFormat();
             foreach (double v in majorTicks)
             {
                 if (tickInfo.ContainsKey(v))
@@ -338,7 +286,7 @@ namespace ChartDirector
         }
 
         /// <summary>
-        /// The number or date format for the labels when none is set: as many decimals as the
+        /// The number or date format for the labels: as many decimals as the
         /// major ticks need, or a date format that fits the tick step.
         /// </summary>
         private string AutoLabelFormat()
@@ -380,16 +328,7 @@ namespace ChartDirector
 
         private string FormatLabel(double v, string autoFormat)
         {
-            if (labelFormat == null)
-                return formatter.Format((autoFormat == null) ? DecimalsOf(v).ToString() : autoFormat, v);
-            TextTemplate template = new TextTemplate(labelFormat, 0);
-            string token;
-            while ((token = template.ReadDirective()) != null)
-            {
-                if (token.Equals("value"))
-                    template.ReplaceCurrent(formatter.Format(template.CurrentValue(), v));
-            }
-            return template.SubstituteValues(formatter);
+            return formatter.Format((autoFormat == null) ? DecimalsOf(v).ToString() : autoFormat, v);
         }
 
         /////////////////////////////////////////////////////////////////////////
@@ -401,8 +340,7 @@ namespace ChartDirector
         /// </summary>
         internal double g(double v)
         {
-            double pos = scale.ToPosition(v) * length;
-            return reversed ? length - pos : pos;
+            return scale.ToPosition(v) * length;
         }
 
         /// <summary>
@@ -420,7 +358,7 @@ namespace ChartDirector
         {
             if (length <= 0)
                 return minValue;
-            return scale.ToValue((reversed ? length - pos : pos) / length);
+            return scale.ToValue(pos / length);
         }
 
         /// <summary>
@@ -485,11 +423,11 @@ namespace ChartDirector
         }
 
         /// <summary>
-        /// Whether the axis runs from its high end.
+        /// Whether the axis runs from its high end; it never does.
         /// </summary>
         internal bool w()
         {
-            return reversed;
+            return false;
         }
 
         /// <summary>
@@ -517,24 +455,27 @@ namespace ChartDirector
         }
 
         /// <summary>
-        /// How far the labels are moved along the axis, in values.
+        /// How far the labels are moved along the axis, in values; they are not moved.
         /// </summary>
         internal double p()
         {
-            return labelShift;
+            return 0;
         }
 
         /// <summary>
-        /// How far the ticks are moved along the axis, in values.
+        /// How far the ticks are moved along the axis, in values; they are not moved.
         /// </summary>
         internal double t()
         {
-            return tickShift;
+            return 0;
         }
 
-        public virtual CDMLTable getLabelTable()
+        /// <summary>
+        /// The table of labels in place of the tick labels; the axis has none.
+        /// </summary>
+        internal CDMLTable getLabelTable()
         {
-            return labelTable;
+            return null;
         }
 
         /// <summary>
@@ -545,7 +486,7 @@ namespace ChartDirector
             TextSpec info;
             if (tickInfo.TryGetValue(v, out info) && (info.GetText() != null))
                 return info.GetText();
-            return FormatLabel(v, (labelFormat == null) ? AutoLabelFormat() : null);
+            return FormatLabel(v, AutoLabelFormat());
         }
 
         /// <summary>

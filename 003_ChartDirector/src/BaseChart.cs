@@ -68,35 +68,18 @@ namespace ChartDirector
             return og;
         }
 
-        /// <summary>
-        /// Sets the background, the border and the raised effect of the chart.
-        /// </summary>
-        public virtual void setBackground(int bgColor, int edgeColor, int raisedEffect)
-        {
-            this.bgColor = bgColor;
-            this.edgeColor = edgeColor;
-            this.raisedEffect = raisedEffect;
-        }
-
         /////////////////////////////////////////////////////////////////////////
         // Legend
         /////////////////////////////////////////////////////////////////////////
 
         /// <summary>
-        /// Adds a legend box at (x, y), with its entries one under another or side by side.
+        /// Adds a legend box at (x, y), with its entries one under another.
         /// </summary>
-        public virtual LegendBox addLegend(int x, int y, bool vertical, string font, double fontSize)
-        {
-            legend = new LegendBox(oh, vertical);
-            legend.setFontStyle(font);
-            legend.setFontSize(fontSize);
-            legend.setOrigin(x, y, Chart.TopLeft);
-            return legend;
-        }
-
         public virtual LegendBox addLegend(int x, int y)
         {
-            return addLegend(x, y, true, "normal", 8);
+            legend = new LegendBox(oh);
+            legend.setOrigin(x, y, Chart.TopLeft);
+            return legend;
         }
 
         public virtual LegendBox getLegend()
@@ -186,27 +169,6 @@ namespace ChartDirector
         }
 
         /// <summary>
-        /// Draws the chart and returns the image in a format: 0 PNG, 1 GIF, 2 JPEG, 3 WBMP, 4 BMP.
-        /// </summary>
-        public virtual byte[] makeChart(int format)
-        {
-            DrawArea image = makeChart3();
-            switch (format)
-            {
-                case 1:
-                    return image.outGIF();
-                case 2:
-                    return image.outJPG();
-                case 3:
-                    return image.outWMP();
-                case 4:
-                    return image.outBMP();
-                default:
-                    return image.outPNG();
-            }
-        }
-
-        /// <summary>
         /// Draws the chart and returns it as a bitmap.
         /// </summary>
         public virtual System.Drawing.Image makeImage()
@@ -225,22 +187,12 @@ namespace ChartDirector
         /// <summary>
         /// The image map of the chart: an HTML area for each item that has one. url is the link,
         /// queryFormat the query added to it ("{default}" stands for each layer's own), extraAttr
-        /// more attributes; offsetX and offsetY move every area.
+        /// more attributes.
         /// </summary>
-        public virtual string getHTMLImageMap(string url, string queryFormat, string extraAttr, int offsetX, int offsetY)
-        {
-            layout();
-            return onGetHTMLImageMap(url, queryFormat, extraAttr, offsetX, offsetY);
-        }
-
         public virtual string getHTMLImageMap(string url, string queryFormat, string extraAttr)
         {
-            return getHTMLImageMap(url, queryFormat, extraAttr, 0, 0);
-        }
-
-        public virtual string getHTMLImageMap(string url)
-        {
-            return getHTMLImageMap(url, null, null, 0, 0);
+            layout();
+            return onGetHTMLImageMap(url, queryFormat, extraAttr, 0, 0);
         }
 
         internal virtual string onGetHTMLImageMap(string url, string queryFormat, string extraAttr, int offsetX, int offsetY)
@@ -249,13 +201,13 @@ namespace ChartDirector
         }
 
         /// <summary>
-        /// Draws the chart and returns it for a web page: the image in a format of makeChart(int),
-        /// its size and the plot area as the view bounds (the metrics of getChartMetrics).
+        /// Draws the chart and returns it for a web page: the PNG image, its size and the plot area
+        /// as the view bounds (the metrics of getChartMetrics).
         /// </summary>
-        public virtual WebImage makeWebImage(int format)
+        public virtual WebImage makeWebImage()
         {
             WebImage image = new WebImage();
-            image.image = makeChart(format);
+            image.image = makeChart3().outPNG();
             image.ParseSizeQuery(getChartMetrics());
             return image;
         }
@@ -264,36 +216,13 @@ namespace ChartDirector
         /// The metrics of the laid-out chart for the web viewer: the plot area as view left, top,
         /// width and height, and the image size, as "vl=60&amp;vt=30&amp;vw=500&amp;vh=300&amp;w=600&amp;h=400".
         /// </summary>
-        public virtual string getChartMetrics()
+        private string getChartMetrics()
         {
             layout();
             int left = Convert.ToInt32(getProperty(516));
             int top = Convert.ToInt32(getProperty(520));
             return "vl=" + left + "&vt=" + top + "&vw=" + (Convert.ToInt32(getProperty(518)) - left) + "&vh=" +
                 (Convert.ToInt32(getProperty(514)) - top) + "&w=" + of + "&h=" + og;
-        }
-
-        /// <summary>
-        /// The chart model for the browser's chart viewer as JSON: an object that holds what each
-        /// part of the chart writes of itself. options go to the parts ("nozmap": no z map).
-        /// </summary>
-        public virtual string getJsonChartModel(string options)
-        {
-            layout();
-            JsonWriter writer = new JsonWriter();
-            writer.BeginObject();
-            onJSONize(writer, options);
-            writer.EndObject();
-            return writer.ToString();
-        }
-
-        public virtual string getJsonChartModel()
-        {
-            return getJsonChartModel(null);
-        }
-
-        internal virtual void onJSONize(JsonWriter writer, string options)
-        {
         }
 
         /// <summary>

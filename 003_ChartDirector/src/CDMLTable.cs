@@ -7,8 +7,9 @@ namespace ChartDirector
     /// A table of text boxes, such as a table of labels under an axis. Each column and row has a
     /// style box; a fixed width on a column style (or a fixed height on a row style) sets the
     /// size of that column (row), otherwise it is as wide (high) as its widest (highest) cell.
+    /// AxisLayer lays out and paints an axis's table; no axis has one yet (Axis.getLabelTable).
     /// </summary>
-    public class CDMLTable
+    internal class CDMLTable
     {
         private TextBoxImpl2[,] cells;
         private TextBoxImpl2[] colStyles;

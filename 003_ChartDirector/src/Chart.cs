@@ -28,10 +28,6 @@ namespace ChartDirector
         public const int BackgroundColor = unchecked((int)0xffff0000);
         public const int LineColor = unchecked((int)0xffff0001);
         public const int TextColor = unchecked((int)0xffff0002);
-        public const int ContextColor0 = unchecked((int)0xffff0004);
-        public const int ContextColor1 = unchecked((int)0xffff0005);
-        public const int ContextColor2 = unchecked((int)0xffff0006);
-        public const int SameAsMainColor = unchecked((int)0xffff0007);
         public const int DataColor = unchecked((int)0xffff0008);
 
         // Symbols of scatter layers (CustomSymbol draws shape 1 as a square, 7 as a circle).
@@ -206,11 +202,6 @@ namespace ChartDirector
         public static int ClearTypeMono(double gamma)
         {
             return 4 | (ArrayUtil.Clamp(0, (int)Math.Round(gamma * 100), 0xffff) << 8);
-        }
-
-        public static int ClearTypeMono()
-        {
-            return ClearTypeMono(0);
         }
 
         public static int ClearTypeColor(double gamma)

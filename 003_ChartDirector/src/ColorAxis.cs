@@ -15,17 +15,20 @@ namespace ChartDirector
         /// <summary>
         /// The gradient from the low end to the high end of the scale.
         /// </summary>
-        private static readonly int[] DefaultGradient = new int[] { 0x0000ff, 0x00ffff, 0x00ff00, 0xffff00, 0xff0000 };
+        private static readonly int[] Gradient = new int[] { 0x0000ff, 0x00ffff, 0x00ff00, 0xffff00, 0xff0000 };
 
-        private int[] gradient = DefaultGradient;
+        /// <summary>
+        /// The thickness of the color bar.
+        /// </summary>
+        private const int BarWidth = 20;
+
         private InterpolatedScale colorScale;
 
         // The position of the color bar: the point (x, y) is the point of the bar named by
-        // alignment. The bar is barWidth thick and the axis length long.
+        // alignment. The bar is BarWidth thick and the axis length long.
         private int x;
         private int y;
         private int alignment = Chart.TopLeft;
-        private int barWidth = 20;
 
         // The axis whose scale the colors follow (the z axis of a 3-D chart), or null.
         private Axis syncedAxis;
@@ -67,7 +70,7 @@ namespace ChartDirector
 
         internal override int ab()
         {
-            return barWidth;
+            return BarWidth;
         }
 
         /// <summary>
@@ -93,7 +96,7 @@ namespace ChartDirector
                 setRounding(false, false);
             }
             base.aj();
-            colorScale = new InterpolatedScale(new double[] { getMinValue(), getMaxValue() }, gradient, true, -1, -1,
+            colorScale = new InterpolatedScale(new double[] { getMinValue(), getMaxValue() }, Gradient, true, -1, -1,
                 getScaleType() == LogScale);
         }
 
@@ -121,7 +124,7 @@ namespace ChartDirector
             double min = getMinValue();
             double max = getMaxValue();
             bool log = (getScaleType() == LogScale) && (min > 0) && (max > 0);
-            double[] levels = new double[gradient.Length];
+            double[] levels = new double[Gradient.Length];
             for (int k = 0; k < levels.Length; ++k)
             {
                 double ratio = (double)k / (levels.Length - 1);
@@ -157,8 +160,8 @@ namespace ChartDirector
             if (length <= 0)
                 return;
             bool upright = af();
-            int w = upright ? barWidth : length + 1;
-            int h = upright ? length + 1 : barWidth;
+            int w = upright ? BarWidth : length + 1;
+            int h = upright ? length + 1 : BarWidth;
             int left = x - DrawArea.AlignOffsetX(w, alignment);
             int top = y - DrawArea.AlignOffsetY(h, alignment);
             int right = left + w - 1;
@@ -169,7 +172,7 @@ namespace ChartDirector
             for (int k = 0; k <= length; ++k)
             {
                 int color = getColor(d(k));
-                for (int m = 0; m < barWidth; ++m)
+                for (int m = 0; m < BarWidth; ++m)
                 {
                     if (upright)
                         pixels[(length - k) * w + m] = color;

@@ -7,8 +7,6 @@ namespace ChartDirector
     /// </summary>
     public class DataSet
     {
-        internal Layer layer;
-
         /// <summary>
         /// The y values.
         /// </summary>
@@ -34,9 +32,8 @@ namespace ChartDirector
         internal CustomSymbol symbol;
         internal int symbolSize;
 
-        internal DataSet(Layer layer, double[] data, int color, string name)
+        internal DataSet(double[] data, int color, string name)
         {
-            this.layer = layer;
             _y = data;
             this.color = color;
             this.name = name;
@@ -44,38 +41,14 @@ namespace ChartDirector
 
         /// <summary>
         /// Sets the symbol drawn at each data point: its shape (Chart.SquareSymbol, CircleSymbol,
-        /// ...), size in pixels, fill and edge colors and edge width. -1 colors take the data
-        /// set color and the line color.
+        /// ...), size in pixels, fill and edge colors. -1 colors take the data set color and the
+        /// line color.
         /// </summary>
-        public virtual void setDataSymbol(int symbol, int size, int fillColor, int edgeColor, int lineWidth)
-        {
-            this.symbol = new CustomSymbol();
-            this.symbol.SetShape(symbol, size, fillColor, edgeColor, lineWidth);
-            symbolSize = size;
-        }
-
         public virtual void setDataSymbol(int symbol, int size, int fillColor, int edgeColor)
         {
-            setDataSymbol(symbol, size, fillColor, edgeColor, 1);
-        }
-
-        public virtual void setDataSymbol(int symbol, int size)
-        {
-            setDataSymbol(symbol, size, -1, -1, 1);
-        }
-
-        /// <summary>
-        /// Sets the color of the data set and of the border of its shapes.
-        /// </summary>
-        public virtual void setDataColor(int dataColor, int edgeColor)
-        {
-            color = dataColor;
-            borderColor = edgeColor;
-        }
-
-        public virtual string getDataName()
-        {
-            return name;
+            this.symbol = new CustomSymbol();
+            this.symbol.SetShape(symbol, size, fillColor, edgeColor, 1);
+            symbolSize = size;
         }
     }
 }

@@ -4575,7 +4575,7 @@ namespace ChartDirector
             return newColor;
         }
 
-        private static System.Drawing.Imaging.ImageCodecInfo FindEncoder(string mimeType)
+        internal static System.Drawing.Imaging.ImageCodecInfo FindEncoder(string mimeType)
         {
             System.Drawing.Imaging.ImageCodecInfo[] encoders = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders();
             for (int i = 0; i < encoders.Length; ++i)

@@ -56,11 +56,6 @@ namespace ChartDirector
 
         private TextBoxImpl2 dataLabelStyle;
 
-        // setHTMLImageMap
-        private string customUrl;
-        private string customQueryFormat;
-        private string customExtraAttr;
-
         internal Layer()
         {
         }
@@ -98,14 +93,9 @@ namespace ChartDirector
         /// </summary>
         public virtual DataSet addDataSet(double[] data, int color, string name)
         {
-            DataSet ds = new DataSet(this, filterData(data), (color == -1) ? Chart.DataColor + dataSets.Count : color, name);
+            DataSet ds = new DataSet(filterData(data), (color == -1) ? Chart.DataColor + dataSets.Count : color, name);
             dataSets.Add(ds);
             return ds;
-        }
-
-        public virtual DataSet addDataSet(double[] data, int color)
-        {
-            return addDataSet(data, color, null);
         }
 
         public virtual DataSet addDataSet(double[] data)
@@ -282,49 +272,16 @@ namespace ChartDirector
         /////////////////////////////////////////////////////////////////////////
 
         /// <summary>
-        /// Shows a label at each data item, in this style.
-        /// </summary>
-        public virtual TextBox setDataLabelStyle(string font, double fontSize, int fontColor, double fontAngle)
-        {
-            TextBoxImpl2 style = GetDataLabelStyle();
-            style.setFontStyle(font);
-            style.setFontSize(fontSize);
-            style.setFontColor(fontColor);
-            style.setFontAngle(fontAngle);
-            return style;
-        }
-
-        public virtual TextBox setDataLabelStyle(string font, double fontSize, int fontColor)
-        {
-            return setDataLabelStyle(font, fontSize, fontColor, 0);
-        }
-
-        public virtual TextBox setDataLabelStyle(string font, double fontSize)
-        {
-            return setDataLabelStyle(font, fontSize, Chart.TextColor, 0);
-        }
-
-        public virtual TextBox setDataLabelStyle()
-        {
-            return GetDataLabelStyle();
-        }
-
-        /// <summary>
         /// Shows a label at each data item with this template, for example "{value|2}".
         /// </summary>
         public virtual void setDataLabelFormat(string formatString)
-        {
-            GetDataLabelStyle().setText(formatString);
-        }
-
-        private TextBoxImpl2 GetDataLabelStyle()
         {
             if (dataLabelStyle == null)
             {
                 dataLabelStyle = new TextBoxImpl2(r);
                 dataLabelStyle.setAlignment(Chart.Center);
             }
-            return dataLabelStyle;
+            dataLabelStyle.setText(formatString);
         }
 
         internal bool hasDataLabel(int dataSet)
@@ -406,19 +363,12 @@ namespace ChartDirector
         }
 
         /// <summary>
-        /// Sets the link, the query and the extra attributes of this layer's image map areas,
-        /// in place of those given to the chart's getHTMLImageMap.
+        /// Whether the layer has image map settings of its own; no layer sets any, so the chart's
+        /// getHTMLImageMap settings stand.
         /// </summary>
-        public virtual void setHTMLImageMap(string url, string queryFormat, string extraAttr)
-        {
-            customUrl = url;
-            customQueryFormat = queryFormat;
-            customExtraAttr = extraAttr;
-        }
-
         internal bool hasCustomImageMap()
         {
-            return (customUrl != null) || (customQueryFormat != null) || (customExtraAttr != null);
+            return false;
         }
 
         internal virtual string getDefaultQueryString()
@@ -427,16 +377,10 @@ namespace ChartDirector
         }
 
         /// <summary>
-        /// The image map of this layer, with the custom settings of setHTMLImageMap where given.
+        /// The image map of this layer.
         /// </summary>
         internal string GetHTMLImageMap(string url, string queryFormat, string extraAttr, int offsetX, int offsetY)
         {
-            if (customUrl != null)
-                url = customUrl;
-            if (customQueryFormat != null)
-                queryFormat = customQueryFormat;
-            if (customExtraAttr != null)
-                extraAttr = customExtraAttr;
             if ((url != null) && url.Equals("{disable}"))
                 return null;
             string query = ChartHelpers.ReplaceDefaultPlaceholder(queryFormat, getDefaultQueryString());

@@ -7,7 +7,7 @@ namespace ChartDirector
     /// <summary>
     /// The legend of a chart: an entry for each named data set, with an icon in the data set's
     /// color and the text made from the entry template ("{dataSetName}" unless setText says
-    /// otherwise). The entries run one under another, or side by side, inside the box.
+    /// otherwise). The entries run one under another inside the box.
     /// </summary>
     public class LegendBox : TextBoxImpl2
     {
@@ -33,15 +33,12 @@ namespace ChartDirector
         /// </summary>
         internal new string j = "{dataSetName}";
 
-        private bool vertical;
         private List<LegendEntry> entries = new List<LegendEntry>();
-        private int[] lineHeights = new int[0];
         private int width;
         private int height;
 
-        internal LegendBox(DrawArea area, bool vertical) : base(area)
+        internal LegendBox(DrawArea area) : base(area)
         {
-            this.vertical = vertical;
         }
 
         /// <summary>
@@ -83,26 +80,15 @@ namespace ChartDirector
         internal void layout()
         {
             entries.Sort();
-            lineHeights = new int[entries.Count];
             int contentWidth = 0;
             int contentHeight = 0;
             for (int i = 0; i < entries.Count; ++i)
             {
                 LegendEntry entry = entries[i];
                 entry.CreateText(drawArea, Int32.MaxValue, Int32.MaxValue);
-                lineHeights[i] = entry.GetLineHeight();
-                if (vertical)
-                {
-                    entry.SetPosition(0, contentHeight);
-                    contentWidth = Math.Max(contentWidth, entry.GetWidth());
-                    contentHeight += lineHeights[i];
-                }
-                else
-                {
-                    entry.SetPosition(contentWidth, 0);
-                    contentWidth += entry.GetWidth() + 10;
-                    contentHeight = Math.Max(contentHeight, lineHeights[i]);
-                }
+                entry.SetPosition(0, contentHeight);
+                contentWidth = Math.Max(contentWidth, entry.GetWidth());
+                contentHeight += entry.GetLineHeight();
             }
             // A padding of 5 pixels on each side.
             width = contentWidth + 10;

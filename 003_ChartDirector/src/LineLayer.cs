@@ -4,23 +4,12 @@ using ChartDirector.Internal;
 namespace ChartDirector
 {
     /// <summary>
-    /// A layer that joins the points of each data set with a line and draws a symbol at each
-    /// point. A ScatterLayer is a LineLayer with no line.
+    /// A layer that draws a symbol at each point of each data set (the base of ScatterLayer).
     /// </summary>
     public class LineLayer : Layer
     {
-        private int lineWidth = 1;
-
         public LineLayer()
         {
-        }
-
-        /// <summary>
-        /// Sets the width of the lines; 0 draws the symbols only.
-        /// </summary>
-        public virtual void setLineWidth(int w)
-        {
-            lineWidth = w;
         }
 
         internal override void paint()
@@ -32,19 +21,6 @@ namespace ChartDirector
                 int n = ChartMath.a(yData);
                 if (al != null)
                     n = Math.Min(n, al.Length);
-
-                if (lineWidth > 0)
-                {
-                    // A missing value breaks the line.
-                    for (int i = 1; i < n; ++i)
-                    {
-                        if ((yData[i - 1] == Chart.NoValue) || (yData[i] == Chart.NoValue) ||
-                            (getXValue(i - 1) == Chart.NoValue) || (getXValue(i) == Chart.NoValue))
-                            continue;
-                        r.line(getExactXCoor(getXValue(i - 1)), getExactYCoor(yData[i - 1], dataSet.useYAxis),
-                            getExactXCoor(getXValue(i)), getExactYCoor(yData[i], dataSet.useYAxis), dataSet.color, lineWidth);
-                    }
-                }
 
                 CustomSymbol symbol = dataSet.symbol;
                 if (symbol == null)

@@ -61,24 +61,19 @@ namespace ChartDirector
         }
 
         /// <summary>
-        /// Sets the colors of the line, the label text and the tick. -1 for the text or the tick
-        /// color means the line color.
+        /// Sets the colors of the line (and the tick) and the label text. -1 for the text color
+        /// means the line color.
         /// </summary>
-        public virtual void setMarkColor(int lineColor, int textColor, int tickColor)
+        public virtual void setMarkColor(int lineColor, int textColor)
         {
             pu = lineColor;
             setFontColor((textColor == -1) ? lineColor : textColor);
-            pv = (tickColor == -1) ? lineColor : tickColor;
-        }
-
-        public virtual void setMarkColor(int lineColor, int textColor)
-        {
-            setMarkColor(lineColor, textColor, -1);
+            pv = lineColor;
         }
 
         public virtual void setMarkColor(int lineColor)
         {
-            setMarkColor(lineColor, -1, -1);
+            setMarkColor(lineColor, -1);
         }
 
         /// <summary>
@@ -87,14 +82,6 @@ namespace ChartDirector
         public virtual void setLineWidth(int w)
         {
             e = w;
-        }
-
-        /// <summary>
-        /// Sets whether the mark is drawn in front of the layers.
-        /// </summary>
-        public virtual void setDrawOnTop(bool b)
-        {
-            f = b;
         }
 
         /// <summary>

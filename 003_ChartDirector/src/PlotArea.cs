@@ -38,7 +38,7 @@ namespace ChartDirector
         /// Sets the background, the color of every other band between the horizontal grid lines
         /// (-1 for none) and the border.
         /// </summary>
-        public virtual void setBackground(int color, int altBgColor, int edgeColor)
+        internal void setBackground(int color, int altBgColor, int edgeColor)
         {
             bgColor = color;
             this.altBgColor = altBgColor;
@@ -48,7 +48,7 @@ namespace ChartDirector
         /// <summary>
         /// Sets the colors of the horizontal and vertical grid lines.
         /// </summary>
-        public virtual void setGridColor(int hGridColor, int vGridColor)
+        internal void setGridColor(int hGridColor, int vGridColor)
         {
             this.hGridColor = hGridColor;
             this.vGridColor = vGridColor;

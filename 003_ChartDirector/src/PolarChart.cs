@@ -10,21 +10,18 @@ namespace ChartDirector
     /// </summary>
     public class PolarChart : BaseChart
     {
+        // The color of the circles of the grid.
+        private const int GridColor = 0xc0c0c0;
+
         private RadialAxis radialAxisObj;
 
-        // The plot area: centre, radius, background and edge.
+        // The plot area: centre and radius.
         private int centerX;
         private int centerY;
         private int radius;
-        private int plotBgColor = Chart.Transparent;
-        private int plotEdgeColor = Chart.LineColor;
-        private int plotEdgeWidth = 1;
 
-        private int gridColor = 0xc0c0c0;
-        private int gridWidth = 1;
-
-        public PolarChart(int width, int height, int bgColor, int edgeColor, int raisedEffect)
-            : base(width, height, bgColor, edgeColor, raisedEffect)
+        public PolarChart(int width, int height)
+            : base(width, height, Chart.BackgroundColor, Chart.Transparent, 0)
         {
             // Until setPlotArea, the plot area is the circle in the middle of the chart, with
             // room around it.
@@ -34,42 +31,14 @@ namespace ChartDirector
             radialAxisObj = new RadialAxis(this, oh, d);
         }
 
-        public PolarChart(int width, int height, int bgColor, int edgeColor)
-            : this(width, height, bgColor, edgeColor, 0)
-        {
-        }
-
-        public PolarChart(int width, int height)
-            : this(width, height, Chart.BackgroundColor, Chart.Transparent, 0)
-        {
-        }
-
         /// <summary>
-        /// Places the plot area at centre (x, y) with radius r, and sets its background and its
-        /// edge.
+        /// Places the plot area at centre (x, y) with radius r.
         /// </summary>
-        public virtual void setPlotArea(int x, int y, int r, int bgColor, int edgeColor, int edgeWidth)
+        public virtual void setPlotArea(int x, int y, int r)
         {
             centerX = x;
             centerY = y;
             radius = r;
-            plotBgColor = bgColor;
-            plotEdgeColor = edgeColor;
-            plotEdgeWidth = edgeWidth;
-        }
-
-        public virtual void setPlotArea(int x, int y, int r)
-        {
-            setPlotArea(x, y, r, Chart.Transparent, Chart.LineColor, 1);
-        }
-
-        /// <summary>
-        /// Sets the color and width of the circles of the grid.
-        /// </summary>
-        public virtual void setGridColor(int color, int width)
-        {
-            gridColor = color;
-            gridWidth = width;
         }
 
         public virtual RadialAxis radialAxis()
@@ -88,16 +57,15 @@ namespace ChartDirector
         {
             // No angles: the grid is made of circles.
             double[] angles = null;
-            RadialAxis.DrawPolarBand(oh, centerX, centerY, 0, radius, angles, plotBgColor);
             radialAxisObj.layer.DrawRadialMarks(oh, radialAxisObj, centerX, centerY, angles, false);
             double[] ticks = radialAxisObj.getTicks();
             for (int i = 0; i < ticks.Length; ++i)
             {
                 int r = radialAxisObj.i(ticks[i]);
                 if ((r > 0) && (r < radius) && !radialAxisObj.e(ticks[i]).HasFlag(1))
-                    RadialAxis.DrawPolarLine(oh, centerX, centerY, r, angles, gridColor, gridWidth);
+                    RadialAxis.DrawPolarLine(oh, centerX, centerY, r, angles, GridColor, 1);
             }
-            RadialAxis.DrawPolarLine(oh, centerX, centerY, radius, angles, plotEdgeColor, plotEdgeWidth);
+            RadialAxis.DrawPolarLine(oh, centerX, centerY, radius, angles, Chart.LineColor, 1);
             radialAxisObj.layer.DrawRadialMarks(oh, radialAxisObj, centerX, centerY, angles, true);
             radialAxisObj.LayoutAxis(oh);
         }

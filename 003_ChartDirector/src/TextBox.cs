@@ -24,11 +24,6 @@ namespace ChartDirector
         public abstract void setFontSize(double fontSize);
 
         /// <summary>
-        /// Sets the font height and width separately.
-        /// </summary>
-        public abstract void setFontSize(double fontHeight, double fontWidth);
-
-        /// <summary>
         /// Sets the font color. Transparent hides the text.
         /// </summary>
         public abstract void setFontColor(int fontColor);
@@ -46,27 +41,12 @@ namespace ChartDirector
         /// <summary>
         /// Sets the background and border colors of the box.
         /// </summary>
-        public abstract void setBackground(int color, int edgeColor, int raisedEffect);
-
-        /// <summary>
-        /// Sets the background and border colors of the box.
-        /// </summary>
         public abstract void setBackground(int color, int edgeColor);
-
-        /// <summary>
-        /// Sets the background color of the box, with no border.
-        /// </summary>
-        public abstract void setBackground(int color);
 
         /// <summary>
         /// Sets the same margin on all four sides between the border and the text.
         /// </summary>
         public abstract void setMargin(int m);
-
-        /// <summary>
-        /// Sets the left, right, top and bottom margins between the border and the text.
-        /// </summary>
-        public abstract void setMargin(int leftMargin, int rightMargin, int topMargin, int bottomMargin);
 
         /// <summary>
         /// Sets a fixed width of the box. Text wider than this is wrapped.
@@ -77,11 +57,6 @@ namespace ChartDirector
         /// Sets a fixed height of the box.
         /// </summary>
         public abstract void setHeight(int height);
-
-        /// <summary>
-        /// Sets the width above which the text wraps onto more lines.
-        /// </summary>
-        public abstract void setMaxWidth(int maxWidth);
 
         /// <summary>
         /// Gets the width of the box, border and margins included.

@@ -38,11 +38,10 @@ namespace ChartDirector
         private int centerX;
         private int centerY;
 
-        // The view angles in degrees: the eye is elevation above the floor, the box is turned
-        // rotation about the vertical, and the picture is turned twist.
+        // The view angles in degrees: the eye is elevation above the floor, and the box is turned
+        // rotation about the vertical.
         private double elevation = 20;
         private double rotation = 30;
-        private double twist = 0;
 
         private Axis xAxisObj;
         private Axis yAxisObj;
@@ -82,19 +81,13 @@ namespace ChartDirector
         }
 
         /// <summary>
-        /// Sets the view angles in degrees: the elevation of the eye above the floor, the
-        /// rotation of the box about the vertical and the twist of the picture.
+        /// Sets the view angles in degrees: the elevation of the eye above the floor and the
+        /// rotation of the box about the vertical.
         /// </summary>
-        public virtual void setViewAngle(double elevation, double rotation, double twist)
+        public virtual void setViewAngle(double elevation, double rotation)
         {
             this.elevation = elevation;
             this.rotation = rotation;
-            this.twist = twist;
-        }
-
-        public virtual void setViewAngle(double elevation, double rotation)
-        {
-            setViewAngle(elevation, rotation, 0);
         }
 
         public virtual Axis xAxis()
@@ -143,8 +136,7 @@ namespace ChartDirector
             // The center of the box is the origin; the eye looks at it from the depth limit in
             // front, and the chart's y runs down.
             ad.SetOffset(-r / 2.0, -s / 2.0, -t / 2.0);
-            ad.SetTransform(new Matrix3().RotateZ(ChartMath.k(twist)).RotateX(-ChartMath.k(elevation))
-                .RotateY(ChartMath.k(rotation)));
+            ad.SetTransform(new Matrix3().RotateX(-ChartMath.k(elevation)).RotateY(ChartMath.k(rotation)));
             ad.SetDepthLimit(3.0 * Math.Max(r, Math.Max(s, t)));
             ad.SetScale(1, -1, centerX, centerY);
             ad.ProcessPending();

@@ -16,18 +16,8 @@ namespace ChartDirector
         private List<ThreeDScatterGroup> groups = new List<ThreeDScatterGroup>();
         private List<ScatterPoint> scatterPoints = new List<ScatterPoint>();
 
-        public ThreeDScatterChart(int width, int height, int bgColor, int edgeColor, int raisedEffect)
-            : base(width, height, bgColor, edgeColor, raisedEffect)
-        {
-        }
-
-        public ThreeDScatterChart(int width, int height, int bgColor, int edgeColor)
-            : this(width, height, bgColor, edgeColor, 0)
-        {
-        }
-
         public ThreeDScatterChart(int width, int height)
-            : this(width, height, Chart.BackgroundColor, Chart.Transparent, 0)
+            : base(width, height, Chart.BackgroundColor, Chart.Transparent, 0)
         {
         }
 
@@ -43,11 +33,6 @@ namespace ChartDirector
             group.setDataSymbol(symbol, symbolSize, fillColor, edgeColor);
             groups.Add(group);
             return group;
-        }
-
-        public virtual ThreeDScatterGroup addScatterGroup(double[] xData, double[] yData, double[] zData, string name)
-        {
-            return addScatterGroup(xData, yData, zData, name, Chart.CircleSymbol, 5, -1, -1);
         }
 
         /// <summary>

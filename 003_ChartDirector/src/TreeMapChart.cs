@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using ChartDirector.Internal;
 
 namespace ChartDirector
@@ -12,10 +11,10 @@ namespace ChartDirector
     /// the corner to start from as Chart.TopLeft, TopRight, BottomLeft or BottomRight, and whether
     /// to swap x and y; setLayoutAspectRatio or setLayoutAspectMultiplier; setSorting: 1 by value
     /// ascending, -1 descending, 0 in data order) and draw the node itself (setColors,
-    /// setLabelFormat). A setting a node leaves unset is that of the prototype of its level
-    /// (getLevelPrototype); unset there, the layout is squarified from the top left, unswapped
-    /// and sorted descending, and a node is filled with the color of its parent (at the first
-    /// level with the data color of its position), with a LineColor edge and no label.
+    /// setLabelFormat). Where a node leaves a setting unset, the layout is squarified from the top
+    /// left, unswapped and sorted descending, and the node is filled with the color of its parent
+    /// (at the first level with the data color of its position), with a LineColor edge and no
+    /// label.
     /// </summary>
     public class TreeMapChart : BaseChart
     {
@@ -23,51 +22,17 @@ namespace ChartDirector
         private const int Unset = -2147483647;
 
         private TreeMapNode root;
-        private List<TreeMapNode> levels = new List<TreeMapNode>();
 
-        public TreeMapChart(int width, int height, int bgColor, int edgeColor, int raisedEffect)
-            : base(width, height, bgColor, edgeColor, raisedEffect)
+        public TreeMapChart(int width, int height)
+            : base(width, height, Chart.BackgroundColor, Chart.Transparent, 0)
         {
             root = new TreeMapNode(null, NoValue, null, -1);
             root.setPos(0, 0, of - 1, og - 1);
         }
 
-        public TreeMapChart(int width, int height, int bgColor, int edgeColor)
-            : this(width, height, bgColor, edgeColor, 0)
-        {
-        }
-
-        public TreeMapChart(int width, int height)
-            : this(width, height, Chart.BackgroundColor, Chart.Transparent, 0)
-        {
-        }
-
         public virtual TreeMapNode getRootNode()
         {
             return root;
-        }
-
-        /// <summary>
-        /// The node that holds the settings of the nodes of a level, where they have none of
-        /// their own.
-        /// </summary>
-        public virtual TreeMapNode getLevelPrototype(int level)
-        {
-            while (levels.Count <= level)
-                levels.Add(new TreeMapNode(null, NoValue, null, -1));
-            return (level < 0) ? null : levels[level];
-        }
-
-        /// <summary>
-        /// The setting of a node at a level, or of the level's prototype; def when neither has it.
-        /// </summary>
-        private T Setting<T>(TreeMapNode node, int level, Func<TreeMapNode, T> get, Func<T, bool> isSet, T def)
-        {
-            if (isSet(get(node)))
-                return get(node);
-            if ((level < levels.Count) && isSet(get(levels[level])))
-                return get(levels[level]);
-            return def;
         }
 
         /////////////////////////////////////////////////////////////////////////
@@ -111,7 +76,7 @@ namespace ChartDirector
                 return;
             for (int i = 0; i < nodes.Length; ++i)
                 nodes[i].SetOrder(i);
-            int sortMode = Setting(node, level, n => n.sortMode, m => m != -2, -1);
+            int sortMode = (node.sortMode != -2) ? node.sortMode : -1;
             // Nodes of the same value stay in data order.
             if (sortMode != 0)
                 Array.Sort(nodes, (x, y) => (x.getValue() == y.getValue()) ? x.CompareTo(y) : Math.Sign(sortMode) * x.CompareTo(y));
@@ -125,7 +90,7 @@ namespace ChartDirector
             double bottom = Math.Max(node.GetTop(), node.GetBottom());
             double width = right - left;
             double height = bottom - top;
-            int direction = Setting(node, level, n => n.layoutDirection, d => (d != 0) && (d != -1), Chart.TopLeft);
+            int direction = ((node.layoutDirection != 0) && (node.layoutDirection != -1)) ? node.layoutDirection : Chart.TopLeft;
             if ((direction == Chart.TopRight) || (direction == Chart.BottomRight))
             {
                 double x = left;
@@ -142,15 +107,15 @@ namespace ChartDirector
             // With an aspect ratio the layout runs on a space 1 / ratio as wide, so that its
             // square nodes come out ratio times as wide as tall; a multiplier is relative to the
             // shape of the node.
-            double aspect = Setting(node, level, n => n.aspectRatio, a => a != NoValue, 0);
+            double aspect = (node.aspectRatio != NoValue) ? node.aspectRatio : 0;
             double ratio = (aspect < 0) ? -aspect * width / height : aspect;
             if (!(ratio > 0) || double.IsInfinity(ratio))
                 ratio = 1;
             right = left + (right - left) / ratio;
 
-            TreeMapLayout layout = CreateLayout(Setting(node, level, n => n.layoutMethod, m => m != 0, Chart.TreeMapSquarify), level);
+            TreeMapLayout layout = CreateLayout((node.layoutMethod != 0) ? node.layoutMethod : Chart.TreeMapSquarify, level);
             layout.SetLevel(level);
-            bool swap = Setting(node, level, n => n.layoutSwap, s => s != 0, -1) == 1;
+            bool swap = node.layoutSwap == 1;
             for (int i = 0; i < nodes.Length; ++i)
                 nodes[i].SetBounds(left, top, left, top);
             if (swap)
@@ -176,8 +141,8 @@ namespace ChartDirector
         internal override void onPaintContents(int origin)
         {
             // The boxes of all levels first, children on their parents, then the labels.
-            PaintBoxes(root, 1, Setting(root, 0, n => n.fillColor, c => c != -1, -1));
-            PaintLabels(root, 1);
+            PaintBoxes(root, root.fillColor);
+            PaintLabels(root);
         }
 
         private static bool IsEmpty(TreeMapNode node)
@@ -185,7 +150,7 @@ namespace ChartDirector
             return (node.getWidth() <= 0) || (node.getHeight() <= 0);
         }
 
-        private void PaintBoxes(TreeMapNode parent, int level, int parentFill)
+        private void PaintBoxes(TreeMapNode parent, int parentFill)
         {
             if (parent.childArray == null)
                 return;
@@ -193,24 +158,24 @@ namespace ChartDirector
             {
                 if (IsEmpty(node))
                     continue;
-                int fillColor = Setting(node, level, n => n.fillColor, c => c != -1, (parentFill == -1) ? Chart.DataColor + node.order : parentFill);
-                int edgeColor = Setting(node, level, n => n.edgeColor, c => c != -1, Chart.LineColor);
-                int raisedEffect = Setting(node, level, n => n.raisedEffect, e => e != Unset, 0);
+                int fillColor = (node.fillColor != -1) ? node.fillColor : (parentFill == -1) ? Chart.DataColor + node.order : parentFill;
+                int edgeColor = (node.edgeColor != -1) ? node.edgeColor : Chart.LineColor;
+                int raisedEffect = (node.raisedEffect != Unset) ? node.raisedEffect : 0;
                 oh.rect(node.getLeftX(), node.getTopY(), node.getRightX(), node.getBottomY(), edgeColor, fillColor, raisedEffect);
-                PaintBoxes(node, level + 1, fillColor);
+                PaintBoxes(node, fillColor);
                 // The edge of a node goes round its children too.
                 if (node.childArray != null)
                     oh.rect(node.getLeftX(), node.getTopY(), node.getRightX(), node.getBottomY(), edgeColor, Chart.Transparent);
             }
         }
 
-        private void PaintLabels(TreeMapNode parent, int level)
+        private void PaintLabels(TreeMapNode parent)
         {
             if (parent.childArray == null)
                 return;
             foreach (TreeMapNode node in parent.childArray)
             {
-                LabelTextBox format = Setting(node, level, n => n.labelFormat, f => f != null, null);
+                LabelTextBox format = node.labelFormat;
                 if ((format != null) && !IsEmpty(node))
                 {
                     // The label wraps at the width of its node, sits in it by its alignment and
@@ -226,7 +191,7 @@ namespace ChartDirector
                     label.paint(oh);
                     oh.setClipRect(0, 0, of - 1, og - 1);
                 }
-                PaintLabels(node, level + 1);
+                PaintLabels(node);
             }
         }
 

@@ -9,16 +9,6 @@ namespace ChartDirector
         /// <summary>
         /// Horizontal only.
         /// </summary>
-        Horizontal = 0,
-
-        /// <summary>
-        /// Vertical only.
-        /// </summary>
-        Vertical = 1,
-
-        /// <summary>
-        /// Both horizontal and vertical.
-        /// </summary>
-        HorizontalVertical = 2
+        Horizontal = 0
     };
 }

@@ -16,11 +16,6 @@ namespace ChartDirector
         Vertical = 1,
 
         /// <summary>
-        /// Both horizontally and vertically.
-        /// </summary>
-        HorizontalVertical = 2,
-
-        /// <summary>
         /// Both horizontally and vertically, keeping the width to height ratio of the view port.
         /// </summary>
         KeepAspectRatio = 3

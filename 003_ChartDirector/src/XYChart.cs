@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using ChartDirector.Internal;
@@ -23,8 +22,8 @@ namespace ChartDirector
         private List<Layer> layers = new List<Layer>();
         private int dataSetCount;
 
-        public XYChart(int width, int height, int bgColor, int edgeColor, int raisedEffect)
-            : base(width, height, bgColor, edgeColor, raisedEffect)
+        public XYChart(int width, int height)
+            : base(width, height, Chart.BackgroundColor, Chart.Transparent, 0)
         {
             plotArea = new PlotArea(this);
             // Until setPlotArea, the plot area leaves room for the axes at the left and bottom.
@@ -37,16 +36,6 @@ namespace ChartDirector
             yAxisObj.layer.SetOrientation(Chart.Left);
             xAxis2Obj.layer.SetOrientation(Chart.Top);
             yAxis2Obj.layer.SetOrientation(Chart.Right);
-        }
-
-        public XYChart(int width, int height, int bgColor, int edgeColor)
-            : this(width, height, bgColor, edgeColor, 0)
-        {
-        }
-
-        public XYChart(int width, int height)
-            : this(width, height, Chart.BackgroundColor, Chart.Transparent, 0)
-        {
         }
 
         /////////////////////////////////////////////////////////////////////////
@@ -63,16 +52,6 @@ namespace ChartDirector
             plotArea.setBackground(bgColor, altBgColor, edgeColor);
             plotArea.setGridColor(hGridColor, vGridColor);
             return plotArea;
-        }
-
-        public virtual PlotArea setPlotArea(int x, int y, int width, int height, int bgColor, int altBgColor, int edgeColor)
-        {
-            return setPlotArea(x, y, width, height, bgColor, altBgColor, edgeColor, 0xc0c0c0, Chart.Transparent);
-        }
-
-        public virtual PlotArea setPlotArea(int x, int y, int width, int height)
-        {
-            return setPlotArea(x, y, width, height, Chart.Transparent, -1, Chart.Transparent, 0xc0c0c0, Chart.Transparent);
         }
 
         public virtual PlotArea getPlotArea()
@@ -155,22 +134,11 @@ namespace ChartDirector
             int fillColor, int edgeColor)
         {
             ScatterLayer layer = AddLayer(new ScatterLayer());
-            layer.setLineWidth(0);
             layer.setXData(xData);
             int color = (fillColor == -1) ? Chart.DataColor + dataSetCount : fillColor;
             ++dataSetCount;
             layer.addDataSet(yData, color, name).setDataSymbol(symbol, symbolSize, color, edgeColor);
             return layer;
-        }
-
-        public virtual ScatterLayer addScatterLayer(double[] xData, double[] yData, string name, int symbol, int symbolSize)
-        {
-            return addScatterLayer(xData, yData, name, symbol, symbolSize, -1, -1);
-        }
-
-        public virtual ScatterLayer addScatterLayer(double[] xData, double[] yData)
-        {
-            return addScatterLayer(xData, yData, "", Chart.SquareSymbol, 5, -1, -1);
         }
 
         /////////////////////////////////////////////////////////////////////////
@@ -287,25 +255,6 @@ namespace ChartDirector
             for (int i = layers.Count - 1; i >= 0; --i)
                 buffer.Append(layers[i].GetHTMLImageMap(url, queryFormat, extraAttr, offsetX, offsetY));
             return buffer.ToString();
-        }
-
-        internal override void onJSONize(JsonWriter writer, string options)
-        {
-            writer.WriteKey("layers").BeginArray();
-            foreach (Layer layer in layers)
-                layer.JSONize(writer, options);
-            writer.EndArray();
-        }
-
-        internal override int getDynaMap(int id, Hashtable attributes, double x, double y)
-        {
-            foreach (Layer layer in layers)
-            {
-                int ret = layer.getDynaMap(id, attributes, x, y);
-                if (ret != -1)
-                    return ret;
-            }
-            return -1;
         }
 
         internal override object getProperty(int id)

@@ -21,7 +21,6 @@ namespace Mirivio.Server
     internal static class BusinessApi
     {
         internal const string Tag = "Business";
-        private const string DatabaseClaim = "db";
         private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
 
         internal static void MapBusinessApi(this WebApplication app)
@@ -44,19 +43,6 @@ namespace Mirivio.Server
                 .Produces<string>(StatusCodes.Status404NotFound);
         }
 
-        /// <summary>
-        /// Tokens are checked with the public key; they carry no issuer or audience to check.
-        /// </summary>
-        internal static TokenValidationParameters TokenValidation(ITokenRsaKeyService keys)
-        {
-            return new TokenValidationParameters
-            {
-                IssuerSigningKey = keys.PublicKey,
-                ValidateIssuer = false,
-                ValidateAudience = false
-            };
-        }
-
         private static IResult Token(HttpContext context, TokenRequest request, ITokenRsaKeyService keys, IIdleMarker idleMarker, ILoggerFactory loggerFactory)
         {
             if (!TryFindDatabase(context, out var database, out var notFound))
@@ -74,7 +60,7 @@ namespace Mirivio.Server
 
             var token = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
             {
-                Subject = new ClaimsIdentity([new Claim(JwtRegisteredClaimNames.Sub, request.User), new Claim(DatabaseClaim, database.Name)]),
+                Subject = new ClaimsIdentity([new Claim(JwtRegisteredClaimNames.Sub, request.User), new Claim(ContextInfo.DatabaseClaim, database.Name)]),
                 Expires = DateTime.UtcNow.Add(TokenLifetime),
                 SigningCredentials = new SigningCredentials(keys.PrivateKey, SecurityAlgorithms.RsaSha256)
             });
@@ -89,7 +75,7 @@ namespace Mirivio.Server
             }
 
             // A token serves the database it was given for.
-            if (context.User.FindFirstValue(DatabaseClaim) != database.Name)
+            if (context.User.FindFirstValue(ContextInfo.DatabaseClaim) != database.Name)
             {
                 return Results.Forbid();
             }

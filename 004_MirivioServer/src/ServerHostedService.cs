@@ -45,7 +45,7 @@ namespace Mirivio.Server
                 .AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
                 .AddJwtBearer();
             builder.Services.AddOptions<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme)
-                .Configure<ITokenRsaKeyService>((jwt, keys) => jwt.TokenValidationParameters = BusinessApi.TokenValidation(keys));
+                .Configure<ITokenRsaKeyService>((jwt, keys) => jwt.TokenValidationParameters = keys.TokenValidation());
             register(builder.Services);
 
             var app = builder.Build();

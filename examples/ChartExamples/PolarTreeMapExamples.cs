@@ -28,16 +28,15 @@ namespace ChartExamples
         private static PolarChart Polar()
         {
             PolarChart c = new PolarChart(460, 460);
-            c.setPlotArea(230, 230, 190, 0xf0f4ff, 0x000000, 1);
-            c.setGridColor(0xaaaacc, 1);
+            c.setPlotArea(230, 230, 190);
             c.radialAxis().setLinearScale(0, 100);
             c.radialAxis().addMark(70, 0xff0000, "Target 70").setLineWidth(2);
             return c;
         }
 
         // Four regions, squarified, each split into its products, which take the region's color
-        // (the products of one region in strips, of another by binary split), labelled through
-        // the level prototypes: regions with their names, products with names and sales.
+        // (the products of one region in strips, of another by binary split), labelled: regions
+        // with their names, products with names and sales.
         private static TreeMapChart TreeMap()
         {
             TreeMapChart c = new TreeMapChart(600, 400);
@@ -54,16 +53,20 @@ namespace ChartExamples
             };
             string[] products = { "Tea", "Coffee", "Juice", "Water", "Milk", "Soda" };
             for (int i = 0; i < 4; ++i)
-                root.getNode(i).setData(sales[i], products);
+            {
+                TreeMapNode region = root.getNode(i);
+                region.setData(sales[i], products);
+                region.setColors(-1, 0x000000);
+                region.setLabelFormat("{label}", "Arial Bold", 12, 0xffffff, Chart.TopLeft).setMargin(4);
+                for (int j = 0; j < region.getNodeCount(); ++j)
+                {
+                    TreeMapNode item = region.getNode(j);
+                    item.setColors(-1, 0xffffff);
+                    item.setLabelFormat("{label}\n{value}", "Arial", 9, 0xffffff, Chart.Center);
+                }
+            }
             root.getNode(1).setLayoutMethod(Chart.TreeMapStrip);
             root.getNode(2).setLayoutMethod(Chart.TreeMapBinaryByValue);
-
-            TreeMapNode regions = c.getLevelPrototype(1);
-            regions.setColors(-1, 0x000000);
-            regions.setLabelFormat("{label}", "Arial Bold", 12, 0xffffff, Chart.TopLeft).setMargin(4);
-            TreeMapNode items = c.getLevelPrototype(2);
-            items.setColors(-1, 0xffffff);
-            items.setLabelFormat("{label}\n{value}", "Arial", 9, 0xffffff, Chart.Center);
             return c;
         }
     }

@@ -58,7 +58,7 @@ namespace ChartExamples
                 data[i] = Math.Round(50 + 40 * Math.Sin(i * 0.7) * Math.Cos(i * 0.3));
 
             XYChart c = new XYChart(600, 400);
-            c.setPlotArea(60, 30, 400, 300);
+            c.setPlotArea(60, 30, 400, 300, Chart.Transparent, -1, Chart.Transparent, Chart.Transparent, Chart.Transparent);
             c.xAxis().setTitle("Column");
             c.yAxis().setTitle("Row");
             // The cells are one unit wide around x = 0 .. 7 and y = 0 .. 5.
@@ -92,7 +92,7 @@ namespace ChartExamples
             c.yAxis().setTitle("Level");
             c.addScatterLayer(x1, y1, "Rising", Chart.CircleSymbol, 9, 0x3366cc, 0x000000);
             c.addScatterLayer(x2, y2, "Falling", Chart.SquareSymbol, 7, 0xdc3912, 0x000000);
-            c.addLegend(70, 35, true, "normal", 9).setBackground(0xffffff, 0x000000);
+            c.addLegend(70, 35).setBackground(0xffffff, 0x000000);
             return c;
         }
 

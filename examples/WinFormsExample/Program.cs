@@ -63,7 +63,7 @@ namespace WinFormsExample
             status.Text = "Clicked day " + e["x"] + ": " + e["value"];
         }
 
-        // The points in the view port, joined by a line.
+        // The points in the view port.
         private XYChart DrawChart()
         {
             XYChart c = new XYChart(640, 350);
@@ -79,7 +79,7 @@ namespace WinFormsExample
             double[] y = new double[x.Length];
             Array.Copy(days, first, x, 0, x.Length);
             Array.Copy(values, first, y, 0, y.Length);
-            c.addScatterLayer(x, y, "Value", Chart.CircleSymbol, 7, 0x3366cc, 0x000000).setLineWidth(1);
+            c.addScatterLayer(x, y, "Value", Chart.CircleSymbol, 7, 0x3366cc, 0x000000);
             return c;
         }
 
@@ -91,8 +91,8 @@ namespace WinFormsExample
             c.xAxis().setLinearScale(0, days.Length - 1);
             c.xAxis().setRounding(false, false);
             c.yAxis().setLinearScale(0, 100);
-            c.yAxis().setLabelStyle("normal", 1, Chart.Transparent);
-            c.addScatterLayer(days, values, "Value", Chart.CircleSymbol, 1, 0x3366cc, 0x3366cc).setLineWidth(1);
+            c.yAxis().setLabelStyle().setFontColor(Chart.Transparent);
+            c.addScatterLayer(days, values, "Value", Chart.CircleSymbol, 3, 0x3366cc, 0x3366cc);
             return c;
         }
 

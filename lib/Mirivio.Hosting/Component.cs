@@ -6,7 +6,6 @@ namespace Mirivio.Hosting
     public enum Component
     {
         Server,
-        Content,
         WebApi,
         WebWCF
     }

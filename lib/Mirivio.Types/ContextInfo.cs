@@ -8,6 +8,11 @@ namespace Mirivio.Types
     {
         public const string DatabaseHeader = "X-Mirivio-Database";
 
+        /// <summary>
+        /// The claim of an application token that names the database it was given for.
+        /// </summary>
+        public const string DatabaseClaim = "db";
+
         private ContextInfo(string database)
         {
             Database = database;

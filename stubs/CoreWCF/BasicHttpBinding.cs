@@ -1,3 +1,5 @@
+// Stand-in for CoreWCF.BasicHttpBinding, part of the CoreWCF stand-in
+// (Configuration/ServiceModelExtensions.cs): CoreWCF is not served here.
 using System.Xml;
 using CoreWCF.Channels;
 

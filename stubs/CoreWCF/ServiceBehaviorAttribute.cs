@@ -1,3 +1,5 @@
+// Stand-in for CoreWCF.ServiceBehaviorAttribute, part of the CoreWCF stand-in
+// (Configuration/ServiceModelExtensions.cs): CoreWCF is not served here.
 using System;
 
 namespace CoreWCF

@@ -1,3 +1,5 @@
+// Stand-in for CoreWCF.ServiceHostBase, part of the CoreWCF stand-in
+// (Configuration/ServiceModelExtensions.cs): CoreWCF is not served here.
 using CoreWCF.Description;
 
 namespace CoreWCF

@@ -7,7 +7,7 @@ namespace ChartDirector.Tests
 {
     /// <summary>
     /// The data helpers: simulated prices, random tables and series, data reduction for a view
-    /// port, database columns, and the chart-time rules they rest on.
+    /// port, and database columns.
     /// </summary>
     public class DataHelperTests
     {
@@ -214,35 +214,6 @@ namespace ChartDirector.Tests
                 Assert.Equal(new[] { new DateTime(2024, 3, 1), new DateTime(2024, 1, 2, 3, 4, 5) }, fromView.getColAsDateTime(0));
                 Assert.Equal(new[] { -2.25, 1.5 }, fromView.getCol(1));
             }
-        }
-
-        [Fact]
-        public void ChartTimeCountsSecondsSinceYearOne()
-        {
-            // Day 730544 is 1 March 2001 (CalendarTime's own example).
-            Assert.Equal(730544.0 * 86400, Chart.CTime(new DateTime(2001, 3, 1)));
-            DateTime t = new DateTime(2024, 2, 29, 23, 59, 58, 250);
-            Assert.Equal(Seconds(t), Chart.CTime(t));
-            Assert.Equal(t, Chart.NTime(Chart.CTime(t)));
-            Assert.Equal(new[] { t, Epoch }, Chart.NTime(Chart.CTime(new[] { t, Epoch })));
-            // 0 is Sunday: 7 January 2024 was a Sunday, the 8th a Monday, the 13th a Saturday.
-            Assert.Equal(0, Chart.getChartWeekDay(Chart.CTime(new DateTime(2024, 1, 7, 12, 0, 0))));
-            Assert.Equal(1, Chart.getChartWeekDay(Chart.CTime(new DateTime(2024, 1, 8))));
-            Assert.Equal(6, Chart.getChartWeekDay(Chart.CTime(new DateTime(2024, 1, 13))));
-        }
-
-        [Fact]
-        public void BSearchGivesAFractionalIndexClampedToTheEnds()
-        {
-            double[] a = { 10, 20, 30, 40 };
-            Assert.Equal(1.5, Chart.bSearch(a, 0, 4, 25));
-            Assert.Equal(2, Chart.bSearch(a, 0, 4, 30));
-            Assert.Equal(0, Chart.bSearch(a, 0, 4, 5));
-            Assert.Equal(3, Chart.bSearch(a, 0, 4, 99));
-            Assert.Equal(0.25, Chart.bSearch(a, 0, 2, 12.5));
-            Assert.Equal(1, Chart.bSearch(a, 0, 2, 35));
-            Assert.Equal(-1, Chart.bSearch(new double[0], 0, 0, 1));
-            Assert.Equal(2.75, Chart.bSearch((Array)a, (object)37.5));
         }
     }
 }

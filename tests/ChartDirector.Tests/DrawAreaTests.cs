@@ -209,38 +209,6 @@ namespace ChartDirector.Tests
         }
 
         [Fact]
-        public void TextIsDrawnInItsColor()
-        {
-            DrawArea d = new DrawArea();
-            d.setSize(100, 40, White);
-            TTFText t = d.text("HHH", "Arial", 14);
-            t.draw(10, 5, 0x000000);
-
-            int dark = 0;
-            int outside = 0;
-            for (int y = 0; y < 40; y++)
-            {
-                for (int x = 0; x < 100; x++)
-                {
-                    bool inBox = x >= 10 && x < 10 + t.getWidth() && y >= 5 && y < 5 + t.getHeight();
-                    if ((d.getPixel(x, y) & 0xff) < 64)
-                    {
-                        if (inBox)
-                        {
-                            dark++;
-                        }
-                        else
-                        {
-                            outside++;
-                        }
-                    }
-                }
-            }
-            Assert.True(dark > 20);
-            Assert.Equal(0, outside);
-        }
-
-        [Fact]
         public void FlipMirrorsThePixels()
         {
             DrawArea d = new DrawArea();

@@ -10,8 +10,8 @@ namespace ChartDirector.Tests
 {
     /// <summary>
     /// The polar chart's radial axis, and tree maps laid out by each layout method, with the
-    /// rules they rest on: where node settings come from, the start corner, swapping, the aspect
-    /// ratio, sorting and the label fields.
+    /// rules they rest on: the defaults of unset node settings, the start corner, swapping, the
+    /// aspect ratio, sorting and the label fields.
     /// </summary>
     public class PolarTreeMapTests
     {
@@ -42,8 +42,7 @@ namespace ChartDirector.Tests
         public void PolarChartDrawsTheRadialAxisWithLabelsGridAndMark()
         {
             PolarChart c = new PolarChart(400, 400);
-            c.setPlotArea(200, 200, 150, 0xffffff, 0x000000, 1);
-            c.setGridColor(0x0000ff, 1);
+            c.setPlotArea(200, 200, 150);
             RadialAxis axis = c.radialAxis();
             axis.setLinearScale(0, 100);
             axis.addMark(75, 0xff0000, "Limit");
@@ -71,10 +70,10 @@ namespace ChartDirector.Tests
             }
             Assert.Equal(30, axis.i(20));
 
-            // A blue grid circle at each tick inside the edge, the black edge at 150 pixels, and
+            // A gray grid circle at each tick inside the edge, the black edge at 150 pixels, and
             // the mark: a red circle at 75 with its red label on the axis.
-            Assert.True(Near(d.getPixel(200 + 60, 200), 0x0000ff));
-            Assert.True(Near(d.getPixel(200, 200 + 120), 0x0000ff));
+            Assert.True(Near(d.getPixel(200 + 60, 200), 0xc0c0c0));
+            Assert.True(Near(d.getPixel(200, 200 + 120), 0xc0c0c0));
             Assert.True(Near(d.getPixel(200 - 150, 200), 0x000000));
             int markRadius = axis.i(75);
             Assert.True(Near(d.getPixel(200 - markRadius, 200), 0xff0000));
@@ -139,11 +138,12 @@ namespace ChartDirector.Tests
             foreach (int method in methods)
             {
                 TreeMapChart c = TwoLevels();
-                c.getLevelPrototype(0).setLayoutMethod(method);
-                c.getLevelPrototype(1).setLayoutMethod(method);
+                TreeMapNode root = c.getRootNode();
+                root.setLayoutMethod(method);
+                for (int i = 0; i < root.getNodeCount(); ++i)
+                    root.getNode(i).setLayoutMethod(method);
                 DrawArea d = c.makeChart3();
 
-                TreeMapNode root = c.getRootNode();
                 AssertTiles(root);
                 string leaves = "";
                 for (int i = 0; i < root.getNodeCount(); ++i)
@@ -187,7 +187,7 @@ namespace ChartDirector.Tests
         }
 
         [Fact]
-        public void NodeSettingsComeFromTheNodeThenItsLevelPrototype()
+        public void UnsetNodeSettingsTakeTheDefaults()
         {
             // Unset everywhere: squarified, each first-level node in the data color of its
             // position, with black edges.
@@ -197,20 +197,6 @@ namespace ChartDirector.Tests
             Assert.Equal(0x3366cc, Rgb(d.getPixel(100, 100)));
             Assert.Equal(0xdc3912, Rgb(d.getPixel(300, 100)));
             Assert.Equal(0x000000, Rgb(d.getPixel(210, 100)));
-
-            // The node's own layout method wins over its level's; the level's colors stand where
-            // a node has none.
-            TreeMapChart c = Flat(400, 300, 3, 2, 1);
-            c.getLevelPrototype(0).setLayoutMethod(Chart.TreeMapSquarify);
-            c.getRootNode().setLayoutMethod(Chart.TreeMapSliceAndDice);
-            c.getLevelPrototype(1).setColors(0x00ff00, 0xffffff);
-            c.getRootNode().getNode(1).setColors(0xff0000);
-            d = c.makeChart3();
-            Assert.Equal(new[] { "10,10,210,310", "210,10,343,310", "343,10,410,310" }, Rects(c));
-            Assert.Equal(0x00ff00, Rgb(d.getPixel(100, 100)));
-            Assert.Equal(0xff0000, Rgb(d.getPixel(300, 100)));
-            Assert.Equal(0x00ff00, Rgb(d.getPixel(400, 100)));
-            Assert.Equal(0xffffff, Rgb(d.getPixel(210, 100)));
         }
 
         [Fact]
@@ -267,7 +253,8 @@ namespace ChartDirector.Tests
             root.addExtraField(new[] { "x", "y" });
             root.addExtraField(new[] { 1.5, 2.26 });
             root.setLayoutMethod(Chart.TreeMapSliceAndDice);
-            c.getLevelPrototype(1).setLabelFormat("{label}:{value}:{field0}:{field1|1}", "Arial", 10, 0x000000, Chart.Center);
+            for (int i = 0; i < root.getNodeCount(); ++i)
+                root.getNode(i).setLabelFormat("{label}:{value}:{field0}:{field1|1}", "Arial", 10, 0x000000, Chart.Center);
             XDocument doc;
             using (XmlReader reader = XmlReader.Create(new MemoryStream(c.makeChart3().outSVG2()),
                 new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore }))

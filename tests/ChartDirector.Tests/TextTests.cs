@@ -1,15 +1,13 @@
 using System.Drawing;
 using System.IO;
 using ChartDirector;
-using ChartDirector.Internal;
 using Xunit;
 
 namespace ChartDirector.Tests
 {
     /// <summary>
     /// Text drawn through DrawArea: glyphs reach the pixels, sizes follow the font, markup lays out
-    /// lines, colours and inline symbols, the unlicensed mark is written on output, and the bidi
-    /// class table the layout rests on.
+    /// lines, colours and inline symbols, and the unlicensed mark is written on output.
     /// </summary>
     public class TextTests
     {
@@ -128,29 +126,6 @@ namespace ChartDirector.Tests
                 Assert.True(text > 50);
                 Assert.Equal(Color.FromArgb(255, 255, 255, 255), png.GetPixel(150, 50));
             }
-        }
-
-        [Fact]
-        public void BidiTableClassifiesKnownCharacters()
-        {
-            Assert.Equal(BidiClass.b, CharClassTable.a('A'));
-            Assert.Equal(BidiClass.c, CharClassTable.a(0x05D0));
-            Assert.Equal(BidiClass.d, CharClassTable.a(0x0628));
-            Assert.Equal(BidiClass.f, CharClassTable.a('7'));
-            Assert.Equal(BidiClass.g, CharClassTable.a(0x0663));
-            Assert.Equal(BidiClass.e, CharClassTable.a(0x05B4));
-            Assert.Equal(BidiClass.a, CharClassTable.a(' '));
-        }
-
-        [Fact]
-        public void ArabicShapingPicksJoiningFormsAndLamAlef()
-        {
-            // beh beh lam alef, then a space and a lone lam alef: initial beh, medial beh, the
-            // final lam-alef ligature; after the space the isolated ligature. Each alef's place
-            // is marked U+FFFF.
-            char[] chars = "\u0628\u0628\u0644\u0627 \u0644\u0627".ToCharArray();
-            CharClassTable.a(chars, 0, chars.Length);
-            Assert.Equal("\uFE91\uFE92\uFEFC\uFFFF \uFEFB\uFFFF", new string(chars));
         }
     }
 }

@@ -46,7 +46,7 @@ namespace ChartDirector.Tests
             // The state: the plot area as bounds, the image size, the page's settings and the full
             // range, every number in invariant form (the server runs in a German culture).
             string state = Regex.Match(page, "id='chart1_JsChartViewerState' name='chart1_JsChartViewerState' value='([^']*)'").Groups[1].Value;
-            Assert.Equal(new HashSet<string> { "0*60", "1*30", "2*610", "3*350", "31*640", "32*400", "10*1", "15*0.05",
+            Assert.Equal(new HashSet<string> { "0*60", "1*30", "2*610", "3*350", "31*640", "32*400", "15*0.05",
                 "24**x_min**0" + SubItemDelimiter + "x_max**99" }, new HashSet<string>(state.Split(ItemDelimiter[0])));
             Assert.Contains("<input type='hidden' id='chart1_callBackURL' name='chart1_callBackURL' value='/?cdLoopBack=1' />", page);
         }

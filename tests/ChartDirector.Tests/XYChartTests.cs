@@ -144,7 +144,6 @@ namespace ChartDirector.Tests
             double[] data = { 1, 2, 3, 4, 5, 6 };
             DiscreteHeatMapLayer layer = c.addDiscreteHeatMapLayer(data, 3);
             layer.setDataLabelFormat("{z}");
-            layer.setDataLabelStyle("normal", 10, 0x000000);
             DrawArea d = c.makeChart3();
 
             // The x axis covers the cells -0.5 .. 2.5 and the y axis -0.5 .. 1.5.
@@ -169,7 +168,7 @@ namespace ChartDirector.Tests
             }
 
             // Each cell is an area of the image map, with its x, y and z in the query.
-            string map = c.getHTMLImageMap("cell.aspx");
+            string map = c.getHTMLImageMap("cell.aspx", null, null);
             Assert.Equal(6, Regex.Matches(map, "<area ").Count);
             Assert.Contains("href=\"cell.aspx?x=2&y=1&z=6\"", map);
             Assert.Contains("href=\"cell.aspx?x=0&y=0&z=1\"", map);
@@ -194,7 +193,7 @@ namespace ChartDirector.Tests
                 Assert.Equal(0xffffff, Rgb(d.getPixel(px + 8, py)));
             }
 
-            string map = c.getHTMLImageMap("p.aspx");
+            string map = c.getHTMLImageMap("p.aspx", null, null);
             Assert.Equal(3, Regex.Matches(map, "<area ").Count);
             Assert.Contains("href=\"p.aspx?dataSet=0&x=5&value=70\"", map);
         }
@@ -203,7 +202,7 @@ namespace ChartDirector.Tests
         public void AxesDrawLinearLogAndDateScalesWithTitleAndMark()
         {
             XYChart c = NewChart();
-            c.addScatterLayer(new double[] { 0, 1 }, new double[] { 3, 47 });
+            c.addScatterLayer(new double[] { 0, 1 }, new double[] { 3, 47 }, "", Chart.SquareSymbol, 5, -1, -1);
             c.yAxis().setTitle("Value");
             Mark mark = c.yAxis().addMark(25, 0xff0000, "Limit");
             c.yAxis2().setLogScale(1, 1000);
@@ -273,7 +272,7 @@ namespace ChartDirector.Tests
             foreach (double low in new double[] { 40, 90 })
             {
                 XYChart c = NewChart();
-                c.addScatterLayer(new double[] { 0, 1 }, new double[] { low, 100 });
+                c.addScatterLayer(new double[] { 0, 1 }, new double[] { low, 100 }, "", Chart.SquareSymbol, 5, -1, -1);
                 c.yAxis().setAutoScale(0, 0, 0.5);
                 c.layout();
                 // 40 is within half of 100, so the scale starts at 0; 90 is not.
@@ -287,7 +286,7 @@ namespace ChartDirector.Tests
         {
             XYChart tall = NewChart();
             XYChart small = new XYChart(200, 150);
-            small.setPlotArea(40, 20, 100, 100);
+            small.setPlotArea(40, 20, 100, 100, Chart.Transparent, -1, Chart.Transparent, Chart.Transparent, Chart.Transparent);
             foreach (XYChart c in new[] { tall, small })
             {
                 c.yAxis().setLinearScale(0, 100);
@@ -363,7 +362,7 @@ namespace ChartDirector.Tests
             FixScale(c.yAxis(), 0, 10);
             c.addScatterLayer(new double[] { 1, 2, 3, 4 }, new double[] { 5, 5, 5 }, "", Chart.SquareSymbol, 5, 0xff0000, -1);
             c.makeChart3();
-            Assert.Equal(3, Regex.Matches(c.getHTMLImageMap("u"), "<area ").Count);
+            Assert.Equal(3, Regex.Matches(c.getHTMLImageMap("u", null, null), "<area ").Count);
 
             // Contour: z is shorter than x and y, so only the first 4 points are triangulated;
             // the fifth point (far off the plane) does not bend the surface.
@@ -386,7 +385,7 @@ namespace ChartDirector.Tests
             DrawArea d = c.makeChart3();
             Assert.NotNull(d);
             Assert.Equal(Chart.NoValue, contour.getZAtPixel(Left + 10, Top + 10));
-            Assert.Equal("", c.getHTMLImageMap("u"));
+            Assert.Equal("", c.getHTMLImageMap("u", null, null));
             Assert.Equal(0, c.yAxis().getMinValue());
             Assert.True(c.yAxis().getMaxValue() >= 100);
             Assert.Equal(0xffffff, Rgb(d.getPixel(Left + 10, Top + 10)));

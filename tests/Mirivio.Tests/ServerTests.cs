@@ -1,10 +1,9 @@
-using System.Diagnostics;
+using System.Buffers.Text;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Mirivio.Tools;
 using Mirivio.Types;
 
@@ -16,61 +15,42 @@ namespace Mirivio.Tests;
 /// </summary>
 public sealed class ServerFixture : IDisposable
 {
-    private readonly Process _server;
+    private readonly ProgramProcess _server;
 
     public ServerFixture()
     {
         Databases = new ExampleDatabases("exampleDb", "otherDb");
-        var start = new ProcessStartInfo("dotnet")
+        _server = new ProgramProcess("Mirivio.Server", Databases.Folder, new Dictionary<string, string?>
         {
-            WorkingDirectory = Databases.Folder,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Mirivio.Server.dll"));
-        start.ArgumentList.Add("--urls");
-        start.ArgumentList.Add("http://127.0.0.1:0");
-        start.Environment["MIRIVIO_DATABASES"] = Databases.ConfigFile;
-        start.Environment["Token__RsaKeyFile"] = Databases.PathOf("token-rsa.pem");
-
-        var listening = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var output = new StringBuilder();
-        _server = new Process { StartInfo = start };
-        _server.OutputDataReceived += (_, line) =>
-        {
-            lock (output)
-            {
-                output.AppendLine(line.Data);
-            }
-
-            var match = Regex.Match(line.Data ?? "", @"Now listening on: (http://\S+)");
-            if (match.Success)
-            {
-                listening.TrySetResult(match.Groups[1].Value);
-            }
-        };
-        _server.Start();
-        _server.BeginOutputReadLine();
-        _server.BeginErrorReadLine();
-
-        if (!listening.Task.Wait(TimeSpan.FromSeconds(60)))
-        {
-            Dispose();
-            throw new InvalidOperationException("The server did not start:\n" + output);
-        }
-
-        Client = new HttpClient { BaseAddress = new Uri(listening.Task.Result) };
+            ["MIRIVIO_DATABASES"] = Databases.ConfigFile,
+            ["Token__RsaKeyFile"] = Databases.PathOf("token-rsa.pem")
+        });
+        Client = new HttpClient { BaseAddress = _server.Address };
     }
 
     internal ExampleDatabases Databases { get; }
 
     internal HttpClient Client { get; }
 
+    internal Task<HttpResponseMessage> RequestToken(string database, string password)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, "/api/token")
+        {
+            Content = JsonContent.Create(new { user = ExampleDatabases.User, password })
+        };
+        request.Headers.Add(ContextInfo.DatabaseHeader, database);
+        return Client.SendAsync(request);
+    }
+
+    internal async Task<string> Token(string database)
+    {
+        using var response = await RequestToken(database, ExampleDatabases.Password);
+        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
+    }
+
     public void Dispose()
     {
-        Client?.Dispose();
-        _server.Kill();
-        _server.WaitForExit();
+        Client.Dispose();
         _server.Dispose();
         Databases.Dispose();
     }
@@ -97,12 +77,12 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     [Fact]
     public async Task Token_IsGivenForGoodCredentialsOnly()
     {
-        using var good = await RequestToken("exampleDb", ExampleDatabases.Password);
-        using var bad = await RequestToken("exampleDb", "wrong");
+        using var good = await server.RequestToken("exampleDb", ExampleDatabases.Password);
+        using var bad = await server.RequestToken("exampleDb", "wrong");
 
         Assert.Equal(HttpStatusCode.OK, good.StatusCode);
         var token = (await good.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
-        var payload = JsonDocument.Parse(Base64UrlDecode(token.Split('.')[1])).RootElement;
+        var payload = JsonDocument.Parse(Base64Url.DecodeFromChars(token.Split('.')[1])).RootElement;
         Assert.Equal(ExampleDatabases.User, payload.GetProperty("sub").GetString());
         Assert.Equal("exampleDb", payload.GetProperty("db").GetString());
         Assert.Equal(HttpStatusCode.Unauthorized, bad.StatusCode);
@@ -111,7 +91,7 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     [Fact]
     public async Task Invoke_WithAToken_ReturnsTheRowsOfTheTable()
     {
-        using var response = await Invoke("exampleDb", await Token("exampleDb"), "ReadTable", """{"table":"Customers"}""");
+        using var response = await Invoke("exampleDb", await server.Token("exampleDb"), "ReadTable", """{"table":"Customers"}""");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var rows = await response.Content.ReadFromJsonAsync<JsonElement[]>();
@@ -130,25 +110,9 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     [Fact]
     public async Task Invoke_OnAnotherDatabaseThanTheTokens_IsForbidden()
     {
-        using var response = await Invoke("otherDb", await Token("exampleDb"), "ListTables", "{}");
+        using var response = await Invoke("otherDb", await server.Token("exampleDb"), "ListTables", "{}");
 
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
-    }
-
-    private Task<HttpResponseMessage> RequestToken(string database, string password)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Post, "/api/token")
-        {
-            Content = JsonContent.Create(new { user = ExampleDatabases.User, password })
-        };
-        request.Headers.Add(ContextInfo.DatabaseHeader, database);
-        return server.Client.SendAsync(request);
-    }
-
-    private async Task<string> Token(string database)
-    {
-        using var response = await RequestToken(database, ExampleDatabases.Password);
-        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
     }
 
     private Task<HttpResponseMessage> Invoke(string database, string? token, string method, string arguments)
@@ -164,11 +128,5 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         }
 
         return server.Client.SendAsync(request);
-    }
-
-    private static byte[] Base64UrlDecode(string text)
-    {
-        var base64 = text.Replace('-', '+').Replace('_', '/');
-        return Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
     }
 }

@@ -41,17 +41,6 @@ public sealed class WebApiFixture : IDisposable
         return new ProgramProcess("Mirivio.WebApi", server.Databases.Folder, environment, ["--server-endpoint", server.Client.BaseAddress!.ToString(), .. args]);
     }
 
-    internal async Task<string> Token(string database)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Post, "/api/token")
-        {
-            Content = JsonContent.Create(new { user = ExampleDatabases.User, password = ExampleDatabases.Password })
-        };
-        request.Headers.Add(ContextInfo.DatabaseHeader, database);
-        using var response = await Server.Client.SendAsync(request);
-        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
-    }
-
     public void Dispose()
     {
         Client.Dispose();
@@ -117,7 +106,7 @@ public sealed class WebApiTests(WebApiFixture fixture) : IClassFixture<WebApiFix
         {
             Content = new StringContent("""{"table":"Customers"}""", Encoding.UTF8, "application/json")
         };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await fixture.Token("exampleDb"));
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await fixture.Server.Token("exampleDb"));
         using var relayed = await fixture.Client.SendAsync(request);
         // The server gives its document to anyone; relayed as the dynamic API, it needs the token.
         using var refused = await fixture.Client.GetAsync("/api/exampleDb/docs/swagger.json");
@@ -133,7 +122,7 @@ public sealed class WebApiTests(WebApiFixture fixture) : IClassFixture<WebApiFix
     public async Task Api_WithATokenOfAnotherDatabase_IsForbidden()
     {
         var request = new HttpRequestMessage(HttpMethod.Get, "/api/otherDb/docs/swagger.json");
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await fixture.Token("exampleDb"));
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await fixture.Server.Token("exampleDb"));
         using var response = await fixture.Client.SendAsync(request);
 
         Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -53,7 +54,7 @@ public sealed class WebWcfTests(WebWcfFixture fixture) : IClassFixture<WebWcfFix
         var bad = await GetToken(fixture.Client, "wrong");
 
         var token = good.Element(Contract + "GetTokenResult")!.Value;
-        using var payload = JsonDocument.Parse(Convert.FromBase64String(Base64(token.Split('.')[1])));
+        using var payload = JsonDocument.Parse(Base64Url.DecodeFromChars(token.Split('.')[1]));
         Assert.Equal("exampleDb", payload.RootElement.GetProperty("db").GetString());
         Assert.Equal(ExampleDatabases.User, payload.RootElement.GetProperty("sub").GetString());
         Assert.Equal(Envelope + "Fault", bad.Name);
@@ -145,11 +146,5 @@ public sealed class WebWcfTests(WebWcfFixture fixture) : IClassFixture<WebWcfFix
         request.Headers.Add("SOAPAction", $"\"http://tempuri.org/I{service}/{operation}\"");
         using var response = await client.SendAsync(request);
         return XElement.Parse(await response.Content.ReadAsStringAsync()).Element(Envelope + "Body")!.Elements().Single();
-    }
-
-    private static string Base64(string base64Url)
-    {
-        var base64 = base64Url.Replace('-', '+').Replace('_', '/');
-        return base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=');
     }
 }

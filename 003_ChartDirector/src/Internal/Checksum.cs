@@ -1,18 +1,10 @@
 namespace ChartDirector.Internal
 {
     /// <summary>
-    /// A running checksum of bytes (Adler32Checksum).
+    /// A running checksum of bytes, as Adler32Checksum is declared. Nothing calls it through this
+    /// interface, so it names no member.
     /// </summary>
     internal interface Checksum
     {
-        long Value();
-
-        void Reset();
-
-        void Update(int bval);
-
-        void UpdateBuffer(byte[] buffer);
-
-        void UpdateRange(byte[] buffer, int offset, int len);
     }
 }

@@ -13,7 +13,6 @@ namespace ChartDirector.Internal
         private Stream output;
         private DeflateStream deflater;
         private Adler32Checksum checksum = new Adler32Checksum();
-        private bool finished;
 
         internal DeflateWriter(Stream output) : this(output, 6)
         {
@@ -38,11 +37,6 @@ namespace ChartDirector.Internal
         // Ends the deflate data and writes the checksum. The output stream stays open.
         internal void Finish()
         {
-            if (finished)
-            {
-                return;
-            }
-            finished = true;
             deflater.Close();
             long value = checksum.Value();
             output.WriteByte((byte)(value >> 24));

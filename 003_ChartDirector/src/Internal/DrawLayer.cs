@@ -2,7 +2,7 @@ namespace ChartDirector.Internal
 {
     /// <summary>
     /// A shape drawn as one unit: a legend icon, or a shape registered with a DrawArea and placed
-    /// in text. GetStart and GetEnd give the shape's two colours where it has them.
+    /// in text.
     /// </summary>
     internal abstract class DrawLayer
     {
@@ -14,16 +14,6 @@ namespace ChartDirector.Internal
         internal virtual int GetHeight()
         {
             return 0;
-        }
-
-        internal virtual int GetStart()
-        {
-            return -1;
-        }
-
-        internal virtual int GetEnd()
-        {
-            return -1;
         }
 
         internal abstract void Render(DrawArea d, int x, int y);

@@ -1,13 +1,10 @@
 namespace ChartDirector.Internal
 {
     /// <summary>
-    /// A resampling filter: the radius outside which its weight is 0, and the weight at a
-    /// distance.
+    /// A resampling filter, as the kernels in CalendarTime.cs are declared. Nothing calls them
+    /// through this interface (images are resampled by GDI+), so it names no member.
     /// </summary>
     internal interface IFilterKernel
     {
-        double Support();
-
-        double Weight(double x);
     }
 }

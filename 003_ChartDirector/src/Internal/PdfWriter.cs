@@ -3272,6 +3272,83 @@ namespace ChartDirector.Internal
             }
         }
 
+        /// <summary>
+        /// The colour painted over a base colour to change its brightness: white that lets 1/b of
+        /// the base through to brighten by b, black that lets b through to darken, or Transparent
+        /// when the change is too small to show. The SVG paints use it too.
+        /// </summary>
+        internal static int BrightnessOverlay(double opacity)
+        {
+            int alphaColor = -16777216;
+            if (opacity > 1d)
+            {
+                int alpha = (int)ChartMath.g(255d / opacity);
+                if (alpha < 255)
+                    alphaColor = alpha << 24 | 16777215;
+            }
+            else
+            {
+                int alpha = (int)ChartMath.g(opacity * 255d);
+                if (alpha < 255)
+                    alphaColor = alpha << 24;
+            }
+            return alphaColor;
+        }
+
+        /// <summary>
+        /// A lighting table (position, brightness x 1024, ...) as the stops of an overlay over the
+        /// base colour: a position, then the overlay's opacity in bits 8 to 15 and its grey level
+        /// in bits 0 to 7 (255 white to brighten, 0 black to darken). At a brightness of exactly 1
+        /// the overlay switches between black and white instead of blending through grey.
+        /// Positions are scaled by 1024 when the last is below 800. The SVG paints use it too.
+        /// </summary>
+        internal static List<int> LightingStops(int[] stops)
+        {
+            int shift = 0;
+            if (ChartMath.a(stops) >= 2 && stops[stops.Length - 2] < 800)
+                shift = 10;
+
+            List<int> points = new List<int>();
+            for (int i = 0; i < stops.Length; i += 2)
+            {
+                int value = stops[i + 1];
+                int position = stops[i] << shift;
+                if (value == 1024)
+                {
+                    // step change
+                    if (i > 1)
+                    {
+                        int prevValue = stops[i - 1];
+                        if (prevValue > 1024)
+                            AddStop(points, position, 1.001);
+                        if (prevValue < 1024)
+                            AddStop(points, position, 0.999);
+                    }
+                    if (i + 3 < stops.Length)
+                    {
+                        int nextValue = stops[i + 3];
+                        if (nextValue > 1024)
+                            AddStop(points, position + 1, 1.001);
+                        if (nextValue < 1024)
+                            AddStop(points, position + 1, 0.999);
+                    }
+                }
+                else
+                {
+                    AddStop(points, position, value / 1024d);
+                }
+            }
+            return points;
+        }
+
+        private static void AddStop(List<int> points, int position, double multiplier)
+        {
+            points.Add(position);
+            int white = multiplier >= 1d ? 255 : 0;
+            int level = (int)ChartMath.g((multiplier >= 1d ? 1d - 1d / multiplier : 1d - multiplier) * 255d);
+            points.Add(level << 8 | white);
+        }
+
         private abstract class PdfBrush
         {
             internal abstract void Paint(PdfWriter owner, StringBuilder output, string path, string matrix);
@@ -3285,19 +3362,7 @@ namespace ChartDirector.Internal
             internal AlphaBrush(int baseColor, double opacity)
             {
                 this.baseColor = baseColor;
-                alphaColor = -16777216;
-                if (opacity > 1d)
-                {
-                    int alpha = (int)ChartMath.g(255d / opacity);
-                    if (alpha < 255)
-                        alphaColor = alpha << 24 | 16777215;
-                }
-                else
-                {
-                    int alpha = (int)ChartMath.g(opacity * 255d);
-                    if (alpha < 255)
-                        alphaColor = alpha << 24;
-                }
+                alphaColor = BrightnessOverlay(opacity);
             }
 
             internal override void Paint(PdfWriter owner, StringBuilder output, string path, string matrix)
@@ -3772,47 +3837,13 @@ namespace ChartDirector.Internal
             internal static int[] BuildStitchedFunctions(PdfWriter owner, int[] stops)
             {
                 int[] functions = new int[2];
-                int shift = 0;
-                if (ChartMath.a(stops) >= 2 && stops[stops.Length - 2] < 800)
-                    shift = 10;
-
-                List<int> points = new List<int>();
+                List<int> points = LightingStops(stops);
                 int identityFunction;
                 PdfTextBuilder dict;
                 int lastPos;
                 double factor;
                 string header;
                 int[] pointArray;
-
-                for (int i = 0; i < stops.Length; i += 2)
-                {
-                    int value = stops[i + 1];
-                    int position = stops[i] << shift;
-                    if (value == 1024)
-                    {
-                        // step change
-                        if (i > 1)
-                        {
-                            int prevValue = stops[i - 1];
-                            if (prevValue > 1024)
-                                AddStop(points, position, 1.001);
-                            if (prevValue < 1024)
-                                AddStop(points, position, 0.999);
-                        }
-                        if (i + 3 < stops.Length)
-                        {
-                            int nextValue = stops[i + 3];
-                            if (nextValue > 1024)
-                                AddStop(points, position + 1, 1.001);
-                            if (nextValue < 1024)
-                                AddStop(points, position + 1, 0.999);
-                        }
-                    }
-                    else
-                    {
-                        AddStop(points, position, value / 1024d);
-                    }
-                }
 
                 if (points.Count <= 4)
                 {
@@ -3844,14 +3875,6 @@ namespace ChartDirector.Internal
                 functions[0] = owner.AddObject(header + LinearGradientBrush.BuildEncodeArray(dict, pointArray, 8));
                 functions[1] = owner.AddObject(header + LinearGradientBrush.BuildEncodeArray(dict, pointArray, 0));
                 return functions;
-            }
-
-            private static void AddStop(List<int> points, int position, double multiplier)
-            {
-                points.Add(position);
-                int white = multiplier >= 1d ? 255 : 0;
-                int level = (int)ChartMath.g((multiplier >= 1d ? 1d - 1d / multiplier : 1d - multiplier) * 255d);
-                points.Add(level << 8 | white);
             }
 
             internal override void Paint(PdfWriter owner, StringBuilder output, string path, string matrix)

@@ -51,10 +51,8 @@ namespace ChartDirector.Internal
         private Rectangle clip;
         private int lineWidth = 1;
         private bool shapeAntiAlias = true;
-        private int textAntiAlias;
         private bool interlaced;
         private int transparentColor = Transparent;
-        private int ditherMode;
         private int encodeMode;
         private Dictionary<int, Paint> paints = new Dictionary<int, Paint>();
         private int[] snapshot;
@@ -260,10 +258,10 @@ namespace ChartDirector.Internal
             return ret;
         }
 
+        // Text comes anti-aliased (or not) in its glyph masks, so only the shape mode is kept
         internal void SetAntialias(bool shapeAntiAlias, int textAntiAlias)
         {
             this.shapeAntiAlias = shapeAntiAlias;
-            this.textAntiAlias = textAntiAlias;
             graphics.SmoothingMode = shapeAntiAlias ? SmoothingMode.AntiAlias : SmoothingMode.None;
         }
 
@@ -277,9 +275,9 @@ namespace ChartDirector.Internal
             transparentColor = color;
         }
 
+        // The palette of GIF and paletted PNG output is not dithered
         internal void SetDitherMode(int mode)
         {
-            ditherMode = mode;
         }
 
         internal void SetEncodeMode(int mode)
@@ -761,7 +759,7 @@ namespace ChartDirector.Internal
             {
                 for (int x = 0; x < width; ++x)
                 {
-                    double angle = Math.Atan2(x - cx, cy - y) * 180 / Math.PI;
+                    double angle = ArrayUtil.AngleDeg(x - cx, cy - y);
                     double t = (angleSpan == 0) ? 0 : ArrayUtil.PositiveMod(angle - startAngle, 360) / angleSpan;
                     result[y * width + x] = InterpolateColor(positions, colors, t);
                 }
@@ -2276,14 +2274,7 @@ namespace ChartDirector.Internal
         {
             using (Bitmap image = ToBitmap(false))
             {
-                ImageCodecInfo codec = null;
-                foreach (ImageCodecInfo encoder in ImageCodecInfo.GetImageEncoders())
-                {
-                    if (encoder.MimeType == "image/jpeg")
-                    {
-                        codec = encoder;
-                    }
-                }
+                ImageCodecInfo codec = DrawArea.FindEncoder("image/jpeg");
                 if (codec == null)
                 {
                     image.Save(output, ImageFormat.Jpeg);

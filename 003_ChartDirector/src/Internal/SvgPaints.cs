@@ -15,23 +15,7 @@ namespace ChartDirector.Internal
         internal OpacityFill(int baseColor, double brightness)
         {
             this.baseColor = baseColor;
-            overlayColor = Chart.Transparent;
-            if (brightness > 1)
-            {
-                int alpha = (int)ChartMath.g(255 / brightness);
-                if (alpha < 255)
-                {
-                    overlayColor = (alpha << 24) | 0xffffff;
-                }
-            }
-            else
-            {
-                int alpha = (int)ChartMath.g(brightness * 255);
-                if (alpha < 255)
-                {
-                    overlayColor = alpha << 24;
-                }
-            }
+            overlayColor = PdfWriter.BrightnessOverlay(brightness);
         }
 
         internal override void Draw(SvgCanvas sink, MarkupWriter writer, long hint, string link)
@@ -349,33 +333,12 @@ namespace ChartDirector.Internal
         }
 
         /// <summary>
-        /// The lighting table (position, brightness x 1024, ...) as stops of an overlay over the
-        /// base colour: white of opacity 1 - 1/b lightens by b, black of opacity 1 - b darkens.
-        /// At a brightness of exactly 1 the overlay switches between black and white instead of
-        /// blending through grey.
+        /// The lighting table (position, brightness x 1024, ...) as the stops of a white or black
+        /// overlay over the base colour (PdfWriter.LightingStops).
         /// </summary>
         internal static void WriteLightingStops(MarkupWriter writer, int[] stops)
         {
-            int shift = ((ArrayUtil.LengthOf(stops) >= 2) && (stops[stops.Length - 2] < 800)) ? 10 : 0;
-            List<int> points = new List<int>();
-            for (int i = 0; i + 1 < stops.Length; i += 2)
-            {
-                int value = stops[i + 1];
-                int position = stops[i] << shift;
-                if (value != 1024)
-                {
-                    AddPoint(points, position, value / 1024.0);
-                    continue;
-                }
-                if ((i > 1) && (stops[i - 1] != 1024))
-                {
-                    AddPoint(points, position, (stops[i - 1] > 1024) ? 1.001 : 0.999);
-                }
-                if ((i + 3 < stops.Length) && (stops[i + 3] != 1024))
-                {
-                    AddPoint(points, position + 1, (stops[i + 3] > 1024) ? 1.001 : 0.999);
-                }
-            }
+            List<int> points = PdfWriter.LightingStops(stops);
             if (points.Count < 2)
             {
                 return;
@@ -388,14 +351,6 @@ namespace ChartDirector.Internal
                 int white = points[i + 1] & 255;
                 GradientFill.WriteStop(writer, points[i] * factor, ((255 - level) << 24) | (white * 0x10101));
             }
-        }
-
-        private static void AddPoint(List<int> points, int position, double brightness)
-        {
-            points.Add(position);
-            int white = (brightness >= 1) ? 255 : 0;
-            int level = (int)ChartMath.g(((brightness >= 1) ? (1 - 1 / brightness) : (1 - brightness)) * 255);
-            points.Add((level << 8) | white);
         }
     }
 

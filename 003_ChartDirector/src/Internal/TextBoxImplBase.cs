@@ -51,8 +51,7 @@ namespace ChartDirector.Internal
         private double fontAngle;
         private int bgColor = Transparent;
         private int edgeColor = Transparent;
-        private int raisedEffect;
-        private int leftMargin, rightMargin, topMargin, bottomMargin;
+        private int margin;
         private int alignment = Chart.TopLeft;
         private TextBoxModes compactMode = TextBoxModes.Left;
         private int originX, originY;
@@ -107,7 +106,7 @@ namespace ChartDirector.Internal
             if (pf > 0)
                 return pf;
             if (om != Unset)
-                return Math.Max(1, om - leftMargin - rightMargin);
+                return Math.Max(1, om - 2 * margin);
             return 0;
         }
 
@@ -212,14 +211,14 @@ namespace ChartDirector.Internal
         public override int getWidth()
         {
             TTFText b = GetBlock(null);
-            int w = (b == null) ? 0 : b.getWidth() + leftMargin + rightMargin;
+            int w = (b == null) ? 0 : b.getWidth() + 2 * margin;
             return (om == Unset) ? w : om;
         }
 
         public override int getHeight()
         {
             TTFText b = GetBlock(null);
-            int h = (b == null) ? 0 : b.getHeight() + topMargin + bottomMargin;
+            int h = (b == null) ? 0 : b.getHeight() + 2 * margin;
             return (fixedHeight == Unset) ? h : fixedHeight;
         }
 
@@ -242,7 +241,7 @@ namespace ChartDirector.Internal
             int left = getLeftX();
             int top = getTopY();
             if (((bgColor != Transparent) || (edgeColor != Transparent)) && (width > 0) && (height > 0))
-                d.rect(left, top, left + width - 1, top + height - 1, edgeColor, bgColor, raisedEffect);
+                d.rect(left, top, left + width - 1, top + height - 1, edgeColor, bgColor);
 
             TTFText b = GetBlock(d);
             if ((b == null) || (fontColor == Transparent))
@@ -250,10 +249,10 @@ namespace ChartDirector.Internal
 
             // The reference point is the point of the area inside the margins named by the
             // alignment, and the text is drawn with that same point of its own box there.
-            int innerWidth = width - leftMargin - rightMargin;
-            int innerHeight = height - topMargin - bottomMargin;
-            int x = left + leftMargin + DrawArea.AlignOffsetX(innerWidth, textAlignment);
-            int y = top + topMargin + DrawArea.AlignOffsetY(innerHeight, textAlignment);
+            int innerWidth = width - 2 * margin;
+            int innerHeight = height - 2 * margin;
+            int x = left + margin + DrawArea.AlignOffsetX(innerWidth, textAlignment);
+            int y = top + margin + DrawArea.AlignOffsetY(innerHeight, textAlignment);
             b.drawOn(d, x, y, fontColor, textAlignment);
         }
 
@@ -269,25 +268,10 @@ namespace ChartDirector.Internal
             invalidate();
         }
 
-        /// <summary>
-        /// Sets the font and its index in a font collection.
-        /// </summary>
-        public virtual void setFontStyle(string font, int fontIndex)
-        {
-            k = font;
-            l = fontIndex;
-            invalidate();
-        }
-
         public override void setFontSize(double fontSize)
         {
-            setFontSize(fontSize, fontSize);
-        }
-
-        public override void setFontSize(double fontHeight, double fontWidth)
-        {
-            n = fontHeight;
-            m = fontWidth;
+            n = fontSize;
+            m = fontSize;
             invalidate();
         }
 
@@ -307,34 +291,15 @@ namespace ChartDirector.Internal
             this.alignment = alignment;
         }
 
-        public override void setBackground(int color, int edgeColor, int raisedEffect)
+        public override void setBackground(int color, int edgeColor)
         {
             bgColor = color;
             this.edgeColor = edgeColor;
-            this.raisedEffect = raisedEffect;
-        }
-
-        public override void setBackground(int color, int edgeColor)
-        {
-            setBackground(color, edgeColor, 0);
-        }
-
-        public override void setBackground(int color)
-        {
-            setBackground(color, Transparent, 0);
         }
 
         public override void setMargin(int m)
         {
-            setMargin(m, m, m, m);
-        }
-
-        public override void setMargin(int leftMargin, int rightMargin, int topMargin, int bottomMargin)
-        {
-            this.leftMargin = leftMargin;
-            this.rightMargin = rightMargin;
-            this.topMargin = topMargin;
-            this.bottomMargin = bottomMargin;
+            margin = m;
             invalidate();
         }
 
@@ -347,12 +312,6 @@ namespace ChartDirector.Internal
         public override void setHeight(int height)
         {
             fixedHeight = height;
-        }
-
-        public override void setMaxWidth(int maxWidth)
-        {
-            pf = maxWidth;
-            invalidate();
         }
     }
 }

@@ -22,15 +22,13 @@ namespace WebViewerExample.Pages
             if (Viewer.GetCustomAttr("x_min") == null)
             {
                 Viewer.setFullRange("x", 0, 99);
-                Viewer.MouseUsage = WebChartMouseUsage.ScrollOnDrag;
                 Viewer.ZoomInWidthLimit = 0.05;
             }
 
             XYChart c = CreateChart();
             Viewer.syncLinearAxisWithViewPort("x", c.xAxis());
-            Viewer.Image = c.makeWebImage(0);
+            Viewer.Image = c.makeWebImage();
             Viewer.ImageMap = c.getHTMLImageMap("", "", "title='x = {x}: {value}'");
-            Viewer.ChartModel = c.getJsonChartModel();
 
             if (RazorChartViewer.IsStreamRequest(Request))
             {
@@ -44,7 +42,7 @@ namespace WebViewerExample.Pages
             return Page();
         }
 
-        // 100 points of a wave, joined by a line, over x = 0 .. 99.
+        // 100 points of a wave over x = 0 .. 99.
         private static XYChart CreateChart()
         {
             double[] x = new double[100];
@@ -60,8 +58,7 @@ namespace WebViewerExample.Pages
             c.xAxis().setTitle("Sample");
             c.yAxis().setTitle("Level");
             c.yAxis().setLinearScale(0, 100);
-            ScatterLayer layer = c.addScatterLayer(x, y, "Wave", Chart.CircleSymbol, 7, 0x3366cc, 0x000000);
-            layer.setLineWidth(2);
+            c.addScatterLayer(x, y, "Wave", Chart.CircleSymbol, 7, 0x3366cc, 0x000000);
             return c;
         }
     }

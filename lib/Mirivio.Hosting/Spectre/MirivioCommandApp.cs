@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using DbMgr.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Spectre.Console.Cli;

@@ -5,8 +5,6 @@ using Mirivio.Net.Types;
 using Mirivio.Types;
 using Mirivio.Types.Token;
 using Mirivio.Web.Core.Configuration;
-using Mirivio.Web.Core.Extensions;
-using Mirivio.Web.Core.Policy;
 
 namespace Mirivio.Web.Core.Business
 {
@@ -28,13 +26,13 @@ namespace Mirivio.Web.Core.Business
 
         public async Task<string> Invoke(string token, string method, string arguments)
         {
-            var validation = await new JsonWebTokenHandler().ValidateTokenAsync(token, ApiServiceCollectionExtensions.TokenValidation(CredentialService));
+            var validation = await new JsonWebTokenHandler().ValidateTokenAsync(token, CredentialService.TokenValidation());
             if (!validation.IsValid)
             {
                 throw new FaultException("The application token is not valid");
             }
 
-            var database = validation.Claims.TryGetValue(ServiceRequirement.DatabaseClaim, out var claim) ? claim as string : null;
+            var database = validation.Claims.TryGetValue(ContextInfo.DatabaseClaim, out var claim) ? claim as string : null;
             return await Answer(BusinessInvoker.Invoke(ContextInfo.DB(database), token, method, arguments));
         }
     }

@@ -17,7 +17,6 @@ namespace Mirivio.Web.Core.Business
     public abstract class InternalService
     {
         private BusinessInvoker _businessInvoker;
-        private IProductContext _productContext;
         private ITokenRsaKeyService _credentialService;
 
         protected InternalService()
@@ -27,13 +26,10 @@ namespace Mirivio.Web.Core.Business
         protected InternalService(BusinessInvoker businessInvoker, IProductContext productContext, ITokenRsaKeyService credentialService)
         {
             _businessInvoker = businessInvoker;
-            _productContext = productContext;
             _credentialService = credentialService;
         }
 
         protected BusinessInvoker BusinessInvoker => _businessInvoker ??= FromRequest<BusinessInvoker>();
-
-        protected IProductContext ProductContext => _productContext ??= FromRequest<IProductContext>();
 
         protected ITokenRsaKeyService CredentialService => _credentialService ??= FromRequest<ITokenRsaKeyService>();
 

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.IdentityModel.Tokens;
 using Mirivio.Types.Token;
 using Mirivio.Web.Core.Business;
 using Mirivio.Web.Core.Configuration;
@@ -32,7 +31,7 @@ namespace Mirivio.Web.Core.Extensions
         public static IServiceCollection ConfigureApiOptions(this IServiceCollection services, IConfiguration configuration, ProductType productType)
         {
             services.Configure<ProductSettings>(configuration.GetSection(productType.ToString()));
-            services.AddSingleton<IProductContext>(new ProductContext(productType, new Uri(configuration[ServerEndpointSetting] ?? DefaultServerEndpoint)));
+            services.AddSingleton<IProductContext>(new ProductContext(new Uri(configuration[ServerEndpointSetting] ?? DefaultServerEndpoint)));
             return services;
         }
 
@@ -45,7 +44,7 @@ namespace Mirivio.Web.Core.Extensions
             services.AddAuthorization();
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer();
             services.AddOptions<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme)
-                .Configure<ITokenRsaKeyService>((jwt, keys) => jwt.TokenValidationParameters = TokenValidation(keys));
+                .Configure<ITokenRsaKeyService>((jwt, keys) => jwt.TokenValidationParameters = keys.TokenValidation());
             return services;
         }
 
@@ -70,20 +69,6 @@ namespace Mirivio.Web.Core.Extensions
             configure(services);
             services.TryAddSingleton<ITokenRsaKeyService, TokenRsaKeyService>();
             return services;
-        }
-
-        /// <summary>
-        /// The application tokens carry no issuer or audience to check; signature and lifetime are
-        /// checked.
-        /// </summary>
-        internal static TokenValidationParameters TokenValidation(ITokenRsaKeyService keys)
-        {
-            return new TokenValidationParameters
-            {
-                IssuerSigningKey = keys.PublicKey,
-                ValidateIssuer = false,
-                ValidateAudience = false
-            };
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Mirivio.Web.Core.Policy
         {
             var database = (context.Resource as ContextInfo)?.Database;
             if (context.User.Identity?.IsAuthenticated == true
-                && (database == null || context.User.FindFirst(ServiceRequirement.DatabaseClaim)?.Value == database))
+                && (database == null || context.User.FindFirst(ContextInfo.DatabaseClaim)?.Value == database))
             {
                 context.Succeed(requirement);
             }

@@ -1,3 +1,5 @@
+// Stand-in for CoreWCF.Channels.Binding, part of the CoreWCF stand-in
+// (Configuration/ServiceModelExtensions.cs): CoreWCF is not served here.
 namespace CoreWCF.Channels
 {
     /// <summary>

@@ -1,3 +1,5 @@
+// Stand-in for CoreWCF.Configuration.IServiceBuilder, part of the CoreWCF stand-in
+// (Configuration/ServiceModelExtensions.cs): CoreWCF is not served here.
 using System;
 using CoreWCF.Channels;
 

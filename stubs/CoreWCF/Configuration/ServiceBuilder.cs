@@ -1,3 +1,5 @@
+// Stand-in for CoreWCF's service builder (CoreWCF.Configuration), part of the CoreWCF stand-in
+// (Configuration/ServiceModelExtensions.cs): CoreWCF is not served here.
 using System;
 using System.Collections.Generic;
 using CoreWCF.Channels;

@@ -1,3 +1,5 @@
+// Stand-in for CoreWCF.Description.ServiceCredentials, part of the CoreWCF stand-in
+// (Configuration/ServiceModelExtensions.cs): CoreWCF is not served here.
 using CoreWCF.Security;
 
 namespace CoreWCF.Description

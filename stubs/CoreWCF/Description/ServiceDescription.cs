@@ -1,3 +1,5 @@
+// Stand-in for CoreWCF.Description.ServiceDescription, part of the CoreWCF stand-in
+// (Configuration/ServiceModelExtensions.cs): CoreWCF is not served here.
 using System.Collections.Generic;
 
 namespace CoreWCF.Description

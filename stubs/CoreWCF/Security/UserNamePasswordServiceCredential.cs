@@ -1,3 +1,5 @@
+// Stand-in for CoreWCF.Security.UserNamePasswordServiceCredential and UserNamePasswordValidationMode,
+// part of the CoreWCF stand-in (Configuration/ServiceModelExtensions.cs): CoreWCF is not served here.
 using CoreWCF.IdentityModel.Selectors;
 
 namespace CoreWCF.Security

@@ -20,10 +20,12 @@ namespace Mirivio.Business.App
     {
         private const string UsersTable = "Users";
 
+        private readonly string _file;
+
         internal Database(string name, string file)
         {
             Name = name;
-            File = file;
+            _file = file;
         }
 
         /// <summary>
@@ -33,8 +35,6 @@ namespace Mirivio.Business.App
 
         public string Name { get; }
 
-        public string File { get; }
-
         /// <summary>
         /// Writes a copy of the database to the file, itself a database that can be restored.
         /// </summary>
@@ -42,7 +42,7 @@ namespace Mirivio.Business.App
         {
             listener?.WriteMessage($"Backup {Name}");
             using var connection = Open();
-            System.IO.File.Delete(backupFile);
+            File.Delete(backupFile);
             using var backup = new SqliteConnection(ConnectionString(backupFile, SqliteOpenMode.ReadWriteCreate));
             connection.BackupDatabase(backup);
             listener?.WritePercent(100);
@@ -61,11 +61,11 @@ namespace Mirivio.Business.App
 
             if (configFile != null)
             {
-                var named = System.IO.File.ReadAllLines(configFile).Select(line => line.Trim()).ToHashSet();
+                var named = File.ReadAllLines(configFile).Select(line => line.Trim()).ToHashSet();
                 tables = tables.Where(named.Contains).ToList();
             }
 
-            System.IO.File.Delete(zipFile);
+            File.Delete(zipFile);
             using var zip = ZipFile.Open(zipFile, ZipArchiveMode.Create);
 
             for (var i = 0; i < tables.Count; i++)
@@ -88,7 +88,7 @@ namespace Mirivio.Business.App
 
             foreach (var suffix in new[] { "", "-journal", "-wal", "-shm" })
             {
-                System.IO.File.Delete(File + suffix);
+                File.Delete(_file + suffix);
             }
 
             BusApplication.Instance.Remove(Name);
@@ -137,12 +137,12 @@ namespace Mirivio.Business.App
 
         private SqliteConnection Open()
         {
-            if (!System.IO.File.Exists(File))
+            if (!File.Exists(_file))
             {
-                throw new FileNotFoundException($"No file {File} of database {Name}");
+                throw new FileNotFoundException($"No file {_file} of database {Name}");
             }
 
-            var connection = new SqliteConnection(ConnectionString(File, SqliteOpenMode.ReadWrite));
+            var connection = new SqliteConnection(ConnectionString(_file, SqliteOpenMode.ReadWrite));
             connection.Open();
             return connection;
         }

@@ -1,3 +1,5 @@
+// Stand-in for CoreWCF.IdentityModel.Selectors.UserNamePasswordValidator, part of the CoreWCF stand-in
+// (Configuration/ServiceModelExtensions.cs): CoreWCF is not served here.
 using System;
 using System.Threading.Tasks;
 
@@ -8,18 +10,9 @@ namespace CoreWCF.IdentityModel.Selectors
     /// </summary>
     public abstract class UserNamePasswordValidator
     {
-        public virtual ValueTask ValidateAsync(string userName, string password)
-        {
-#pragma warning disable CS0618
-            Validate(userName, password);
-#pragma warning restore CS0618
-            return ValueTask.CompletedTask;
-        }
+        public abstract ValueTask ValidateAsync(string userName, string password);
 
         [Obsolete("Implementers should override ValidateAsync.")]
-        public virtual void Validate(string userName, string password)
-        {
-            throw new NotImplementedException("Implementers should override ValidateAsync.");
-        }
+        public abstract void Validate(string userName, string password);
     }
 }
