@@ -2012,9 +2012,9 @@ namespace ChartDirector
                             else
                             {
                                 double shiftX = (ScrollDirection == WinChartDirection.Vertical) ? 0 :
-                                    cv.getDragX(toImageX(ep.X - plotAreaMouseDownXPos));
+                                    cv.getDragX(toImageW(ep.X - plotAreaMouseDownXPos));
                                 double shiftY = (ScrollDirection == WinChartDirection.Horizontal) ? 0 :
-                                    cv.getDragY(toImageY(ep.Y - plotAreaMouseDownYPos));
+                                    cv.getDragY(toImageH(ep.Y - plotAreaMouseDownYPos));
                                 drawRect(e, toDisplayX(PlotAreaLeft) + toDisplayW(shiftX), toDisplayY(PlotAreaTop) +
                                     toDisplayH(shiftY), toDisplayW(PlotAreaWidth), toDisplayH(PlotAreaHeight));
                                 setRectVisible(e, true);
@@ -2123,7 +2123,7 @@ namespace ChartDirector
 
                 // save the parameters as pending
                 pendingNeedUpdateChart |= needUpdateChart;
-                pendingNeedUpdateImageMap = needUpdateImageMap;
+                pendingNeedUpdateImageMap |= needUpdateImageMap;
 
                 //
                 // If within the holding timer period, do not allow client event handler be called now
