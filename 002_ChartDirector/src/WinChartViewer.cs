@@ -410,7 +410,10 @@ namespace ChartDirector
                 //
                 // Show the enhanced tool tip
                 //
+                System.Drawing.Image oldTipImage = pb.Image;
                 pb.Image = d.outImage();
+                if (oldTipImage != null)
+                    oldTipImage.Dispose();
                 pb.Left = x;
                 pb.Top = y;
                 pb.Width = d.getWidth();
@@ -774,7 +777,8 @@ namespace ChartDirector
                     System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("ChartDirector.chartviewerbg.gif");
                     if (stream != null)
                     {
-                        base.Image = System.Drawing.Image.FromStream(stream);
+                        using (var img = System.Drawing.Image.FromStream(stream))
+                            base.Image = new System.Drawing.Bitmap(img);
                         stream.Close();
                     }
                 }
@@ -1643,7 +1647,7 @@ namespace ChartDirector
             if (!isInViewPortChanged)
             {
                 pendingNeedUpdateChart |= needUpdateChart;
-                pendingNeedUpdateImageMap = needUpdateImageMap;
+                pendingNeedUpdateImageMap |= needUpdateImageMap;
                 if (isHoldTimerActive)
                 {
                     if ((DateTime.Now.Ticks - holdTimerActivateTime) < holdTimer.Interval * 10000)
