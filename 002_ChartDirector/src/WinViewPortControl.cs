@@ -125,7 +125,7 @@ namespace ChartDirector
                 if (null != viewer) viewer.vpControl = null;
                 viewer = value;
                 if (null != viewer) viewer.vpControl = this;
-                vpc.setChartViewer(viewer.cv);
+                vpc.setChartViewer(null != viewer ? viewer.cv : null);
             }
         }
 
@@ -563,7 +563,8 @@ namespace ChartDirector
                     var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ChartDirector.viewportcontrolbg.gif");
                     if (stream != null)
                     {
-                        base.Image = Image.FromStream(stream);
+                        using (var img = Image.FromStream(stream))
+                            base.Image = new Bitmap(img);
                         stream.Close();
                     }
                 }
@@ -575,11 +576,15 @@ namespace ChartDirector
                 int viewPortTop = rc.Top + rc.Height * 15 / 100;
                 int viewPortBottom = rc.Top + rc.Height * 85 / 100;
 
-                e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(128, 255, 255, 255)), rc.Left, rc.Top, viewPortLeft, rc.Height);
-                e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(128, 255, 255, 255)), viewPortRight, rc.Top, Width - viewPortRight, rc.Height);
-                e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(128, 255, 255, 255)), viewPortLeft, rc.Top, viewPortRight - viewPortLeft, viewPortTop - rc.Top);
-                e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(128, 255, 255, 255)), viewPortLeft, viewPortBottom, viewPortRight - viewPortLeft, rc.Bottom - viewPortBottom);
-                e.Graphics.DrawRectangle(new Pen(Color.FromArgb(127, 0, 0, 0)), viewPortLeft, viewPortTop, viewPortRight - viewPortLeft, viewPortBottom - viewPortTop);
+                using (var brush = new SolidBrush(Color.FromArgb(128, 255, 255, 255)))
+                using (var pen = new Pen(Color.FromArgb(127, 0, 0, 0)))
+                {
+                    e.Graphics.FillRectangle(brush, rc.Left, rc.Top, viewPortLeft, rc.Height);
+                    e.Graphics.FillRectangle(brush, viewPortRight, rc.Top, Width - viewPortRight, rc.Height);
+                    e.Graphics.FillRectangle(brush, viewPortLeft, rc.Top, viewPortRight - viewPortLeft, viewPortTop - rc.Top);
+                    e.Graphics.FillRectangle(brush, viewPortLeft, viewPortBottom, viewPortRight - viewPortLeft, rc.Bottom - viewPortBottom);
+                    e.Graphics.DrawRectangle(pen, viewPortLeft, viewPortTop, viewPortRight - viewPortLeft, viewPortBottom - viewPortTop);
+                }
             }
             else
             {
