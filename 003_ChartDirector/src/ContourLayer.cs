@@ -978,7 +978,7 @@ namespace ChartDirector
                 // Without x data the column count comes from the z count; for example, 12 z-values
                 // with 3 y-values give 4 columns and min(3, 12 / 4) = 3 rows.
                 int xPixels = noXAxis ? zValues.Length / yData.Length : al.Length;
-                int yPixels = Math.Min(yData.Length, zValues.Length / xPixels);
+                int yPixels = (xPixels == 0) ? 0 : Math.Min(yData.Length, zValues.Length / xPixels);
                 if ((xPixels == 0) || (yPixels == 0))
                     return;
 

@@ -674,9 +674,9 @@ namespace ChartDirector.Internal {
                                 if (s > 0)
                                 {
                                     // For example, length 300, labelGap 50, width 40 and an s of 3
-                                    // give an offset of (300 - 100 - 40) / 2 = 80 from the piece
+                                    // give an offset of (300 - 100 - 120) / 2 = 40 from the piece
                                     // start.
-                                    offset = (length - gap * (s - 1) - labelWidth) / 2.0;
+                                    offset = (length - gap * (s - 1) - labelWidth * s) / 2.0;
                                 }
                             }
 
