@@ -371,7 +371,7 @@ namespace ChartDirector.Internal
             }
             else
             {
-                this.PlaceHorizontalAxisLabel(axis, box, x, y, (gap > 0) ^ (this.angle > 225.0 || this.angle < 315.0), 0);
+                this.PlaceHorizontalAxisLabel(axis, box, x, y, (gap > 0) ^ (this.angle > 225.0 && this.angle < 315.0), 0);
             }
         }
 
@@ -507,7 +507,7 @@ namespace ChartDirector.Internal
             {
                 return this.GetVerticalSpan(box, (gap > 0) ^ nearVerticalDown);
             }
-            return this.GetHorizontalSpan(box, (gap > 0) ^ (this.angle > 225.0 || this.angle < 315.0));
+            return this.GetHorizontalSpan(box, (gap > 0) ^ (this.angle > 225.0 && this.angle < 315.0));
         }
 
         private bool TitleAtLowSide(Axis axis)
@@ -891,7 +891,7 @@ namespace ChartDirector.Internal
             {
                 return this.GetLabelAlignment(box, (gap > 0) ^ nearVerticalDown, false);
             }
-            return this.GetLabelAlignment(box, (gap > 0) ^ (this.angle > 225.0 || this.angle < 315.0), true);
+            return this.GetLabelAlignment(box, (gap > 0) ^ (this.angle > 225.0 && this.angle < 315.0), true);
         }
 
         private Bounds LayoutLinearAxis(Axis axis, DrawArea area, bool horizontal)
@@ -1914,7 +1914,7 @@ namespace ChartDirector.Internal
                 if (!inFront)
                 {
                     labelX += depthX;
-                    labelY += depthY;
+                    labelY -= depthY;
                 }
                 alignment = ChartHelpers.FlipVertical(alignment);
                 mark.setOrigin(labelX, labelY, alignment);
