@@ -677,8 +677,9 @@ namespace ChartDirector.Internal
 			double bottom = (bottomMargin == 1.7E+308) ? 0.0 : bottomMargin;
 			if (top != 0.0 || bottom != 0.0) {
 				if (top + bottom < 1.0) {
-					range.Max += (range.Max - range.Min) * top / (1.0 - top - bottom);
-					range.Min -= (range.Max - range.Min) * bottom / (1.0 - top - bottom);
+					double span = range.Max - range.Min;
+					range.Max += span * top / (1.0 - top - bottom);
+					range.Min -= span * bottom / (1.0 - top - bottom);
 					range.Min = Math.Max(0.0, range.Min);
 				}
 			}
