@@ -68,7 +68,7 @@ namespace ChartDirector.Internal
                     split = split + 1;
             }
 
-            double fraction = TreeMapLayout.SumRange(nodes, start, split) / total;
+            double fraction = total == 0 ? (double)(split - start) / (end - start) : TreeMapLayout.SumRange(nodes, start, split) / total;
             double width = right - left;
             double height = bottom - top;
 
