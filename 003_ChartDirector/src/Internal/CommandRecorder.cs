@@ -1128,7 +1128,7 @@ namespace ChartDirector.Internal
       }
       busy++;
       double factor = GetNumericSetting("bmpscale", 1.0) * GetNumericSetting("dpi", 96.0) / 96.0;
-      if (factor <= 0 || factor * drawArea.getWidth() * drawArea.getHeight() > 3.3554431e+07)
+      if (factor <= 0 || factor * factor * drawArea.getWidth() * drawArea.getHeight() > 3.3554431e+07)
       {
         factor = 1.0;
       }
@@ -2097,6 +2097,7 @@ namespace ChartDirector.Internal
     /// </summary>
     internal int BeginLayer()
     {
+      polyline.Flush();
       layerStart = buffer.GetPosition();
       layerResourceCount = resourceIds.Count;
       buffer.WriteOp(OpCode.InitDynamicLayer);
