@@ -194,9 +194,17 @@ namespace ChartDirector.Internal
                                 {
                                     if (ArrayUtil.b(z3, c0, z1))
                                     {
-                                        // All four edges are crossed (saddle)
-                                        AddSegment(x - Fraction(z3, c0, z1), y, x - Fraction(z2, c0, z0), y - 1);
-                                        AddSegment(x - 1, y - Fraction(z1, c0, z0), x, y - Fraction(z3, c0, z2));
+                                        // All four edges are crossed (saddle): the centre value picks which adjacent edges join
+                                        if (((z0 + z1 + z2 + z3) / 4 > c0) == (z0 > c0))
+                                        {
+                                            AddSegment(x, y - Fraction(z3, c0, z2), x - Fraction(z2, c0, z0), y - 1);
+                                            AddSegment(x - 1, y - Fraction(z1, c0, z0), x - Fraction(z3, c0, z1), y);
+                                        }
+                                        else
+                                        {
+                                            AddSegment(x - 1, y - Fraction(z1, c0, z0), x - Fraction(z2, c0, z0), y - 1);
+                                            AddSegment(x, y - Fraction(z3, c0, z2), x - Fraction(z3, c0, z1), y);
+                                        }
                                     }
                                     else
                                     {
@@ -585,7 +593,7 @@ namespace ChartDirector.Internal
                         int labelCount = ArrayUtil.f((labelableLength / (labelPitch + textWidth)));
                         if (labelCount > 0)
                         {
-                            start = (labelableLength - labelPitch * (labelCount - 1) - textWidth) / 2;
+                            start = (labelableLength - labelPitch * (labelCount - 1) - textWidth * labelCount) / 2;
                         }
                     }
 
