@@ -246,9 +246,18 @@ namespace ChartDirector.Internal {
                                         if (ChartMath.yq(lowerRight, level, lowerLeft))
                                         {
                                             // This case adds two separate segments for the same
-                                            // cell, each joining a pair of opposite edges.
-                                            AddEdge(x - Fraction(lowerRight, level, lowerLeft), y, x - Fraction(upperRight, level, upperLeft), y - 1);
-                                            AddEdge(x - 1, y - Fraction(lowerLeft, level, upperLeft), x, y - Fraction(lowerRight, level, upperRight));
+                                            // cell, each joining a pair of adjacent edges.
+                                            double center = (upperLeft + upperRight + lowerLeft + lowerRight) / 4;
+                                            if ((center > level) == (upperLeft > level))
+                                            {
+                                                AddEdge(x, y - Fraction(lowerRight, level, upperRight), x - Fraction(upperRight, level, upperLeft), y - 1);
+                                                AddEdge(x - 1, y - Fraction(lowerLeft, level, upperLeft), x - Fraction(lowerRight, level, lowerLeft), y);
+                                            }
+                                            else
+                                            {
+                                                AddEdge(x - 1, y - Fraction(lowerLeft, level, upperLeft), x - Fraction(upperRight, level, upperLeft), y - 1);
+                                                AddEdge(x, y - Fraction(lowerRight, level, upperRight), x - Fraction(lowerRight, level, lowerLeft), y);
+                                            }
                                         }
                                         else
                                         {
