@@ -215,6 +215,11 @@ namespace ChartDirector.Internal
             int firstCol = System.Math.Max(0, (xCoords[0] + step - 1) / step);
             int lastCol = System.Math.Min(width - 1, xCoords[xCoords.Length - 1] / step);
 
+            if (xCoords.Length < 2)
+            {
+                firstCol = lastCol = (xCoords[0] + step / 2) / step;
+            }
+
             if (yCoords[0] < 0 || yCoords[yCoords.Length - 1] > maxY || xCoords[0] > maxX || xCoords[xCoords.Length - 1] < 0)
             {
                 return;
@@ -289,7 +294,7 @@ namespace ChartDirector.Internal
                 double startValue = values[offset + i];
                 double endValue = values[offset + i + 1];
                 double afterValue = after == -2147483647 ? 1.7e+308 : values[offset + i + 2];
-                if (endValue != 1.7e+308)
+                if (startValue != 1.7e+308 && endValue != 1.7e+308)
                 {
                     this.FillCubicSegment(before, start, end, after, beforeValue, startValue, endValue, afterValue, row, 0, 1, row.Length, step);
                 }
