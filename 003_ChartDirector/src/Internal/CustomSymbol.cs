@@ -58,6 +58,7 @@ namespace ChartDirector.Internal
 			this.symbolImage = null;
 			this.imagePath = null;
 			this.shape = 0;
+			this.polygon = null;
 		}
 
 		internal void SetImagePath(string path)
