@@ -13,7 +13,7 @@ namespace ChartDirector.Internal
 
 		internal override double AlignFirstTick(double min, double max, double start, double step)
 		{
-			while (min > start) {
+			while (start > min) {
 				start = DateTimeUtil.AddTimeSpan(start, 0.0 - step);
 			}
 			return start;
