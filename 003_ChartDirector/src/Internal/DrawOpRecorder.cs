@@ -1834,9 +1834,9 @@ namespace ChartDirector.Internal
             //--- support automatic sizing ---
             double boost = (GetStyleNumber("bmpscale", 1) * GetStyleNumber("dpi", 96)) / 96;
             // boost is bmpscale × dpi / 96; for example, bmpscale 1.5 with dpi 128 gives 2. A zero
-            // or negative result, or boost × width × height above 2^25 - 1, falls back to 1. For
-            // example, 6000 by 3000 at boost 2 gives 36,000,000, over 33,554,431.
-            if ((boost <= 0) || (boost * mDrawArea.getWidth() * mDrawArea.getHeight() > (1 << 25) - 1))
+            // or negative result, or boost² × width × height above 2^25 - 1, falls back to 1. For
+            // example, 6000 by 3000 at boost 2 gives 72,000,000, over 33,554,431.
+            if ((boost <= 0) || (boost * boost * mDrawArea.getWidth() * mDrawArea.getHeight() > (1 << 25) - 1))
                 boost = 1;
 
             int rslt = 0;
@@ -3244,14 +3244,16 @@ namespace ChartDirector.Internal
 
         internal int BeginDynamicLayer()
         {
+            // Pending segments are written first, so they stay ahead of the layer.
+            mPathJoin.Flush();
             // The position before the marker. Rewinding to it later removes the marker and
             // everything written after it.
             mInitDynamicLayerPtr = mCommands.GetWritePosition();
             // Symbols added from now on belong to the layer.
             mInitDynamicLayerResourcePos = mLayer.Count;
 
-            // The marker is written straight to the buffer instead of through BeginOp, so a
-            // pending polyline is not flushed here and is written later, inside the layer.
+            // The marker is written straight to the buffer instead of through BeginOp; any
+            // pending polyline has already been flushed above, before the layer.
             mCommands.BeginOpCode(OpCode.InitDynamicLayer);
 
             return mInitDynamicLayerPtr;
