@@ -468,7 +468,7 @@ namespace ChartDirector.Internal
                     }
                 }
 
-                style = pos_tt_macStyle > 0 ? ReadMacStyle(reader, pos_tt_macStyle) : 0;
+                style = pos_tt_macStyle > 0 ? ReadMacStyle(reader, pos_tt_macStyle) & 3 : 0;
 
                 if (offset <= 0)
                 {
@@ -549,7 +549,13 @@ namespace ChartDirector.Internal
                     || fileName.EndsWith(".ttf", true, null)
                     || fileName.EndsWith(".otf", true, null))
                 {
-                    AddFontFile(fileName);
+                    try
+                    {
+                        AddFontFile(fileName);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
         }
