@@ -87,6 +87,7 @@ namespace ChartDirector.Internal
                         return m_imageMapCache[m_imageMapIndex];
                 }
 
+                bool resumeLast = m_lastImageMapX != int.MinValue + 1;
                 m_lastImageMapX = x;
                 m_lastImageMapY = y;
 
@@ -94,7 +95,7 @@ namespace ChartDirector.Internal
                 // If the image map is large and will be frequently mouse-moving, we try matching the previous hot
                 // spot first.
                 //
-                if ((m_imageMapIndex >= 0) && m_imageMapTree.Length > 200 && (ScanImageMap(m_imageMapTree[m_imageMapIndex], x, y)))
+                if (resumeLast && (m_imageMapIndex >= 0) && m_imageMapTree.Length > 200 && (ScanImageMap(m_imageMapTree[m_imageMapIndex], x, y)))
                 {
                     //
                     // For efficency, we check the result of the last hot line spot only if it is not dynamic and is
@@ -112,6 +113,8 @@ namespace ChartDirector.Internal
                     }
                 }
             }
+            else
+                m_lastImageMapX = int.MinValue + 1;
 
             //
             // Search the image map areas for one that contains the point.
@@ -369,7 +372,7 @@ namespace ChartDirector.Internal
         /// </summary>
         private int m_imageMapIndex;
         /// <summary>
-        /// The last point passed to a cacheable call. Non-cacheable calls never update it.
+        /// The last point passed to a cacheable call. Non-cacheable calls reset X to the sentinel.
         /// </summary>
         private int m_lastImageMapX;
         private int m_lastImageMapY;
