@@ -82,7 +82,7 @@ namespace ChartDirector.Internal
                         double segRatio = (segLeft == 0) ? 0 : Math.Pow(Math.Abs(breakpoints[i + 1] / segLeft), 1.0 / perSegment);
                         segLeft *= Math.Sqrt(segRatio);
                         for (int j = 0; j < perSegment; ++j)
-                            edges[start + j] = segLeft = segLeft * segRatio;
+                            edges[start + j] = segLeft * Math.Pow(segRatio, j);
 
                     }
                     else {
@@ -116,7 +116,7 @@ namespace ChartDirector.Internal
             //
             // Step 2: Augment the relative ranks to ensure strict increasing order
             //
-            edges[edges.Length - 1] += edges[edges.Length - 1] / 1e12;
+            edges[edges.Length - 1] += Math.Abs(edges[edges.Length - 1]) / 1e12;
             // The top edge was raised by a relative 1e-12, so a value exactly equal to it still
             // falls in the last bin rather than the overflow slot. A top edge of 0 cannot be
             // raised that way, so it is set to 1e-300.
@@ -243,7 +243,7 @@ namespace ChartDirector.Internal
                         // Exponential interpolation for f(x)=ke^(rx)
                         double ratio = (left == 0) ? 0 : Math.Pow(Math.Abs(data[i + 1] / left), 1.0 / perSegment);
                         for (int j = 0; j < perSegment; ++j)
-                            edges[start + j] = left = left * ratio;
+                            edges[start + j] = left * Math.Pow(ratio, j);
                     } else {
                         // Linear interpolation for f(x)=kx+b
                         double width = (data[i + 1] - left) / perSegment;
@@ -262,7 +262,7 @@ namespace ChartDirector.Internal
                     // 100}.
                     breakpoints = new double[palette.Length];
                     for (int i = 0; i < palette.Length; ++i)
-                        breakpoints[i] = InterpolateValue(data, (double)i / (palette.Length - 1), exponential);
+                        breakpoints[i] = InterpolateValue(data, (palette.Length > 1) ? ((double)i / (palette.Length - 1)) : 0.5, exponential);
                 }
             } else
                 edges = breakpoints;
@@ -270,7 +270,7 @@ namespace ChartDirector.Internal
             //
             // Step 2: Augment the relative ranks to ensure strict increasing order
             //
-            edges[edges.Length - 1] += edges[edges.Length - 1] / 1e12;
+            edges[edges.Length - 1] += Math.Abs(edges[edges.Length - 1]) / 1e12;
             // This is the same top-edge adjustment as in the first constructor. Without sub-edges,
             // edges and breakpoints are one array, so the adjustment also changes what
             // GetBreakpoints returns.
