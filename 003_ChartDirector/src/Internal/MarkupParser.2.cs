@@ -170,8 +170,8 @@ namespace ChartDirector.Internal {
 					else {
 						MarginLeft = (int)ArrayUtil.floor(l[0]);
 						MarginRight = (int)ArrayUtil.floor(l[1]);
-						MarginBottom = (l.Length > 2) ? (int)ArrayUtil.floor(l[2]) : 0;
-						MarginTop = (l.Length > 3) ? (int)ArrayUtil.floor(l[3]) : 0;
+						MarginTop = (l.Length > 2) ? (int)ArrayUtil.floor(l[2]) : 0;
+						MarginBottom = (l.Length > 3) ? (int)ArrayUtil.floor(l[3]) : 0;
 					}
 				}
 				else if (attr.Equals("roundedcorners")) {
