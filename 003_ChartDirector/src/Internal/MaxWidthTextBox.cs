@@ -17,8 +17,8 @@ namespace ChartDirector.Internal
             TextBoxImpl2 box;
             for (box = this; box.pf == -2147483647; box = box.getDefault())
                 ;
-            // A box that is its own default ends the chain, so its pf is not used here.
-            if (!Object.ReferenceEquals(box, box.getDefault()) && box.pf > 0)
+            // A box that is its own default ends the chain, and its pf is used like any other.
+            if (box.pf > 0)
                 return box.pf;
             int maxWidth;
             if ((maxWidth = t()) > 0)
