@@ -206,7 +206,7 @@ namespace ChartDirector.Internal
             // The x offset comes from the vertical extent of head and base, and the y offset and
             // across-size from the horizontal extent. With the defaults these are 0, 4 and 8, with
             // length 20.
-            return new PointerSegment(this, -((Math.Min(this.baseMinY * scaledExt / 100, (this.minY * scale) / 10 + scaledExt))), -(Math.Min(this.minX * len1, this.baseMinX) / 10), (Math.Max(this.maxX * len1, this.baseMaxX) / 10) - (Math.Min(this.minX * len1, this.baseMinX) / 10), (len2),
+            return new PointerSegment(this, -((Math.Min(this.baseMinY * scaledExt / 100, (this.minY * scale) / 10 + scaledExt))), -(Math.Min(this.minX * len1, this.baseMinX * baseWidth) / 10), (Math.Max(this.maxX * len1, this.baseMaxX * baseWidth) / 10) - (Math.Min(this.minX * len1, this.baseMinX * baseWidth) / 10), (len2),
              len1, scale, baseWidth, fillColor, borderColor, lineColor, outlineColor);
         }
 
