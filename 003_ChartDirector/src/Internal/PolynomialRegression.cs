@@ -138,10 +138,11 @@ namespace ChartDirector.Internal
             {
                 return;
             }
-            // Caps the order at one less than the point count, so the matrix never has more
-            // columns than rows. For example, degree 3 with 3 points fits a quadratic, and
-            // coefficient 3 is padded with 0. With fewer than two points, nothing is fitted.
-            int order = System.Math.Min(degree, xValues.Count - 1);
+            // Caps the order at one less than the count of distinct x values, so the matrix never
+            // has more columns than independent rows. For example, degree 3 with 3 distinct x
+            // values fits a quadratic, and coefficient 3 is padded with 0. With fewer than two
+            // distinct x values, nothing is fitted.
+            int order = System.Math.Min(degree, new HashSet<double>(xValues).Count - 1);
             if (order <= 0)
             {
                 return;
