@@ -64,7 +64,7 @@ namespace ChartDirector.Internal
 					count++;
 				}
 			}
-			if (count < 0) {
+			if (count <= 0) {
 				return 1.0;
 			}
 			return total / (double)count;
