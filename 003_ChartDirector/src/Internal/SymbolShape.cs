@@ -21,6 +21,7 @@ namespace ChartDirector.Internal
             this.image = null;
             this.imageFile = null;
             this.shapeType = 0;
+            this.points = null;
         }
 
         internal void SetImageFile(string A_0)
