@@ -731,7 +731,7 @@ namespace ChartDirector.Internal
 		private bool BreakLines(int maxWidth, int maxLines)
 		{
 			// lines is reused across layouts, so a repeated layout starts from an empty list.
-			if (lines == null)
+			if (lines == null || lines == items)
 				lines = new System.Collections.Generic.List<LineItem>();
 			else
 				lines.Clear();
