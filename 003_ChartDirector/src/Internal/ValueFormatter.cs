@@ -255,7 +255,7 @@ namespace ChartDirector.Internal
                     fixedPrec = true;
                     if (precision < 0)
                         precision = 3;
-                    precision = ChartMath.Clamp(0, precision - exponent, precision);
+                    precision = ChartMath.Clamp(0, precision - 1 - exponent, precision);
                 }
             }
 
