@@ -133,11 +133,14 @@ namespace ChartDirector.Internal
                 int total = 0;
                 foreach (Object engine in engineCache.Values)
                 {
-                    foreach (ImageBuffer glyph in ((WindowsFontEngine)engine).glyphCache.Values)
+                    lock (engine)
                     {
-                        if (glyph.Pixels != null)
+                        foreach (ImageBuffer glyph in ((WindowsFontEngine)engine).glyphCache.Values)
                         {
-                            total += glyph.Pixels.Length;
+                            if (glyph.Pixels != null)
+                            {
+                                total += glyph.Pixels.Length;
+                            }
                         }
                     }
                 }
@@ -397,6 +400,7 @@ namespace ChartDirector.Internal
                     // the file. Control then falls through to open the name as a family.
                     if (collection.Families.Length == 0)
                     {
+                        collection.Dispose();
                         fontFileCache[spec.FontName] = System.DateTime.Now;
                     }
                     else
