@@ -179,10 +179,16 @@ namespace ChartDirector.Internal
 
         private int ReadBytes(int count)
         {
-            int read = input.Read(block, 0, count);
-            if (read < count)
+            int read = 0;
+            while (read < count)
             {
-                throw new System.IO.IOException("Invalid GIF format - unexpected EOF");
+                int got = input.Read(block, read, count - read);
+                if (got <= 0)
+                {
+                    throw new System.IO.IOException("Invalid GIF format - unexpected EOF");
+                }
+
+                read += got;
             }
 
             return read;
@@ -455,7 +461,11 @@ namespace ChartDirector.Internal
                                 row += 2;
                                 break;
                         }
-                        if (row >= height && (row = 8 >> (pass = pass + 1)) == 0)
+                        while (row >= height && (row = 8 >> (pass = pass + 1)) != 0)
+                        {
+                        }
+
+                        if (pass > 3)
                         {
                             break;
                         }
