@@ -246,6 +246,7 @@ public class RanSeries
 			abs /= 30;
 			int baseMonth = (int)(abs % 12);
 			int baseYear = (int)(abs / 12);
+			bool wholeWeeks = (baseYear == 0) && (baseMonth == 0) && (baseDay % 7 == 0) && (baseHour == 0) && (baseMinute == 0) && (baseSecond == 0);
 
 			CalendarTime cnv = new CalendarTime((long)ChartMath.g(startTime));
 			for (int i = 0; i < len; ++i)
@@ -255,14 +256,23 @@ public class RanSeries
 				ret[offset++] = cnv.ToTotalSeconds();
 				// Steps at least once, then repeats while weekDayOnly is set and the result is day
 				// 0 or 6, Sunday or Saturday. A step that lands on a weekend is followed by
-				// another full step rather than rolled back.
+				// another full step rather than rolled back; a step of whole weeks, which keeps the day
+				// of the week, is followed by one-day steps.
+				bool dayStep = false;
 				do
 				{
-					if (positive)
+					if (dayStep)
+					{
+						if (positive)
+							cnv.Add(0, 0, 1, 0, 0, 0);
+						else
+							cnv.Subtract(0, 0, 1, 0, 0, 0);
+					}
+					else if (positive)
 						cnv.Add(baseYear, baseMonth, baseDay, baseHour, baseMinute, baseSecond);
 					else
 						cnv.Subtract(baseYear, baseMonth, baseDay, baseHour, baseMinute, baseSecond);
-
+					dayStep = wholeWeeks;
 				}
 				while(weekDayOnly && (cnv.DayOfWeek() == 0 || cnv.DayOfWeek() == 6));
 			}
