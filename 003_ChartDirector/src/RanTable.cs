@@ -91,11 +91,11 @@ public class RanTable
 		if (i < 0)
 			i = ~i;
 		int j = Array.BinarySearch(_table[colNo], maxDate);
-		// On a miss, ~j - 1 is the last row dated before maxDate, floored at row 0. Example: dates
+		// On a miss, ~j - 1 is the last row dated before maxDate, or -1 if there is none. Example: dates
 		// 10, 20, 30, 40 with minDate 15 and maxDate 35 give i = 1 and j = 2, so rows 20 and 30
 		// are kept and 2 is returned.
 		if (j < 0)
-			j = Math.Max(0, ~j - 1);
+			j = ~j - 1;
 
 		// The result data set
 		int noOfRow = j - i + 1;
@@ -369,6 +369,7 @@ public class RanTable
 			abs /= 30;
 			int baseMonth = (int)(abs % 12);
 			int baseYear = (int)(abs / 12);
+			bool wholeWeeks = (baseYear == 0) && (baseMonth == 0) && (baseDay % 7 == 0) && (baseHour == 0) && (baseMinute == 0) && (baseSecond == 0);
 
 			CalendarTime cnv = new CalendarTime((long)ChartMath.g(startTime));
 			for (int j = 0; j < col.Length; j++)
@@ -379,14 +380,23 @@ public class RanTable
 				// The do-while always steps at least once. It keeps stepping while weekDayOnly is
 				// set and the result is day 0 or 6, the Sunday and Saturday the parameter skips.
 				// With 86400 and weekDayOnly, a Friday is followed by Saturday, then Sunday, then
-				// the stored Monday.
+				// the stored Monday. A step of whole weeks, which keeps the day of the week, is followed
+				// by one-day steps.
+				bool dayStep = false;
 				do
 				{
-					if (positive)
+					if (dayStep)
+					{
+						if (positive)
+							cnv.Add(0, 0, 1, 0, 0, 0);
+						else
+							cnv.Subtract(0, 0, 1, 0, 0, 0);
+					}
+					else if (positive)
 						cnv.Add(baseYear, baseMonth, baseDay, baseHour, baseMinute, baseSecond);
 					else
 						cnv.Subtract(baseYear, baseMonth, baseDay, baseHour, baseMinute, baseSecond);
-
+					dayStep = wholeWeeks;
 				}
 				while(weekDayOnly && (cnv.DayOfWeek() == 0 || cnv.DayOfWeek() == 6));
 			}
@@ -634,7 +644,7 @@ public class RanTable
 	/// <param name="maxDelta">The maixmum delta between two consecutive open values.</param>
 	public virtual void setHLOCCols(int i, double startValue, double minDelta, double maxDelta)
 	{
-		setHLOCCols(i, startValue, minDelta, maxDelta, maxDelta);
+		setHLOCCols(i, startValue, minDelta, maxDelta, -1e308, 1e308);
 	}
 
 	//
