@@ -554,10 +554,10 @@ namespace ChartDirector
             double newRatioX = zoomDirection == WinChartDirection.Vertical ? 1 : r;
             double newRatioY = zoomDirection == WinChartDirection.Horizontal ? 1 : r;
 
-            double limitedVpWidth = Math.Max(MinViewPortWidth(), viewPortWidth * newRatioX);
+            double limitedVpWidth = ArrayUtil.c(MinViewPortWidth(), viewPortWidth * newRatioX, MaxViewPortWidth());
             double newVpLeft = viewPortLeft + ((x - plotAreaLeft) * (viewPortWidth - limitedVpWidth)) / plotAreaWidth;
 
-            double limitedVpHeight = Math.Max(MinViewPortHeight(), viewPortHeight * newRatioY);
+            double limitedVpHeight = ArrayUtil.c(MinViewPortHeight(), viewPortHeight * newRatioY, MaxViewPortHeight());
             double newVpTop = viewPortTop + ((y - plotAreaTop) * (viewPortHeight - limitedVpHeight)) / plotAreaHeight;
 
             return updateViewPortIfNecessary(newVpLeft, newVpTop, limitedVpWidth, limitedVpHeight);
