@@ -25,7 +25,7 @@ static class ServiceModelExtensions
 
             // Zbieranie schematów z konfiguracji (Binding)
             var schemes = appBuilder.Configuration["urls"]
-                ?.Split(";").Select(url => url.Substring(0, url.IndexOf(':'))).ToList();
+                ?.Split(";").Select(url => url.Substring(0, url.IndexOf(':'))).Distinct(System.StringComparer.OrdinalIgnoreCase).ToList();
 
             if (schemes == null || schemes.Count == 0)
             {
