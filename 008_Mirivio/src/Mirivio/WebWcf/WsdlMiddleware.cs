@@ -23,6 +23,8 @@ public class WsdlMiddleware
     private static (string Content, string ContentType) wsdlCache;
     private static bool wsdlLoaded = false;
     private static string wsdlLoadedName;
+    private static string wsdlLoadedHost;
+    private static readonly object wsdlLock = new();
 
     public WsdlMiddleware(RequestDelegate next, IServer server)
     {
@@ -33,9 +35,14 @@ public class WsdlMiddleware
     public async Task Invoke(HttpContext context) 
     {
         
-        GenerateWsdlResponse(_server, context);
-        context.Response.ContentType = wsdlCache.ContentType;
-        await context.Response.WriteAsync(wsdlCache.Content);
+        (string Content, string ContentType) response;
+        lock (wsdlLock)
+        {
+            GenerateWsdlResponse(_server, context);
+            response = wsdlCache;
+        }
+        context.Response.ContentType = response.ContentType;
+        await context.Response.WriteAsync(response.Content);
     }
 
     private static void GenerateWsdlResponse(IServer server, HttpContext context)
@@ -43,7 +50,7 @@ public class WsdlMiddleware
 
         var wsdlName = context.Request.Path.ToString().Split("/").Where( s => s != "wsdl").LastOrDefault().Split(".").FirstOrDefault();
 
-        if (wsdlLoaded && wsdlLoadedName == wsdlName)
+        if (wsdlLoaded && wsdlLoadedName == wsdlName && wsdlLoadedHost == context.Request.Host.Host)
         {
             return;
         }
@@ -80,7 +87,12 @@ public class WsdlMiddleware
                 if (ar.ContainsKey(prot))
                 {
                     var parsedUri = ar[prot];
-                    attr.Value = $"{prot}://{context.Request.Host.Host}:{parsedUri.Port}{context.Request.Path.ToString()}";
+                    var servicePath = context.Request.Path.ToString();
+                    if (servicePath.EndsWith("/wsdl"))
+                    {
+                        servicePath = servicePath[..^5];
+                    }
+                    attr.Value = $"{prot}://{context.Request.Host.Host}:{parsedUri.Port}{servicePath}";
                 }
                 else
                 {
@@ -91,6 +103,7 @@ public class WsdlMiddleware
             wsdlCache = new(wsdlDoc.OuterXml, "application/xml");
             wsdlLoaded = true;
             wsdlLoadedName = wsdlName;
+            wsdlLoadedHost = context.Request.Host.Host;
             return;
         }
 
