@@ -273,7 +273,7 @@ namespace ChartDirector
 
                 // Set new binding
                 if (viewer != null) viewer.vpControl = this;
-                vpc.setChartViewer(viewer.cv);
+                vpc.setChartViewer(null != viewer ? viewer.cv : null);
             }
         }
         private WPFChartViewer viewer;
