@@ -37,7 +37,7 @@ namespace ChartDirector.Internal
 					split++;
 				}
 			}
-			double fraction = TreeMapLayoutBase.a(nodes, start, split) / total;
+			double fraction = (total == 0) ? ((double)(split - start) / (end - start)) : (TreeMapLayoutBase.a(nodes, start, split) / total);
 			double width = right - left;
 			double height = bottom - top;
 			if (TreeMapLayoutBase.b(width, height)) {
