@@ -74,9 +74,10 @@ namespace ChartDirector.Internal
 					}
 					return this.attributeCache[this.currentIndex];
 				}
+				bool resume = this.lastX != -2147483647;
 				this.lastX = A_0;
 				this.lastY = A_1;
-				if (this.currentIndex >= 0 && this.coordinates.Length > 200)
+				if (resume && this.currentIndex >= 0 && this.coordinates.Length > 200)
 				{
 					if (this.IsInside(this.coordinates[this.currentIndex], A_0, A_1))
 					{
@@ -91,6 +92,10 @@ namespace ChartDirector.Internal
 						}
 					}
 				}
+			}
+			else
+			{
+				this.lastX = -2147483647;
 			}
 			for (int i = (!A_2) ? Math.Max(0, this.currentIndex + 1) : 0; i < this.coordinates.Length; i++)
 			{
