@@ -2655,7 +2655,9 @@ namespace ChartDirector
                 throw new System.IO.IOException(FileTooLargeMessage);
             }
             byte[] data = new byte[stream.Length];
-            stream.Read(data, 0, (int)stream.Length);
+            for (int read = 0, n; read < data.Length && (n = stream.Read(data, read, data.Length - read)) > 0; read += n)
+            {
+            }
             int detectedType = DetectImageType(data);
             if (imageType == -1)
             {
