@@ -170,9 +170,9 @@ namespace ChartDirector.Internal
             {
                 return;
             }
-            // A degree d curve needs d + 1 points, so the degree is capped: 3 points at degree 3
-            // fit a quadratic.
-            int fitDegree = Math.Min(degree, xValues.Count - 1);
+            // A degree d curve needs d + 1 distinct x values, so the degree is capped: 3 distinct
+            // x values at degree 3 fit a quadratic.
+            int fitDegree = Math.Min(degree, new HashSet<double>(xValues).Count - 1);
             if (fitDegree <= 0)
             {
                 return;
