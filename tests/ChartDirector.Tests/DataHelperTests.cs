@@ -89,6 +89,40 @@ namespace ChartDirector.Tests
             Assert.Equal(4, table.selectDate(0, new DateTime(2024, 1, 9), new DateTime(2024, 1, 12)));
             Assert.Equal(new[] { 9, 10, 11, 12 }.Select(d => new DateTime(2024, 1, d)).ToArray(), Chart.NTime(table.getCol(0)));
             Assert.Equal(values.Skip(2).Take(4).ToArray(), table.getCol(1));
+
+            // A range before the first date keeps no row.
+            RanTable early = new RanTable(9, 1, 10);
+            early.setDateCol(0, new DateTime(2024, 1, 5), 86400, true);
+            Assert.Equal(0, early.selectDate(0, new DateTime(2024, 1, 1), new DateTime(2024, 1, 3)));
+
+            // The HLOC columns without limits are those with both limits open.
+            RanTable open = new RanTable(5, 4, 50);
+            open.setHLOCCols(0, 10, -20, 20);
+            RanTable unlimited = new RanTable(5, 4, 50);
+            unlimited.setHLOCCols(0, 10, -20, 20, -1e308, 1e308);
+            for (int col = 0; col < 4; ++col)
+                Assert.Equal(unlimited.getCol(col), open.getCol(col));
+        }
+
+        [Fact]
+        public void WeekDayOnlyStepsOfWholeWeeksFromAWeekendGoOnToMonday()
+        {
+            // From Saturday 6 January a week's step keeps the Saturday, so the next date is the
+            // Monday after it.
+            DateTime[] expected = { new DateTime(2024, 1, 6), new DateTime(2024, 1, 15), new DateTime(2024, 1, 22) };
+            DateTime[] series = null;
+            RanTable table = new RanTable(1, 1, 3);
+            Assert.True(Task.Run(() =>
+            {
+                series = new RanSeries(1).getDateSeries(3, new DateTime(2024, 1, 6), 604800, true);
+                table.setDateCol(0, new DateTime(2024, 1, 6), 604800, true);
+            }).Wait(10000), "the steps never leave the weekend");
+            Assert.Equal(expected, series);
+            Assert.Equal(expected, Chart.NTime(table.getCol(0)));
+
+            // Shorter steps go on by whole steps: hourly from Friday 23:00 gives Monday midnight.
+            Assert.Equal(new[] { new DateTime(2024, 1, 5, 23, 0, 0), new DateTime(2024, 1, 8), new DateTime(2024, 1, 8, 1, 0, 0) },
+                new RanSeries(1).getDateSeries(3, new DateTime(2024, 1, 5, 23, 0, 0), 3600, true));
         }
 
         [Fact]

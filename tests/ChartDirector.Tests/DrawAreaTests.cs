@@ -87,6 +87,13 @@ namespace ChartDirector.Tests
             Assert.Equal(80, back.getHeight());
             Assert.Equal(Red, back.getPixel(30, 30));
             Assert.Equal(Blue, back.getPixel(80, 60));
+
+            // An interlaced GIF of 1 x 2 pixels: row 0 black, row 1 (the second pass) white.
+            DrawArea interlaced = Load(new byte[] { 0x47, 0x49, 0x46, 0x38, 0x39, 0x61, 0x01, 0x00, 0x02, 0x00, 0x80, 0x00, 0x00,
+                0x00, 0x00, 0x00, 0xff, 0xff, 0xff, 0x2c, 0x00, 0x00, 0x00, 0x00, 0x01, 0x00, 0x02, 0x00, 0x40,
+                0x02, 0x02, 0x44, 0x0a, 0x00, 0x3b });
+            Assert.Equal(0x000000, interlaced.getPixel(0, 0) & 0xffffff);
+            Assert.Equal(White, interlaced.getPixel(0, 1) & 0xffffff);
         }
 
         [Fact]
@@ -193,6 +200,20 @@ namespace ChartDirector.Tests
             Assert.Equal(White, d.getPixel(9, 15));
             Assert.Equal(White, d.getPixel(20, 15));
             Assert.Equal(White, d.getPixel(15, 20));
+        }
+
+        [Fact]
+        public void RemovingADynamicLayerKeepsTheLinesDrawnBeforeIt()
+        {
+            DrawArea d = new DrawArea();
+            d.setSize(100, 100, White);
+            d.DrawLineColored(10, 50, 90, 50, Red, 1);
+            d.initDynamicLayer();
+            d.hline(10, 90, 20, Blue);
+            d.removeDynamicLayer();
+
+            Assert.Equal(Red, d.getPixel(50, 50) & 0xffffff);
+            Assert.Equal(White, d.getPixel(50, 20) & 0xffffff);
         }
 
         [Fact]

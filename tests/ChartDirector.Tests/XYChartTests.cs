@@ -374,6 +374,42 @@ namespace ChartDirector.Tests
             layer.setSmoothInterpolation(false);
             c2.makeChart3();
             Assert.Equal(10, layer.getZAtValue(5, 5), 1);
+
+            // Grid data without x values and fewer z values than y values make no row.
+            XYChart c3 = NewChart();
+            ContourLayer noRow = c3.addContourLayer(new double[0], new double[] { 0, 1, 2 }, new double[] { 5, 6 });
+            c3.makeChart3();
+            Assert.Equal(Chart.NoValue, noRow.getZAtPixel(Left + 10, Top + 10));
+        }
+
+        // The contour tracer, with the chains it traced as pairs of end points.
+        private class Tracer : ChartDirector.Internal.ContourLayer
+        {
+            internal Tracer(double[] data, int rowLength) : base(data, rowLength)
+            {
+            }
+
+            internal string[] Ends()
+            {
+                return chains.Select(chain => string.Join("-", new[] { Point(chain.FirstPoint()), Point(chain.LastPoint()) }.OrderBy(p => p)))
+                    .OrderBy(s => s).ToArray();
+            }
+
+            // AddEdge packs x * 16 in the high and y * 16 in the low 32 bits.
+            private static string Point(long key)
+            {
+                return (key >> 32) / 16.0 + "," + (int)key / 16.0;
+            }
+        }
+
+        [Fact]
+        public void ASaddleCellJoinsAdjacentEdgesOnTheSideOfItsCentre()
+        {
+            // Corners 1 and 2 on one diagonal, 0 and 0 on the other: the centre, 0.75, is above
+            // the level 0.5, so each line cuts off one low corner and the two do not cross.
+            Tracer tracer = new Tracer(new double[] { 1, 0, 0, 2 }, 2);
+            tracer.TraceLevel(0.5, 0, 0);
+            Assert.Equal(new[] { "0,0.5-0.25,1", "0.5,0-1,0.25" }, tracer.Ends());
         }
 
         [Fact]

@@ -110,6 +110,14 @@ public sealed class WebWcfTests(WebWcfFixture fixture) : IClassFixture<WebWcfFix
         var addresses = wsdl.Descendants(WsdlSoap + "address").Select(address => address.Attribute("location")!.Value);
         Assert.Equal([$"http://mirivio.test:{fixture.WebWcf.Address.Port}/Business/TokenService.svc"], addresses);
         Assert.Equal("GetToken", wsdl.Element(Wsdl + "portType")!.Element(Wsdl + "operation")!.Attribute("name")!.Value);
+
+        // Asked on another host, through the path that ends in wsdl, it gives the service's path on that host.
+        var other = new HttpRequestMessage(HttpMethod.Get, "/Business/TokenService.svc/wsdl");
+        other.Headers.Host = "other.test:8080";
+        using var otherResponse = await fixture.Client.SendAsync(other);
+        var otherAddresses = XElement.Parse(await otherResponse.Content.ReadAsStringAsync()).Descendants(WsdlSoap + "address")
+            .Select(address => address.Attribute("location")!.Value);
+        Assert.Equal([$"http://other.test:{fixture.WebWcf.Address.Port}/Business/TokenService.svc"], otherAddresses);
     }
 
     [Fact]

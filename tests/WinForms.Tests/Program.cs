@@ -265,6 +265,11 @@ namespace WinForms.Tests
                 Pump();
                 Near(0.2, f.Viewer.ViewPortWidth, "ViewPortWidth after zooming out");
                 Near(0.4, f.Viewer.ViewPortLeft, "ViewPortLeft after zooming out");
+                // Zooming out stops at the zoom-out limit.
+                f.Viewer.ZoomOutWidthLimit = 0.22;
+                f.Viewer.Wheel(x, y, -120);
+                Pump();
+                Near(0.22, f.Viewer.ViewPortWidth, "ViewPortWidth at the zoom-out limit");
             }
         }
 
