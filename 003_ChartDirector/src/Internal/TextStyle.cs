@@ -112,14 +112,14 @@ internal class TextStyle : ICloneable {
         // text further, and each one replaces YOffset rather than adding to it.
         fontHeight *= ratio;
         if (fontHeight < 7d) {
-            // The (long) cast followed by division by 2d rounds the result to a half point;
-            // a doubled value cast to 11 gives 5.5.
-            fontHeight = (long)ChartMath.g(fontHeight * 2d) / 2d;
+            // Rounding the doubled value and dividing by 2d rounds the result to a half point;
+            // a doubled value rounded to 11 gives 5.5.
+            fontHeight = ChartMath.g(fontHeight * 2d) / 2d;
         }
 
         fontWidth *= ratio;
         if (fontWidth < 7d) {
-            fontWidth = (long)ChartMath.g(fontWidth * 2d) / 2d;
+            fontWidth = ChartMath.g(fontWidth * 2d) / 2d;
         }
         CachedFont = null;
 
