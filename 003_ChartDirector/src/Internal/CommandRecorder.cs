@@ -407,10 +407,10 @@ namespace ChartDirector.Internal
       Emit(OpCode.PatternColor2).WriteInts(index, offsetX, offsetY).WriteString(imageFile);
     }
 
-    internal void SetLightingColor(int index, int[] colors, int baseColor, double lightX, double lightY, double lightZ, double viewZ, bool glossy)
+    internal void SetLightingColor(int index, int[] colors, int baseColor, double angle, double scale, double startX, double startY, bool glossy)
     {
       deferredColors[index] = new SolidColor(baseColor);
-      Emit(OpCode.LightingColor).WriteInts(index, baseColor).WriteDoubles(lightX, lightY, lightZ, viewZ).WriteBool(glossy).WriteIntArray(colors);
+      Emit(OpCode.LightingColor).WriteInts(index, baseColor).WriteDoubles(angle, scale, startX, startY).WriteBool(glossy).WriteIntArray(colors);
     }
 
     internal void SetLinearLightingColor(int index, int[] colors, int baseColor, double x1, double y1, double x2, double y2, bool glossy)
