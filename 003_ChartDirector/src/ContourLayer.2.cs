@@ -902,9 +902,9 @@ namespace ChartDirector
                 for (int i = 0; i < contourValues.Length; ++i)
                 {
                     double contourValue = contourValues[i];
-                    bool isMajorTick = contourStyles[i];
-                    int contourColor = isMajorTick ? minorContourColor_ : contourColor_;
-                    int contourWidth = isMajorTick ? minorContourWidth_ : contourWidth_;
+                    bool isMinorTick = contourStyles[i];
+                    int contourColor = isMinorTick ? minorContourColor_ : contourColor_;
+                    int contourWidth = isMinorTick ? minorContourWidth_ : contourWidth_;
 
                     if (!majorIndicator.ContainsKey(contourValue) && (contourColor != Chart.Transparent) && (contourWidth > 0))
                     {
