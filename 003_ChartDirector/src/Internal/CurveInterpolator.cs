@@ -276,8 +276,8 @@ namespace ChartDirector.Internal
 
         /// <summary>
         /// 1.7e+308, passed here, is the value treated as missing later, so columns that no segment
-        /// reaches are skipped by FillCubicColumns. Segments ending in a missing value are not
-        /// drawn.
+        /// reaches are skipped by FillCubicColumns. Segments starting or ending in a missing value are
+        /// not drawn.
         /// </summary>
         private void InterpolateRowSmooth(int[] xCoords, double[] values, int offset, double[] row, int step)
         {
