@@ -2655,9 +2655,7 @@ namespace ChartDirector
                 throw new System.IO.IOException(FileTooLargeMessage);
             }
             byte[] data = new byte[stream.Length];
-            for (int read = 0, n; read < data.Length && (n = stream.Read(data, read, data.Length - read)) > 0; read += n)
-            {
-            }
+            ArrayUtil.ReadFully(stream, data, 0, data.Length);
             int detectedType = DetectImageType(data);
             if (imageType == -1)
             {

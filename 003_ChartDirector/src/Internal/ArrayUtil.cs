@@ -1,5 +1,5 @@
 /*
- * Small static helpers for arrays, numbers, angles and strings. The descriptive names hold the
+ * Small static helpers for arrays, numbers, angles, strings and streams. The descriptive names hold the
  * logic; the one-letter names are the same helpers under the names other files call, and
  * ChartMath forwards its own names here. Angles are in degrees unless a name says radians.
  * Number parsing follows the C library: the longest valid prefix counts, and text without one
@@ -538,6 +538,19 @@ namespace ChartDirector.Internal
         internal static double f(string s)
         {
             return ParseDouble(s);
+        }
+
+        /// <summary>
+        /// Reads count bytes into buffer at offset, with as many Read calls as the stream needs,
+        /// and returns how many it read: fewer than count only at the end of the stream.
+        /// </summary>
+        internal static int ReadFully(Stream stream, byte[] buffer, int offset, int count)
+        {
+            int read = 0;
+            for (int n; read < count && (n = stream.Read(buffer, offset + read, count - read)) > 0; read += n)
+            {
+            }
+            return read;
         }
 
         /// <summary>

@@ -115,7 +115,8 @@ namespace ChartDirector.Internal {
 
         private int ReadRawInt()// read a 4 byte int in Motorola format
         {
-            ReadFully(4);
+            if (ArrayUtil.ReadFully(input, buffer, 0, 4) != 4)
+                throw new System.IO.IOException("Unexpected EOF");
             return ((buffer[0] & 0xFF) << 24) | ((buffer[1] & 0xFF) << 16) | ((buffer[2] & 0xFF) << 8) | ((buffer[3] & 0xFF));
         }
 
@@ -132,15 +133,9 @@ namespace ChartDirector.Internal {
             if (buffer.Length < length)
                 buffer = new byte[length];
 
-            ReadFully(length);
+            if (ArrayUtil.ReadFully(input, buffer, 0, length) != length)
+                throw new System.IO.IOException("Unexpected EOF");
             crc.Append(new ReadOnlySpan<byte>(buffer, 0, length));
-        }
-
-        private void ReadFully(int length) {// read length bytes into buffer, as many Read calls as the stream needs
-            for (int got = 0, n; got < length; got += n) {
-                if ((n = input.Read(buffer, got, length - got)) <= 0)
-                    throw new System.IO.IOException("Unexpected EOF");
-            }
         }
 
         private int ReadByte()// read a byte

@@ -93,14 +93,8 @@ namespace ChartDirector.Internal
             int rowBytes = (int)rowBytesLong;
             byte[] stuff = new byte[(int)dataSize];
             int targ = stuff.Length;
-            int got = 0;
-            while (got < targ)
-            {
-                int n = stream.Read(stuff, got, targ - got);
-                if (n <= 0)
-                    throw new System.IO.IOException("Invalid WBMP format - unexpected EOF");
-                got += n;
-            }
+            if (ArrayUtil.ReadFully(stream, stuff, 0, targ) != targ)
+                throw new System.IO.IOException("Invalid WBMP format - unexpected EOF");
 
             //
             // create the pixel array

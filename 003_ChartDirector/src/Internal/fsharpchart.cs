@@ -179,16 +179,10 @@ namespace ChartDirector.Internal
 
         private int ReadBytes(int count)
         {
-            int read = 0;
-            while (read < count)
+            int read = ArrayUtil.ReadFully(input, block, 0, count);
+            if (read < count)
             {
-                int got = input.Read(block, read, count - read);
-                if (got <= 0)
-                {
-                    throw new System.IO.IOException("Invalid GIF format - unexpected EOF");
-                }
-
-                read += got;
+                throw new System.IO.IOException("Invalid GIF format - unexpected EOF");
             }
 
             return read;
