@@ -400,7 +400,6 @@ namespace ChartDirector.Internal
                     // the file. Control then falls through to open the name as a family.
                     if (collection.Families.Length == 0)
                     {
-                        collection.Dispose();
                         fontFileCache[spec.FontName] = System.DateTime.Now;
                     }
                     else
