@@ -323,7 +323,7 @@ namespace ChartDirector
 
         internal override void formatAttr(TextTemplate p, String attr, Int32 xi, Int32 yi, Double v)
         {
-            Int32 dataItem = yi * (al.Length - 1) + xi;
+            Int32 dataItem = yi * (xCoor.Length - 1) + xi;
 	        if (attr.Equals("z") || attr.Equals("value")) {
                 p.ReplaceCurrent(s.Format(p.CurrentValue(), v));
             } else if (attr.Equals("x")) {
