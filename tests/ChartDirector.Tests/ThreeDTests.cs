@@ -233,6 +233,19 @@ namespace ChartDirector.Tests
         }
 
         [Fact]
+        public void APolygonSymbolWithTheDefaultFillTakesTheGroupsDataColor()
+        {
+            ThreeDScatterChart c = new ThreeDScatterChart(500, 400);
+            c.setPlotRegion(260, 220, 240, 240, 160);
+            c.addScatterGroup(new double[] { 5 }, new double[] { 5 }, new double[] { 50 }, "", Chart.SquareSymbol, 9, -1, -1)
+                .setDataSymbol(new int[] { -500, 0, 500, 0, 500, 1000, -500, 1000 }, 15);
+            DrawArea d = c.makeChart3();
+
+            int[] p = Pixel(c, 5, 5, 50);
+            Assert.Equal(d.getARGBColor(Chart.DataColor) & 0xffffff, d.getPixel(p[0], p[1]) & 0xffffff);
+        }
+
+        [Fact]
         public void BoxIsProjectedFromTheViewAngleWithPerspective()
         {
             ThreeDScatterChart c = new ThreeDScatterChart(400, 300);

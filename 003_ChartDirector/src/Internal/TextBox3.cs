@@ -184,7 +184,7 @@ namespace ChartDirector
 				this.setDataSymbol(image);
 			}
 			public virtual void setDataSymbol(int[] polygon, int size, int fillColor, int edgeColor) {
-				this.fillColor = fillColor;
+				this.fillColor = ((fillColor == -1) ? (-65528 + this.dataSetIndex) : fillColor);
 				this.edgeColor = edgeColor;
 				this.symbol.SetColorTable(polygon, size, this.KeepDynamicColor(fillColor), this.KeepDynamicColor(edgeColor));
 			}
