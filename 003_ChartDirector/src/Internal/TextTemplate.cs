@@ -262,9 +262,9 @@ namespace ChartDirector.Internal
                 else if (ret.Equals("noescape_url"))
                     this.flags &= ~2;
                 else if (ret.Equals("escape_cdml"))
-                    this.stripCdml = false;
-                else if (ret.Equals("noescape_cdml"))
                     this.stripCdml = true;
+                else if (ret.Equals("noescape_cdml"))
+                    this.stripCdml = false;
                 else if (ret.Equals("escape_js"))
                     flags |= 8;
                 else if (ret.Equals("noescape_js"))
