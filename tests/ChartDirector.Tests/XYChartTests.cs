@@ -172,6 +172,8 @@ namespace ChartDirector.Tests
             Assert.Equal(6, Regex.Matches(map, "<area ").Count);
             Assert.Contains("href=\"cell.aspx?x=2&y=1&z=6\"", map);
             Assert.Contains("href=\"cell.aspx?x=0&y=0&z=1\"", map);
+            // The cell of x = 2 in the second row is data item 5.
+            Assert.Contains("href=\"cell.aspx?i=5&z=6\"", c.getHTMLImageMap("cell.aspx", "i={dataItem}&z={z}", null));
         }
 
         [Fact]
@@ -196,6 +198,17 @@ namespace ChartDirector.Tests
             string map = c.getHTMLImageMap("p.aspx", null, null);
             Assert.Equal(3, Regex.Matches(map, "<area ").Count);
             Assert.Contains("href=\"p.aspx?dataSet=0&x=5&value=70\"", map);
+        }
+
+        [Fact]
+        public void ImageMapStripsMarkupFromFieldsUnlessNoescapeCdmlIsGiven()
+        {
+            XYChart c = NewChart();
+            c.addScatterLayer(new double[] { 5 }, new double[] { 50 }, "<*b*>points", Chart.SquareSymbol, 9, 0xff0000, 0x0000ff);
+            c.makeChart3();
+
+            Assert.Contains("title='points'", c.getHTMLImageMap("", "", "title='{dataSetName}'"));
+            Assert.Contains("title='<*b*&#62;points'", c.getHTMLImageMap("", "", "title='{noescape_cdml}{dataSetName}'"));
         }
 
         [Fact]
