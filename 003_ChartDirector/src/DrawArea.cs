@@ -1090,7 +1090,7 @@ namespace ChartDirector
 
         public virtual void move(double xOffset, double yOffset, int bgColor, int ft, double blur)
         {
-            recorder.AffineTransform2(1.0, 0.0, -xOffset, 0.0, 1.0, yOffset, bgColor, ft, blur);
+            recorder.AffineTransform2(1.0, 0.0, xOffset, 0.0, 1.0, yOffset, bgColor, ft, blur);
         }
 
         public virtual void move(double xOffset, double yOffset, int bgColor, int ft)
@@ -4389,7 +4389,7 @@ namespace ChartDirector
                 foreach (System.Collections.Generic.KeyValuePair<long, int> entry in colorCache)
                 {
                     int color = entry.Value;
-                    if (IsDynamicColor(color) && ((color & 0xffff) > dynamicColorCount))
+                    if (IsDynamicColor(color) && ((color & 0xffff) >= dynamicColorCount))
                     {
                         staleKeys.Add(entry.Key);
                     }

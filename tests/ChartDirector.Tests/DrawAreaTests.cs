@@ -214,6 +214,17 @@ namespace ChartDirector.Tests
 
             Assert.Equal(Red, d.getPixel(50, 50) & 0xffffff);
             Assert.Equal(White, d.getPixel(50, 20) & 0xffffff);
+
+            // A color derived in the removed layer is made anew, not taken from the freed index.
+            int red = d.linearGradientColor(0, 0, 99, 0, Red, 0xfe0000);
+            d.initDynamicLayer();
+            d.adjustBrightness(red, 0.5);
+            d.removeDynamicLayer();
+            d.initDynamicLayer();
+            d.linearGradientColor(0, 0, 99, 0, Blue, 0x0000fe);
+            int darkRed = d.adjustBrightness(red, 0.5);
+            d.rect(0, 0, 99, 9, darkRed, darkRed);
+            AssertClose(0x800000, d.getPixel(50, 5), 8);
         }
 
         [Fact]
@@ -241,6 +252,12 @@ namespace ChartDirector.Tests
             Assert.Equal(Red, d.getPixel(15, 5));
             Assert.Equal(White, d.getPixel(14, 5));
             Assert.Equal(White, d.getPixel(0, 5));
+
+            // Move takes each offset with its sign: 5 to the left, 3 down.
+            d.move(-5, 3);
+            Assert.Equal(Red, d.getPixel(12, 5));
+            Assert.Equal(White, d.getPixel(12, 1));
+            Assert.Equal(White, d.getPixel(17, 5));
         }
     }
 }
