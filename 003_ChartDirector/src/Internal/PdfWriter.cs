@@ -1318,7 +1318,7 @@ namespace ChartDirector.Internal
                 if (!fontFiles.TryGetValue(key, out entry))
                 {
                     FontFileParser fontFile = FontFileParser.Load(key, path, context.fontFlags);
-                    if (fontFile.HasGlyphMap())
+                    if (fontFile != null && fontFile.HasGlyphMap())
                         fontFiles[key] = entry = new FontFileEntry(fontCount++, fontFile);
                 }
                 return new PdfFontRef(entry, context.fontName);
@@ -2201,16 +2201,21 @@ namespace ChartDirector.Internal
 
                 dict = new PdfTextBuilder();
                 fontFileId = 0;
+                // CFF outlines go in an OpenType font file (FontFile3) of a CIDFontType0 font.
+                bool cff = !tables.ContainsKey(Tag("glyf")) && tables.ContainsKey(Tag("CFF "));
                 if (embeddable)
                 {
                     byte[] fontData = null;
                     if (tables.ContainsKey(Tag("glyf")))
                         fontData = BuildTrueTypeSubset(usedGlyphs, lastGlyph);
-                    else if (tables.ContainsKey(Tag("CFF ")))
+                    else if (cff)
                         fontData = BuildCffSubset(usedGlyphs);
                     if (fontData != null)
                     {
-                        dict.Clear().AppendToken("/Length1").AppendInt(fontData.Length);
+                        if (cff)
+                            dict.Clear().AppendToken("/Subtype/OpenType");
+                        else
+                            dict.Clear().AppendToken("/Length1").AppendInt(fontData.Length);
                         fontFileId = owner.AddObject(dict.ToString(), fontData);
                     }
                 }
@@ -2224,7 +2229,7 @@ namespace ChartDirector.Internal
 
                 fontFileRef = "";
                 if (fontFileId != 0)
-                    fontFileRef = dict.Clear().AppendToken("/FontFile2").AppendObjectRef(fontFileId).ToString();
+                    fontFileRef = dict.Clear().AppendToken(cff ? "/FontFile3" : "/FontFile2").AppendObjectRef(fontFileId).ToString();
 
                 fontName = GetFamilyName();
                 if (fontFileId != 0)
@@ -2244,7 +2249,7 @@ namespace ChartDirector.Internal
                 descriptorId = owner.AddObject(dict.ToString());
 
                 // descendant font
-                dict.Clear().AppendToken("/Type/Font").AppendToken("/Subtype/CIDFontType2").AppendToken("/BaseFont").AppendToken("/" + fontName)
+                dict.Clear().AppendToken("/Type/Font").AppendToken(cff ? "/Subtype/CIDFontType0" : "/Subtype/CIDFontType2").AppendToken("/BaseFont").AppendToken("/" + fontName)
                     .AppendToken("/FontDescriptor").AppendObjectRef(descriptorId)
                     .AppendToken("/CIDSystemInfo<</Registry (Adobe)/Ordering (Identity)/Supplement 0>>");
                 hmtx = tables.TryGetValue(Tag("hmtx"), out record) ? record.offset : 0;
