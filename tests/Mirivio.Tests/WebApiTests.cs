@@ -129,6 +129,21 @@ public sealed class WebApiTests(WebApiFixture fixture) : IClassFixture<WebApiFix
     }
 
     [Fact]
+    public async Task BehindAProxy_ARequestForwardedFromHttps_IsNotRedirectedToHttps()
+    {
+        // In Development the WebApi redirects plain http to https.
+        using var webApi = WebApiFixture.StartWebApi(fixture.Server, "--environment", "Development", "--https_port", "8443");
+        using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = webApi.Address };
+        using var plain = await client.GetAsync("/api/docs/exampleDb/index.html");
+        var request = new HttpRequestMessage(HttpMethod.Get, "/api/docs/exampleDb/index.html");
+        request.Headers.Add("X-Forwarded-Proto", "https");
+        using var forwarded = await client.SendAsync(request);
+
+        Assert.Equal(HttpStatusCode.TemporaryRedirect, plain.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, forwarded.StatusCode);
+    }
+
+    [Fact]
     public void Banner_ShowsPremiumInDarkRed_WithPremium_AndStandardInRedOtherwise()
     {
         using var premium = WebApiFixture.StartWebApi(fixture.Server, "--premium");

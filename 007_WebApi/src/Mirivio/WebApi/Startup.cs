@@ -63,6 +63,8 @@ internal abstract class Startup()
 
     public override void Configure(WebApplication app, IWebHostEnvironment env)
     {
+        // First, so that every step below sees the client's address and scheme that a proxy forwards.
+        app.UseForwardedHeaders(new ForwardedHeadersOptions { ForwardedHeaders = Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedFor | Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedProto });
         // Only in Development are exception details shown and HTTPS redirection applied.
         if (env.IsDevelopment())
         {
@@ -88,7 +90,5 @@ internal abstract class Startup()
         // middleware.
         app.MapWhen(context => context.Request.Path.StartsWithSegments("/api")
             && !context.Request.Path.StartsWithSegments(SwaggerDynamicApiMiddleware.ApiDocsPath), x => x.UseMiddleware<DynamicApiMiddleware>());
-        // Only requests that none of the branches above have taken reach this step.
-        app.UseForwardedHeaders(new ForwardedHeadersOptions { ForwardedHeaders = Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedFor | Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedProto });
     }
 }
